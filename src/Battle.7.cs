@@ -1,0 +1,6 @@
+namespace Valrerex
+{
+public sealed partial class Battle
+{
+}
+}

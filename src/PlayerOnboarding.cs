@@ -1,0 +1,9 @@
+/*
+ * Declares two enums: practice difficulty levels and match ending kinds.
+ */
+namespace Valrerex
+{
+    public enum PracticeDifficulty { Easy, Normal, Hard, Hardcore }
+
+    enum Ending { Conquest, Reckoning, Overtime, Mastermind, Forfeit }
+}
