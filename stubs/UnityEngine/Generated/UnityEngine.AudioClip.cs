@@ -1,0 +1,20 @@
+// Generated skeleton of the Unity API stand-in (from survey/unity-api-used.md): replace with real behaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Collections;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public sealed partial class AudioClip : Object
+    {
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) { return default; }
+        public bool SetData(float[] data, int offsetSamples) { return default; }
+    }
+}

@@ -1,0 +1,21 @@
+// Generated skeleton of the Unity API stand-in (from survey/unity-api-used.md): replace with real behaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Collections;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public partial struct Color32
+    {
+        public Color32(byte r, byte g, byte b, byte a) : this() { }
+        public static implicit operator Color(Color32 c) { return default; }
+        public static implicit operator Color32(Color c) { return default; }
+    }
+}

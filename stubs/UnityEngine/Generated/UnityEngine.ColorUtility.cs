@@ -1,0 +1,19 @@
+// Generated skeleton of the Unity API stand-in (from survey/unity-api-used.md): replace with real behaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Collections;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public partial class ColorUtility
+    {
+        public static bool TryParseHtmlString(string htmlString, out Color color) { color = default; return default; }
+    }
+}

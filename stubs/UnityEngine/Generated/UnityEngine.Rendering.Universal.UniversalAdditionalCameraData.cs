@@ -1,0 +1,24 @@
+// Generated skeleton of the Unity API stand-in (from survey/unity-api-used.md): replace with real behaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Collections;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed partial class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public void SetRenderer(int index) { }
+        public AntialiasingMode antialiasing { get; set; }
+        public AntialiasingQuality antialiasingQuality { get; set; }
+        public bool renderPostProcessing { get; set; }
+        public CameraOverrideOption requiresColorOption { get; set; }
+        public bool requiresColorTexture { get; set; }
+    }
+}

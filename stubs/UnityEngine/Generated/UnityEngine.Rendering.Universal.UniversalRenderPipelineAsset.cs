@@ -1,0 +1,25 @@
+// Generated skeleton of the Unity API stand-in (from survey/unity-api-used.md): replace with real behaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Collections;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine.Rendering.Universal
+{
+    public partial class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        public int mainLightShadowmapResolution { get; set; }
+        public int msaaSampleCount { get; set; }
+        public float renderScale { get; set; }
+        public int shadowCascadeCount { get; set; }
+        public float shadowDistance { get; set; }
+        public bool supportsCameraOpaqueTexture { get; set; }
+        public bool useRenderingLayers { get; set; }
+    }
+}

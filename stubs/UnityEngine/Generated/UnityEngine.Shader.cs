@@ -1,0 +1,23 @@
+// Generated skeleton of the Unity API stand-in (from survey/unity-api-used.md): replace with real behaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Unity.Collections;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public partial class Shader : Object
+    {
+        public static Shader Find(string name) { return default; }
+        public static int PropertyToID(string name) { return default; }
+        public static void SetGlobalFloat(string name, float value) { }
+        public static void SetGlobalTexture(string name, Texture value) { }
+        public bool isSupported { get; set; }
+    }
+}
