@@ -14,6 +14,7 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType
     {
-        Metal
+        Null = 4,
+        Metal = 16
     }
 }

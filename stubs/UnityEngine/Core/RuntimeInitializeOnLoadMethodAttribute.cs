@@ -1,0 +1,13 @@
+// Stand-in of UnityEngine.RuntimeInitializeOnLoadMethodAttribute: marks a static method the host runs at start (before or after the first scene).
+using System;
+
+namespace UnityEngine
+{
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
+    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
+        public RuntimeInitializeLoadType loadType { get; }
+    }
+}
