@@ -107,6 +107,7 @@ namespace UnityEngine
             }
             // A material asset of a URP project that says nothing more is a Lit one.
             else if (type == typeof(Material)) asset = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            else if (type == typeof(Shader)) asset = Shader.Find(name) ?? (Object)Activator.CreateInstance(type, true);
             else if (typeof(ScriptableObject).IsAssignableFrom(type)) asset = ScriptableObject.CreateInstance(type);
             else if (!type.IsAbstract && type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
                 | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
