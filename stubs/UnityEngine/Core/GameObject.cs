@@ -107,7 +107,21 @@ namespace UnityEngine
                 EngineLoop.Register(behaviour);
                 if (activeInHierarchy) behaviour.Activate();
             }
+            else EngineAwake(component);
             return component;
+        }
+
+        /// <summary>
+        /// An engine component (a stand-in, not a script) may declare a parameterless Awake to
+        /// finish setting itself up once it is attached, as a native component does (a
+        /// ParticleSystem adds its renderer).
+        /// </summary>
+        static void EngineAwake(Component component)
+        {
+            var type = component.GetType();
+            if (type.Assembly != typeof(GameObject).Assembly) return;
+            var awake = type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            awake?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
         }
 
         bool Has(Type type)
