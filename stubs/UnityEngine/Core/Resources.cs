@@ -94,9 +94,17 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>
+        /// An importer of some file kind (a model format, say) may make the asset itself; left
+        /// null, the placeholder rules below apply.
+        /// </summary>
+        static partial void Import(Type type, string name, string file, ref Object asset);
+
         static Object Create(Type type, string name, string file)
         {
-            Object asset;
+            Object asset = null;
+            Import(type, name, file, ref asset);
+            if (asset != null) return asset;
             if (type == typeof(TextAsset)) asset = new TextAsset(File.ReadAllBytes(file));
             else if (type == typeof(GameObject)) asset = new GameObject(name, true);
             else if (typeof(Texture).IsAssignableFrom(type) && type.IsAssignableFrom(typeof(Texture2D)))
