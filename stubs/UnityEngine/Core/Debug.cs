@@ -11,7 +11,7 @@ namespace UnityEngine
 
         public static void LogError(object message)
         {
-            Write(LogType.Error, Text(message), new System.Diagnostics.StackTrace(1, true).ToString());
+            Write(LogType.Error, Text(message), new System.Diagnostics.StackTrace(1, false).ToString());
         }
 
         public static void LogException(Exception exception)

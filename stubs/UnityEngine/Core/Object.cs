@@ -90,12 +90,14 @@ namespace UnityEngine
         static IEnumerable<T> Live<T>() where T : Object
         {
             bool wantsObjects = typeof(T).IsAssignableFrom(typeof(GameObject));
-            foreach (var go in GameObject.All.ToArray())
+            var all = GameObject.All;
+            for (int i = 0; i < all.Count; i++)
             {
+                var go = all[i];
                 if (go.destroyed || !go.activeInHierarchy) continue;
                 if (wantsObjects && go is T self) yield return self;
-                foreach (var c in go.components.ToArray())
-                    if (!c.destroyed && c is T match) yield return match;
+                for (int j = 0; j < go.components.Count; j++)
+                    if (!go.components[j].destroyed && go.components[j] is T match) yield return match;
             }
         }
 

@@ -38,7 +38,7 @@ namespace UnityEngine
         }
 
         static bool IsSerialized(FieldInfo field)
-            => !field.IsStatic && !field.IsInitOnly && !field.IsLiteral && !field.IsNotSerialized
+            => !field.IsStatic && !field.IsInitOnly && !field.IsLiteral && !Attribute.IsDefined(field, typeof(NonSerializedAttribute))
                && (field.IsPublic || Attribute.IsDefined(field, typeof(SerializeField)));
 
         internal static bool IsSerializable(Type type)
