@@ -314,7 +314,7 @@ namespace Valrerex
 
         // Echoes need accents and a leaf rate. A tribute makes the cloister answer, and
         // only the carved stone shows the ripple, alternating between two echo slots.
-        internal void Echo(Vector3 at, float power, bool tribute)
+        internal void Echo(Vector3 at, float power, bool tribute = false)
         {
             // Without accents or a leaf rate, neither the cloister answer nor the ripple happens.
             if (CourtSettings.KeepAccents <= 0 || CourtSettings.LeafRate <= 0) return;
@@ -374,6 +374,12 @@ namespace Valrerex
         }
 
         internal int DisplayedOwner(int tile) => displayed[tile];
+
+        /// <summary>
+        /// Anchor 0 is the middle tile of blue's back column (42), anchor 1 that of red's (55); a
+        /// side that takes the whole board takes both.
+        /// </summary>
+        internal void Anchor(int anchor, int side) => Paint(anchor == 0 ? 42 : 55, side);
 
         internal void SyncTerritory(int[] owners)
         {

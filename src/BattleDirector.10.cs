@@ -38,7 +38,7 @@ namespace Valrerex
             // before is kept so that recovery can slerp the actor back to its original facing.
             Quaternion before=actor.transform.rotation,face=Quaternion.LookRotation(delta);
             bool timberTip=actor.UsesTimber,reach=e.Actor.Range>1;
-            FigurePieces.WorkFigure performer=actor.Performer;
+            CompanyMotion performer=actor.Performer;
             bool featured=performer&&performer.Enhanced;
             if(featured) performer.PlanHeading(before,face);
             bool royalCharge=featured&&!reach&&(e.Actor.Card.ability=="BrawlerConquest"||e.Actor.Card.ability=="Charge");
@@ -72,6 +72,10 @@ namespace Valrerex
             // lies inside [0.1, 0.23].
             if(spellOne) destination-=delta*Mathf.Clamp(target.LabelHeight*0.18f,0.1f,0.23f);
             bool celestial=reach&&e.Actor.Card.setName=="Cosmic Convergence";
+            // Spells leave the caster's hand, or a point 0.6 of its height above the figure;
+            // elemental breath leaves the rig's source, or the figure's bolt origin.
+            Vector3 CastPoint()=>actor.CastOrigin(actor.transform.position+Vector3.up*(0.6f*actor.LabelHeight));
+            Vector3 MouthPoint()=>actor.Character?.Source??actor.BoltOrigin;
             // Picks a school name from the card trait, falling back to "Transfer".
             string portal=e.Actor.Card.trait=="Quantum"?"Mastermind":e.Actor.Card.trait=="Celestial"?"Guardian":e.Actor.Card.trait=="Astral"?"Astral":e.Actor.Card.trait=="Hive Mind"?"Earth":"Transfer";
             bool portrait=featured&&CourtSettings.LeafRate>=0.48f;
@@ -109,7 +113,8 @@ namespace Valrerex
                     actor.transform.position=back+0.31f*v*Vector3.up-0.075f*v*delta;
                 }
                 else actor.Swing=Mathf.Max(actor.Swing,v);
-                performer?.Aim(end,v,false);
+                // A company performer winds its strike pose through the first 0.34 of its phase.
+                if(performer)performer.StrikePhase=0.34f*v;
                 magic?.Charge(CastPoint(),v);
             });
             // The heading planned before wind-up is cleared once wind-up ends.
@@ -258,7 +263,8 @@ namespace Valrerex
                 {
                     actor.Character.Sample(Time.time);actor.Swing=1-v;actor.Recoil=Mathf.Lerp(0.32f,0,v);
                 }
-                performer?.Release(v);
+                // and settles from contact, 0.55, to the end of its phase, then leaves the pose.
+                if(performer)performer.StrikePhase=v<1?Mathf.Lerp(0.55f,1,v):-1;
                 magic?.Recede(v);
                 regent?.Recede(v);
                 sweep?.Recede(v);

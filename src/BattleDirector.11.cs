@@ -1,6 +1,6 @@
 /*
  * Plays a multi-target spell's sound, fires one projectile per struck target, then waits out
- * projectiles and deaths.
+ * projectiles and deaths. PlayFalls shows what each projectile did where it landed.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ namespace Valrerex
             effects.Foley("Spells/" + name, 0.79f);
             // Only actions with a real target and at least one hit get a projectile; if none
             // qualify, only the sound plays.
-            var marks = following.Where(f => f.Target >= 0 && f.Hit.Count > 0).ToArray();
+            var marks = following.Where(f => f.Target != null && f.Hit.Count > 0).ToArray();
             var pending = new List<Coroutine>();
             var deaths = new List<Coroutine>();           // this volley's falling deaths — waited out below
             for (int i = 0; i < marks.Length; i++)
@@ -26,6 +26,19 @@ namespace Valrerex
             // Callbacks fill deaths while projectiles fly, so the list is complete only after
             // every projectile has finished.
             foreach (var death in deaths) yield return death;
+        }
+
+        /// <summary>
+        /// Where a projectile lands: each unit it hit shows its new health, then plays the Defeat
+        /// paired with it in falls, if it has one.
+        /// </summary>
+        private IEnumerator PlayFalls(BattleAction impact, Dictionary<int, BattleAction> falls)
+        {
+            foreach (var unit in impact.Hit)
+            {
+                if (Pieces.TryGetValue(unit.Id, out var piece)) hud.ShowHealthChange(piece, impact.Value);
+                if (falls.TryGetValue(unit.Id, out var fall)) yield return RenderAction(fall, true, false, false);
+            }
         }
     }
 }

@@ -254,7 +254,7 @@ namespace Valrerex
             StartCoroutine(SubmitRanked(new RankedMove { kind = "end", discard = Discards.ToArray() }));
         }
 
-        void SendRankedPlay(int index, int tile, int destination, int ward, int[] discard)
+        void SendRankedPlay(int index, int tile, int destination, int ward, int[] discard = null)
         {
             RankedRoom room = RankedRoom.Current;
             // Tiles are converted through room.Tile before sending, and a null discard list is

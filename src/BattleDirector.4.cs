@@ -467,7 +467,7 @@ namespace Valrerex
                 {
                     if (Pieces.TryGetValue(e.Target.Id, out var piece)) hud.ShowHealthChange(piece, e.Value);
                 }
-                else playing.Add(StartCoroutine(RenderAction(e, true)));
+                else playing.Add(StartCoroutine(RenderAction(e, true, false, false)));
             // Waits for every started action. If none were started, a fixed 0.48 second pause
             // stands in so the blast stays on screen.
             foreach (var routine in playing) if (routine != null) yield return routine;

@@ -280,7 +280,7 @@ namespace Valrerex {
           // RenderEvents has not drained yet.
           Card played=Match.Events.First(e=>e.Kind==ActionKind.Play||e.Kind==ActionKind.SpellCast).Actor.Card;
           RememberTurn(Match.Turn,1,played.name);
-          if(!UtilitySpell(played))yield return hud.Reveal(played);
+          if(!UtilitySpell(played))yield return hud.Reveal(played,true,0);
           yield return RenderEvents();
         }
         // A win during the opponent's plays skips end-of-turn processing and goes straight to the

@@ -169,7 +169,7 @@ namespace Valrerex
             for (var t = 0f; t < 1f; t += Time.deltaTime / duration) { apply(t); yield return null; }
             apply(1f);
         }
-        public void MainMenu(bool replay)
+        public void MainMenu(bool replay = false)
         {
             // Leaving a ranked game drops the room and never offers a replay.
             if (Ranked) { RankedRoom.Current = null; replay = false; }
@@ -369,7 +369,7 @@ namespace Valrerex
                     quad.colors = new[] { Color.white, Color.white, Color.white, Color.white };
                     quad.triangles = new[] { 0, 1, 2, 0, 2, 3 };
                 }
-                return Forge.Part(parent, "Radiance", quad, Vector3.zero, Vector3.zero, EnergySurface.Get(color, additive: true));
+                return Forge.Part(parent, "Radiance", quad, Vector3.zero, Vector3.zero, EnergySurface.Get(color, mote: true));
             }
             static ParticleSystem Embers(Transform parent)
             {
@@ -452,7 +452,7 @@ namespace Valrerex
         /// Holds at most one flare per board tile, indexed by tile.
         /// </summary>
         readonly ForgeFlare[] forgeVolley = new ForgeFlare[98];
-        readonly Queue<(int, string, Fighter, int, int)> pendingTiles = new();
+        readonly Queue<(int Id, string Key, Fighter Owner, int Tile, int Bonus)> pendingTiles = new();
         readonly Dictionary<int, int> lastVictim = new();
         readonly HashSet<int> casting = new();
         readonly HashSet<int> healingHive = new();

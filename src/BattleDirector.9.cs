@@ -76,7 +76,7 @@ namespace Valrerex
                 // % 7 = 3, so the wait is 0.165 s.
                 yield return new WaitForSeconds(0.055f * (e.To % 7));
                 yield return effects.RoyalTrace(start + Vector3.up * 0.65f, end + Vector3.up * 0.12f,
-                    team: team, onArrive: Land);
+                    false, tint: team, impact: Land);
                 yield return effects.Ring(end, team, 0.58f);
                 yield break;
             }
@@ -86,7 +86,7 @@ namespace Valrerex
             if (e.Actor.Card.ability == "Rally" && Pieces.TryGetValue(e.Actor.Id, out Miniature rallier))
             {
                 yield return effects.RoyalTrace(rallier.WardOrigin, end + Vector3.up * 0.08f,
-                    team: "E9C982", onArrive: Land, quiet: true);
+                    false, tint: "E9C982", impact: Land);
                 yield break;
             }
             bool dispatch = e.Actor.Card.ability == "Dispatch";
@@ -94,7 +94,7 @@ namespace Valrerex
             // Dispatch launches from a higher offset, 0.42 instead of 0.17, and uses a fixed
             // colour instead of the team default.
             yield return effects.RoyalTrace(start + Vector3.up * (dispatch ? 0.42f : 0.17f),
-                end + Vector3.up * 0.045f, team: dispatch ? "ECC88A" : null, onArrive: Land);
+                end + Vector3.up * 0.045f, false, tint: dispatch ? "ECC88A" : null, impact: Land);
         }
 
         internal IEnumerator ShowFinale()
@@ -130,11 +130,11 @@ namespace Valrerex
             }
 
             // Ending precedence: a Mastermind tile wins first. Otherwise a Turn past ScoreTurn
-            // gives Reckoning, a Turn equal to ScoreTurn gives Overtime, and an earlier Turn gives
+            // gives Overtime, a Turn equal to ScoreTurn gives Reckoning, and an earlier Turn gives
             // Exhaustion.
             Finish = b.MastermindTile >= 0 ? Ending.Mastermind
-                   : b.Turn > b.ScoreTurn   ? Ending.Reckoning
-                   : b.Turn == b.ScoreTurn  ? Ending.Overtime : Ending.Exhaustion;
+                   : b.Turn > b.ScoreTurn   ? Ending.Overtime
+                   : b.Turn == b.ScoreTurn  ? Ending.Reckoning : Ending.Exhaustion;
             FinaleActive = true; FinaleComplete = false; FinaleTime = 0f;
             RedCount = BlueCount = 0;
 

@@ -387,7 +387,7 @@ namespace Valrerex
             foreach (var puff in puffs) Destroy(puff.gameObject);
         }
 
-        public IEnumerator Debris(Vector3 pos, bool dust)
+        public IEnumerator Debris(Vector3 pos, bool dust = true)
         {
             // Timber materials stay isolated, so the fade ramp is the one shared shader.
             Material fadeMaterial = Resources.Load<Material>("MetalFade");

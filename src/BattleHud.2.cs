@@ -177,7 +177,7 @@ namespace Valrerex
 		/// Draws a textured primary button or an outlined secondary one, then lays an invisible
 		/// GridKeys button over the same rect to report the click.
 		/// </summary>
-		bool ResultLink(Rect r,string label,bool primary)
+		bool ResultLink(Rect r,string label,bool primary=false)
 		{
 			bool hover=Hover(r);
 			if(primary)

@@ -445,10 +445,10 @@ public sealed partial class BattleHud : MonoBehaviour {
       .OrderBy(n => n).Concat(demoNames[trait]).Distinct().ToArray();
     const float bottom = 22;
     string live = Live(side, trait, qualifying);
-    string[] livePart = live.Length == 0 ? Array.Empty<string>() : Wrap(live, width - 38);
+    string[] livePart = live.Length == 0 ? Array.Empty<string>() : WrapLines(live, width - 38);
     string[] overview = string.IsNullOrEmpty(explanations[trait])
-      ? Array.Empty<string>() : Wrap(explanations[trait], width - 38);
-    string[][] wrapped = descriptions[trait].Select(t => Wrap(t, width - 74)).ToArray();
+      ? Array.Empty<string>() : WrapLines(explanations[trait], width - 38);
+    string[][] wrapped = descriptions[trait].Select(t => WrapLines(t, width - 74)).ToArray();
     float gap = overview.Length == 0 ? 0 : 10;
     // content is the height above the name list. It adds a 52-pixel header, 20 pixels per wrapped
     // line, the gap, 7 pixels after each threshold block, and 29 pixels for the caption.

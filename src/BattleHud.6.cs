@@ -531,7 +531,7 @@ namespace Valrerex
             var pixels = new Color[128 * 128];
             var gold = Forge.Hex(charged ? "513009" : "28394B");
             var goldHi = Forge.Hex(charged ? "FFE297" : "73879A");
-            var ember = Forge.Hex("03245E"), emberHi = Forge.Hex("087BE8"), slash = Forge.Hex("50EEFF");
+            Color ember = Forge.Hex("03245E"), emberHi = Forge.Hex("087BE8"), slash = Forge.Hex("50EEFF");
             if (incoming)
             {
                 ember = Forge.Hex("007B91");
@@ -540,7 +540,7 @@ namespace Valrerex
                 gold = Forge.Hex("187582");
                 goldHi = Forge.Hex("CBFFFF");
             }
-            var steel = Forge.Hex("060D19"), steelLo = Forge.Hex("1A3048");
+            Color steel = Forge.Hex("060D19"), steelLo = Forge.Hex("1A3048");
             for (int y = 0; y < 128; y++)
                 for (int x = 0; x < 128; x++)
                 {

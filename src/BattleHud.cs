@@ -73,7 +73,6 @@ public sealed partial class BattleHud:MonoBehaviour {
     internal string HandReviewPath;
     internal RankedRoom reviewRoom;
     Texture2D practiceFrame; bool battleReport,includeContext,submitting; string bugId;
-    int leaveBattle;
     static Texture2D incomingDrop;
     const float InspectionDelay=1.25f;
     float hoverSince;

@@ -14,7 +14,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 namespace Valrerex {
-    public sealed class Miniature: MonoBehaviour {
+    public sealed partial class Miniature: MonoBehaviour {
     /// <summary>
     /// Shared by every figure and keyed by map, tint, metallic and smoothness, so equal textiles
     /// reuse one material; nothing in this class removes entries.

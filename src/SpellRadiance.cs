@@ -2331,6 +2331,15 @@ namespace Valrerex
             }
 
             /// <summary>
+            /// Lets a landed cast go with its caster's recovery: at t 1 it stops, whatever is
+            /// left of its impact. A cast still waiting or flying is left to Tick.
+            /// </summary>
+            internal void Recede(float t)
+            {
+                if (landed && t >= 1) Stop();
+            }
+
+            /// <summary>
             /// Ripple around center. Its radius eases out from 0.065 to radius. Ring 0 is a flat,
             /// continuous band; rings 1 and 2 rise at three crests each and are drawn only where
             /// crest exceeds 0.17, so they break into arcs. Fade = 1 − t thins and dims everything.
