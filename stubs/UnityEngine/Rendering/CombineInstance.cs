@@ -1,0 +1,9 @@
+// Stand-in of Unity's CombineInstance: one mesh and its matrix for Mesh.CombineMeshes.
+namespace UnityEngine
+{
+    public partial struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public Matrix4x4 transform { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in of Unity's MeshFilter: holds the mesh its MeshRenderer draws.
+namespace UnityEngine
+{
+    public partial class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+}
