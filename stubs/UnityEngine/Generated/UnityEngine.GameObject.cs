@@ -17,7 +17,6 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components) { }
         public GameObject(string name) { }
         public T AddComponent<T>() where T : Component { return default; }
-        public static GameObject CreatePrimitive(PrimitiveType type) { return default; }
         public static GameObject Find(string name) { return default; }
         public T GetComponent<T>() { return default; }
         public T GetComponentInChildren<T>() { return default; }

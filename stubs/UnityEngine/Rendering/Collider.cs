@@ -1,0 +1,8 @@
+// Stand-in of Unity's Collider: only its enabled switch is used; there is no physics.
+namespace UnityEngine
+{
+    public partial class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+}
