@@ -1,15 +1,11 @@
 // Generated skeleton: types reached only through signatures.
 using System;
-namespace Unity.Collections { public enum NativeArrayOptions { UninitializedMemory, ClearMemory } }
 namespace UnityEngine.Networking { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Audio { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Events { public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1); }
 namespace UnityEngine
 {
-    public class Motion : Object { }
-    public class AnimationClip : Motion { }
     public partial class Application { public delegate void LogCallback(string condition, string stackTrace, LogType type); }
-    public class AudioBehaviour : Behaviour { }
     public abstract class CustomYieldInstruction : System.Collections.IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -20,17 +16,4 @@ namespace UnityEngine
     public class YieldInstruction { }
     public class TrackedReference { }
     public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
-}
-namespace UnityEngine.Rendering
-{
-    public abstract class VolumeParameter { }
-    public class FloatParameter : VolumeParameter<float> { }
-    public class ClampedFloatParameter : FloatParameter { }
-    public class MinFloatParameter : FloatParameter { }
-    public class RenderPipeline { }
-    public class RenderPipelineAsset : ScriptableObject { }
-}
-namespace UnityEngine.Rendering.Universal
-{
-    public class TonemappingModeParameter : VolumeParameter<TonemappingMode> { }
 }

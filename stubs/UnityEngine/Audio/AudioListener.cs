@@ -1,0 +1,8 @@
+// Stand-in of Unity's AudioListener: the master volume.
+namespace UnityEngine
+{
+    public sealed partial class AudioListener : AudioBehaviour
+    {
+        public static float volume { get; set; } = 1;
+    }
+}
