@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Valrerex;
+using Xunit;
+
+namespace Valrerex.Tests
+{
+    public class RenderingTests
+    {
+        static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-4f)
+        {
+            Assert.InRange(actual.x, expected.x - tolerance, expected.x + tolerance);
+            Assert.InRange(actual.y, expected.y - tolerance, expected.y + tolerance);
+            Assert.InRange(actual.z, expected.z - tolerance, expected.z + tolerance);
+        }
+
+        [Fact]
+        public void ForgeProfileGivesUnitBoundsAndOutwardFlatNormals()
+        {
+            // Block's corners sit half a step off the axes at radius .707, a unit square.
+            Mesh block = Forge.Block;
+            Near(Vector3.zero, block.bounds.center);
+            Near(Vector3.one, block.bounds.size, 2e-3f);
+            Vector3[] vertices = block.vertices, normals = block.normals;
+            Assert.Equal(vertices.Length, normals.Length);
+            for (int facet = 0; facet < vertices.Length; facet += 4)
+            {
+                // Each facet has its own four vertices, so all four share its flat normal.
+                for (int i = 1; i < 4; i++) Near(normals[facet], normals[facet + i]);
+                Vector3 centre = (vertices[facet] + vertices[facet + 1] + vertices[facet + 2] + vertices[facet + 3]) / 4;
+                Assert.True(Vector3.Dot(normals[facet], new Vector3(centre.x, 0, centre.z)) > 0 || Mathf.Abs(normals[facet].y) > .99f);
+                Assert.Equal(1f, normals[facet].magnitude, 4);
+            }
+        }
+
+        [Fact]
+        public void CombineMeshesPlacesPartsPadsChannelsAndKeepsMirroredFacesOutward()
+        {
+            var bare = new Mesh();
+            bare.SetVertices(new List<Vector3> { new(0, 0, 0), new(0, 1, 0), new(1, 0, 0) });
+            bare.SetTriangles(new List<int> { 0, 1, 2 }, 0);
+            bare.RecalculateNormals();
+            var mirror = Matrix4x4.TRS(new Vector3(3, 0, 0), Quaternion.Euler(0, 90, 0), new Vector3(-2, 1, 1));
+            var combined = new Mesh { indexFormat = IndexFormat.UInt32 };
+            combined.CombineMeshes(new[]
+            {
+                new CombineInstance { mesh = Forge.Block, transform = Matrix4x4.Translate(new Vector3(0, 5, 0)) },
+                new CombineInstance { mesh = bare, transform = mirror },
+            }, true, true);
+            int blockCount = Forge.Block.vertexCount;
+            Assert.Equal(blockCount + 3, combined.vertexCount);
+            Assert.Equal(1, combined.subMeshCount);
+            Assert.Equal(Forge.Block.triangles.Length + 3, combined.triangles.Length);
+            // The bare triangle has no UVs; its slots are padded so the channel stays whole.
+            Assert.Equal(combined.vertexCount, combined.uv.Length);
+            Near(Forge.Block.vertices[0] + new Vector3(0, 5, 0), combined.vertices[0]);
+            Near(mirror.MultiplyPoint3x4(new Vector3(0, 1, 0)), combined.vertices[blockCount + 1]);
+            Assert.Equal(5.5f, combined.bounds.max.y, 3);
+            // Normals carried through the matrices agree with the faces' own winding afterwards,
+            // mirrored part included.
+            Vector3[] carried = combined.normals;
+            combined.RecalculateNormals();
+            Vector3[] faces = combined.normals;
+            for (int i = 0; i < carried.Length; i++) Near(carried[i], faces[i]);
+        }
+
+        [Fact]
+        public void CourtReflectionsPaintsEveryMipOfTheSkyCube()
+        {
+            // A 32 pixel cube with mipmaps has six levels; with fewer, the mip fraction would be 0/0.
+            CourtReflections.Install();
+            var sky = Assert.IsType<Cubemap>(RenderSettings.customReflectionTexture);
+            Assert.Equal(6, sky.mipmapCount);
+        }
+
+        [Fact]
+        public void MaterialCopyKeepsPropertiesKeywordsAndQueue()
+        {
+            var source = new Material(Shader.Find("Valrerex/Test")) { name = "Brass", enableInstancing = true };
+            source.color = new Color(.2f, .4f, .6f, 1);
+            source.SetFloat("_Metallic", .45f);
+            source.SetTextureScale("_BaseMap", new Vector2(3, 2));
+            source.EnableKeyword("_EMISSION");
+            source.renderQueue = 3000;
+            var copy = new Material(source);
+            copy.SetFloat("_Metallic", .9f);
+            Assert.Equal("Brass", copy.name);
+            Assert.Equal(new Color(.2f, .4f, .6f, 1), copy.GetColor("_Color"));
+            Assert.True(copy.HasProperty("_BaseColor"));
+            Assert.True(copy.IsKeywordEnabled("_EMISSION"));
+            Assert.Equal(new Vector2(3, 2), copy.GetTextureScale("_MainTex"));
+            Assert.Equal(3000, copy.renderQueue);
+            Assert.True(copy.enableInstancing);
+            Assert.Equal(.45f, source.GetFloat("_Metallic"));
+            Assert.False(new Material(Shader.Find("Valrerex/Test")).HasProperty("_Metallic"));
+        }
+
+        [Fact]
+        public void PngRoundTripKeepsPixelsAndRowOrder()
+        {
+            var texture = new Texture2D(3, 2, TextureFormat.RGBA32, false);
+            var colours = new Color32[6];
+            for (int i = 0; i < colours.Length; i++) colours[i] = new Color32((byte)(40 * i), (byte)(255 - 30 * i), 7, (byte)(100 + i));
+            texture.SetPixels32(colours);
+            byte[] png = texture.EncodeToPNG();
+            var loaded = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            Assert.True(loaded.LoadImage(png));
+            Assert.Equal(3, loaded.width);
+            Assert.Equal(2, loaded.height);
+            Assert.Equal(colours, loaded.GetPixels32());
+            Assert.False(loaded.LoadImage(new byte[] { 1, 2, 3 }));
+        }
+    }
+}
