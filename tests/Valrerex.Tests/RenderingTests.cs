@@ -27,11 +27,12 @@ namespace Valrerex.Tests
             Assert.Equal(vertices.Length, normals.Length);
             for (int facet = 0; facet < vertices.Length; facet += 4)
             {
-                // Each facet has its own four vertices, so all four share its flat normal.
-                for (int i = 1; i < 4; i++) Near(normals[facet], normals[facet + i]);
-                Vector3 centre = (vertices[facet] + vertices[facet + 1] + vertices[facet + 2] + vertices[facet + 3]) / 4;
-                Assert.True(Vector3.Dot(normals[facet], new Vector3(centre.x, 0, centre.z)) > 0 || Mathf.Abs(normals[facet].y) > .99f);
-                Assert.Equal(1f, normals[facet].magnitude, 4);
+                // Each facet has its own four vertices, so they share its flat normal; a vertex used
+                // only by a cap's zero-area triangle (at the axis) gets none.
+                Vector3 normal = normals[facet], centre = (vertices[facet] + vertices[facet + 1] + vertices[facet + 2] + vertices[facet + 3]) / 4;
+                Assert.Equal(1f, normal.magnitude, 4);
+                for (int i = 1; i < 4; i++) if (normals[facet + i] != Vector3.zero) Near(normal, normals[facet + i]);
+                Assert.True(Vector3.Dot(normal, new Vector3(centre.x, 0, centre.z)) > 0 || Mathf.Abs(normal.y) > .99f);
             }
         }
 
