@@ -95,7 +95,9 @@ namespace Valrerex.Tests
             Assert.Equal(3000, copy.renderQueue);
             Assert.True(copy.enableInstancing);
             Assert.Equal(.45f, source.GetFloat("_Metallic"));
+            // A blank project shader declares nothing; URP's Lit declares its own properties.
             Assert.False(new Material(Shader.Find("Valrerex/Test")).HasProperty("_Metallic"));
+            Assert.True(new Material(Shader.Find("Universal Render Pipeline/Lit")).HasProperty("_EmissionColor"));
         }
 
         [Fact]

@@ -74,7 +74,8 @@ namespace UnityEngine
         public bool GetShaderPassEnabled(string passName) => !disabledPasses.Contains(passName.ToUpperInvariant());
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => properties.Has(Key(nameID));
+        // A property the material was given, or one its shader declares.
+        public bool HasProperty(int nameID) => properties.Has(Key(nameID)) || shader.declared.Contains(Key(nameID));
 
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { properties.Set(Key(nameID), value); }

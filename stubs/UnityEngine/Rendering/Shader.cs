@@ -10,9 +10,23 @@ namespace UnityEngine
         private static readonly ConcurrentDictionary<string, Shader> found = new ConcurrentDictionary<string, Shader>();
         private static readonly ConcurrentDictionary<int, object> globals = new ConcurrentDictionary<int, object>();
 
+        // URP's Lit shader comes with the pipeline, so the properties it declares are known; the
+        // project's own shaders are blank placeholders that declare none.
+        private static readonly string[] LitProperties =
+        {
+            "_BaseMap", "_BaseColor", "_Cutoff", "_Smoothness", "_Metallic", "_MetallicGlossMap", "_SpecColor", "_BumpScale", "_BumpMap",
+            "_OcclusionStrength", "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_Cull", "_SrcBlend", "_DstBlend", "_ZWrite"
+        };
+        internal readonly HashSet<int> declared = new HashSet<int>();
+
         // Placeholders for Resources.Load take their name from the loader.
         private Shader() { }
-        internal Shader(string name) { this.name = name; }
+
+        internal Shader(string name)
+        {
+            this.name = name;
+            if (name == "Universal Render Pipeline/Lit") foreach (var property in LitProperties) declared.Add(PropertyToID(property));
+        }
 
         // A placeholder stands for a shader that compiled for this platform.
         public bool isSupported => true;
