@@ -115,5 +115,63 @@ namespace Valrerex.Tests
             Assert.Equal(colours, loaded.GetPixels32());
             Assert.False(loaded.LoadImage(new byte[] { 1, 2, 3 }));
         }
+
+        [Fact]
+        public void TimberRecruitFadeGivesEachRendererOneTransparentCopy()
+        {
+            EngineLoop.Reset();
+            var wood = new Material(Shader.Find("Valrerex/Test")) { name = "Timber" };
+            var figure = new GameObject("Recruit");
+            var recruit = figure.AddComponent<TimberRecruit>();
+            var body = Forge.Part(figure.transform, "Body", Forge.Block, Vector3.zero, Vector3.one, wood).GetComponent<MeshRenderer>();
+            recruit.Fade(.3f);
+            recruit.Fade(.8f);
+            Material copy = body.sharedMaterial;
+            Assert.NotSame(wood, copy);
+            Assert.Same(copy, body.material);
+            Assert.Equal("Timber (Instance)", copy.name);
+            Assert.Equal(.8f, copy.color.a, 4);
+            Assert.Equal(1f, wood.color.a);
+            Assert.Equal(3000, copy.renderQueue);
+            Assert.True(copy.IsKeywordEnabled("_SURFACE_TYPE_TRANSPARENT"));
+        }
+
+        [Fact]
+        public void RendererBoundsFollowTheMeshThroughTheTransform()
+        {
+            EngineLoop.Reset();
+            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Assert.NotNull(cube.GetComponent<Collider>());
+            var pivot = new GameObject("Pivot").transform;
+            pivot.position = new Vector3(1, 2, 3);
+            pivot.rotation = Quaternion.Euler(0, 90, 0);
+            cube.transform.SetParent(pivot, false);
+            cube.transform.localScale = new Vector3(2, 1, 4);
+            var renderer = cube.GetComponent<MeshRenderer>();
+            Near(new Vector3(1, 2, 3), renderer.bounds.center);
+            Near(new Vector3(4, 1, 2), renderer.bounds.size);
+            // Scaling afterwards is seen at the next read, as PlaceProp relies on.
+            pivot.localScale = new Vector3(.5f, .5f, .5f);
+            Near(new Vector3(2, .5f, 1), renderer.bounds.size);
+        }
+
+        [Fact]
+        public void ParticleSystemComesWithItsRendererAndModulesWriteThrough()
+        {
+            EngineLoop.Reset();
+            var sparks = new GameObject("Sparks").AddComponent<ParticleSystem>();
+            Assert.NotNull(sparks.GetComponent<ParticleSystemRenderer>());
+            sparks.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var main = sparks.main;
+            main.maxParticles = 40;
+            main.loop = false;
+            var shape = sparks.shape;
+            shape.radius = .2f;
+            Assert.Equal(40, sparks.main.maxParticles);
+            Assert.False(sparks.main.loop);
+            Assert.Equal(.2f, sparks.shape.radius);
+            sparks.Emit(100);
+            Assert.Equal(40, sparks.particleCount);
+        }
     }
 }
