@@ -9,6 +9,9 @@ namespace Valrerex
         Deploy, Move, Attack, Heal, Defeat, Capture, Stats, Impact, Push, Eject,
         Growth, Conquest, Reload, CannonShot, Bond, Rescue, RuneRestore, Freeze,
         Burn, Thaw, Ignite, Fork, Amplify, Income, Dominion, ElementPulse, ArmorBlock,
-        ManaScale, TraitLink, SpellCast, SpellImpact, Withdraw, Allegiance
+        ManaScale, TraitLink, SpellCast, SpellImpact, Withdraw, Allegiance,
+        // Other names the rules and the battle scene use for the kinds above.
+        Fall = Defeat, Play = Deploy, Rally = RuneRestore, Shoot = Impact, SideChange = Allegiance,
+        Spawn = Deploy, Strike = Impact, Swing = Attack, Tile = Capture, UnitHeal = Heal, Uprising = Conquest
     }
 }

@@ -222,7 +222,7 @@ namespace Valrerex
             // The amount records the graveyard size or the mana about to be spent before the
             // effect changes them.
             Events.Add(new BattleAction(ActionKind.SpellCast, caster, caster.Tile, tile,
-                destination: destination, amount: card.name == "Resurrection" ? graveyard[side].Count : card.name == "Arcane Overload" ? Mana[side] : 0, enhanced: reflections[1 - side] > 0));
+                origin: destination, value: card.name == "Resurrection" ? graveyard[side].Count : card.name == "Arcane Overload" ? Mana[side] : 0, enhanced: reflections[1 - side] > 0));
             // A reflected spell never resolves. Arcane Overload still drains the mana, and a
             // randomly chosen unit of the caster takes 20 spell damage credited to the opponent's
             // Spell Reflection.
@@ -230,7 +230,7 @@ namespace Valrerex
             {
                 if (card.name == "Arcane Overload") Mana[side] = 0; reflections[1 - side]--;
                 var reflected = new Fighter(pool.First(p => p.name == "Spell Reflection"), 1 - side, tile);
-                Events.Add(new BattleAction(ActionKind.SpellCast, reflected, tile, tile, healthChange: 1));
+                Events.Add(new BattleAction(ActionKind.SpellCast, reflected, tile, tile, change: 1));
                 var backlash = Units.Where(u => u.Side == side).OrderBy(u => random.Next()).FirstOrDefault();
                 if (backlash != null) SpellDamage(reflected, backlash, 20);
             }
@@ -242,7 +242,7 @@ namespace Valrerex
         }
         void Impact(Fighter caster, int tile, Fighter target = null, string trait = null, bool enhanced = false, int healthChange = 0)
             => Events.Add(new BattleAction(ActionKind.Impact, caster, caster.Tile, tile, target, target?.HP ?? 0,
-                trait: trait, enhanced: enhanced, healthChange: healthChange));
+                trait: trait, enhanced: enhanced, change: healthChange));
         /// <summary>
         /// When Interceptor returns a ward, the ward takes half the amount (integer division) and
         /// the target takes the rest; 45 gives 23 to the target and 22 to the ward. Hit skips units
@@ -348,7 +348,7 @@ namespace Valrerex
                 // order, and the first seven become Electric.
                 case "Thunderstorm": var empty = Enumerable.Range(0, Area).Where(i => Units.All(x => x.Tile != i)).OrderBy(i => AdjacentTiles(i).Count(t => terrain[side, t] == "Electric")).ToArray(); var lead = empty.Where(i => AdjacentTiles(i).Any(t => terrain[side, t] == "Electric")).Take(2).ToArray(); foreach (var t in lead.Concat(empty.Except(lead)).Take(7)) { terrain[side, t] = "Electric"; hasTerrain = true; Impact(caster, t); } break;
                 case "Shifting Borders": case "Unbreakable Earth":
-                    var contested = Enumerable.Range(0, Area).Where(t => OpponentTile(side, t));
+                    var contested = Enumerable.Range(0, Area).Where(t => Eligible(side, t));
                     // ToArray fixes the random pick of up to seven opponent tiles before Claim
                     // changes ownership, which would otherwise change the lazy query while it
                     // runs.
@@ -363,7 +363,7 @@ namespace Valrerex
                     // The main target takes 30. The three nearest other living units, ties broken
                     // by Id, take 10 each; this excludes the target because the caster shares its
                     // tile.
-                    var forward = living.Where(v => v.Tile != tile).OrderBy(v => Dist(v.Tile, u.Tile)).ThenBy(v => v.Id).Take(3).ToArray(); SpellDamage(caster, u, 30); foreach (var v in forward) SpellDamage(caster, v, 10); break;
+                    var forward = living.Where(v => v.Tile != tile).OrderBy(v => Distance(v.Tile, u.Tile)).ThenBy(v => v.Id).Take(3).ToArray(); SpellDamage(caster, u, 30); foreach (var v in forward) SpellDamage(caster, v, 10); break;
                 // Counts Crystal Knights on both sides.
                 case "Crystal Infusion": AddBuff(u, 0, 10 * Units.Count(x => x.Card.name == "Crystal Knight")); break;
                 // Scales with current mana without spending it.

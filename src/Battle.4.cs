@@ -164,10 +164,14 @@ namespace Valrerex
         {
             var plan = new Dictionary<Fighter, Fighter>();
             var options = new Dictionary<Fighter, Fighter[]>();
-            // Remaining health is pooled per Principal, and shots already scheduled are subtracted
+            // Remaining health is pooled per WallAnchor, and shots already scheduled are subtracted
             // after mitigation.
-            var remaining = Units.Select(Principal).Distinct().ToDictionary(f => f, f => f.HP);
-            foreach (var shot in shots) remaining[Principal(shot.victim)] -= Mitigate(shot.victim, shot.amount);
+            var remaining = Units.Select(WallAnchor).Distinct().ToDictionary(f => f, f => f.HP);
+            foreach (var shot in shots) remaining[WallAnchor(shot.victim)] -= Mitigate(shot.victim, shot.amount);
+            // A target can still be killed while the shots so far leave its pooled health above 0,
+            // and the fewer attackers reach it, the sooner it is planned.
+            bool CanKill(Fighter t) => remaining[WallAnchor(t)] > 0;
+            int Pressure(Fighter t) => options.Count(o => o.Value.Contains(t));
             foreach (var a in ready)
             {
                 if (a.Card.ability == "FarShot" || a.Card.ability == "Repair")
@@ -184,7 +188,7 @@ namespace Valrerex
             var threatened = options.Values.SelectMany(ts => ts).Distinct().OrderByDescending(t => t.MaxHP).ThenBy(Pressure).ThenBy(t => t.HP).ThenBy(t => t.Id).ToArray();
             foreach (var target in threatened)
             {
-                var needed = remaining[Principal(target)];
+                var needed = remaining[WallAnchor(target)];
                 if (needed <= 0) continue;
                 var members = options.Keys.Where(target.CanBe).OrderBy(a => a.Id).ToArray();
                 // A 0/1 knapsack keyed by capped damage; each entry keeps the fastest team, then

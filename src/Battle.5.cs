@@ -49,7 +49,7 @@ namespace Valrerex
                         SiegeFlight cannonFire = TraceCannon(gunner, i, j, steps);
                         // shot counts this gunner's shots in firing order.
                         Events.Add(new BattleAction(ActionKind.CannonShot, gunner, gunner.Tile, cannonFire.EndTile, cannonFire.Victim, shot++, 0, null, false, 0, cannonFire));
-                        int[] gates = cannonFire.Gates;
+                        List<int> gates = cannonFire.Gates;
                         // Each gate the flight passed gets its own Amplify event, listed right
                         // after the shot.
                         foreach (int tile in gates)
@@ -88,7 +88,13 @@ namespace Valrerex
                                   select u).ToArray();
             // Planning happens only in unforced volleys, leaves out FarShot and RadialBarrage
             // units, and is given the hits collected so far.
-            Dictionary<Fighter, int> plan = ((forced != null) ? null : PlanAttacks(strikers.Where((Fighter u) => u.Card.ability != "FarShot" && u.Card.ability != "RadialBarrage"), mageCount, hits));
+            Dictionary<Fighter, Fighter> plan = ((forced != null) ? null : PlanAttacks(strikers.Where((Fighter u) => u.Card.ability != "FarShot" && u.Card.ability != "RadialBarrage"), mageCount, hits));
+            // A planned striker takes its planned target, any other the one Target picks.
+            Fighter ChooseTarget(Fighter u) => plan.TryGetValue(u, out var planned) ? planned : Target(u);
+            // A unit has an ability of its own, and once the acting side fields seven Mages its
+            // Mages also share every ability among them.
+            bool HasParticipatingTrait(Fighter u, string key) => u.Card.ability == key ||
+                mageCount >= 7 && u.Side == Side && u.HasTrait("Mage") && sharedSpells.Contains(key);
             foreach (Fighter striker in strikers)
             {
                 // In an unforced volley, a striker whose SkipTurn equals Turn spends it reloading
@@ -347,7 +353,7 @@ namespace Valrerex
             // on the shot path.
             foreach (var marked in hits.Where(h => h.Chosen && h.Attacker.MarksmanPercent == 150))
             {
-                int[] path = ShotPath(marked.Attacker.Tile, marked.Target.Tile);
+                int[] path = ShotPath(marked.Attacker.Tile, marked.Target.Tile).ToArray();
                 foreach (int pathTile in path)
                 {
                     Claim(marked.Attacker, pathTile, marked.Attacker.Tile);

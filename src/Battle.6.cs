@@ -67,7 +67,7 @@ namespace Valrerex
             // The Titanforge trait and the forge value are recorded only when forge is
             // non-negative.
             Events.Add(new BattleAction(ActionKind.Fall, unit, unit.Tile, unit.Tile, null, 0,
-                trait: forge < 0 ? null : "Titanforge", trait2: forge));
+                trait: forge < 0 ? null : "Titanforge", origin: forge));
         }
         void Depart(Fighter unit)                      // everything that happens when a unit leaves the arena
         {
@@ -89,6 +89,21 @@ namespace Valrerex
             // This is the budget of bonus neighbour captures after the charge. Each step onto an
             // eligible tile spends one, so two eligible steps leave 2.
             int extra = 4;
+            // The ram shoves an enemy push tiles along the charge, and one it would shove off the
+            // board is ejected and defeated. Each unit it shoves spends a step of the charge; an
+            // ally, an immune or walled unit, or one with no room stays where it is.
+            void Hit(Fighter u, int push, ref int spent)
+            {
+                if (u == null || u.Side == rider.Side || u.HP <= 0 || u.Immune || u.WallPartner != null) return;
+                int to = u.Tile;
+                for (int i = 0; i < push && to >= 0; i++) to = Step(to, direction);
+                if (to >= 0 && (At(to) != null || earthLock[to] && Owner[to] != u.Side)) return;
+                spent++;
+                if (to >= 0) { Events.Add(new BattleAction(ActionKind.Push, u, u.Tile, to)); u.Tile = to; CrossTile(u); return; }
+                Units.Remove(u); u.HP = 0;
+                Events.Add(new BattleAction(ActionKind.Eject, u, u.Tile, u.Tile, null, direction));
+                DefeatedBy(rider, u); Credit(rider); Depart(u);
+            }
             for (int step = 0; step < 2; step++)
             {
                 int tile = Step(rider.Tile, direction);
@@ -127,7 +142,7 @@ namespace Valrerex
             // A non-negative conquestIndex marks the event as an Uprising, and trait2 carries the
             // claimant's own tile.
             Events.Add(new BattleAction(conquestIndex < 0 ? ActionKind.Conquest : ActionKind.Uprising,
-                u, origin < 0 ? tile : origin, tile, null, conquestIndex, trait: trait, trait2: u.Tile));
+                u, origin < 0 ? tile : origin, tile, null, conquestIndex, trait: trait, origin: u.Tile));
             // After this, every later Claim returns at its first check.
             if (Owner.All(side => side == u.Side)) Winner = u.Side;
         }
@@ -148,7 +163,7 @@ namespace Valrerex
             Restored(u, ally.HP - before); Healed(ally, before);
             // This flags healing boosted past the base amount, as when a base of 10 at 150% gives
             // 15.
-            Events.Add(new BattleAction(ActionKind.UnitHeal, u, next, ally.Tile, ally, ally.HP, overcharged: ally.HP - before > u.Card.healOnMove));
+            Events.Add(new BattleAction(ActionKind.UnitHeal, u, next, ally.Tile, ally, ally.HP, enhanced: ally.HP - before > u.Card.healOnMove));
         }
         Standout Star(Fighter u)
         {

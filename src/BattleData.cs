@@ -21,6 +21,12 @@ namespace Valrerex
 		public bool healingInsteadOfAttack;
 		public int healOnMove;
 		/// <summary>
+		/// Catalogue text the menu shows and searches: the kind ("Unit" or "Spell"), the rarity and
+		/// three search texts. An attacker is left out of the Range 0 healers' care.
+		/// </summary>
+		public string type, rarity, rulesText, keywordsText, sourceTermsText;
+		public bool attacker;
+		/// <summary>
 		/// Suffixes on variantId mark secret and promo prints; fullart and holo prints also count
 		/// as foil.
 		/// </summary>
@@ -70,6 +76,17 @@ namespace Valrerex
 		public bool Reloading; public int FrozenThrough; public int BurnDue, BurnDamage; public Fighter BurnSource;
 		public Fighter Ward;
 		public bool ElectricRoot;
+		/// <summary>Set by Protective Ward; Battle.Mitigate takes 10 off every hit on a shielded unit.</summary>
+		public bool hasShield;
+		/// <summary>
+		/// A cursed, frozen or healing unit, or one without Attack, takes no part in a volley's
+		/// strikes. A freeze runs until the turn named in FrozenThrough ends.
+		/// </summary>
+		public bool CannotStrike => Card.healingInsteadOfAttack || Attack <= 0 || FrozenThrough > 0;
+		/// <summary>
+		/// True when this living unit stands within the attacker's Range on the other side.
+		/// </summary>
+		public bool CanBe(Fighter attacker) => attacker.Side != Side && HP > 0 && Battle.Distance(attacker.Tile, Tile) <= attacker.Range;
 		/// <summary>
 		/// Writes the partner's backing field rather than its property, so two partners cannot set
 		/// each other endlessly, and both always hold one HP value.
@@ -113,6 +130,10 @@ namespace Valrerex
 			// later.
 			HP = card.hp;
 		}
+		/// <summary>
+		/// A caster standing in for a spell gets Id -1, so it never gets a Standout row.
+		/// </summary>
+		public Fighter(Card card, int side, int tile) : this(card, side, tile, -1) { }
 	}
 	/// <summary>A value change: move, seize, attack, sorcery, summon or tile outcome.</summary>
 	public readonly struct BattleAction
@@ -139,6 +160,13 @@ namespace Valrerex
 			TerritorySide = territorySide ??
 				(kind == ActionKind.Capture || kind == ActionKind.Conquest ? actor.Side : -1);
 		}
+		/// <summary>The side a tile goes to: TerritorySide when set, otherwise the actor's.</summary>
+		public int Controller => TerritorySide >= 0 ? TerritorySide : Actor?.Side ?? -1;
+		/// <summary>
+		/// The units this action hurt: the target of a hit with Damage, or of an impact whose Change
+		/// is negative.
+		/// </summary>
+		public IReadOnlyList<Fighter> Hit => Target != null && (Damage > 0 || Change < 0) ? new[] { Target } : Array.Empty<Fighter>();
 	}
 
 	internal sealed class CombatJournal

@@ -3,7 +3,7 @@
  */
 namespace Valrerex
 {
-    public enum PracticeDifficulty { Easy, Normal, Hard, Hardcore }
+    public enum PracticeDifficulty { Easy, Normal, Hard, Hardcore, Veteran = Normal }
 
-    enum Ending { Conquest, Reckoning, Overtime, Mastermind, Forfeit }
+    enum Ending { Conquest, Reckoning, Overtime, Mastermind, Forfeit, Domination = Conquest, Exhaustion = Conquest }
 }
