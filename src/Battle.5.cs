@@ -28,7 +28,7 @@ namespace Valrerex
             // Cannon flights that ended without a victim but may capture, claimed only after
             // damage and rescues.
             List<(Fighter Attacker, int Tile)> captures = new List<(Fighter, int)>();
-            foreach (Fighter gunner in Units.Where((Fighter u) => !u.Reloading))
+            foreach (Fighter gunner in Units.Where((Fighter u) => !u.Reloading && (u.Card.ability == "RadialBarrage" || u.Card.ability == "FanBarrage")))
             {
                 bool radial = gunner.Card.ability == "RadialBarrage";
                 int shot = 0;
