@@ -297,7 +297,7 @@ namespace Valrerex
         void ResolveSpell(Fighter caster, Fighter u, int destination)
         {
             var card = caster.Card; int side = caster.Side, tile = caster.Tile; var hand = Hands[side];
-            var living = Units.Where(x => x.HP > 0).ToArray();
+            var living = Units.Where(x => x.HP > 0).ToArray(); int before = u?.HP ?? 0;
             switch (card.name)
             {
                 case "Against All Odds": AddBuff(u, 30, 30); break;
@@ -311,7 +311,7 @@ namespace Valrerex
                 case "Blood Offering": KillWithSpell(caster, u); Draw(side); Draw(side); break;
                 case "Bomb":
                     var blast = Enumerable.Prepend(AdjacentTiles(tile), tile).ToArray();
-                    var claimed = blast.Where(t2 => Owner[t2] == side).ToArray();
+                    var claimed = blast.Where(t2 => Owner[t2] != side).ToArray();
                     var victims = living.Where(v => blast.Contains(v.Tile)).ToArray();
                     // Splits 50 damage evenly and gives the remainder to the first victims; three
                     // victims take 17, 17 and 16. With no victims the loop never runs, so it never
@@ -335,11 +335,11 @@ namespace Valrerex
                 // The bonus is cleared when FinishSpellTurn runs on the turn where FuryUntil
                 // equals Turn + 1; cast on turn 5, it ends at turn 6's finish.
                 case "Potion of Fury": u.FuryBonus += 30; u.FuryUntil = Turn + 2; Impact(caster, tile, u); break;
-                case "Potion of Life": u.PermanentHP += 30; Healed(u, 30); Impact(caster, tile, u); break;
+                case "Potion of Life": u.PermanentHP += 30; Healed(u, before); Impact(caster, tile, u); break;
                 // Adds 2 mana, capped at 10 unless the side has at least 3 Water traits; 9 mana
                 // becomes 10.
                 case "Recycling": Mana[side] = Math.Min(TraitCount(side, "Water") >= 3 ? int.MaxValue : 10, Mana[side] + 2); break;
-                case "Renewed Hope": u.PermanentHP += 50; Healed(u, 50); Impact(caster, tile, u); Draw(side); break;
+                case "Renewed Hope": u.PermanentHP += 50; Healed(u, before); Impact(caster, tile, u); Draw(side); break;
                 // Copies the whole graveyard into the hand; the graveyard itself is left as it is.
                 case "Resurrection": hand.AddRange(graveyard[side]); break;
                 case "Rockets": foreach (var v in living.ToArray()) SpellDamage(caster, v, 20); break;
@@ -367,7 +367,7 @@ namespace Valrerex
                 // Counts Crystal Knights on both sides.
                 case "Crystal Infusion": AddBuff(u, 0, 10 * Units.Count(x => x.Card.name == "Crystal Knight")); break;
                 // Scales with current mana without spending it.
-                case "Healing Rain": u.PermanentHP += 10 * Mana[side]; Healed(u, 10 * Mana[side]); Impact(caster, tile, u); break;
+                case "Healing Rain": u.PermanentHP += 10 * Mana[side]; Healed(u, before); Impact(caster, tile, u); break;
                 case "Phase Shift":
                     // The wall partner moves by the same offset, so the wall keeps its shape.
                     if (u.WallPartner != null) { var partner = u.WallPartner; int old = partner.Tile; partner.Tile += destination - tile; CrossTile(partner); Events.Add(new BattleAction(ActionKind.Push, partner, old, partner.Tile)); }
@@ -375,7 +375,7 @@ namespace Valrerex
                     Events.Add(new BattleAction(ActionKind.Push, u, tile, destination)); Impact(caster, destination, u);
                     break;
                 case "Potion of Clarity": Draw(side); break;
-                case "Protective Ward": u.PermanentHP += 20; Healed(u, 20); u.hasShield = true; Impact(caster, tile, u); break;
+                case "Protective Ward": u.PermanentHP += 20; Healed(u, before); u.hasShield = true; Impact(caster, tile, u); break;
                 case "Spell Reflection": reflections[side]++; break;
                 // Summons two Magma Lizards, on the target tile and the destination, both due to
                 // evolve at Turn + 4.

@@ -244,7 +244,7 @@ ResolveMovement();if(Winner<0)ResolveAttacks(null,null);if(Winner>=0)return true
 // On even turns from ScoreTurn on, whichever side holds more than 49 blue tiles wins; at exactly
 // 49 play goes on.
 if(Turn>=ScoreTurn&&Turn%2==0&&BlueTiles!=49){Winner=BlueTiles>49?0:1;if(Winner>=0)return true;}
-foreach(var u in Units.Where(u=>u.FrozenThrough>=Turn)){u.FrozenThrough=0;Events.Add(new BattleAction(ActionKind.Thaw,u,u.Tile,u.Tile,null,0,0,null,false,0,null,0,null,null,-1,false,null));}
+foreach(var u in Units.Where(u=>u.FrozenThrough==Turn)){u.FrozenThrough=0;Events.Add(new BattleAction(ActionKind.Thaw,u,u.Tile,u.Tile,null,0,0,null,false,0,null,0,null,null,-1,false,null));}
 // Electric effects clear only for the side ending its turn, and fire clears for any unit whose
 // FireThrough is this turn.
 foreach(var u in Units){if(u.Side==Side){u.OnElectric=false;u.ElectricRoot=false;}if(u.FireThrough==Turn)u.FirePercent=0;}

@@ -492,14 +492,14 @@ namespace Valrerex
                 // choice is tile 3 × 14 + 13 = 55. LinkedWall cards also need a valid extension
                 // tile.
                 int tile = Enumerable.Range(0, Area).Where(t => Owner[t] == side && At(t) == null &&
-                    (card.ability != "LinkedWall" || WallExtension(t) >= 0))
+                    (card.ability != "LinkedWall" || WallExtension(t, side) >= 0))
                     .OrderBy(t => side == 0 ? t % Width : Width - 1 - t % Width).ThenBy(t => Math.Abs(t / Width - 3))
                     .DefaultIfEmpty(-1).First();
                 if (tile < 0) continue;
                 var front = Summon(card, side, tile);
                 if (card.ability == "LinkedWall")
                 {
-                    var back = Summon(card, side, WallExtension(tile));
+                    var back = Summon(card, side, WallExtension(tile, side));
                     front.WallPartner = back;
                     back.WallPartner = front;
                 }

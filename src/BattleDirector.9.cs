@@ -23,8 +23,8 @@ namespace Valrerex
             // both anchors, 0 and 1, to the controller.
             void Land()
             {
-                Arena.Paint(e.To, e.From == e.To ? Guard.Owner(e.To, e.Match.Mastermind) : e.Controller);
-                if (e.Match.QuickeningTile == e.To)
+                Arena.Paint(e.To, e.From == e.To ? Guard.Owner(e.To, Match.Mastermind) : e.Controller);
+                if (Match.QuickeningTile == e.To)
                 {
                     Arena.Anchor(0, e.Controller);
                     Arena.Anchor(1, e.Controller);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Valrerex
 {
-	// RankedClientCheck.cs: the room fields Battle.ReadRankedBoard reads.
+	// RankedClientCheck.cs: the room fields Battle.ReadRankedBoard and its callers read.
 	[System.Serializable]
 	sealed class RankedHandCard
 	{
@@ -15,7 +15,7 @@ namespace Valrerex
 	sealed class RankedRoom
 	{
 		public string reason;
-		public int seat, turn, winner;
+		public int seat, turn, first, winner;
 		public bool[] lockedEarth;
 		public string[] terrain;
 		public int[] tiles, mana, deckCounts;
