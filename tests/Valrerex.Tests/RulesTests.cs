@@ -109,6 +109,21 @@ namespace Valrerex.Tests
         }
 
         [Fact]
+        public void OpeningCardsAreExchangedOnce()
+        {
+            var b = new Battle(roster, 21);
+            var kept = b.Hands[0].Skip(2).ToArray();
+            b.ExchangeOpening(0b11, 0);
+            Assert.Equal(5, b.Hands[0].Count);
+            Assert.Equal(kept, b.Hands[0].Take(3));
+            Assert.Equal(35, b.DeckCount(0));
+            Assert.False(b.CanExchange);
+            var hand = b.Hands[0].ToArray();
+            b.ExchangeOpening(0b11111, 0);
+            Assert.Equal(hand, b.Hands[0]);
+        }
+
+        [Fact]
         public void BombClaimsTheOpenEnemyTilesOfItsBlast()
         {
             var b = new Battle(roster, 5);
