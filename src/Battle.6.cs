@@ -89,15 +89,15 @@ namespace Valrerex
             // This is the budget of bonus neighbour captures after the charge. Each step onto an
             // eligible tile spends one, so two eligible steps leave 2.
             int extra = 4;
-            // The ram shoves an enemy push tiles along the charge, and one it would shove off the
-            // board is ejected and defeated. Each unit it shoves spends a step of the charge; an
-            // ally, an immune or walled unit, or one with no room stays where it is.
+            // The rider shoves an enemy it meets push tiles on along the charge; one shoved off the
+            // board is ejected and defeated. Each unit it shoves spends a step of the charge. An
+            // ally, an immune or walled unit, or one with no room to go stays where it is.
             void Hit(Fighter u, int push, ref int spent)
             {
                 if (u == null || u.Side == rider.Side || u.HP <= 0 || u.Immune || u.WallPartner != null) return;
                 int to = u.Tile;
                 for (int i = 0; i < push && to >= 0; i++) to = Step(to, direction);
-                if (to >= 0 && (At(to) != null || earthLock[to] && Owner[to] != u.Side)) return;
+                if (to >= 0 && (At(to) != null || cosmicMatch && earthLock[to] && Owner[to] != u.Side)) return;
                 spent++;
                 if (to >= 0) { Events.Add(new BattleAction(ActionKind.Push, u, u.Tile, to)); u.Tile = to; CrossTile(u); return; }
                 Units.Remove(u); u.HP = 0;

@@ -26,11 +26,6 @@ namespace Valrerex
             return summoned;
         }
         /// <summary>
-        /// The printed card behind a hand copy: a copy whose cost was changed (Mana Efficiency, a
-        /// ranked hand) gets the pool card's values back but keeps its own variant. Cards the pool
-        /// lacks come back unchanged.
-        /// </summary>
-        /// <summary>
         /// Burn damage on victim, credited to source: the Ignite records it landing, and a unit
         /// it kills is rescued or defeated. burning is the unit whose burn it is, which an
         /// interceptor taking its share protects.
@@ -48,6 +43,11 @@ namespace Valrerex
             if (source != null && Units.Contains(source)) Credit(source);
             Remove(victim);
         }
+        /// <summary>
+        /// The printed card behind a hand copy: a copy whose cost was changed (Mana Efficiency, a
+        /// ranked hand) gets the pool card's values back but keeps its own variant. Cards the pool
+        /// lacks come back unchanged.
+        /// </summary>
         private Card Original(Card card)
         {
             var printed = pool.FirstOrDefault(c => c.name == card.name);
