@@ -1,7 +1,5 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Text.Json;
+using UnityEngine;
 using Valrerex;
 using Xunit;
 
@@ -9,13 +7,8 @@ namespace Valrerex.Tests
 {
     public class RulesTests
     {
-        static Card[] Load(string name)
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "Resources"))) dir = dir.Parent;
-            return JsonSerializer.Deserialize<Roster>(File.ReadAllText(Path.Combine(dir.FullName, "Resources", name + ".json")),
-                new JsonSerializerOptions { IncludeFields = true }).cards;
-        }
+        // The game reads its rosters this way (BattleDirector.Awake, PracticeOpening.CosmicCards).
+        static Card[] Load(string name) => JsonUtility.FromJson<Roster>(Resources.Load<TextAsset>(name).text).cards;
         static readonly Card[] roster = Load("Roster");
         static readonly Card[] everything = roster.Concat(Load("Cosmic")).ToArray();
         static Card Find(string name) => everything.Single(c => c.name == name);
