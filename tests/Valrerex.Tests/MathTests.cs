@@ -58,6 +58,24 @@ namespace Valrerex.Tests
         }
 
         [Fact]
+        public void FingerGripBendsEachJointAboutItsFingersAxis()
+        {
+            EngineLoop.Reset();
+            var grip = new GameObject("Hand").AddComponent<FingerGrip>();
+            grip.segments = new Transform[6];
+            for (int i = 0; i < 6; i++) grip.segments[i] = new GameObject("Segment " + i).transform;
+            grip.bendAxes = new[] { Vector3.right, Vector3.forward };
+            grip.curl = 90; grip.triggerHand = true;
+            grip.Pose(1, 0);
+            // Finger 0's middle joint: 90 * .67 = 60.3 degrees about x; finger 1's first joint on a
+            // trigger hand: 90 * .53 * .76 = 36.252 degrees about z.
+            Quaternion middle = grip.segments[1].localRotation, trigger = grip.segments[3].localRotation;
+            Near(60.3f, Quaternion.Angle(Quaternion.identity, middle), 1e-2f);
+            Near(new Vector3(0, Mathf.Cos(60.3f * Mathf.Deg2Rad), Mathf.Sin(60.3f * Mathf.Deg2Rad)), middle * Vector3.up);
+            Near(new Vector3(-Mathf.Sin(36.252f * Mathf.Deg2Rad), Mathf.Cos(36.252f * Mathf.Deg2Rad), 0), trigger * Vector3.up);
+        }
+
+        [Fact]
         public void TrsAppliesScaleRotationTranslationAndInverts()
         {
             Vector3 p = new Vector3(1, -2, 3), s = new Vector3(2, .5f, 3), v = new Vector3(.3f, 4, -1);
@@ -83,6 +101,35 @@ namespace Valrerex.Tests
             }
 
             public int GetHashCode(Matrix4x4 m) => 0;
+        }
+
+        [Fact]
+        public void PerspectiveCameraPicksTheBoardPointItProjects()
+        {
+            EngineLoop.Reset();
+            Screen.width = 1280; Screen.height = 720;
+            Assert.Null(Camera.main);
+            var view = new GameObject("Tactical camera").AddComponent<Camera>();
+            view.tag = "MainCamera";
+            Assert.Same(view, Camera.main);
+            view.fieldOfView = 34; view.nearClipPlane = .1f; view.farClipPlane = 90;
+            view.transform.position = new Vector3(0, 8, -6);
+            view.transform.rotation = Quaternion.LookRotation(-view.transform.position);
+            Vector3 forward = view.transform.rotation * Vector3.forward;
+            Near(new Vector3(640, 360, 5), view.WorldToScreenPoint(view.transform.position + forward * 5), 1e-3f);
+            // A board point goes to the screen and back, and the ray through that pixel meets the
+            // board plane at the same point, as Arena.Pick casts it.
+            var board = new Vector3(2.5f, .13f, 1.5f);
+            Vector3 screen = view.WorldToScreenPoint(board);
+            Assert.True(screen.x > 640 && screen.y > 360);
+            Near(board, view.ScreenToWorldPoint(screen), 1e-3f);
+            Ray ray = view.ScreenPointToRay(screen);
+            Near(.1f, Vector3.Dot(ray.origin - view.transform.position, forward), 1e-4f);
+            Assert.True(new Plane(Vector3.up, Vector3.up * .13f).Raycast(ray, out float hit));
+            Near(board, ray.GetPoint(hit), 1e-3f);
+            Near(board, view.ViewportToWorldPoint(view.WorldToViewportPoint(board)), 1e-3f);
+            view.enabled = false;
+            Assert.Null(Camera.main);
         }
 
         [Fact]
