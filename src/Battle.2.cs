@@ -222,7 +222,7 @@ namespace Valrerex
             // The amount records the graveyard size or the mana about to be spent before the
             // effect changes them.
             Events.Add(new BattleAction(ActionKind.SpellCast, caster, caster.Tile, tile,
-                destination: destination, amount: card.name == "Resurrection" ? graveyard[side].Count : card.name == "Arcane Overload" ? Mana[side] : 0, enhanced: reflections[1 - side] > 0));
+                origin: destination, value: card.name == "Resurrection" ? graveyard[side].Count : card.name == "Arcane Overload" ? Mana[side] : 0, enhanced: reflections[1 - side] > 0));
             // A reflected spell never resolves. Arcane Overload still drains the mana, and a
             // randomly chosen unit of the caster takes 20 spell damage credited to the opponent's
             // Spell Reflection.
@@ -230,7 +230,7 @@ namespace Valrerex
             {
                 if (card.name == "Arcane Overload") Mana[side] = 0; reflections[1 - side]--;
                 var reflected = new Fighter(pool.First(p => p.name == "Spell Reflection"), 1 - side, tile);
-                Events.Add(new BattleAction(ActionKind.SpellCast, reflected, tile, tile, healthChange: 1));
+                Events.Add(new BattleAction(ActionKind.SpellCast, reflected, tile, tile, change: 1));
                 var backlash = Units.Where(u => u.Side == side).OrderBy(u => random.Next()).FirstOrDefault();
                 if (backlash != null) SpellDamage(reflected, backlash, 20);
             }
@@ -242,7 +242,7 @@ namespace Valrerex
         }
         void Impact(Fighter caster, int tile, Fighter target = null, string trait = null, bool enhanced = false, int healthChange = 0)
             => Events.Add(new BattleAction(ActionKind.Impact, caster, caster.Tile, tile, target, target?.HP ?? 0,
-                trait: trait, enhanced: enhanced, healthChange: healthChange));
+                trait: trait, enhanced: enhanced, change: healthChange));
         /// <summary>
         /// When Interceptor returns a ward, the ward takes half the amount (integer division) and
         /// the target takes the rest; 45 gives 23 to the target and 22 to the ward. Hit skips units
@@ -297,7 +297,7 @@ namespace Valrerex
         void ResolveSpell(Fighter caster, Fighter u, int destination)
         {
             var card = caster.Card; int side = caster.Side, tile = caster.Tile; var hand = Hands[side];
-            var living = Units.Where(x => x.HP > 0).ToArray();
+            var living = Units.Where(x => x.HP > 0).ToArray(); int before = u?.HP ?? 0;
             switch (card.name)
             {
                 case "Against All Odds": AddBuff(u, 30, 30); break;
@@ -311,7 +311,7 @@ namespace Valrerex
                 case "Blood Offering": KillWithSpell(caster, u); Draw(side); Draw(side); break;
                 case "Bomb":
                     var blast = Enumerable.Prepend(AdjacentTiles(tile), tile).ToArray();
-                    var claimed = blast.Where(t2 => Owner[t2] == side).ToArray();
+                    var claimed = blast.Where(t2 => Owner[t2] != side).ToArray();
                     var victims = living.Where(v => blast.Contains(v.Tile)).ToArray();
                     // Splits 50 damage evenly and gives the remainder to the first victims; three
                     // victims take 17, 17 and 16. With no victims the loop never runs, so it never
@@ -335,11 +335,11 @@ namespace Valrerex
                 // The bonus is cleared when FinishSpellTurn runs on the turn where FuryUntil
                 // equals Turn + 1; cast on turn 5, it ends at turn 6's finish.
                 case "Potion of Fury": u.FuryBonus += 30; u.FuryUntil = Turn + 2; Impact(caster, tile, u); break;
-                case "Potion of Life": u.PermanentHP += 30; Healed(u, 30); Impact(caster, tile, u); break;
+                case "Potion of Life": u.PermanentHP += 30; Healed(u, before); Impact(caster, tile, u); break;
                 // Adds 2 mana, capped at 10 unless the side has at least 3 Water traits; 9 mana
                 // becomes 10.
                 case "Recycling": Mana[side] = Math.Min(TraitCount(side, "Water") >= 3 ? int.MaxValue : 10, Mana[side] + 2); break;
-                case "Renewed Hope": u.PermanentHP += 50; Healed(u, 50); Impact(caster, tile, u); Draw(side); break;
+                case "Renewed Hope": u.PermanentHP += 50; Healed(u, before); Impact(caster, tile, u); Draw(side); break;
                 // Copies the whole graveyard into the hand; the graveyard itself is left as it is.
                 case "Resurrection": hand.AddRange(graveyard[side]); break;
                 case "Rockets": foreach (var v in living.ToArray()) SpellDamage(caster, v, 20); break;
@@ -348,7 +348,7 @@ namespace Valrerex
                 // order, and the first seven become Electric.
                 case "Thunderstorm": var empty = Enumerable.Range(0, Area).Where(i => Units.All(x => x.Tile != i)).OrderBy(i => AdjacentTiles(i).Count(t => terrain[side, t] == "Electric")).ToArray(); var lead = empty.Where(i => AdjacentTiles(i).Any(t => terrain[side, t] == "Electric")).Take(2).ToArray(); foreach (var t in lead.Concat(empty.Except(lead)).Take(7)) { terrain[side, t] = "Electric"; hasTerrain = true; Impact(caster, t); } break;
                 case "Shifting Borders": case "Unbreakable Earth":
-                    var contested = Enumerable.Range(0, Area).Where(t => OpponentTile(side, t));
+                    var contested = Enumerable.Range(0, Area).Where(t => Eligible(side, t));
                     // ToArray fixes the random pick of up to seven opponent tiles before Claim
                     // changes ownership, which would otherwise change the lazy query while it
                     // runs.
@@ -363,11 +363,11 @@ namespace Valrerex
                     // The main target takes 30. The three nearest other living units, ties broken
                     // by Id, take 10 each; this excludes the target because the caster shares its
                     // tile.
-                    var forward = living.Where(v => v.Tile != tile).OrderBy(v => Dist(v.Tile, u.Tile)).ThenBy(v => v.Id).Take(3).ToArray(); SpellDamage(caster, u, 30); foreach (var v in forward) SpellDamage(caster, v, 10); break;
+                    var forward = living.Where(v => v.Tile != tile).OrderBy(v => Distance(v.Tile, u.Tile)).ThenBy(v => v.Id).Take(3).ToArray(); SpellDamage(caster, u, 30); foreach (var v in forward) SpellDamage(caster, v, 10); break;
                 // Counts Crystal Knights on both sides.
                 case "Crystal Infusion": AddBuff(u, 0, 10 * Units.Count(x => x.Card.name == "Crystal Knight")); break;
                 // Scales with current mana without spending it.
-                case "Healing Rain": u.PermanentHP += 10 * Mana[side]; Healed(u, 10 * Mana[side]); Impact(caster, tile, u); break;
+                case "Healing Rain": u.PermanentHP += 10 * Mana[side]; Healed(u, before); Impact(caster, tile, u); break;
                 case "Phase Shift":
                     // The wall partner moves by the same offset, so the wall keeps its shape.
                     if (u.WallPartner != null) { var partner = u.WallPartner; int old = partner.Tile; partner.Tile += destination - tile; CrossTile(partner); Events.Add(new BattleAction(ActionKind.Push, partner, old, partner.Tile)); }
@@ -375,7 +375,7 @@ namespace Valrerex
                     Events.Add(new BattleAction(ActionKind.Push, u, tile, destination)); Impact(caster, destination, u);
                     break;
                 case "Potion of Clarity": Draw(side); break;
-                case "Protective Ward": u.PermanentHP += 20; Healed(u, 20); u.hasShield = true; Impact(caster, tile, u); break;
+                case "Protective Ward": u.PermanentHP += 20; Healed(u, before); u.hasShield = true; Impact(caster, tile, u); break;
                 case "Spell Reflection": reflections[side]++; break;
                 // Summons two Magma Lizards, on the target tile and the destination, both due to
                 // evolve at Turn + 4.
