@@ -16,9 +16,6 @@ namespace UnityEngine
         private readonly HashSet<string> disabledPasses;
         private int queue = -1;
 
-        // Placeholders for Resources.Load stand for materials made with URP's Lit shader.
-        internal Material() : this(Shader.Find("Universal Render Pipeline/Lit")) { }
-
         public Material(Shader shader)
         {
             if (shader == null) throw new ArgumentNullException(nameof(shader));

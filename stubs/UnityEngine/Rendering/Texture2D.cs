@@ -9,8 +9,6 @@ namespace UnityEngine
         private Color[] pixels;
         private bool mipChain;
 
-        // The loader's placeholder form: RGBA32 with mipmaps, as Unity's two-argument constructor.
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
