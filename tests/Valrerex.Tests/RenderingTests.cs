@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Valrerex;
@@ -172,6 +172,29 @@ namespace Valrerex.Tests
             Assert.Equal(.2f, sparks.shape.radius);
             sparks.Emit(100);
             Assert.Equal(40, sparks.particleCount);
+        }
+
+        [Fact]
+        public void AudioSourcePlaysUntilItsClipRunsOutUnlessLooping()
+        {
+            // BattleEffects hands a cue to the first voice whose isPlaying has turned false.
+            EngineLoop.Reset();
+            var clip = AudioClip.Create("Cue", 48000, 1, 48000, false);
+            var voice = new GameObject("Voice").AddComponent<AudioSource>();
+            voice.clip = clip;
+            voice.Play();
+            Assert.True(voice.isPlaying);
+            voice.timeSamples = clip.samples - 480;
+            Thread.Sleep(100);
+            Assert.False(voice.isPlaying);
+            voice.loop = true;
+            voice.Play();
+            voice.timeSamples = clip.samples - 480;
+            Thread.Sleep(100);
+            Assert.True(voice.isPlaying);
+            Assert.InRange(voice.timeSamples, 0, clip.samples - 1);
+            voice.Stop();
+            Assert.False(voice.isPlaying);
         }
     }
 }
