@@ -1,4 +1,4 @@
-// Stand-in of Unity's AudioClip: interleaved samples kept in memory.
+// Stand-in of UnityEngine.AudioClip: interleaved samples kept in memory.
 using System;
 
 namespace UnityEngine

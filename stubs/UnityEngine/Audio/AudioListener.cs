@@ -1,4 +1,4 @@
-// Stand-in of Unity's AudioListener: the master volume.
+// Stand-in of UnityEngine.AudioListener: the master volume.
 namespace UnityEngine
 {
     public sealed partial class AudioListener : AudioBehaviour

@@ -1,4 +1,4 @@
-// Stand-in of Unity's AudioRenderer: capture in the frame's share of samples; nothing is mixed, so what it renders is silence.
+// Stand-in of UnityEngine.AudioRenderer: capture in the frame's share of samples; nothing is mixed, so what it renders is silence.
 using Unity.Collections;
 
 namespace UnityEngine

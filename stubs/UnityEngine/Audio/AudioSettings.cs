@@ -1,4 +1,4 @@
-// Stand-in of Unity's AudioSettings: a 48 kHz stereo output whose clock runs in real time from start-up.
+// Stand-in of UnityEngine.AudioSettings: a 48 kHz stereo output whose clock runs in real time from start-up.
 using System.Diagnostics;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in of Unity's AudioSource: nothing is heard, but playback runs on the audio clock: isPlaying and timeSamples follow the clip, pitch and loop.
+// Stand-in of UnityEngine.AudioSource: nothing is heard, but playback runs on the audio clock: isPlaying and timeSamples follow the clip, pitch and loop.
 using System;
 
 namespace UnityEngine

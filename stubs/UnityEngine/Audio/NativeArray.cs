@@ -1,4 +1,4 @@
-// Stand-in of Unity.Collections' NativeArray: a fixed-length buffer (managed memory here).
+// Stand-in of Unity.Collections.NativeArray: a fixed-length buffer (managed memory here).
 using System.Collections;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in of Unity's legacy Animation: clip states by name with their time, speed, weight and wrap mode; clips carry no curves here, so sampling moves nothing.
+// Stand-in of UnityEngine.Animation (legacy): clip states by name with their time, speed, weight and wrap mode; clips carry no curves here, so sampling moves nothing.
 using System.Collections;
 using System.Collections.Generic;
 

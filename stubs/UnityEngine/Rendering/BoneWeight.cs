@@ -1,4 +1,4 @@
-// Stand-in of Unity's BoneWeight: up to three bone influences of one vertex.
+// Stand-in of UnityEngine.BoneWeight: up to three bone influences of one vertex.
 namespace UnityEngine
 {
     public partial struct BoneWeight

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Collider: only its enabled switch is used; there is no physics.
+// Stand-in of UnityEngine.Collider: only its enabled switch is used; there is no physics.
 namespace UnityEngine
 {
     public partial class Collider : Component

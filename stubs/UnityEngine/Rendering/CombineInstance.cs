@@ -1,4 +1,4 @@
-// Stand-in of Unity's CombineInstance: one mesh and its matrix for Mesh.CombineMeshes.
+// Stand-in of UnityEngine.CombineInstance: one mesh and its matrix for Mesh.CombineMeshes.
 namespace UnityEngine
 {
     public partial struct CombineInstance

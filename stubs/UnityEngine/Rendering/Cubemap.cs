@@ -1,4 +1,4 @@
-// Stand-in of Unity's Cubemap: six square faces with a full mip chain, pixels kept per face and level.
+// Stand-in of UnityEngine.Cubemap: six square faces with a full mip chain, pixels kept per face and level.
 using System;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in of Unity's CubemapFace: the six faces in Unity's order.
+// Stand-in of UnityEngine.CubemapFace: the six faces in Unity's order.
 namespace UnityEngine
 {
     public enum CubemapFace

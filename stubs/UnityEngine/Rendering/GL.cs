@@ -1,4 +1,4 @@
-// Stand-in of Unity's GL: Clear fills the active render texture; nothing is drawn, so the matrix calls change nothing.
+// Stand-in of UnityEngine.GL: Clear fills the active render texture; nothing is drawn, so the matrix calls change nothing.
 namespace UnityEngine
 {
     public sealed partial class GL

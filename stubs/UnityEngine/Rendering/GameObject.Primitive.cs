@@ -1,4 +1,4 @@
-// Stand-in of Unity's GameObject.CreatePrimitive: a unit cube or quad with its mesh, URP's Lit material and a collider.
+// Stand-in of UnityEngine.GameObject.CreatePrimitive: a unit cube or quad with its mesh, URP's Lit material and a collider.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Graphics: draw calls are accepted and checked as Unity checks them; nothing is drawn.
+// Stand-in of UnityEngine.Graphics: draw calls are accepted and checked as Unity checks them; nothing is drawn.
 using System;
 using UnityEngine.Rendering;
 

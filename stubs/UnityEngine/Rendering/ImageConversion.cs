@@ -1,4 +1,4 @@
-// Stand-in of Unity's ImageConversion: real PNG and JPEG files from a texture's pixels, and PNG files read into a texture.
+// Stand-in of UnityEngine.ImageConversion: real PNG and JPEG files from a texture's pixels, and PNG files read into a texture.
 namespace UnityEngine
 {
     public static partial class ImageConversion

@@ -1,4 +1,4 @@
-// Stand-in part of Unity's ImageConversion: a baseline JPEG writer (YCbCr 4:4:4, the standard quantisation and Huffman tables scaled by quality).
+// Stand-in part of UnityEngine.ImageConversion: a baseline JPEG writer (YCbCr 4:4:4, the standard quantisation and Huffman tables scaled by quality).
 using System;
 using System.IO;
 

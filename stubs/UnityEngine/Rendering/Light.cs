@@ -1,4 +1,4 @@
-// Stand-in of Unity's Light: its settings kept (a new light is a white point light of range 10 and intensity 1, as in Unity).
+// Stand-in of UnityEngine.Light: its settings kept (a new light is a white point light of range 10 and intensity 1, as in Unity).
 namespace UnityEngine
 {
     public sealed partial class Light : Behaviour

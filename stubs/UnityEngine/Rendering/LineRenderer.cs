@@ -1,4 +1,4 @@
-// Stand-in of Unity's LineRenderer: points, widths, colours and settings kept; bounds from the points.
+// Stand-in of UnityEngine.LineRenderer: points, widths, colours and settings kept; bounds from the points.
 namespace UnityEngine
 {
     public sealed partial class LineRenderer : Renderer

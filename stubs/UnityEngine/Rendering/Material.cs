@@ -1,4 +1,4 @@
-// Stand-in of Unity's Material: a shader plus property values, keywords, queue and pass switches, all kept and read back.
+// Stand-in of UnityEngine.Material: a shader plus property values, keywords, queue and pass switches, all kept and read back.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in of Unity's MaterialPropertyBlock: per-renderer property overrides, kept by id.
+// Stand-in of UnityEngine.MaterialPropertyBlock: per-renderer property overrides, kept by id.
 namespace UnityEngine
 {
     public sealed partial class MaterialPropertyBlock

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Mesh: vertex channels, submeshes, normals, bounds and combining, computed on the CPU.
+// Stand-in of UnityEngine.Mesh: vertex channels, submeshes, normals, bounds and combining, computed on the CPU.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;

@@ -1,4 +1,4 @@
-// Stand-in of Unity's MeshFilter: holds the mesh its MeshRenderer draws.
+// Stand-in of UnityEngine.MeshFilter: holds the mesh its MeshRenderer draws.
 namespace UnityEngine
 {
     public partial class MeshFilter : Component

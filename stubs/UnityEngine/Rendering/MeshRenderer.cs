@@ -1,4 +1,4 @@
-// Stand-in of Unity's MeshRenderer: draws (here: bounds) the mesh of the MeshFilter beside it.
+// Stand-in of UnityEngine.MeshRenderer: draws (here: bounds) the mesh of the MeshFilter beside it.
 namespace UnityEngine
 {
     public partial class MeshRenderer : Renderer

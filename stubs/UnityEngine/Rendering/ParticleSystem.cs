@@ -1,4 +1,4 @@
-// Stand-in of Unity's ParticleSystem: module settings kept on the system (the module structs write through to it, as Unity's do); play state and a particle count, no simulation.
+// Stand-in of UnityEngine.ParticleSystem: module settings kept on the system (the module structs write through to it, as Unity's do); play state and a particle count, no simulation.
 using System;
 
 namespace UnityEngine

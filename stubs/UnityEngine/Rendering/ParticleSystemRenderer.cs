@@ -1,4 +1,4 @@
-// Stand-in of Unity's ParticleSystemRenderer: how particles would be drawn, kept.
+// Stand-in of UnityEngine.ParticleSystemRenderer: how particles would be drawn, kept.
 namespace UnityEngine
 {
     public sealed partial class ParticleSystemRenderer : Renderer

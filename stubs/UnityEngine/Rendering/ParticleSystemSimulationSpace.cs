@@ -1,4 +1,4 @@
-// Stand-in of Unity's ParticleSystemSimulationSpace, in Unity's order (a new system simulates in local space).
+// Stand-in of UnityEngine.ParticleSystemSimulationSpace, in Unity's order (a new system simulates in local space).
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local, World, Custom }

@@ -1,4 +1,4 @@
-// Stand-in part of Unity's ImageConversion: PNG writing and reading (8-bit RGB/RGBA out; 8- and 16-bit grey, RGB, palette and alpha in, not interlaced).
+// Stand-in part of UnityEngine.ImageConversion: PNG writing and reading (8-bit RGB/RGBA out; 8- and 16-bit grey, RGB, palette and alpha in, not interlaced).
 using System;
 using System.IO;
 using System.IO.Compression;

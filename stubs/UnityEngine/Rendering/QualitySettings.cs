@@ -1,4 +1,4 @@
-// Stand-in of Unity's QualitySettings: kept values; the pipeline starts as the project's URP asset.
+// Stand-in of UnityEngine.QualitySettings: kept values; the pipeline starts as the project's URP asset.
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 

@@ -1,4 +1,4 @@
-// Stand-in of Unity's RenderParams: the settings of one Graphics.RenderMeshInstanced call.
+// Stand-in of UnityEngine.RenderParams: the settings of one Graphics.RenderMeshInstanced call.
 using UnityEngine.Rendering;
 
 namespace UnityEngine

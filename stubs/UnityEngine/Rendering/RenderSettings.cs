@@ -1,4 +1,4 @@
-// Stand-in of Unity's RenderSettings: the scene's fog, ambient, reflection and sun settings kept.
+// Stand-in of UnityEngine.RenderSettings: the scene's fog, ambient, reflection and sun settings kept.
 using UnityEngine.Rendering;
 
 namespace UnityEngine

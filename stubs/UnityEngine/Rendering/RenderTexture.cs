@@ -1,4 +1,4 @@
-// Stand-in of Unity's RenderTexture: a size, format and pixel buffer that only GL.Clear fills (nothing is drawn), the temporary pool and the active target.
+// Stand-in of UnityEngine.RenderTexture: a size, format and pixel buffer that only GL.Clear fills (nothing is drawn), the temporary pool and the active target.
 using System.Collections.Generic;
 
 namespace UnityEngine

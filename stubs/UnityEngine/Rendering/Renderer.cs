@@ -1,4 +1,4 @@
-// Stand-in of Unity's Renderer: material slots (with per-renderer instances), property blocks, bounds and draw settings; nothing is drawn.
+// Stand-in of UnityEngine.Renderer: material slots (with per-renderer instances), property blocks, bounds and draw settings; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 

@@ -1,4 +1,4 @@
-// Stand-in of Unity's ScreenCapture: nothing is drawn, so a screenshot is a black PNG the size of the screen.
+// Stand-in of UnityEngine.ScreenCapture: nothing is drawn, so a screenshot is a black PNG the size of the screen.
 using System.IO;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Shader: named placeholders (the project ships no shader code), stable property ids and global values.
+// Stand-in of UnityEngine.Shader: named placeholders (the project ships no shader code), stable property ids and global values.
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in of Unity's SkinnedMeshRenderer: mesh, bones and blend-shape weights kept; BakeMesh skins on the CPU.
+// Stand-in of UnityEngine.SkinnedMeshRenderer: mesh, bones and blend-shape weights kept; BakeMesh skins on the CPU.
 namespace UnityEngine
 {
     public partial class SkinnedMeshRenderer : Renderer

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Texture: size, mip count and sampling settings kept.
+// Stand-in of UnityEngine.Texture: size, mip count and sampling settings kept.
 namespace UnityEngine
 {
     public partial class Texture : Object

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Texture2D: CPU pixels stored at the format's precision, sampled, read from the active render texture, and encoded or decoded by ImageConversion.
+// Stand-in of UnityEngine.Texture2D: CPU pixels stored at the format's precision, sampled, read from the active render texture, and encoded or decoded by ImageConversion.
 using System;
 
 namespace UnityEngine

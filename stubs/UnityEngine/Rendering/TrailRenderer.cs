@@ -1,4 +1,4 @@
-// Stand-in of Unity's TrailRenderer: settings kept; no trail points are generated.
+// Stand-in of UnityEngine.TrailRenderer: settings kept; no trail points are generated.
 namespace UnityEngine
 {
     public sealed partial class TrailRenderer : Renderer

@@ -1,4 +1,4 @@
-// Stand-in of Unity's render pipeline types and GraphicsSettings: the project's pipeline is URP.
+// Stand-in of UnityEngine.Rendering.RenderPipeline(Asset) and GraphicsSettings: the project's pipeline is URP.
 namespace UnityEngine.Rendering
 {
     public class RenderPipeline { }

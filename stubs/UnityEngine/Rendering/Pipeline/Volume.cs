@@ -1,4 +1,4 @@
-// Stand-in of Unity's Volume: a global or local set of post-processing overrides.
+// Stand-in of UnityEngine.Rendering.Volume: a global or local set of post-processing overrides.
 namespace UnityEngine.Rendering
 {
     public sealed partial class Volume : MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in of Unity's VolumeComponent: one post-processing override with its parameters.
+// Stand-in of UnityEngine.Rendering.VolumeComponent: one post-processing override with its parameters.
 using System.Collections.Generic;
 using System.Reflection;
 

@@ -1,4 +1,4 @@
-// Stand-in of Unity's VolumeParameter and the float parameter kinds: a value and whether it overrides.
+// Stand-in of UnityEngine.Rendering.VolumeParameter and the float parameter kinds: a value and whether it overrides.
 using System;
 
 namespace UnityEngine.Rendering

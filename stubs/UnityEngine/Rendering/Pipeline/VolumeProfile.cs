@@ -1,4 +1,4 @@
-// Stand-in of Unity's VolumeProfile: the list of overrides a Volume applies.
+// Stand-in of UnityEngine.Rendering.VolumeProfile: the list of overrides a Volume applies.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in of URP's per-camera and per-light data, reached through the Camera and Light extension methods (added on first use, as URP does).
+// Stand-in of UnityEngine.Rendering.Universal's per-camera and per-light data, reached through the Camera and Light extension methods (added on first use, as URP does).
 namespace UnityEngine.Rendering.Universal
 {
     public sealed partial class UniversalAdditionalCameraData : MonoBehaviour

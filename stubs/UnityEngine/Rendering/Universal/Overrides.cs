@@ -1,4 +1,4 @@
-// Stand-in of URP's volume overrides used by the game: Bloom, Tonemapping, Vignette and ColorAdjustments, with URP's defaults and limits.
+// Stand-in of UnityEngine.Rendering.Universal's volume overrides used by the game: Bloom, Tonemapping, Vignette and ColorAdjustments, with URP's defaults and limits.
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering.Universal

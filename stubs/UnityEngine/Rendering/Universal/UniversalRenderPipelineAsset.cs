@@ -1,4 +1,4 @@
-// Stand-in of URP's pipeline asset and pipeline: quality values kept within URP's limits, three renderers.
+// Stand-in of UnityEngine.Rendering.Universal.UniversalRenderPipeline(Asset): quality values kept within URP's limits, three renderers.
 using System;
 using UnityEngine.Rendering;
 
