@@ -132,6 +132,32 @@ namespace Valrerex.Tests
             Assert.Equal(1, clicks);
         }
 
+        sealed class Panel : MonoBehaviour
+        {
+            internal int depth, clicks;
+
+            void OnGUI()
+            {
+                GUI.depth = depth;
+                if (GUI.Button(new Rect(0, 0, 100, 100), GUIContent.none, GUIStyle.none)) clicks++;
+            }
+        }
+
+        [Fact]
+        public void TheScriptWithLowerGuiDepthTakesTheClickOnOverlappingButtons()
+        {
+            EngineLoop.Reset();
+            var under = new GameObject("under").AddComponent<Panel>();
+            var over = new GameObject("over").AddComponent<Panel>();
+            over.depth = -1;
+            EngineLoop.Frame(.02f);
+            Press(EventType.MouseDown, new Vector2(50, 50));
+            EngineLoop.Frame(.02f);
+            Press(EventType.MouseUp, new Vector2(50, 50));
+            EngineLoop.Frame(.02f);
+            Assert.Equal((0, 1), (under.clicks, over.clicks));
+        }
+
         [Fact]
         public void HostClicksTheControlUnderALabelAndPrintsTheScreen()
         {

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine.SceneManagement;
@@ -15,6 +16,7 @@ namespace UnityEngine
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<Object> destroyNow = new List<Object>();
         static readonly List<(Object target, double at)> destroyLater = new List<(Object, double)>();
+        static readonly Dictionary<MonoBehaviour, int> guiDepths = new Dictionary<MonoBehaviour, int>();
         static MainLoopContext context;
         static Thread mainThread;
         static bool quitRequested, focusSent;
@@ -101,12 +103,21 @@ namespace UnityEngine
 
         /// <summary>
         /// Calls OnGUI on every started, active and enabled script that has one; the GUI runs it
-        /// once per GUI event.
+        /// once per GUI event. As in Unity, scripts go by the GUI.depth each set last: the lowest
+        /// (topmost) first for input, last for Repaint; each starts from a fresh GUI state.
         /// </summary>
         static void InvokeOnGUI()
         {
-            foreach (var b in behaviours.ToArray())
-                if (b.messages.onGUI != null && !b.destroyed && b.enableCalled && b.started) b.Call(b.messages.onGUI);
+            int Depth(MonoBehaviour b) => guiDepths.TryGetValue(b, out int depth) ? depth : 0;
+            var scripts = behaviours.Where(b => b.messages.onGUI != null);
+            foreach (var b in (Event.current.type == EventType.Repaint ? scripts.OrderByDescending(Depth) : scripts.OrderBy(Depth)).ToArray())
+                if (!b.destroyed && b.enableCalled && b.started)
+                {
+                    GUIFrame.BeginScript(b.GetInstanceID());
+                    GUI.depth = Depth(b);
+                    b.Call(b.messages.onGUI);
+                    guiDepths[b] = GUI.depth;
+                }
         }
 
         internal static void Register(MonoBehaviour behaviour)
@@ -428,6 +439,8 @@ namespace UnityEngine
             Time.Reset();
             PlayerPrefs.Reset();
             Resources.Reset();
+            guiDepths.Clear();
+            GUIFrame.Reset();
             if (resetDataPath != null && Directory.Exists(resetDataPath))
                 try { Directory.Delete(resetDataPath, true); } catch (IOException) { }
             resetDataPath = persistentDataPath == null ? Path.Combine(Path.GetTempPath(), "Valrerex-" + Guid.NewGuid().ToString("N")) : null;
