@@ -61,7 +61,7 @@ namespace Valrerex
             if (content <= view.height) return;
             float h = Mathf.Max(18f, view.height * view.height / content);
             float y = view.y + (view.height - h) * Mathf.Clamp01(offset / (content - view.height));
-            GUI.Box(new Rect(view.xMax - 8f, y, 4f, h), GUIContent.none);
+            GUI.DrawTexture(new Rect(view.xMax - 11f, y, 6f, h), Texture2D.whiteTexture);
         }
 
         /// <summary>No social hub runs without the menu, so there is no alert to show.</summary>
