@@ -396,6 +396,15 @@ namespace Valrerex
                 // Each step is .5 deep and .15 lower than the last. Step 0 is centred at z -4.705
                 // with its top at y -.121, and step 49 at z -29.455, y -7.471.
                 float z = -4.455f - .5f * (step + .5f), y = .029f - .15f * (step + 1), cx = s * 3.5f;
+                // A strip runs the tread's depth at x, width wide and h thick on its top.
+                void Strip(Material m, float x, float width, float h) => Box(m, x, y + h * .5f, z, width, h, .5f, 0);
+                // One chord of the wave mark, at half size in braid on the runner, mirrored by s.
+                void Stroke(Vector2 from, Vector2 to, float width)
+                {
+                    Vector2 c = (from + to) * .25f, d = (to - from) * .5f;
+                    Place(Forge.Block, braid, V(cx + s * c.x, y + .02f, z + c.y), V(width * .5f, .007f, d.magnitude),
+                          Quaternion.Euler(0, Mathf.Atan2(s * d.x, d.y) * Mathf.Rad2Deg, 0));
+                }
                 // A block 3 units tall fills the space beneath each tread.
                 Box(shadow, s * 4.31f, y - 1.58f, z, 8.62f, 3, .5f, 0);
                 for (int block = 0; block < 6; ++block)
@@ -434,7 +443,7 @@ namespace Valrerex
                 // Steps 1, 6, 11 and 16 get a motif: a wave mark if tidal, otherwise eight bars at
                 // radius .118, turned 45° apart.
                 if (tidal && step % 5 == 1 && step < 20)
-                    WaveMark(Strip);
+                    WaveMark(Stroke);
                 else if (step % 5 == 1 && step < 20)
                     for (int bead = 0; bead < 8; ++bead)
                     {

@@ -70,16 +70,27 @@ public sealed partial class Cloister : MonoBehaviour {
             // Perlin noise scales every pixel to between 0.87 and 1.0 of its colour.
             px[y * 256 + x] = (Color32) ((crest ? gold : cyan) * (0.87f + 0.13f * Mathf.PerlinNoise (x * 0.16f, y * 0.15f)));
         }
-        // WaveMark hands over start and end in 0–1 texture space, and the box between them is
-        // filled gold.
+        // WaveMark hands over start and end in the banner's u, v space (centred on 0), and the box
+        // between them is filled gold.
         WaveMark ((start, end, width) => {
-            int sx = (int) Mathf.Round (start.x * 256), sy = (int) Mathf.Round (start.y * 512), ex = (int) Mathf.Round (end.x * 256), ey = (int) Mathf.Round (end.y * 512);
+            int sx = (int) Mathf.Round (128 + start.x * 256), sy = (int) Mathf.Round (256 + start.y * 256), ex = (int) Mathf.Round (128 + end.x * 256), ey = (int) Mathf.Round (256 + end.y * 256);
             for (int y = Mathf.Min (sy, ey); y <= Mathf.Max (sy, ey); ++y) for (int x = Mathf.Min (sx, ex); x <= Mathf.Max (sx, ex); ++x)
                 px[y * 256 + x] = gold;
         });
         // Apply(true, true) rebuilds the mipmaps and drops the CPU copy, so the pixels can't be
         // written after this.
         seaFlag.SetPixels32 (px); seaFlag.Apply (true, true);
+    }
+
+    /// <summary>
+    /// A new water material from the named shader, tinted through its colour property, with the
+    /// given smoothness and ripple strength. Recorded in finishes like every material here.
+    /// </summary>
+    Material Open (string shader, string tint, Color color, float smoothness, float ripple) {
+        var water = new Material (Resources.Load<Shader> (shader));
+        finishes.Add (water);
+        water.SetColor ("_" + tint, color); water.SetFloat ("_Smoothness", smoothness); water.SetFloat ("_BumpScale", ripple);
+        return water;
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ namespace Valrerex
         /// degrees. For angle π/2 and radius 2 the coordinates are 0 and 2 with a 90° roll. TRS
         /// applies the size first, then the roll, then the translation.
         /// </summary>
-        internal static void ael(List<CombineInstance> group, Mesh shape, float angle, float radius,
+        internal static void Segment(List<CombineInstance> group, Mesh shape, float angle, float radius,
             float depth, Vector3 size)
         {
             group.Add(new CombineInstance
@@ -111,6 +111,16 @@ namespace Valrerex
             // via and to must already be in frame space.
             aep(this.brass, rings.ToArray(), ref frame);
         }
+
+        /// <summary>
+        /// Hart's frame (its origin, size and side), which At, Pointed, the tuple Place and Strut
+        /// map through. Pointed's size is the frame's own, which aeq reads.
+        /// </summary>
+        private sm frame;
+        private Vector3 At(float x, float y, float z) => aeo(x, y, z, ref frame);
+        private void Pointed(Mesh shape, Material m, float y, float w, float h, float size) => aeq(shape, m, y, w, h, ref frame);
+        private void Place(Material m, (Vector3, float, float)[] points) => aep(m, points, ref frame);
+        private void Strut(Vector3 from, Vector3 via, Vector3 to, float r, float end) => aes(from, via, to, r, end, ref frame);
         private readonly HashSet<Material> wetStone = new HashSet<Material>();
 
         private Vector3 Mirror(float x, float y, float z, ref sh coil)
@@ -636,7 +646,7 @@ namespace Valrerex
         }
         private sealed class Leaves
         {
-            public void Leaf(Vector3 root, Vector3 tip, Vector3 across, float arch)
+            public void Leaf(Vector3 root, Vector3 tip, Vector3 across, float arch = 0f)
             {
                 // The midline point sits 45% of the way from root to tip, lifted by arch.
                 Vector3 middle = Vector3.Lerp(root, tip, 0.45f) + (Vector3.up * arch);
@@ -677,5 +687,12 @@ namespace Valrerex
             public List<Vector3> v = new List<Vector3>();
             public List<int> t = new List<int>();
         }
+
+        private struct sm { public Vector3 origin; public float size; public int side; }
+        private struct rm { public Vector3 p; public float scale; }
+        private struct sn { public int d; }
+        private struct sh { public int s; public Cloister dsr; public Vector3 forward, side; public Quaternion facing; }
+        private struct si { public int d; }
+        private struct sj { public Vector3 eye, gaze; public Quaternion rot; }
     }
 }

@@ -568,6 +568,54 @@ namespace Valrerex
             static Vector3 Rise(float d) => Vector3.forward * d;
             static float Ease(float t) => t * t * (3 - 2 * t);
             /// <summary>
+            /// Reads an evenly spaced table at t in 0–1, blending linearly between neighbours; an
+            /// 11-entry table has its samples at t = 0, 0.1 … 1.
+            /// </summary>
+            static float dsb(float[] samples, float t)
+            {
+                float f = Mathf.Clamp01(t) * (samples.Length - 1);
+                int i = Mathf.Min((int)f, samples.Length - 2);
+                return Mathf.Lerp(samples[i], samples[i + 1], f - i);
+            }
+            /// <summary>
+            /// Point on the Tide back plate: x across (±1.32), v from the straight foot at −0.82
+            /// to the arched top, 1.05 at the centre and 0.62 at the edges. The plate bows 0.035
+            /// toward the front at its centre line.
+            /// </summary>
+            static Vector3 dsd(float x, float v)
+            {
+                float across = Mathf.Max(0, 1 - (x / 1.32f) * (x / 1.32f));
+                return V(x, Mathf.Lerp(-.82f, .62f + .43f * Mathf.Sqrt(across), v), .035f * across);
+            }
+            /// <summary>
+            /// The Hart wing's edge on one side: from beside the crown at t=0 out to its tip at t=1.
+            /// </summary>
+            static Vector3 Wing(int side, float t)
+                => Bezier(V(side * .12f, .33f, .27f), V(side * .36f, .47f, .29f), V(side * .62f, .36f, .25f), t);
+            /// <summary>
+            /// The leafy scroll on one side of the Hart, rising from below the body and curling
+            /// outward and up around the spokes.
+            /// </summary>
+            static Vector3 Helm(int side, float t)
+                => Bezier(V(side * .2f, -.64f, .25f), V(side * .8f, -.5f, .22f), V(side * .56f, .2f, .19f), t);
+            /// <summary>
+            /// The antler's beam: leaves root at t=0, passes through middle at t=0.6 and ends 0.24
+            /// further out and 0.16 lower at t=1, where the outer tines branch off.
+            /// </summary>
+            static Vector3 Flow(int side, Vector3 root, Vector3 middle, float t)
+            {
+                Vector3 end = middle + V(side * .24f, -.16f, -.03f);
+                // The control point that makes the curve pass through middle at t=0.6
+                // (weights .16, .48 and .36).
+                return Bezier(root, (middle - .16f * root - .36f * end) / .48f, end, t);
+            }
+            /// <summary>
+            /// A line riding on the front of the beam, on its surface where the beam's radius
+            /// falls from 0.09 to 0.059.
+            /// </summary>
+            static Vector3 Sweep(int side, Vector3 root, Vector3 middle, float t)
+                => Flow(side, root, middle, t) + Rise(.09f - .031f * t);
+            /// <summary>
             /// Explicit quadratic Bézier, the same curve as Quill's nested lerps.
             /// </summary>
             static Vector3 Bezier(Vector3 a, Vector3 b, Vector3 c, float t)

@@ -310,7 +310,7 @@ namespace Valrerex
                 // links also spread wider (span 0.145 against 0.078).
                 float a = i * Mathf.PI / 8f, r = i % 4 == 0 ? 2.38f : (i % 2 == 0 ? 1.9f : 1.18f),
                     span = i % 2 == 0 ? .145f : .078f;
-                var link = Rad(a, r, .132f), center = Rad(a, .115f, .132f), hub = Rad(a, .385f, .1353f);
+                Vector3 link = Rad(a, r, .132f), center = Rad(a, .115f, .132f), hub = Rad(a, .385f, .1353f);
                 foreach (int sx in new[] { -1, 1 })
                 {
                     var through = Rad(a, .385f, .131f) + Rad(a + sx * Mathf.PI / 2f, span, 0f);

@@ -1208,7 +1208,7 @@ namespace Valrerex
         /// </summary>
         void PoseArm(int b,float side,Vector3 reach,float flare,float roll,float down)
         {
-            var shoulder=bones[b],elbow=bones[b+1],wrist=bones[b+2]; Rotate(b,0,0,0);Rotate(b+1,0,0,0);Rotate(b+2,0,0,0);
+            Transform shoulder=bones[b],elbow=bones[b+1],wrist=bones[b+2]; Rotate(b,0,0,0);Rotate(b+1,0,0,0);Rotate(b+2,0,0,0);
             Vector3 upper=elbow.position-shoulder.position,lower=wrist.position-elbow.position,local=transform.TransformVector(reach),normal=local.normalized;
             float room=Mathf.Clamp(local.magnitude,Mathf.Abs(upper.magnitude-lower.magnitude)+.005f,upper.magnitude+lower.magnitude-.003f);
             float height=(upper.sqrMagnitude-lower.sqrMagnitude+room*room)/(2*room);
@@ -1977,7 +1977,7 @@ namespace Valrerex
                 if(u<midpoint-width)break;
                 if(u<midpoint+width){float h=Mathf.InverseLerp(midpoint-width,midpoint+width,u);cross=Mathf.Pow(Mathf.Sin(Mathf.PI*h),2)*Mathf.Min(1,(end-swing)*3);swing=Mathf.SmoothStep(swing,end,h);break;}
                 swing=end;}
-            int first=6+3*leg;var thigh=bones[first],shin=bones[first+1],ankle=bones[first+2];Rotate(first,0,0,0);Rotate(first+1,0,0,0);Rotate(first+2,0,0,0);
+            int first=6+3*leg;Transform thigh=bones[first],shin=bones[first+1],ankle=bones[first+2];Rotate(first,0,0,0);Rotate(first+1,0,0,0);Rotate(first+2,0,0,0);
             bool official=Enhanced;
             // Upgraded rigs sit slightly lower and keep the full stride; the hop lifts higher
             // while Charging.
@@ -2012,7 +2012,7 @@ namespace Valrerex
             ankle.rotation=transform.rotation*route*Quaternion.Euler(5*cross,0,0);
             // Fall collapse: blends toward a folded pose scaled by down, fully by 0.55.
             if(down>0)
-            {var hock=thigh.localRotation,knee1=shin.localRotation,foot=ankle.localRotation;float yield=Ramp(0,.55f,down);
+            {Quaternion hock=thigh.localRotation,knee1=shin.localRotation,foot=ankle.localRotation;float yield=Ramp(0,.55f,down);
                 thigh.localRotation=Quaternion.Slerp(hock,Quaternion.Euler((rear?-27:31)*down,0,0),yield);
                 shin.localRotation=Quaternion.Slerp(knee1,Quaternion.Euler((rear?59:-64)*down,0,0),yield);
                 ankle.localRotation=Quaternion.Slerp(foot,Quaternion.identity,yield);}
@@ -2025,7 +2025,7 @@ namespace Valrerex
         /// </summary>
         void Reach(int shoulder,Vector3 palm,Vector3 pole)
         {
-            var cuff=bones[shoulder],elbow=bones[shoulder+1],wrist=bones[shoulder+2];
+            Transform cuff=bones[shoulder],elbow=bones[shoulder+1],wrist=bones[shoulder+2];
             bool official=shoulder==3,musket=unitName=="Archer",sniper=unitName=="Rowan the Sniper";
             var grasp=unitName=="Field Engineer"?transform.rotation*Quaternion.Euler(-36,official?15:-8,official?64:-13):weapon.rotation*Quaternion.Euler(musket?(official?-14:-74):(official?-45:-16),official?4:-12,musket?(official?0:38):official?82:-12);
             Vector3 hilt=new(official?-.013f:.013f,-.054f,sniper?.034f:unitName=="Musketeer"?.037f:.023f);

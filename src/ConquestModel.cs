@@ -520,7 +520,7 @@ namespace Valrerex
 
             // cast is 1 when idle and fades with any action; swing .25 alone gives .5. eased makes
             // the fall start slowly.
-            var eased = fall * fall, cast = (1 - Mathf.Clamp01(Mathf.Abs(swing) * 2 + step + hit)) * (1 - eased);
+            float eased = fall * fall, cast = (1 - Mathf.Clamp01(Mathf.Abs(swing) * 2 + step + hit)) * (1 - eased);
             var drift = Mathf.Sin(time * 2.6f);
             var wing = unitName == "Electric Elemental" ? (.04f + .027f * drift) * cast : 0f;
             var pose = unitName == "Cinder Fox" ? cast * (2.4f * Mathf.Sin(time * 1.4f) + 1.1f * Mathf.Sin(time * 3.3f)) : 0f;
@@ -572,7 +572,7 @@ namespace Valrerex
         internal CosmicFigure(Transform parent, Fighter u)
         {
             unit = u; root = Forge.Node("Astral armour", parent); body = Forge.Node("Mantle", root);
-            var steel = Finish("484065", .68f), dark = Finish("16142F", .4f), gold = Finish("E8B35A", .72f);
+            Material steel = Finish("484065", .68f), dark = Finish("16142F", .4f), gold = Finish("E8B35A", .72f);
             var light = Finish(u.Side == 0 ? "54CEFF" : "FF5949", .16f, 2f);
             Piece(body, "Floating core", Forge.Gem, 0, .3f, 0, .28f, .5f, .25f, steel);
             Piece(body, "Cuirass", shell, 0, .53f, 0, .38f, .33f, .29f, steel);
