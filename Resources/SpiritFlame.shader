@@ -1,0 +1,1 @@
+// Blank placeholder of the SpiritFlame shader: no art is shipped, the stand-in draws nothing.
