@@ -40,7 +40,7 @@ namespace Service
         internal byte[] Salt, Hash;
         internal DateTimeOffset Joined;
         internal int IntroStep;
-        /// <summary>Set when the intro moves on from the last training chapter, so the tutorial award goes only to a finished training.</summary>
+        /// <summary>Set when the intro moves from a training chapter to step 6, so the tutorial award goes only to a played training.</summary>
         internal bool TrainingDone;
         internal Collection Collection;
         internal readonly Commander Commander = new Commander();

@@ -205,6 +205,30 @@ namespace Valrerex.Tests
         }
 
         [Fact]
+        public async Task FinishedTrainingAwardsOnceAndUnlocksByLevel()
+        {
+            string access = await Starter("Cadet");
+            foreach (var (from, to) in new[] { (0, 1), (1, 5), (5, 6) }) await Ok("/rest/v1/rpc/valrerex_my_intro", Body(new { from, to }), access);
+            var first = await Ok("/api/players/commander", "{\"training\":true}", access);
+            Assert.Equal(100, first.GetProperty("tutorial").GetProperty("amount").GetInt32());
+            var again = await Ok("/api/players/commander", "{\"training\":true}", access);
+            Assert.Equal(100, again.GetProperty("xp").GetInt32());
+            Assert.Equal(2, again.GetProperty("level").GetInt32());
+            Assert.Equal("special-delivery", (await Ok("/api/players/commander", "{\"avatar\":\"special-delivery\"}", access)).GetProperty("avatar").GetString());
+            Assert.Equal(403, (await Call("/api/players/commander", "{\"avatar\":\"pebble-pup\"}", access)).status);
+        }
+
+        [Fact]
+        public async Task BugReportIsKeptOncePerKey()
+        {
+            string access = await Starter("Reporter");
+            string report = Body(new { key = "r1", category = "Gameplay", body = "A card did not move.", context = "Practice · round 3" });
+            await Ok("/api/staff/report", report, access);
+            await Ok("/api/staff/report", report, access);
+            Assert.Equal("A card did not move.", state.Reports.Single().Body);
+        }
+
+        [Fact]
         public async Task PracticeTicketAndForfeitAreRecorded()
         {
             string access = await Starter("Trainee");

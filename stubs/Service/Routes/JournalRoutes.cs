@@ -15,7 +15,7 @@ namespace Service
         public string[] deck;
     }
     sealed class CareerPage { public PlayedRow[] rows; }
-    sealed class Standing { public string tier, username, portrait, title; public int position, ranked_games; public bool is_self; }
+    sealed class Standing { public string tier, username, portrait, title; public int position; public bool is_self; }
     sealed class HonorProgress { public int honor, target; public string nextRank; }
     sealed class SeasonLine { public string name; public bool available, current; public int wins, losses, draws; public int? honor; }
     sealed class Rankings { public Standing[] top; public Standing self; public string seasonName; public SeasonLine season; public HonorProgress progress; }
@@ -93,7 +93,7 @@ namespace Service
             Standing Entry(Player p, SeasonLine line) => new Standing
             {
                 username = p.Username, tier = Tier(line.honor), position = ranked.FindIndex(x => x.player == p) + 1, is_self = p == me,
-                ranked_games = line.wins + line.losses + line.draws, portrait = p.Commander.Avatar, title = p.Commander.Title
+                portrait = p.Commander.Avatar, title = p.Commander.Title
             };
             var mine = lines.First(x => x.player == me).line;
             int honor = mine.honor ?? 0, band = Array.IndexOf(Ladder, Tier(honor));

@@ -37,7 +37,8 @@ namespace Service
         }
 
         /// <summary>
-        /// to below 0 only reads. Otherwise the step moves forward to to (never back, never past
+        /// Steps: 0 before training, 1 to 5 the training chapters, 6 the starter choice, 7 to 12
+        /// the menu tour, 13 done. to below 0 only reads. Otherwise the step moves forward to to (never back, never past
         /// 13) when from is the step the service holds; the answer is the step it then holds.
         /// </summary>
         static object Intro(Call c)
@@ -46,7 +47,7 @@ namespace Service
             int from = c.Number("from") ?? -1, to = c.Number("to") ?? -1;
             if (to >= 0 && from == p.IntroStep && to > p.IntroStep)
             {
-                if (p.IntroStep == 5) p.TrainingDone = true;
+                if (p.IntroStep >= 1 && p.IntroStep <= 5 && to == 6) p.TrainingDone = true;
                 p.IntroStep = Math.Min(to, IntroDone);
             }
             return new IntroReply { step = p.IntroStep };
