@@ -48,12 +48,16 @@ namespace Service
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
+        /// <summary>Route prefixes an outdated build may still use.</summary>
+        static readonly string[] Outdated = { "/health", "/api/release", "/auth/v1/", "/rest/v1/player_profiles", "/api/ranked/unity/rooms/" };
+
         internal static string Json(object value) => JsonSerializer.Serialize(value, value.GetType(), Options);
 
         /// <summary>
         /// Answers a refusal with its status and an error body instead of a stack trace. A client
         /// whose X-Valrerex-Build is not the required build gets 426 with the release marked
-        /// UPDATE_REQUIRED on every route but the health and release reads.
+        /// UPDATE_REQUIRED, except on what it needs to finish a match already under way: the
+        /// health and release reads, sign-in and the match rooms.
         /// </summary>
         internal static void Guard(WebApplication app, ServiceState state)
         {
@@ -61,7 +65,7 @@ namespace Service
             {
                 string build = context.Request.Headers["X-Valrerex-Build"].ToString();
                 string path = context.Request.Path.Value;
-                if (build != "" && build != state.RequiredBuild.ToString() && path != "/health" && path != "/api/release")
+                if (build != "" && build != state.RequiredBuild.ToString() && !Array.Exists(Outdated, p => path.StartsWith(p, StringComparison.Ordinal)))
                 {
                     await Answer(context, 426, Json(new Release { gameVersion = state.GameVersion, requiredBuild = state.RequiredBuild, code = "UPDATE_REQUIRED" }));
                     return;

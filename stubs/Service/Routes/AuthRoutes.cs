@@ -97,7 +97,8 @@ namespace Service
             player.Codes.RemoveAll(m => m.Purpose == purpose);
             string code = state.Dice.Next(0, 1_000_000).ToString("D6");
             player.Codes.Add(new MailCode { Purpose = purpose, Code = code, Email = email, Expires = state.Now.AddHours(1) });
-            Console.WriteLine($"[service] mail to {email}: your {(purpose == "recovery" ? "recovery" : "email change")} code is {code}");
+            Console.WriteLine(purpose == "recovery" ? $"[service] mail to {email}: your recovery code is {code}"
+                : $"[service] mail to {email}: confirm this address with POST /auth/v1/verify {{\"type\":\"email_change\",\"email\":\"{email}\",\"token\":\"{code}\"}}");
         }
 
         /// <summary>
