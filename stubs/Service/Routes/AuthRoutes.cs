@@ -11,7 +11,7 @@ namespace Service
         public int expires_in = Sessions.Lifetime;
         public UserReply user;
     }
-    sealed class UserReply { public string id, email, new_email, email_confirmed_at, created_at; }
+    sealed class UserReply { public string id, email, new_email; }
 
     static class AuthRoutes
     {
@@ -68,10 +68,10 @@ namespace Service
         static TokenReply Tokens(ServiceState state, Session session, string access = null) => new TokenReply
         {
             access_token = access ?? session.Access.Last(), refresh_token = session.Refresh,
-            user = new UserReply { id = session.Player.Id, email_confirmed_at = Wire.Stamp(session.Player.Joined) }
+            user = new UserReply { id = session.Player.Id }
         };
 
-        static UserReply User(Player p) => new UserReply { id = p.Id, email = p.Email, new_email = p.PendingEmail, created_at = Wire.Stamp(p.Joined), email_confirmed_at = Wire.Stamp(p.Joined) };
+        static UserReply User(Player p) => new UserReply { id = p.Id, email = p.Email, new_email = p.PendingEmail };
 
         /// <summary>scope=others keeps the calling session and ends the rest; global ends all; otherwise only the calling one.</summary>
         static object Logout(Call c)

@@ -8,8 +8,8 @@ namespace Service
     sealed class ProfileRow { public string id, username, role; }
     sealed class IntroReply { public bool ok = true; public int step; }
     sealed class Access { public string avatar; public int revision; }
-    sealed class Statistics { public int rankedWins, rankedLosses, rankedDraws, rankedGames; }
-    sealed class PublicPlayer { public string username, joinedAt; public Statistics statistics; }
+    sealed class Statistics { public int rankedWins, rankedLosses, rankedDraws; }
+    sealed class PublicPlayer { public string joinedAt; public Statistics statistics; }
     sealed class PublicProfile { public PublicPlayer player; }
 
     static class ProfileRoutes
@@ -70,8 +70,8 @@ namespace Service
             var p = c.State.ByName(c.Query("username")) ?? throw new Refusal(404, "No player has that name.");
             var ranked = c.State.Matches.Where(m => m.Ranked && m.Seats.Contains(p.Id)).ToArray();
             int wins = ranked.Count(m => m.Winner >= 0 && m.Seats[m.Winner] == p.Id), draws = ranked.Count(m => m.Winner < 0);
-            return new PublicProfile { player = new PublicPlayer { username = p.Username, joinedAt = Wire.Stamp(p.Joined),
-                statistics = new Statistics { rankedWins = wins, rankedDraws = draws, rankedLosses = ranked.Length - wins - draws, rankedGames = ranked.Length } } };
+            return new PublicProfile { player = new PublicPlayer { joinedAt = Wire.Stamp(p.Joined),
+                statistics = new Statistics { rankedWins = wins, rankedDraws = draws, rankedLosses = ranked.Length - wins - draws } } };
         }
     }
 }
