@@ -17,7 +17,7 @@ namespace Service
         internal readonly List<Player> Players = new List<Player>();
         internal readonly Dictionary<string, PracticeTicket> Tickets = new Dictionary<string, PracticeTicket>();
         internal readonly List<BugReport> Reports = new List<BugReport>();
-        /// <summary>Finished online matches (ranked, friendly, conquest), newest last; rooms add to it.</summary>
+        /// <summary>Finished matches, newest last: practice finishes add theirs, and match rooms theirs.</summary>
         internal readonly List<MatchRecord> Matches = new List<MatchRecord>();
         internal readonly Random Dice = new Random();
         /// <summary>The clock every day reset, season and expiry is read from; tests may move it.</summary>

@@ -35,7 +35,12 @@ namespace Service
         public int? Number(string key) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : null;
         public bool Flag(string key) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;
         public bool Has(string key) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(key, out _);
-        public T Read<T>() => JsonSerializer.Deserialize<T>(Raw, Wire.Options);
+        public T Read<T>()
+        {
+            if (string.IsNullOrWhiteSpace(Raw)) return default;
+            try { return JsonSerializer.Deserialize<T>(Raw, Wire.Options); }
+            catch (JsonException) { throw new Refusal(400, "The request body does not have the expected shape."); }
+        }
     }
 
     static class Wire
