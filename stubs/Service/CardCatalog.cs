@@ -10,16 +10,13 @@ namespace Service
     /// <summary>A roster entry, with only the fields the catalog and the starter decks use.</summary>
     sealed class RosterCard
     {
-        public string name, trait, secondaryTrait, setName;
+        public string name, trait, secondaryTrait, setName, rarity;
         public int cost;
         public bool unique;
         internal bool HasTrait(string key) => trait == key || secondaryTrait == key;
         internal bool IsSpell => trait == "Spell";
     }
     sealed class RosterFile { public RosterCard[] cards; }
-    /// <summary>Printed rarity of a card, from Resources/PrintedCards.json when the game has one.</summary>
-    sealed class PrintedCard { public string name, rarity; }
-    sealed class PrintedFile { public PrintedCard[] cards; }
     /// <summary>A practice rival from Resources/Opponents28.json, when the game has it.</summary>
     sealed class RivalEntry { public string id, name; public int level; }
     sealed class RivalFile { public RivalEntry[] items; }
@@ -68,28 +65,25 @@ namespace Service
             if (roster == null || !File.Exists(roster))
             {
                 Console.Error.WriteLine("[service] Resources/Roster.json not found: the card catalog is empty (pass --resources DIR).");
-                return new CardCatalog(Array.Empty<RosterCard>(), null);
+                return new CardCatalog(Array.Empty<RosterCard>());
             }
-            var cards = JsonSerializer.Deserialize<RosterFile>(File.ReadAllText(roster), Wire.Options)?.cards ?? Array.Empty<RosterCard>();
-            string printed = Path.Combine(folder, "PrintedCards.json");
-            var rarity = File.Exists(printed)
-                ? (JsonSerializer.Deserialize<PrintedFile>(File.ReadAllText(printed), Wire.Options)?.cards ?? Array.Empty<PrintedCard>())
-                    .Where(c => c?.name != null).GroupBy(c => c.name).ToDictionary(g => g.Key, g => g.First().rarity)
-                : null;
+            RosterCard[] Cards(string file) => File.Exists(file) ? JsonSerializer.Deserialize<RosterFile>(File.ReadAllText(file), Wire.Options)?.cards ?? Array.Empty<RosterCard>() : Array.Empty<RosterCard>();
+            // The Cosmic Convergence cards lie beside the roster, as the game loads them.
+            var cards = Cards(roster).Concat(Cards(Path.Combine(folder, "Cosmic.json")));
             string rivals = Path.Combine(folder, "Opponents28.json");
-            return new CardCatalog(cards.Where(c => !string.IsNullOrEmpty(c?.name)).ToArray(), rarity)
+            return new CardCatalog(cards.Where(c => !string.IsNullOrEmpty(c?.name)).ToArray())
             {
                 Rivals = File.Exists(rivals) ? JsonSerializer.Deserialize<RivalFile>(File.ReadAllText(rivals), Wire.Options)?.items ?? Array.Empty<RivalEntry>() : Array.Empty<RivalEntry>()
             };
         }
 
-        CardCatalog(RosterCard[] cards, Dictionary<string, string> rarity)
+        CardCatalog(RosterCard[] cards)
         {
             Cards = cards;
             foreach (var card in cards)
             {
                 string b = Base(card.name);
-                string r = rarity != null && rarity.TryGetValue(card.name, out string found) ? found?.ToLowerInvariant() : null;
+                string r = string.IsNullOrEmpty(card.rarity) ? null : card.rarity.ToLowerInvariant();
                 Variants[b] = new Variant { @base = b, finish = Standard, rarity = r };
                 Variants[b + "__" + Holo] = new Variant { @base = b, finish = Holo, rarity = r };
                 ByVariant[b] = ByVariant[b + "__" + Holo] = card;
@@ -100,7 +94,7 @@ namespace Service
             if (pool.Length == 0) pool = cards.Where(c => string.IsNullOrEmpty(c.setName)).ToArray();
             foreach (var theme in Themes)
             {
-                var starter = Build(pool, theme.trait, rarity);
+                var starter = Build(pool, theme.trait);
                 if (starter == null) continue;
                 starter.name = theme.name; starter.theme = theme.theme;
                 Starters[theme.id] = starter;
@@ -113,14 +107,14 @@ namespace Service
         internal string Name(string variant) => ByVariant.TryGetValue(variant, out var card) ? card.name : null;
 
         /// <summary>
-        /// Forty cards around one trait: the trait's units first (cheapest first), then spells, then
-        /// other units, at most three copies of a name (one of a unique card) and three Rare
-        /// copies in all. The dearest trait unit leads, one copy of it in its holographic finish.
-        /// Null when the pool can't fill forty.
+        /// Forty cards around one trait: up to 24 of the trait's units (cheapest first), eight
+        /// spells, then other units, at most three copies of a name (one of a unique card) and
+        /// three Rare copies in all. The dearest trait unit leads, one copy of it in its
+        /// holographic finish. Null when the pool can't fill forty.
         /// </summary>
-        static Starter Build(RosterCard[] pool, string trait, Dictionary<string, string> rarity)
+        static Starter Build(RosterCard[] pool, string trait)
         {
-            string Rarity(RosterCard c) => rarity != null && rarity.TryGetValue(c.name, out string r) ? r?.ToLowerInvariant() : null;
+            string Rarity(RosterCard c) => c.rarity?.ToLowerInvariant();
             var usable = pool.Where(c => Rarity(c) is null or "common" or "uncommon" or "rare").OrderBy(c => c.cost).ThenBy(c => c.name, StringComparer.Ordinal).ToArray();
             var core = usable.Where(c => !c.IsSpell && c.HasTrait(trait)).ToArray();
             if (core.Length == 0) return null;
@@ -139,7 +133,7 @@ namespace Service
                 }
             }
             Fill(core, 24, 3);
-            Fill(usable.Where(c => c.IsSpell), 32, 2);
+            Fill(usable.Where(c => c.IsSpell), total + 8, 2);
             Fill(usable.Where(c => !c.IsSpell && !c.HasTrait(trait)), 40, 2);
             Fill(usable, 40, 3);
             if (total != 40) return null;
