@@ -4,21 +4,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Valrerex;
 
 namespace Service
 {
-    /// <summary>A roster entry, with only the fields the catalog and the starter decks use.</summary>
-    sealed class RosterCard
-    {
-        public string name, trait, secondaryTrait, setName, rarity;
-        public int cost;
-        public bool unique;
-        internal bool HasTrait(string key) => trait == key || secondaryTrait == key;
-        internal bool IsSpell => trait == "Spell";
-    }
-    sealed class RosterFile { public RosterCard[] cards; }
     /// <summary>A practice rival from Resources/Opponents28.json, when the game has it.</summary>
-    sealed class RivalEntry { public string id, name; public int level; }
+    sealed class RivalEntry { public string id, name; public int level; public string[] names, variants; }
     sealed class RivalFile { public RivalEntry[] items; }
 
     /// <summary>One collectible print of a card: the standard print or its holographic finish.</summary>
@@ -43,13 +34,14 @@ namespace Service
     sealed class CardCatalog
     {
         internal const string Standard = "standard", Holo = "holo", AgeOfConquest = "Age of Conquest";
-        internal readonly RosterCard[] Cards;
+        /// <summary>The roster's cards, the Cosmic Convergence cards, and both together.</summary>
+        internal readonly Card[] Roster, Cosmic, Cards;
         internal readonly Dictionary<string, Variant> Variants = new Dictionary<string, Variant>();
         /// <summary>Expansion slug by base name, as the client's catalog reader keys it.</summary>
         internal readonly Dictionary<string, string> Expansions = new Dictionary<string, string>();
         internal readonly Dictionary<string, Starter> Starters = new Dictionary<string, Starter>();
         /// <summary>Card by variant id.</summary>
-        internal readonly Dictionary<string, RosterCard> ByVariant = new Dictionary<string, RosterCard>();
+        internal readonly Dictionary<string, Card> ByVariant = new Dictionary<string, Card>();
         internal RivalEntry[] Rivals = Array.Empty<RivalEntry>();
 
         static readonly (string id, string name, string trait, string theme)[] Themes =
@@ -65,21 +57,21 @@ namespace Service
             if (roster == null || !File.Exists(roster))
             {
                 Console.Error.WriteLine("[service] Resources/Roster.json not found: the card catalog is empty (pass --resources DIR).");
-                return new CardCatalog(Array.Empty<RosterCard>());
+                return new CardCatalog(Array.Empty<Card>(), Array.Empty<Card>());
             }
-            RosterCard[] Cards(string file) => File.Exists(file) ? JsonSerializer.Deserialize<RosterFile>(File.ReadAllText(file), Wire.Options)?.cards ?? Array.Empty<RosterCard>() : Array.Empty<RosterCard>();
-            // The Cosmic Convergence cards lie beside the roster, as the game loads them.
-            var cards = Cards(roster).Concat(Cards(Path.Combine(folder, "Cosmic.json")));
+            Card[] Cards(string file) => File.Exists(file) ? (JsonSerializer.Deserialize<Roster>(File.ReadAllText(file), Wire.Options)?.cards ?? Array.Empty<Card>()).Where(c => !string.IsNullOrEmpty(c?.name)).ToArray() : Array.Empty<Card>();
             string rivals = Path.Combine(folder, "Opponents28.json");
-            return new CardCatalog(cards.Where(c => !string.IsNullOrEmpty(c?.name)).ToArray())
+            // The Cosmic Convergence cards lie beside the roster, as the game loads them.
+            return new CardCatalog(Cards(roster), Cards(Path.Combine(folder, "Cosmic.json")))
             {
                 Rivals = File.Exists(rivals) ? JsonSerializer.Deserialize<RivalFile>(File.ReadAllText(rivals), Wire.Options)?.items ?? Array.Empty<RivalEntry>() : Array.Empty<RivalEntry>()
             };
         }
 
-        CardCatalog(RosterCard[] cards)
+        CardCatalog(Card[] roster, Card[] cosmic)
         {
-            Cards = cards;
+            Roster = roster; Cosmic = cosmic;
+            var cards = Cards = roster.Concat(cosmic).ToArray();
             foreach (var card in cards)
             {
                 string b = Base(card.name);
@@ -112,15 +104,15 @@ namespace Service
         /// three Rare copies in all. The dearest trait unit leads, one copy of it in its
         /// holographic finish. Null when the pool can't fill forty.
         /// </summary>
-        static Starter Build(RosterCard[] pool, string trait)
+        static Starter Build(Card[] pool, string trait)
         {
-            string Rarity(RosterCard c) => c.rarity?.ToLowerInvariant();
+            string Rarity(Card c) => c.rarity?.ToLowerInvariant();
             var usable = pool.Where(c => Rarity(c) is null or "common" or "uncommon" or "rare").OrderBy(c => c.cost).ThenBy(c => c.name, StringComparer.Ordinal).ToArray();
             var core = usable.Where(c => !c.IsSpell && c.HasTrait(trait)).ToArray();
             if (core.Length == 0) return null;
-            var counts = new Dictionary<RosterCard, int>();
+            var counts = new Dictionary<Card, int>();
             int total = 0, rares = 0;
-            void Fill(IEnumerable<RosterCard> from, int upTo, int copies)
+            void Fill(IEnumerable<Card> from, int upTo, int copies)
             {
                 foreach (var card in from)
                 {

@@ -228,6 +228,68 @@ namespace Valrerex.Tests
             Assert.Equal("A card did not move.", state.Reports.Single().Body);
         }
 
+        /// <summary>
+        /// The game's roster beside a rival of the Normal level, so a practice match can be played
+        /// and replayed with the game's own rules.
+        /// </summary>
+        static string GameCards()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Resources", "Roster.json"))) dir = dir.Parent;
+            string folder = Path.Combine(Path.GetTempPath(), "valrerex-service-practice");
+            Directory.CreateDirectory(folder);
+            foreach (string file in new[] { "Roster.json", "Cosmic.json" }) File.Copy(Path.Combine(dir.FullName, "Resources", file), Path.Combine(folder, file), true);
+            var units = JsonSerializer.Deserialize<Roster>(File.ReadAllText(Path.Combine(folder, "Roster.json")), new JsonSerializerOptions { IncludeFields = true }).cards
+                .Where(c => c.setName == "Age of Conquest" && !c.IsSpell && !c.unique).Take(14).SelectMany(c => Enumerable.Repeat(c.name, 3)).Take(40).ToArray();
+            File.WriteAllText(Path.Combine(folder, "Opponents28.json"), JsonSerializer.Serialize(new { items = new[] { new { id = "sparring", name = "Sparring Partner", level = 2, names = units, variants = units.Select(n => new string(n.Where(char.IsLetterOrDigit).ToArray())).ToArray() } } }));
+            return folder;
+        }
+
+        [Fact]
+        public async Task PracticeFinishAwardsTheReplayedResult()
+        {
+            await DisposeAsync();
+            string folder = GameCards();
+            (app, address, state) = await ServiceHost.Start(folder);
+            string access = await Starter("Practitioner");
+            var cards = (await Ok("/api/collection/state", null, access)).GetProperty("decks").GetProperty("decks")[0].GetProperty("cards");
+            var ticket = await Ok("/api/collection/practice-start", "{\"mulligan\":true,\"clearsTerrain\":true,\"difficulty\":\"Normal\",\"cards\":" + cards.GetRawText() + "}", access);
+            Assert.Equal("sparring", ticket.GetProperty("opponentId").GetString());
+            // The client's side, as the battle scene builds and plays it: the player deploys what the Tactician picks, the rival likewise.
+            var options = new JsonSerializerOptions { IncludeFields = true };
+            var roster = JsonSerializer.Deserialize<Roster>(File.ReadAllText(Path.Combine(folder, "Roster.json")), options).cards;
+            var byName = roster.ToDictionary(c => c.name);
+            var deck = cards.EnumerateObject().OrderBy(e => e.Name, StringComparer.Ordinal).SelectMany(e =>
+            {
+                var edition = byName.Values.First(c => new string(c.name.Where(char.IsLetterOrDigit).ToArray()) == e.Name.Split("__")[0]).Copy();
+                edition.variantId = e.Name;
+                return Enumerable.Repeat(edition, e.Value.GetInt32());
+            }).ToArray();
+            var rival = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "Opponents28.json"))).RootElement.GetProperty("items")[0];
+            var rivalDeck = rival.GetProperty("names").EnumerateArray().Select((n, i) => { var c = byName[n.GetString()].Copy(); c.variantId = rival.GetProperty("variants")[i].GetString(); return c; }).ToArray();
+            var match = new Battle(roster, ticket.GetProperty("seed").GetInt32(), false, ticket.GetProperty("first").GetInt32(), deck, PracticeDifficulty.Normal, rivalDeck) { StrategyLevel = 3, LegacyTerrain = false };
+            match.ExchangeOpening(0, match.ComputerExchange(1));
+            var moves = new System.Collections.Generic.List<object>();
+            for (int turn = 0; match.Winner < 0 && turn < 400; turn++)
+            {
+                int side = match.Side;
+                while (match.Winner < 0 && Tactician.Choose(match, out int index, out int tile) && (side == 1 || !match.Hands[0][index].IsSpell) && match.Play(index, tile))
+                    if (side == 0) moves.Add(new { kind = "play", index, tile, choice = -1, destination = -1, ward = -1 });
+                if (match.Winner >= 0) break;
+                int[] overflow = match.Overflow();
+                Assert.True(match.EndTurn(overflow));
+                if (side == 0) moves.Add(new { kind = "end", discard = overflow, index = -1, tile = -1, choice = -1, destination = -1, ward = -1 });
+            }
+            Assert.True(match.Winner >= 0);
+            long gold = Gold(await Ok("/api/collection/state", null, access));
+            string finish(object played) => Body(new { forfeit = false, openingMask = 0, id = ticket.GetProperty("id").GetString(), moves = played });
+            Assert.Equal(422, (await Call("/api/collection/practice-finish", finish(moves.Take(moves.Count / 2)), access)).status);
+            var award = (await Ok("/api/collection/practice-finish", finish(moves), access)).GetProperty("award");
+            Assert.Equal(match.Winner == 0, award.GetProperty("won").GetBoolean());
+            Assert.Equal(match.Winner == 0 ? 120 : 60, award.GetProperty("amount").GetInt32());
+            Assert.Equal(gold + award.GetProperty("gold").GetInt32(), Gold(await Ok("/api/collection/state", null, access)));
+        }
+
         [Fact]
         public async Task PracticeTicketAndForfeitAreRecorded()
         {

@@ -31,12 +31,6 @@ namespace Service
         internal const int WinXp = 120, WinGold = 40, LossXp = 60, LossGold = 10;
         static readonly string[] Fields = { "classic", "royal-citadel", "infernal-keep", "arcane-sanctum", "tidal-dominion" };
         static readonly string[] Difficulties = { "Easy", "Normal", "Hard", "Hardcore" };
-        /// <summary>
-        /// Replays a submitted match from its ticket and returns how it ended, or null when it
-        /// can't tell. Set where the game's Battle rules are at hand.
-        /// </summary>
-        internal static Func<ServiceState, PracticeTicket, Submission, Outcome> Referee;
-
         internal static void Map(WebApplication app, ServiceState state)
         {
             app.Route(state, "POST", "/api/collection/practice-start", Start);
@@ -91,8 +85,7 @@ namespace Service
             if (sub.forfeit) outcome = new Outcome { Winner = 1, Rounds = moves.Count(m => m.kind == "end") };
             else
             {
-                if (Referee == null) throw new Refusal(503, "Practice results can't be verified right now.");
-                outcome = Referee(c.State, ticket, sub) ?? throw new Refusal(422, "The practice result could not be verified.");
+                outcome = PracticeReplay.Judge(c.State, ticket, sub) ?? throw new Refusal(422, "The practice result could not be verified.");
                 if (outcome.Winner < 0) throw new Refusal(422, "The practice match has not ended.");
             }
             bool won = outcome.Winner == 0;
