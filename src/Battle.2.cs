@@ -241,7 +241,7 @@ namespace Valrerex
             return true;
         }
         void Impact(Fighter caster, int tile, Fighter target = null, string trait = null, bool enhanced = false, int healthChange = 0)
-            => Events.Add(new BattleAction(ActionKind.Impact, caster, caster.Tile, tile, target, target?.HP ?? 0,
+            => Events.Add(new BattleAction(ActionKind.SpellImpact, caster, caster.Tile, tile, target, target?.HP ?? 0,
                 trait: trait, enhanced: enhanced, change: healthChange));
         /// <summary>
         /// When Interceptor returns a ward, the ward takes half the amount (integer division) and

@@ -141,7 +141,7 @@ namespace Valrerex
             TransferTile(tile, u.Side);
             // A non-negative conquestIndex marks the event as an Uprising, and trait2 carries the
             // claimant's own tile.
-            Events.Add(new BattleAction(conquestIndex < 0 ? ActionKind.Conquest : ActionKind.Uprising,
+            Events.Add(new BattleAction(conquestIndex < 0 ? ActionKind.Capture : ActionKind.Uprising,
                 u, origin < 0 ? tile : origin, tile, null, conquestIndex, trait: trait, origin: u.Tile));
             // After this, every later Claim returns at its first check.
             if (Owner.All(side => side == u.Side)) Winner = u.Side;

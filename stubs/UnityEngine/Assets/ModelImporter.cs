@@ -50,12 +50,19 @@ namespace UnityEngine
         /// skin, a SkinnedMeshRenderer over the joints, and animations as legacy clips on the
         /// root's Animation.
         /// </summary>
+        /// <summary>
+        /// What an imported mesh draws with when its file names no material, as Unity's importers
+        /// give one: a plain URP Lit material.
+        /// </summary>
+        static Material defaultMaterial;
+        static Material DefaultMaterial => defaultMaterial ? defaultMaterial : defaultMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Default-Material" };
+
         internal static void Fill(GameObject model, string file)
         {
             if (!file.EndsWith(".gltf", StringComparison.OrdinalIgnoreCase))
             {
                 model.AddComponent<MeshFilter>().sharedMesh = ReadObj(file, model.name);
-                model.AddComponent<MeshRenderer>();
+                model.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
                 return;
             }
             new Gltf(file).Build(model);
@@ -167,12 +174,13 @@ namespace UnityEngine
                     if (skinIndex < 0)
                     {
                         holder.AddComponent<MeshFilter>().sharedMesh = mesh;
-                        holder.AddComponent<MeshRenderer>();
+                        holder.AddComponent<MeshRenderer>().sharedMaterial = DefaultMaterial;
                         continue;
                     }
                     var skin = skins[skinIndex];
                     var renderer = holder.AddComponent<SkinnedMeshRenderer>();
                     renderer.sharedMesh = mesh;
+                    renderer.sharedMaterial = DefaultMaterial;
                     renderer.bones = List("joints", skin).Select(j => nodes[j.GetInt32()]).ToArray();
                     int skeleton = Int(skin, "skeleton");
                     renderer.rootBone = skeleton >= 0 ? nodes[skeleton] : renderer.bones.FirstOrDefault();
