@@ -753,7 +753,7 @@ namespace Valrerex
                 }
             });
         }
-        internal void ClaimDaily(string challenge)
+        internal void ClaimDaily(string challenge = null)
         {
             // Does nothing before a board exists; the reply replaces the board and decks reload.
             Run(async () => { if (Daily == null) return; Daily = await account.ReadDaily(Daily.day, challenge, lifetime.Token); await LoadDecks(); });

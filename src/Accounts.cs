@@ -43,7 +43,7 @@ namespace Valrerex
         /// owner does not match or a deck lacks an id, and the serializer's own exceptions pass
         /// through on malformed JSON.
         /// </summary>
-        internal static SavedDecks Read(string json, string owner, Card[] roster, string preferred)
+        internal static SavedDecks Read(string json, string owner, Card[] roster, string preferred = null)
         {
             // Simple dictionary format makes JSON objects such as {"variantId": 3} load into the
             // Dictionary fields, instead of arrays of key/value pairs.

@@ -526,7 +526,7 @@ namespace Valrerex
             if (!menuSerif) menuSerif = Font.CreateDynamicFontFromOSFont(new[] { "Georgia", "Times New Roman", "Liberation Serif" }, 24) ?? reading;
             MacInterface.DrawTexture(Box(0, 0, pageW, pageH), room, UnityEngine.ScaleMode.ScaleAndCrop);
             Fill(Box(0, 0, pageW, pageH), new Color(.005f, .014f, .038f, .72f));
-            if (Event.current.type == EventType.Repaint) Soundtrack.SetMenuReady();
+            if (Event.current.type == EventType.Repaint) Soundtrack.SetMenuReady(true);
         }
 
         void IntroText(float x, float y, float w, float h, string text, int size = 20)
