@@ -39,9 +39,10 @@ namespace Valrerex
         const int Page = 10;
         static readonly HttpClient http = new HttpClient();
         /// <summary>
-        /// Read once from the command line; a trailing slash is dropped so paths can start with one.
+        /// Base address of the service: the -service switch, else port 5080 on this machine. It is
+        /// read once, and a trailing slash is dropped so that paths can start with one.
         /// </summary>
-        static readonly string service = Service();
+        internal static string Address = Service();
         readonly ISessionVault vault;
         readonly Request request;
         /// <summary>
@@ -89,7 +90,7 @@ namespace Valrerex
         /// </summary>
         static async Task<string> Send(string path, string json, string bearer, CancellationToken cancel)
         {
-            using (var message = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, service + path))
+            using (var message = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, Address + path))
             {
                 message.Headers.Add("X-Valrerex-Build", GameRelease.Build.ToString());
                 if (bearer != null) message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
