@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -22,6 +24,26 @@ namespace Valrerex.Tests
             public string Read() { return value; }
             public void Write(string next) { value = next; }
             public void Delete() { value = null; }
+        }
+
+        /// <summary>
+        /// The game's own account check (AccountPlaybackCheck) under the host, as a player would
+        /// start it: it quits with 0 only when every step of its scripted service passed.
+        /// </summary>
+        [Fact]
+        public void CheckAccountsPassesUnderTheHost()
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-batchmode", "-checkAccounts",
+                "-persistentDataPath", Directory.CreateTempSubdirectory("valrerex-accounts").FullName })
+                start.ArgumentList.Add(arg);
+            using (Process host = Process.Start(start))
+            {
+                Task<string> output = host.StandardOutput.ReadToEndAsync(), errors = host.StandardError.ReadToEndAsync();
+                bool exited = host.WaitForExit(120000);
+                if (!exited) host.Kill(true);
+                Assert.True(exited && host.ExitCode == 0, errors.Result);
+            }
         }
 
         [Fact]
