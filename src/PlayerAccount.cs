@@ -124,11 +124,17 @@ namespace Valrerex
             using (var stream = new MemoryStream()) { serializer.WriteObject(stream, body); return Encoding.UTF8.GetString(stream.ToArray()); }
         }
 
+        /// <summary>
+        /// Every call goes through here, so a delegate that throws at once still hands back a
+        /// faulted task, as the HTTP transport does.
+        /// </summary>
+        async Task<string> Call(string path, string json, string bearer, CancellationToken cancel) => await request(path, json, bearer, cancel);
+
         /// <summary>A data route, carrying the access token.</summary>
-        Task<string> Data(string path, string json, CancellationToken cancel) => request(path, json, access, cancel);
+        Task<string> Data(string path, string json, CancellationToken cancel) => Call(path, json, access, cancel);
 
         async Task<Session> Grant(string kind, string json, CancellationToken cancel)
-            => Read<Session>(await request("/auth/v1/token?grant_type=" + kind, json, null, cancel));
+            => Read<Session>(await Call("/auth/v1/token?grant_type=" + kind, json, null, cancel));
 
         /// <summary>
         /// Takes the granted tokens. Only the refresh token and user id are written, and only when
@@ -212,10 +218,10 @@ namespace Valrerex
         /// Sign-up sends no token. The account is confirmed by email, so this does not sign in.
         /// </summary>
         internal Task Register(string name, string email, string pass, CancellationToken cancel)
-            => request("/auth/v1/signup", Write(new Credentials { email = email.Trim(), password = pass, data = new Profile { username = name.Trim() } }), null, cancel);
+            => Call("/auth/v1/signup", Write(new Credentials { email = email.Trim(), password = pass, data = new Profile { username = name.Trim() } }), null, cancel);
 
         internal Task Recover(string email, CancellationToken cancel)
-            => request("/auth/v1/recover", Write(new Credentials { email = email.Trim() }), null, cancel);
+            => Call("/auth/v1/recover", Write(new Credentials { email = email.Trim() }), null, cancel);
 
         /// <summary>
         /// The emailed code is exchanged for a short-lived token that only sets the new password;
@@ -223,8 +229,8 @@ namespace Valrerex
         /// </summary>
         internal async Task Reset(string email, string code, string pass, CancellationToken cancel)
         {
-            Session verified = Read<Session>(await request("/auth/v1/verify", Write(new Verification { type = "recovery", email = email.Trim(), token = code.Trim() }), null, cancel));
-            await request("/auth/v1/user", Write(new Credentials { password = pass }), verified?.access_token, cancel);
+            Session verified = Read<Session>(await Call("/auth/v1/verify", Write(new Verification { type = "recovery", email = email.Trim(), token = code.Trim() }), null, cancel));
+            await Call("/auth/v1/user", Write(new Credentials { password = pass }), verified?.access_token, cancel);
         }
 
         /// <summary>
@@ -252,7 +258,7 @@ namespace Valrerex
         /// <summary>"Online" only when the service and its sign-in backend both report ready.</summary>
         internal async Task<string> HealthStatus(CancellationToken cancel)
         {
-            Health health = Read<Health>(await request("/health", null, null, cancel));
+            Health health = Read<Health>(await Call("/health", null, null, cancel));
             return health != null && health.ok && health.supabaseReady ? "Online" : "Unavailable";
         }
 
