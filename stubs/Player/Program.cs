@@ -23,18 +23,7 @@ namespace Player
         /// </summary>
         public static int Run(string[] args)
         {
-            string first = Switch(args, "-scene") ?? "PracticeMenu";
-            EngineLoop.Configure(args, Switch(args, "-persistentDataPath") ?? DefaultDataPath());
-            var game = Assembly.Load("Valrerex");
-            SceneManager.Register(0, "PracticeMenu", Scene(game, "PracticeMenu", "Valrerex.PracticeOpening"));
-            SceneManager.Register(1, "Arena", Scene(game, "Arena", "Valrerex.BattleDirector"));
-            var hooks = Hooks(game);
-            if (!EngineLoop.LoadFirstScene(first, () => RunHooks(hooks, RuntimeInitializeLoadType.BeforeSceneLoad)))
-            {
-                Console.Error.WriteLine("Player: no scene named " + first + " (PracticeMenu, Arena).");
-                return 1;
-            }
-            RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad);
+            if (!Boot(args)) return 1;
             Commands.Start();
             var clock = Stopwatch.StartNew();
             double next = 0;
@@ -45,6 +34,28 @@ namespace Player
                 next = Throttle(clock, next);
             }
             return EngineLoop.ExitCode;
+        }
+
+        /// <summary>
+        /// The start before the frame loop: engine setup, the scene table, and the first scene
+        /// with the [RuntimeInitializeOnLoadMethod] hooks around it. False when the first scene is
+        /// not in the table.
+        /// </summary>
+        public static bool Boot(string[] args)
+        {
+            string first = Switch(args, "-scene") ?? "PracticeMenu";
+            EngineLoop.Configure(args, Switch(args, "-persistentDataPath") ?? DefaultDataPath());
+            var game = Assembly.Load("Valrerex");
+            SceneManager.Register(0, "PracticeMenu", Scene(game, "PracticeMenu", "Valrerex.PracticeOpening"));
+            SceneManager.Register(1, "Arena", Scene(game, "Arena", "Valrerex.BattleDirector"));
+            var hooks = Hooks(game);
+            if (!EngineLoop.LoadFirstScene(first, () => RunHooks(hooks, RuntimeInitializeLoadType.BeforeSceneLoad)))
+            {
+                Console.Error.WriteLine("Player: no scene named " + first + " (PracticeMenu, Arena).");
+                return false;
+            }
+            RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad);
+            return true;
         }
 
         /// <summary>
