@@ -372,7 +372,8 @@ namespace Valrerex
                 foreach (Fighter killer in killers)
                 {
                     Credit(killer);
-                    if (killer.Card.ability == "KillGrowth")
+                    // A killer that fell earlier in this loop no longer grows.
+                    if (killer.Card.ability == "KillGrowth" && Units.Contains(killer))
                     {
                         killer.GrowthKills++;
                         // KillGrowth adds 20 HP per kill, with no cap at MaxHP.
@@ -462,7 +463,8 @@ namespace Valrerex
                         Events.Add(new BattleAction(ActionKind.Freeze, hitTarget, hitTarget.Tile, hitTarget.Tile, null, 0));
                     }
                 }
-                if (hitDamage > 0 && attacker.Card.ability == "AdjacentConquest")
+                // An attacker that fell in this volley conquers nothing.
+                if (hitDamage > 0 && attacker.Card.ability == "AdjacentConquest" && Units.Contains(attacker))
                 {
                     // AdjacentConquest claims a random empty tile next to the attacker that is not
                     // behind the target.

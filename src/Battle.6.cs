@@ -85,7 +85,8 @@ namespace Valrerex
         }
         void Charge(Fighter rider, int direction, Fighter[] flanks)
         {
-            if (rider.ElectricRoot) return;
+            // A rider defeated earlier in the volley no longer charges.
+            if (rider.ElectricRoot || !Units.Contains(rider)) return;
             // This is the budget of bonus neighbour captures after the charge. Each step onto an
             // eligible tile spends one, so two eligible steps leave 2.
             int extra = 4;

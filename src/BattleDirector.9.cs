@@ -16,6 +16,7 @@ namespace Valrerex
 {
     public sealed partial class BattleDirector : MonoBehaviour
     {
+        Guard Guard => new(Match);
         IEnumerator CaptureAction(BattleAction e, Vector3 start, Vector3 end, string team)
         {
             // Commits the capture. When From equals To, the owner comes from Guard.Owner with the

@@ -1,12 +1,13 @@
 /*
- * Who keeps a tile that a unit claims where it stands: after a Mastermind win the whole
- * battlefield is the Mastermind's side; otherwise the tile stays with the side whose half of the
- * board it lies in, columns 0 to 6 blue and 7 to 13 red, as the battle starts.
+ * The owner a tile shows when a unit claims it where it stands: after a Mastermind win the whole
+ * battlefield is the Mastermind's side; otherwise whoever the rules name as its owner.
  */
 namespace Valrerex
 {
-    internal static class Guard
+    internal readonly struct Guard
     {
-        internal static int Owner(int tile, int mastermind) => mastermind >= 0 ? mastermind : tile % 14 < 7 ? 0 : 1;
+        readonly Battle battle;
+        internal Guard(Battle battle) { this.battle = battle; }
+        internal int Owner(int tile, int mastermind) => mastermind >= 0 ? mastermind : battle.Owner[tile];
     }
 }
