@@ -195,7 +195,7 @@ namespace Valrerex
             // cannot change who survives.
             IGrouping<Fighter, (Fighter Attacker, Fighter Target, int Damage, bool Chosen, Fighter Protecting)>[] groups = (from h in hits
                                                                                                                            group h by h.Target).ToArray();
-            List<BattleAction> heals = new List<BattleAction>();
+            List<(Fighter Dealer, int Tile, bool Boosted)> heals = new List<(Fighter, int, bool)>();
             List<BattleAction> strikeEvents = new List<BattleAction>();
             Dictionary<Fighter, int> chosenCounts = new Dictionary<Fighter, int>();
             foreach (IGrouping<Fighter, (Fighter Attacker, Fighter Target, int Damage, bool Chosen, Fighter Protecting)> group in groups)
@@ -257,7 +257,7 @@ namespace Valrerex
                     Restored(dealer, lifesteal);
                     Healed(dealer, dealer.HP - lifesteal);
                     bool boosted = lifesteal > (long)taken * hitDamage * dealer.HealPercent / (Math.Max(1, total) * 100L);
-                    heals.Add(new BattleAction(ActionKind.Heal, dealer, dealer.Tile, dealer.Tile, dealer, dealer.HP, 0, null, false, 0, null, 0, null, "Brawler", struck.Tile, boosted));
+                    heals.Add((dealer, struck.Tile, boosted));
                 }
             }
             // Each fork gets its event and then claims a random empty tile next to the fork
@@ -276,7 +276,10 @@ namespace Valrerex
             // heals.
             Events.AddRange(strikeEvents);
             Events.AddRange(blocks);
-            Events.AddRange(heals);
+            // A heal is recorded after the strikes, so it carries the health its dealer has once
+            // all of them landed.
+            foreach (var (dealer, tile, boosted) in heals)
+                Events.Add(new BattleAction(ActionKind.Heal, dealer, dealer.Tile, dealer.Tile, dealer, dealer.HP, 0, null, false, 0, null, 0, null, "Brawler", tile, boosted));
             foreach (Fighter reloader in Units.Where((Fighter u) => u.Reloading))
             {
                 RepairAllies(reloader);

@@ -104,6 +104,7 @@ namespace Valrerex
                 int bonus = TraitCount(u.Side, "Earth") >= 8 ? 50 : 10;
                 u.EarthGrowthTurn = Turn; u.PermanentHP += bonus; u.HP += bonus;
                 VisualTile?.Invoke("Earth", u, bonus);
+                Events.Add(new BattleAction(ActionKind.Stats, u, u.Tile, u.Tile, null, u.HP));
             }
             if (terrain[u.Side, tile] == "Fire" && u.HasTrait("Fire"))
             {

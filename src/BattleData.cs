@@ -163,10 +163,10 @@ namespace Valrerex
 		/// <summary>The side a tile goes to: TerritorySide when set, otherwise the actor's.</summary>
 		public int Controller => TerritorySide >= 0 ? TerritorySide : Actor?.Side ?? -1;
 		/// <summary>
-		/// The units this action hurt: the target of a hit with Damage, or of an impact whose Change
-		/// is negative.
+		/// The units this action hurt: the target of a hit with Damage, or of a spell impact whose
+		/// Change is negative.
 		/// </summary>
-		public IReadOnlyList<Fighter> Hit => Target != null && (Damage > 0 || Change < 0) ? new[] { Target } : Array.Empty<Fighter>();
+		public IReadOnlyList<Fighter> Hit => Target != null && (Damage > 0 || Kind == ActionKind.SpellImpact && Change < 0) ? new[] { Target } : Array.Empty<Fighter>();
 	}
 
 	internal sealed class CombatJournal

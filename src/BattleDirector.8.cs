@@ -44,6 +44,8 @@ namespace Valrerex
             piece.transform.SetParent(transform);
             var mini = piece.AddComponent<Miniature>();
             mini.Sculpt(e.Actor);
+            // Shows the health the rules give the unit, which an evolved unit brings back damaged.
+            mini.DisplayHP = e.Actor.HP;
             // GuardianLink and other lookups find the piece by the actor's Id. The revision
             // counter goes up once per deployment.
             Pieces[e.Actor.Id] = mini;
