@@ -40,6 +40,9 @@ namespace Service
             PracticeRoutes.Map(app, state);
             JournalRoutes.Map(app, state);
             StaffRoutes.Map(app, state);
+            HubRoutes.Map(app, state);
+            StoreRoutes.Map(app, state);
+            RoomRoutes.Map(app, state);
             return app;
         }
 
