@@ -272,8 +272,8 @@ namespace Service
 
         /// <summary>
         /// Ends the match and records it for standings, history and the match receipt. Ranked
-        /// matches move Honor and pay gold and commander experience; conquest pays a first clear;
-        /// friendly duels pay nothing.
+        /// matches move Honor and pay gold and commander experience; conquest pays experience and
+        /// a first clear's gold; friendly duels pay nothing.
         /// </summary>
         void Finish(ServiceState state, int winner, string reason)
         {
@@ -288,6 +288,8 @@ namespace Service
                 Started = Created, Finished = state.Now,
                 Deck = Seats[0].Deck.OrderBy(e => e.Key, StringComparer.Ordinal).SelectMany(e => Enumerable.Repeat(state.Catalog.Name(e.Key) ?? e.Key, e.Value)).ToArray()
             };
+            // A seat that gave up, or was given up for, loses without pay.
+            bool abandoned = Reason == "forfeit" || Reason == "inactivity";
             for (int i = 0; i < 2; i++)
             {
                 if (players[i] == null) continue;
@@ -303,6 +305,7 @@ namespace Service
                     xp = won ? PracticeRoutes.WinXp : PracticeRoutes.LossXp;
                     CampaignReward = new CampaignRewardView { superseded = won && !first, gold = gold, cards = Array.Empty<string>() };
                 }
+                if (abandoned && !won) gold = xp = 0;
                 if (xp > 0 || gold > 0) Seats[i].Award = CommanderBook.Grant(state, players[i], xp, gold, won, Mode == "conquest" ? "Conquest" : "Ranked");
                 Seats[i].Reward = new RewardView { settled = true, hasHonor = Ranked, gold = gold, honorDelta = record.Delta[i] };
             }

@@ -65,7 +65,7 @@ namespace Service
         /// <summary>Character bundles: a holographic card, its avatar and card back, and five packs of its set.</summary>
         internal static readonly Ware[] Characters =
         {
-            new Ware { Id = "malachar", Name = "Malachar Bundle", Group = 6, Card = "MalacharTheMastermind__holo", Avatar = "malachar-unbound", Back = "malachars-grimoire", Age = 5, Gems = 300 },
+            new Ware { Id = "malachar", Name = "Malachar Bundle", Group = 6, Card = "MalachartheMastermind__holo", Avatar = "malachar-unbound", Back = "malachars-grimoire", Age = 5, Gems = 300 },
             new Ware { Id = "muddle", Name = "Muddle Bundle", Group = 6, Card = "Muddle__holo", Avatar = "king-muddle", Back = "muddles-hoard", Element = 5, Gold = 2500, Gems = 250 }
         };
 
