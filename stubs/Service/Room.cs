@@ -62,9 +62,9 @@ namespace Service
 
         /// <summary>
         /// Deals the match: the seed and the seat that moves first are drawn here, each deck is
-        /// shuffled by the Battle. A conquest room gives the rival no deck of its own below
-        /// Normal or above it the game's practice decks, and starts it without mana, as the
-        /// game's conquest match does.
+        /// shuffled by the Battle. A conquest rival (seat 1, no deck given) brings the game's
+        /// practice deck of its difficulty, or draws from the whole roster at Normal, and starts
+        /// without mana, as the game's conquest match does.
         /// </summary>
         internal Room(ServiceState state, string code, string mode, Seat a, Seat b, Card[] deckA, Card[] deckB, PracticeDifficulty difficulty = PracticeDifficulty.Normal)
         {
