@@ -31,18 +31,19 @@ namespace Valrerex.Tests
         /// start it: it quits with 0 only when every step of its scripted service passed.
         /// </summary>
         [Fact]
-        public void CheckAccountsPassesUnderTheHost()
+        public async Task CheckAccountsPassesUnderTheHost()
         {
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-batchmode", "-checkAccounts",
                 "-persistentDataPath", Directory.CreateTempSubdirectory("valrerex-accounts").FullName })
                 start.ArgumentList.Add(arg);
             using (Process host = Process.Start(start))
+            using (var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
             {
                 Task<string> output = host.StandardOutput.ReadToEndAsync(), errors = host.StandardError.ReadToEndAsync();
-                bool exited = host.WaitForExit(120000);
-                if (!exited) host.Kill(true);
-                Assert.True(exited && host.ExitCode == 0, errors.Result);
+                try { await host.WaitForExitAsync(limit.Token); }
+                catch (OperationCanceledException) { host.Kill(true); throw; }
+                Assert.True(host.ExitCode == 0, await errors);
             }
         }
 
