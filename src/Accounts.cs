@@ -221,7 +221,7 @@ namespace Valrerex
         /// <summary>One premade deck offered to a learner who owns nothing.</summary>
         [DataContract] internal sealed class Starter
         {
-            [DataMember] public string name, theme, featured;
+            [DataMember] public string name, theme, featured, product;
             [DataMember] public Dictionary<string, int> cards;
         }
 
@@ -463,6 +463,7 @@ namespace Valrerex
         public PackOdds[] odds;
         public int group, age, element, cosmic;
         public int gold, gems, cents;
+        public int stock, list, price;
         public Contents[] contents;
         /// <summary>
         /// True only when a quote exists and every odds set lists both guaranteed slots and

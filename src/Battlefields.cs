@@ -30,6 +30,10 @@ internal static class Battlefields {
 		// a null state, gives classic.
 		return state?.unlockedFields?.Contains(selected) == true ? selected : "classic";
 	}
+	/// <summary>
+	/// The account's own battlefield, which a deck without an override follows.
+	/// </summary>
+	internal static string Current => Resolve(AccountSession.ResultSession?.Commander, null);
 	internal static bool Original => false;
 	internal static string Layout() {
 		// For example, seat 1 with ["infernal-keep","tidal-dominion"] gives "TI"; anything but two

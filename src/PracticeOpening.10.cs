@@ -79,7 +79,7 @@ namespace Valrerex
             bool last = packPage + 1 == pages;
             if (GoldAction(Box(pageW / 2f - 129, foot - 73, 258, 54), last ? "Done" : "Next Pack", !account.Busy) || PageKey(true, !last && !account.Busy))
             {
-                if (last) account.CollectReceipt(reveal.id, () => ShowPacks());
+                if (last) account.CollectReceipt(reveal.id, () => ShowPacks(null));
                 else packPage++;
             }
             Caption(Box(left, foot - 25, width, 23), account.Status, 14, Honey, TextAnchor.MiddleCenter);
@@ -407,7 +407,7 @@ namespace Valrerex
             int n = VisibleModes;
             Emblem("sideLine", Box(x - 2, ModeTop + 12, 1, n * 60 - 24), new Color(0.83f, 0.55f, 0.23f, 0.6f));
             for (int i = 0; i < n; i++)
-                if (MenuRow(x, ModeTop + 60 * i, "mode_" + modeKeys[i], modeNames[i]))
+                if (MenuRow(x, ModeTop + 60 * i, "mode_" + modeKeys[i], modeNames[i], true))
                 {
                     // The tutorial starts even while the account is busy. The other modes, except
                     // the deck entry at index 3, are ignored while it is busy.

@@ -13,14 +13,6 @@ using UnityEngine;
 
 namespace Valrerex {
 public sealed partial class PracticeOpening:MonoBehaviour{
-/// <summary>
-/// JsonUtility fills these public fields by name from each entry in the resource's items array.
-/// </summary>
-[Serializable]internal class Rival{public string id,name,title;public int level;}
-/// <summary>
-/// Wraps the array because JsonUtility cannot parse a top-level JSON array.
-/// </summary>
-[Serializable]class RivalBook{public Rival[] items;}
 internal static Rival CurrentRival=>activeRival;
 /// <summary>
 /// Indexes by the Difficulty value, so only values 0 to 3 are valid; any other value throws
@@ -87,7 +79,7 @@ MenuHeader(left-8,pageW-left);MenuFooter(left-8,pageW-left);
 if(section!=Section.Season)return;
 // Returns to whichever page opened the season screen: My Account when seasonFromJournal is set,
 // otherwise the main menu.
-if(BackLink(Box(left,92,244,46),seasonFromJournal?"My Account":"Main Menu")||GridKeys.Down(KeyCode.Escape)){section=seasonFromJournal?Section.Journal:Section.Main;return;}
+if(BackLink(Box(left,92,244,46),seasonFromJournal?"My Account":"Main Menu")||GridKeys.Down(KeyCode.Escape)){section=seasonFromJournal?Section.Journal:Section.Home;return;}
 StoreHeading("Season Rewards");var season=account.Commander?.season;
 // Indexing and the scroll math both assume exactly 50 rewards, so any other count shows only the
 // message.

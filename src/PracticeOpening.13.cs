@@ -386,7 +386,7 @@ public sealed partial class PracticeOpening : MonoBehaviour
             if (promo)
             {
                 var holo = Resources.Load<Texture2D>("Cards/Editions/" + item.card);
-                Card hero = account.Decks.Editions.Find(e => e.Def.card == item.card)?.Card;
+                Card hero = account.Decks.Editions.Find(e => e.Card.variantId == item.card)?.Card;
                 // The face is drawn only when both the texture and the matching card exist;
                 // galleryRibbon is passed by ref so its state carries across frames.
                 if (holo && hero != null) BattleHud.DrawEditionFace(Box(ox + .51f * size, oy, .71f * size, size), hero, holo, ref galleryRibbon);

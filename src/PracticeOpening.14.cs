@@ -449,7 +449,7 @@ namespace Valrerex
                 bool promoCosmetic = product.group == 6 && product.card?.EndsWith("__promo") == true;
                 if (promoCosmetic && GalleryButton(Box(midX - 214, actionY - 44, 208, 35), "View Promo  >", ready, true))
                 {
-                    Inspect(account.Decks.Editions.Find(e => e.Card.variantId == product.card));
+                    Inspect(account.Decks.Editions.Find(e => e.Card.variantId == product.card), null);
                 }
                 // The odds button moves right to sit beside the promo button when both are shown.
                 if (titleOffset > 0)

@@ -35,16 +35,16 @@ public sealed partial class PracticeOpening : MonoBehaviour {
                 // WaitForSecondsRealtime counts unscaled time, so this 0.6 s pause holds even if
                 // Time.timeScale is zero.
                 yield return new WaitForSecondsRealtime(.6f);
-                yield return aec("Login");
+                yield return CaptureReviewFrame("Login");
                 // At most one of signup and recovering is true for each capture. codeSent is added
                 // on top of recovering for the Code panel.
                 signup = true;
-                yield return aec("Register");
+                yield return CaptureReviewFrame("Register");
                 signup = false; 
                 recovering = true; 
-                yield return aec("Recovery");
+                yield return CaptureReviewFrame("Recovery");
                 codeSent = true; 
-                yield return aec("Code");
+                yield return CaptureReviewFrame("Code");
                 // All three panel flags must be false again before Login, or the Home capture
                 // would still show a signed-out panel state.
                 recovering = codeSent = false;
@@ -56,7 +56,7 @@ public sealed partial class PracticeOpening : MonoBehaviour {
                 // never completes stalls this pass.
                 account.Login("fixture@example.invalid", "fixture", false);
                 while (account.Busy) yield return null;
-                yield return aec("Home");
+                yield return CaptureReviewFrame("Home");
                 yield return new WaitForSecondsRealtime(1);
                 // music is sampled one real second after the Home yield. A false value does not
                 // throw: the settings and exit captures still run, and the branch then ends with
@@ -68,20 +68,20 @@ public sealed partial class PracticeOpening : MonoBehaviour {
                 // tab 1.
                 for (int t = 0; t < 3; t++) {
                     CourtSettings.ReviewTab(t, false);
-                    yield return aec("Settings" + t);
+                    yield return CaptureReviewFrame("Settings" + t);
                 }
                 CourtSettings.ReviewTab(1, true);
-                yield return aec("GraphicsBottom");
+                yield return CaptureReviewFrame("GraphicsBottom");
                 // EndReview runs before the first ConfirmExit and again after the warning. This
                 // leaves CourtSettings out of its preview state before SignOut.
                 CourtSettings.EndReview();
                 // The exit dialog is shown twice, first with an empty message and then with the
                 // session warning text, giving the Exit and ExitWarning captures.
                 CourtSettings.ConfirmExit("");
-                yield return aec("Exit");
+                yield return CaptureReviewFrame("Exit");
                 CourtSettings.ConfirmExit(
                     "Leaving ends your session. The match timer continues and inactivity can result in a forfeit.");
-                yield return aec("ExitWarning");
+                yield return CaptureReviewFrame("ExitWarning");
                 CourtSettings.EndReview();
                 // The check comes after a single frame. Both the menu music and account.Ready must
                 // already be off, and the branch throws rather than quitting.
@@ -1418,7 +1418,7 @@ public sealed partial class PracticeOpening : MonoBehaviour {
                         Screen.SetResolution(1024,768,FullScreenMode.FullScreenWindow);
                         for(int frame=0;frame<120&&Screen.width!=1024;frame++)yield return null;
                     }
-                    section=shot.EndsWith("Home")?Section.Home:Section.Quests;
+                    section=shot.EndsWith("Home")?Section.Home:Section.Challenges;
                     reviewFrame=shot;
                     while(reviewFrame!=null) yield return null;
                 }
@@ -1459,7 +1459,7 @@ public sealed partial class PracticeOpening : MonoBehaviour {
                         throw new Exception("Home account data");
                 }
                 if (shot == "Reward" || shot == "Challenges") {
-                    OpenDaily(shot == "Reward" ? Section.Rewards : Section.Quests);
+                    OpenDaily(shot == "Reward" ? Section.Reward : Section.Challenges);
                 } else if (shot == "Difficulty") {
                     // Deleting DifficultyKey returns the picker to its first-use state, where the
                     // default must be Normal.

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using StoryEditor;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
@@ -216,7 +215,7 @@ namespace Valrerex
 
         private sealed partial class DeckPreview
         {
-            internal readonly (Card, int)[] Rows;
+            internal readonly (Card card, int count)[] Rows;
             internal readonly Card[] Cover;
             internal readonly string Summary;
         }

@@ -214,12 +214,12 @@ namespace Valrerex
             Member chosen = null;
             // Runs twice. The first pass only measures, so the scroll content height is known
             // before BeginScrollView. The second pass draws. For the selected friend, the callback
-            // records the member and y + 8 as the menu anchor.
+            // records the member and, as the menu anchor, the row's page position 8 below its top.
             void Entries(bool draw)
             {
                 y = 0;
                 foreach (Ping n in notes) FriendRow(true, n, ref y, inset, ev, draw);
-                foreach (Member f in list) FriendRow(false, f, ref y, inset, ev, draw, f.name == selectedFriend ? () => { chosen = f; anchor = y + 8; } : null);
+                foreach (Member f in list) FriendRow(false, f, ref y, inset, ev, draw, f.name == selectedFriend ? () => { chosen = f; anchor = listTop + y + 8 - friendScroll.y; } : null);
             }
             Entries(false);
             friendScroll = GUI.BeginScrollView(Box(x, listTop, inner, viewH), friendScroll, Box(0, 0, inset, Mathf.Max(viewH, y)));
@@ -249,19 +249,19 @@ namespace Valrerex
             var actions = new List<(string, string, System.Action)>();
             void Action(string command, string label)
             {
-                actions.Add((label, "", () => FriendRequest(command)));
+                actions.Add((label, "", () => Relation(command, f.name)));
             }
             // A blocked member gets only Unblock. Friends get profile, challenge, deck, trade,
             // remove and block. A sent request gets profile, withdraw and block, and any other
             // status gets profile and block.
-            if (f.status == "blocked") actions.Add(("Unblock", "", () => FriendRequest("unblock")));
+            if (f.status == "blocked") Action("unblock", "Unblock");
             else
             {
                 actions.Add(("View Profile", "person", () => ProfileOf(f.name)));
                 if (f.status == "friends")
                 {
                     actions.Add(("Challenge", "swords", () => Hub(Hall.Tab.Challenge)));
-                    actions.Add(("List My Deck", "cards", () => SendBrag(f.name, "deck")));
+                    actions.Add(("List My Deck", "cards", () => Share(null, f.name)));
                     actions.Add(("Propose Trade", "coins", () => Hub(Hall.Tab.Trade)));
                     Action("remove", "Remove Friend");
                 }

@@ -75,7 +75,7 @@ namespace Valrerex
             // the image.
             MacInterface.DrawTextureWithTexCoords(framed, backdrop, Box(sourceX, 1f - sourceW, sourceH, sourceW));
             Caption(Box(cx - 58, cy - 69, 116, 84), "VS", 55, Honey, TextAnchor.MiddleCenter, true, shadow: true);
-            CommanderDisplay playerDisplay = CommanderDisplay.For(null);
+            CommanderDisplay playerDisplay = CommanderDisplay.For(null, 0);
 
             CommanderDisplay.Draw(Box(leftX - half + 14, cy + 119, 52, 52), playerDisplay.portrait);
             // A null Detail draws as an empty caption.
@@ -145,7 +145,7 @@ namespace Valrerex
                 if (sceneArt) Resources.UnloadAsset(sceneArt);
                 artKey = image; sceneArt = Resources.Load<Texture2D>("Conquest/" + image);
             }
-            bool summary = campaignPage == CampaignPage.Intro || campaignPage == CampaignPage.Restart;
+            bool summary = campaignPage == CampaignPage.Overview || campaignPage == CampaignPage.Restart;
             if (sceneArt)
             {
                 float topInset = summary || campaignPage == CampaignPage.Army ? 76f : 0f;
@@ -160,7 +160,7 @@ namespace Valrerex
                 // 76-unit overflow, 0.40 places the top at 76 − 30.4 = 45.6.
                 MacInterface.DrawTexture(Box((pageW - imageW) * .5f, topInset + (pageH - topInset - imageH) * focus, imageW, imageH), sceneArt, ScaleMode.StretchToFill, true);
             }
-            // The Intro and Restart pages return before the bottom shade and back link are drawn.
+            // The Overview and Restart pages return before the bottom shade and back link are drawn.
             if (summary)
             {
                 CampaignOverview(CurrentEncounter);
@@ -191,7 +191,7 @@ namespace Valrerex
                     : propColor == null ? "Next: Chapter VI — The Elemental Awakening · Coming Soon" : propColor.chapter;
                 Caption(Box(left, panelY + 138f, contentW, 42f), next, 21, Ivory, TextAnchor.MiddleLeft, shadow: true);
                 if (CampaignAction(Box(pageW - left - 260f, pageH - 85f, 260f, 58f), "Continue"))
-                    ContinueCampaign(restart: false);
+                    ContinueCampaign(newRun: false);
             }
             // The story error stays visible beside the Continue button on any dialogue or
             // completion page.

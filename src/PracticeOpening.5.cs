@@ -461,7 +461,7 @@ namespace Valrerex
             // Hands[0] takes battle.Side. Otherwise it is 0. online is the ranked-room entry
             // matching both this unit's index and that seat.
             int side = unit != null ? unit.Side : battle != null && !battle.Hands[0].Contains(c) ? battle.Side : 0;
-            var online = unit == null ? null : RankedRoom.Current?.units?.FirstOrDefault(o => o.index == unit.Index && o.seat == side);
+            var online = unit == null ? null : RankedRoom.Current?.units?.FirstOrDefault(o => o.id == unit.Id && o.side == side);
             // The expansion comes from the owned edition first, then the printed copy, then the
             // card's set name.
             string edition_ = edition?.Expansion ?? copy?.expansion ?? c.setName;
@@ -487,6 +487,16 @@ namespace Valrerex
                 Stat(2, "Health", unit?.MaxHP ?? c.hp, original.hp, unit == null ? null : unit.HP + " / " + unit.MaxHP);
                 Stat(3, "Movement", online?.effects == null ? unit?.Movement ?? c.move : online.movement, original.move);
                 Stat(4, "Range", unit?.Range ?? c.range, original.range);
+                // One of five stat columns with edges at s across the frame: the label over the
+                // live value, with the printed value in parentheses when they differ. extra
+                // replaces the live figure, and mana colours a lower cost as the gain it is.
+                void Stat(int slot, string label, int live, int printed, string extra = null, bool mana = false)
+                {
+                    float from = fl + s[slot] * fw, span = (s[slot + 1] - s[slot]) * fw;
+                    Caption(Box(from, ft + 118, span, 22), label.ToUpperInvariant(), 13, soft, TextAnchor.MiddleCenter);
+                    Color tone = live == printed ? mana ? new Color(.51f, .80f, 1) : Ivory : (live < printed) == mana ? Mint : reduced;
+                    Caption(Box(from, ft + 140, span, 36), (extra ?? live.ToString()) + (live != printed ? " (" + printed + ")" : ""), 22, tone, TextAnchor.MiddleCenter);
+                }
             }
             MacInterface.DrawTexture(Box(fl, bounds.y - 19, fw, 14), inspectionRule);
             float width = fw, left = 0; bool compact = false; detailScale = 1;
@@ -514,6 +524,30 @@ namespace Valrerex
                 MacInterface.DrawTexture(Box(fl, ft + 514, fw, 14), inspectionRule);
                 Caption(Box(fl, ft + 530, fw, 25), footer, 16, Honey, TextAnchor.MiddleCenter);
             }
+
+            // The copy below the rule: the traits (a spell's trait), a spell's targeting hint and
+            // the printed text, flavour in the softer tone. With draw false it only measures, so
+            // the caller can shrink the copy to fit; compact then trims the gaps between blocks.
+            float Body(bool draw)
+            {
+                float y = 0, gap = compact ? 6 : 12, span = width - left * 2;
+                void Block(string text, int size, Color color, bool header)
+                {
+                    if (string.IsNullOrWhiteSpace(text)) return;
+                    var key = (header ? heading ?? serif : serif, size, header);
+                    if (!detailStyles.TryGetValue(key, out var style))
+                        detailStyles[key] = style = new GUIStyle(GUI.skin.label) { font = key.Item1, fontSize = size, wordWrap = true, richText = false, alignment = TextAnchor.UpperLeft, padding = new RectOffset() };
+                    var content = new GUIContent(text);
+                    float height = style.CalcHeight(content, span);
+                    if (draw) { style.normal.textColor = color; GUI.Label(Box(left, y, span, height), content, style); }
+                    y += height + gap;
+                }
+                Block(c.IsSpell ? SpellTrait(c.name) : string.Join("   ·   ", new[] { c.trait, c.secondaryTrait }
+                    .Concat(unit?.Blessings ?? Enumerable.Empty<string>()).Where(t => !string.IsNullOrEmpty(t)).Distinct()), 18, Honey, true);
+                if (c.IsSpell) Block(TargetGuide(c), 16, soft, false);
+                Block(copy?.text ?? c.rulesText, 19, copy?.flavor == true ? soft : Ivory, false);
+                return y;
+            }
         }
 
         /// <summary>
@@ -526,7 +560,7 @@ namespace Valrerex
             if (!menuSerif) menuSerif = Font.CreateDynamicFontFromOSFont(new[] { "Georgia", "Times New Roman", "Liberation Serif" }, 24) ?? reading;
             MacInterface.DrawTexture(Box(0, 0, pageW, pageH), room, UnityEngine.ScaleMode.ScaleAndCrop);
             Fill(Box(0, 0, pageW, pageH), new Color(.005f, .014f, .038f, .72f));
-            if (Event.current.type == EventType.Repaint) Soundtrack.SetMenuReady();
+            if (Event.current.type == EventType.Repaint) Soundtrack.SetMenuReady(true);
         }
 
         void IntroText(float x, float y, float w, float h, string text, int size = 20)

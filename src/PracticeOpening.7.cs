@@ -63,7 +63,7 @@ namespace Valrerex
                 // and rows with a null name sort first.
                 var groups = list.GroupBy(id => id).Select(g =>
                  {
-                     var edition = account.Decks?.picks.FirstOrDefault(p => p.card == g.Key);
+                     var edition = account.Decks?.Editions.FirstOrDefault(p => p.Card.variantId == g.Key);
                      return (id: g.Key, n: g.Count(), e: edition);
                  }).OrderBy(g => g.e?.Card.name).ToArray();
                 Rect listBox = Box(x + 36, top + 79, width - 72, 301);
@@ -227,6 +227,30 @@ namespace Valrerex
             // Only the picker and login forms reach this footer; every other sheet returned
             // earlier.
             Caption(Box(x + 26, top + height - 47, width - 52, 28), note, 15, Honey, TextAnchor.MiddleCenter);
+
+            // One totals row of the recap, in the 644-unit window below the territory bar: the
+            // player's figure in blue, the measure, and the opponent's figure in red.
+            void Row(int i, string label, string mine, string theirs)
+            {
+                float at = top + 345 + i * 40;
+                Caption(Box(x + 48, at, 120, 36), mine, 19, new Color32(100, 188, 255, 255), TextAnchor.MiddleCenter);
+                Caption(Box(x + 168, at, 254, 36), label, 17, Honey, TextAnchor.MiddleCenter);
+                Caption(Box(x + 422, at, 120, 36), theirs, 19, new Color32(255, 135, 118, 255), TextAnchor.MiddleCenter);
+            }
+            // One picker tile, five to a row of 109 under the section's 36-unit heading. Tiles
+            // place themselves by index from the section top y, which the caller moves on by the
+            // section's height; a click only sets the pending choice.
+            void GiftChoice(int index, string id, string label, bool team, ref int y, float cell)
+            {
+                Rect tile = Box(index % 5 * cell + 3, y + 36 + index / 5 * 109, cell - 6, 103);
+                bool on = chosen == id;
+                Fill(tile, on ? Honey : tile.Contains(Event.current.mousePosition) ? Brass : Faint);
+                Fill(InsideBorder(tile), on ? new Color(.19f, .13f, .06f) : Ink);
+                Rect picture = Box(tile.center.x - 31, tile.y + 6, 62, 62);
+                if (team) TeamEmblems.Draw(picture, id); else CommanderPanel.Portrait(picture, id);
+                Caption(Box(tile.x + 3, tile.y + 70, tile.width - 6, 28), label, 14, on ? Honey : Ivory, TextAnchor.MiddleCenter);
+                if (MenuHit(tile, !account.Busy)) chosen = id;
+            }
         }
         private void PrivateField(float x, float y, string label, ref string value, bool secret)
         {
@@ -415,23 +439,30 @@ namespace Valrerex
             // Resets the tint so later GUI drawing is not coloured.
             GUI.color = Color.white;
         }
-        private void Caption(Rect r, string value, int size, Color color, TextAnchor align = TextAnchor.MiddleLeft, bool caps = false, bool shadow = true)
+        /// <summary>
+        /// Static, so the card inspector can caption from the battle as well. The colour defaults
+        /// to Ivory; caps and wide headings take the display face, unless a heading font is given.
+        /// Controls text follows the player's menu text step, and fit shrinks it to the width.
+        /// </summary>
+        private static void Caption(Rect r, string value, int size, Color? color = null, TextAnchor align = TextAnchor.MiddleLeft, bool caps = false, bool shadow = true,
+            bool controls = true, bool wide = false, bool fit = true, Font heading = null)
         {
+            Font face = heading ?? (caps || wide ? title : menuSerif);
             // Single-line text containing menu numbers goes to NumberedCaption. Other text drops
             // one point at a time until it fits the width, stopping at 12.
-            size = CourtSettings.MenuSize(size, r.height);
+            if (controls) size = CourtSettings.MenuSize(size, r.height);
             if (HasMenuNumber(value) && !value.Contains("\n"))
             {
-                NumberedCaption(r, value, size, color, align, caps ? title : menuSerif, true); return;
+                NumberedCaption(r, value, size, color ?? Ivory, align, face, true); return;
             }
-            var style = Letter(size, caps ? title : menuSerif, align);
+            var style = Letter(size, face, align);
             var measure = new GUIContent(value ?? "");
-            while (size > 12 && style.CalcSize(measure).x > r.width) style = Letter(--size, caps ? title : menuSerif, align);
+            while (fit && size > 12 && style.CalcSize(measure).x > r.width) style = Letter(--size, face, align);
             style.normal.textColor = Color.black;
             // A black copy offset one pixel down and right forms the shadow under the coloured
             // text.
             if (shadow) GUI.Label(Box(r.x + 1, r.y + 1, r.width, r.height), measure, style);
-            style.normal.textColor = color;
+            style.normal.textColor = color ?? Ivory;
             GUI.Label(r, measure, style);
         }
         /// <summary>

@@ -103,7 +103,7 @@ namespace Valrerex
                     workshop.Rows.Count >= workshop.Book.Capacity ? "Deck slots full" : "+ New Deck",
                     interactive && workshop.Rows.Count < workshop.Book.Capacity))
             {
-                workshop.New();
+                workshop.New(false);
                 SwitchGallery();
                 SyncWorkshop();
                 ScheduleSave();

@@ -253,11 +253,11 @@ namespace Valrerex
                 && (choices[0] == 0 || e.Expansion == options[0][choices[0]])
                 && (choices[1] == 0 && e.Owned > 0 || choices[1] == 1 && InDeck(e) < Mathf.Min(e.Owned, Legalities.MaximumCopies)
                     || e.Owned > 0 && choices[3] > 0 && e.Rarity != rarities[choices[3] - 1])
-                && (choices[2] == 0 || choices[2] == 1 && e.Secret || choices[2] == 2 && e.FullArt || choices[2] == 3 && e.Holographic || choices[2] == 4 && e.Standard)
+                && (choices[2] == 0 || e.Finish == options[2][choices[2]])
                 && (choices[4] == 0 || e.Card.trait == options[4][choices[4]] || e.Card.secondaryTrait == options[4][choices[4]]
                     || options[4][choices[4]] == "Traitless" && string.IsNullOrEmpty(e.Card.trait) && string.IsNullOrEmpty(e.Card.secondaryTrait))
                 && (choices[5] == 0 || e.Card.type == options[5][choices[5]])
-                && (choices[6] == 0 || choices[6] < 6 && e.Card.cost == choices[6] - 1 || choices[6] == 6 && e.Card.cost >= 10));
+                && (choices[6] == 0 || choices[6] < 6 && e.Card.cost / 2 == choices[6] - 1 || choices[6] == 6 && e.Card.cost >= 10));
             IOrderedEnumerable<SavedDecks.Edition> ordered;
             switch (choices[7])
             {

@@ -37,8 +37,8 @@ namespace Valrerex
 
             // The card back and battlefield sheets reset the same shop, scope, choice and scroll
             // fields, so each opens with no earlier selection.
-            if (GalleryButton(Box(x + 19f, y + 321f, 150f, 53f), "Card Back", account.Commander != null && !account.Busy)) { shopStyle = null; choosingScope = false; backScope = 0; backChoice = null; backScroll = Vector2.zero; sheet = Sheet.Card; ClearPrivate(); }
-            if (GalleryButton(Box(x + 176f, y + 321f, 175f, 53f), "Battlefield", account.Commander != null && !account.Busy)) { shopStyle = null; choosingScope = false; backScope = 0; backChoice = null; backScroll = Vector2.zero; sheet = Sheet.Battlefield; ClearPrivate(); }
+            if (GalleryButton(Box(x + 19f, y + 321f, 150f, 53f), "Card Back", account.Commander != null && !account.Busy)) { shopStyle = null; choosingScope = false; backScope = 0; backChoice = null; backScroll = Vector2.zero; sheet = Sheet.Backs; ClearPrivate(); }
+            if (GalleryButton(Box(x + 176f, y + 321f, 175f, 53f), "Battlefield", account.Commander != null && !account.Busy)) { shopStyle = null; choosingScope = false; backScope = 0; backChoice = null; backScroll = Vector2.zero; sheet = Sheet.Fields; ClearPrivate(); }
             // The ranked panel starts 384 px to the right, which is the 366 px career panel plus
             // an 18 px gap.
             x += 384f;
@@ -113,6 +113,14 @@ namespace Valrerex
             Progress(body, "Age of Conquest");
             Progress(body + half, "Elemental Shift");
             Progress(y + 348f, "Cosmic Convergence");
+
+            // The record and progress rows share the ranked panel's left edge, and the progress
+            // rows the edition list, through oz.
+            void Line(float top, string label, bool known, int wins, int losses, int draws, bool active, int? honor)
+            { var a = new oz { x = x }; DrawRecordRow(top, label, known, wins, losses, draws, active, honor, ref a); }
+            void JournalProgress(float left, float top, string label, int count, int total)
+            { var a = new oz { x = x, cards = cards }; DrawCollectionRow(left, top, label, count, total, ref a); }
+            void Progress(float top, string name) { var a = new oz { x = x, cards = cards }; DrawExpansionRow(top, name, ref a); }
         }
 
         private void HistoryPanel(float x, float y, PlayerAccount.Career c)
@@ -247,6 +255,20 @@ namespace Valrerex
                 }
                 if (MenuKey(KeyCode.Escape)) historyPicker = 0;
             }
+
+            // One history line, or the column headings when m is null: date, mode, opponent,
+            // result, turns and the Honor change, left of the View Match button.
+            void Ledger(float top, PlayerAccount.Played m)
+            {
+                float[] at = { 48f, 200f, 335f, 570f, 695f, 780f }, span = { 148f, 130f, 230f, 120f, 80f, 75f };
+                string[] cells = m == null ? new[] { "Date", "Mode", "Opponent", "Result", "Turns", "Honor" } : new[] {
+                    m.End == DateTimeOffset.MinValue ? "—" : m.End.LocalDateTime.ToString("MMM d, yyyy"), m.Mode, m.Opponent, m.Result,
+                    m.rounds.ToString(), m.recordedHonor?.ToString("+0;-0;0") ?? m.Honor ?? "—" };
+                for (int i = 0; i < cells.Length; i++)
+                    Caption(Box(x + at[i], top, span[i], 38f), cells[i], m == null ? 15 : 17, m == null ? Honey : i == 3 ? ResultColor(m) : Ivory, TextAnchor.MiddleLeft, m == null, true);
+            }
+            // The mode and result filters; the "All" entries let every row through.
+            bool Visible(PlayerAccount.Played m) => (modeFilter == modes[0] || m.Mode == modeFilter) && (resultFilter == results[0] || m.Result == resultFilter);
         }
         /// <summary>
         /// "Victory" is drawn in mint, "Defeat" in red, and any other result in ivory.
@@ -287,7 +309,7 @@ namespace Valrerex
                         SelectProduct(new ShopOffer { id = "rename", group = 2 });
                         return;
                     }
-                    else { ClearPrivate(); sheet = i == 1 ? Sheet.ChangeEmail : Sheet.ChangePassword; }
+                    else { ClearPrivate(); sheet = i == 1 ? Sheet.Mail : Sheet.Password; }
                 }
             }
             // A pending address is shown masked in the same way as the current one.

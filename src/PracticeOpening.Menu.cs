@@ -286,7 +286,7 @@ namespace Valrerex
         private Texture2D background;
         private Texture2D logo;
         private Texture2D back;
-        private Font title;
+        private static Font title;
         private Font body;
         private Font reading;
         private OpeningStudio studio;

@@ -269,7 +269,7 @@ namespace Valrerex
                     Emblem("arrow", Box(facet.xMax - 25, facet.y + 11, 10, 15), Honey);
                 }
                 if (GalleryButton(Box(x, y + 313, 161, 39), "Clear Filters", true, false)) ClearGallery();
-                if (ClaimButton(Box(x + 180, y + 313, 172, 39), "Done")) { filtersOpen = false; }
+                if (ClaimButton(Box(x + 180, y + 313, 172, 39), "Done", true)) { filtersOpen = false; }
             }
             else
             {
