@@ -57,13 +57,15 @@ namespace Valrerex
         }
 
         /// <summary>
-        /// The lobby is polled only while its screen is open and no user action runs, and the
-        /// queue only while searching; both requests set their own next time.
+        /// SaveDraft sends a deck edit once its delay has run out. The lobby is polled only while
+        /// its screen is open and no user action runs, and the queue only while searching; both
+        /// requests set their own next time.
         /// </summary>
         void Update()
         {
             if (phase != Phase.Menu) { Opening(); return; }
             TickHub();
+            SaveDraft();
             if (section == Section.Friends && friendLobby != null && !friendBusy && Time.unscaledTime >= friendPoll) FriendRequest("status");
             if (section == Section.Queue && !queueBusy && !queueFailed && Time.unscaledTime >= pollAt) QueueRequest("status", null);
         }
