@@ -1,0 +1,288 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Service;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Valrerex.Tests
+{
+    /// <summary>
+    /// The main menu as the host runs it: the PracticeMenu scene built from the host's scene table
+    /// and woken through the engine loop, clicks and keys queued through the GUI stand-in the way
+    /// the host's typed commands queue them, and the service stand-in on a free loopback port.
+    /// </summary>
+    public class MenuTests : IAsyncLifetime
+    {
+        const string Password = "secret-pass-1";
+        WebApplication service;
+        string address;
+        readonly HttpClient http = new HttpClient();
+
+        public async Task InitializeAsync()
+        {
+            // The engine's loop context takes over this thread below, so nothing here may await
+            // after it: the service is started first, and called from the pool afterwards.
+            (service, address, _) = await ServiceHost.Start(Folder("Resources")).ConfigureAwait(false);
+            PlayerAccount.Address = address;
+            PracticeOpening.PracticeStart = null;
+            PracticeOpening.PracticeDeck = null;
+            PracticeOpening.PlayAgain = PracticeOpening.ReturnToFriends = PracticeOpening.ReturnToRanked = false;
+            PracticeOpening.CampaignReturn = null;
+            EngineLoop.Reset();
+            // The host's scene table and its [RuntimeInitializeOnLoadMethod] hooks around the first scene.
+            SceneManager.Register(0, "PracticeMenu", () => new GameObject("PracticeOpening").AddComponent<PracticeOpening>());
+            SceneManager.Register(1, "Arena", () => new GameObject("BattleDirector").AddComponent<BattleDirector>());
+            var hooks = typeof(PracticeOpening).Assembly.GetTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && m.GetParameters().Length == 0).ToList();
+            void Hooks(RuntimeInitializeLoadType when)
+            {
+                foreach (var hook in hooks.Where(h => h.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType == when))
+                    hook.Invoke(null, null);
+            }
+            Assert.True(EngineLoop.LoadFirstScene("PracticeMenu", () => Hooks(RuntimeInitializeLoadType.BeforeSceneLoad)));
+            Hooks(RuntimeInitializeLoadType.AfterSceneLoad);
+            Until(() => Shows("Log In"), "the sign-in form");
+        }
+
+        public async Task DisposeAsync()
+        {
+            await service.StopAsync().ConfigureAwait(false);
+            await service.DisposeAsync().ConfigureAwait(false);
+            EngineLoop.Reset();
+        }
+
+        static string Folder(string name)
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                if (Directory.Exists(Path.Combine(dir.FullName, name, "Conquest"))) return Path.Combine(dir.FullName, name);
+            throw new DirectoryNotFoundException(name);
+        }
+
+        static AccountSession Account => AccountSession.ResultSession;
+
+        /// <summary>
+        /// Frames of 50 ms until done holds; the service answers on its own threads, so each frame
+        /// also gives it a moment.
+        /// </summary>
+        static void Until(Func<bool> done, string what, double seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds)
+                    throw new Xunit.Sdk.XunitException("Timed out waiting for " + what + " (account busy " + Account?.Busy + ", status " + Account?.Status
+                        + "). Last frame:\n" + string.Join("\n", GUIFrame.LastFrame));
+                EngineLoop.Frame(.05f);
+                Thread.Sleep(2);
+            }
+        }
+
+        static bool Shows(string text) => GUIFrame.LastFrame.Any(r => r.enabled && r.text.Contains(text));
+
+        /// <summary>
+        /// Like the host's "click TEXT": the first enabled control showing the text, or the first
+        /// such label over an enabled button, once there is one; pressed in one frame and released
+        /// in the next.
+        /// </summary>
+        static void Click(string text, Func<GUIRecord, bool> where = null)
+        {
+            GUIRecord target = null;
+            Until(() => (target = Target(text, where)) != null, "\"" + text + "\" to click");
+            Click(target.rect.center);
+        }
+
+        static GUIRecord Target(string text, Func<GUIRecord, bool> where)
+        {
+            foreach (var r in GUIFrame.LastFrame.Where(r => r.enabled && r.text.Contains(text) && (where == null || where(r))))
+            {
+                if (r.kind != "label" && r.kind != "texture") return r;
+                if (GUIFrame.LastFrame.Any(b => b.kind == "button" && b.enabled && b.rect.Contains(r.rect.center))) return r;
+            }
+            return null;
+        }
+
+        static void Click(Vector2 at)
+        {
+            GUIFrame.Queue(new Event { type = EventType.MouseDown, mousePosition = at, button = 0 });
+            EngineLoop.Frame(.05f);
+            GUIFrame.Queue(new Event { type = EventType.MouseUp, mousePosition = at, button = 0 });
+            EngineLoop.Frame(.05f);
+        }
+
+        static void Type(string text)
+        {
+            foreach (char c in text) GUIFrame.Queue(new Event { type = EventType.KeyDown, character = c });
+            EngineLoop.Frame(.05f);
+        }
+
+        /// <summary>
+        /// Clicks into the text field drawn after the label and types into it.
+        /// </summary>
+        static void Fill(string label, string text)
+        {
+            var items = GUIFrame.LastFrame.ToList();
+            int at = items.FindIndex(r => r.kind == "label" && r.text == label);
+            var field = items.Skip(at).First(r => r.kind == "textfield" || r.kind == "password");
+            Click(field.rect.center);
+            GUIFrame.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.End });
+            for (int i = 0; i < field.text.Length; i++) GUIFrame.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Backspace });
+            Type(text);
+        }
+
+        JsonElement Post(string path, object body, string bearer = null)
+        {
+            using var message = new HttpRequestMessage(HttpMethod.Post, address + path) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+            message.Headers.Add("X-Valrerex-Build", "33");
+            if (bearer != null) message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
+            using var reply = Task.Run(() => http.SendAsync(message)).GetAwaiter().GetResult();
+            string text = Task.Run(() => reply.Content.ReadAsStringAsync()).GetAwaiter().GetResult();
+            Assert.True(reply.IsSuccessStatusCode, path + ": " + text);
+            return JsonDocument.Parse(text == "" ? "{}" : text).RootElement.Clone();
+        }
+
+        /// <summary>
+        /// A player made on the service: signed up, and with starter the iron deck taken and the
+        /// introduction passed.
+        /// </summary>
+        string Player(string name, bool starter = true)
+        {
+            string email = name.ToLowerInvariant() + "@example.invalid";
+            Post("/auth/v1/signup", new { email, password = Password, data = new { username = name } });
+            var grant = Post("/auth/v1/token?grant_type=password", new { email, password = Password });
+            string access = grant.GetProperty("access_token").GetString();
+            if (starter)
+            {
+                Post("/api/collection/setup", new { }, access);
+                Post("/api/collection/starter", new { starter = "iron" }, access);
+                Post("/rest/v1/rpc/valrerex_my_intro", new { from = 0, to = 13 }, access);
+            }
+            return email;
+        }
+
+        /// <summary>Signs in through the menu's form and waits for the page a signed-in player lands on.</summary>
+        static void SignIn(string email, string landing = "PLAY")
+        {
+            Fill("Email", email);
+            Fill("Password", Password);
+            Click("Log In");
+            Until(() => Shows(landing), landing);
+        }
+
+        [Fact]
+        public void SignUpThenSignInReachesHome()
+        {
+            Click("Create Account");
+            Until(() => Shows("Username"), "the sign-up form");
+            Fill("Email", "newcomer@example.invalid");
+            Fill("Password", Password);
+            Fill("Username", "Newcomer");
+            Click(GUIFrame.LastFrame.Last(r => r.text == "Create Account  ›").rect.center);
+            Until(() => Shows("Check your email to confirm your account"), "the registration notice");
+            SignIn("newcomer@example.invalid", "Welcome to Forty Sigils");
+            Assert.True(Account.Ready);
+            Assert.Equal("Newcomer", Account.Name);
+        }
+
+        [Fact]
+        public void StarterPickGivesTheDeckAndGold()
+        {
+            SignIn(Player("Starter", starter: false), "Welcome to Forty Sigils");
+            Click("Skip Tutorial");
+            Click("View Starter Decks");
+            Click("Choose Iron Vanguard");
+            Click("Claim Free Deck");
+            Until(() => Shows("Skip Tour"), "the menu tour");
+            Assert.Equal("Iron Vanguard", Account.Decks.Selected.Name);
+            Assert.Equal(40, Account.Decks.Selected.Count);
+            Assert.Equal(1000, Account.Decks.Gold);
+        }
+
+        [Fact]
+        public void DailyClaimAddsTheRewardGold()
+        {
+            SignIn(Player("Daily"));
+            Until(() => Account.Daily != null && Shows("Daily Challenges"), "the daily board");
+            long gold = Account.Decks.Gold.Value;
+            long reward = Convert.ToInt64(Account.Daily.reward.value);
+            Click("Claim");
+            Until(() => Account.Daily.reward.claimed && !Account.Busy, "the claimed reward");
+            Assert.True(Account.Daily.reward.claimed);
+            Assert.Equal(gold + reward, Account.Decks.Gold);
+        }
+
+        [Fact]
+        public void PracticeStartsTheArenaWithTheChosenDeckAndTicketRival()
+        {
+            SignIn(Player("Tactician"));
+            Click("PLAY");
+            Click("Practice");
+            Click("Choose Difficulty");
+            Click("Hard");
+            Click("Start Practice");
+            Until(() => SceneManager.GetActiveScene().name == "Arena" && UnityEngine.Object.FindFirstObjectByType<BattleDirector>()?.Match != null, "the Arena", 60);
+            var match = UnityEngine.Object.FindFirstObjectByType<BattleDirector>().Match;
+            Assert.Equal(PracticeDifficulty.Hard, match.Difficulty);
+            Assert.Equal(40, match.DeckCount(0) + match.Hands[0].Count);
+            Assert.Equal(4, PracticeOpening.CurrentRival.level);
+        }
+
+        [Fact]
+        public void NewDeckIsSavedToTheService()
+        {
+            SignIn(Player("Builder"));
+            Click("My Collection");
+            Click("My Decks");
+            Click("+ New Deck");
+            Until(() => Shows("Confirm rename"), "the rename box");
+            Until(() => GUIFrame.LastFrame.Any(r => r.kind == "textfield" && r.state == "focused"), "the focused name");
+            for (int i = 0; i < "New deck".Length; i++) GUIFrame.Queue(new Event { type = EventType.KeyDown, keyCode = KeyCode.Backspace });
+            Type("Castle Wall");
+            Click("Confirm rename");
+            Until(() => Account.Decks.Library.decks.Any(d => d.name == "Castle Wall"), "the saved deck");
+            Assert.Equal(2, Account.Decks.Choices.Count);
+        }
+
+        [Fact]
+        public void CostFilterShowsOnlyCardsOfThatRange()
+        {
+            SignIn(Player("Filter"));
+            Click("My Collection");
+            Click("Filters");
+            Click("Mana cost");
+            // The option rows, 39 apart from All, draw "2–3" in runs of digits and dash.
+            Until(() => GUIFrame.LastFrame.Any(r => r.text == "All"), "the cost options");
+            Click(GUIFrame.LastFrame.Last(r => r.text == "All").rect.center + new Vector2(0, 2 * 39));
+            Click("Done");
+            var costs = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(Folder("Resources"), "Roster.json")))
+                .GetProperty("cards").EnumerateArray().ToDictionary(c => c.GetProperty("name").GetString(), c => c.GetProperty("cost").GetInt32());
+            Until(() => Shows("Filters ("), "the filtered gallery");
+            var shown = GUIFrame.LastFrame.Where(r => r.kind == "texture" && costs.ContainsKey(r.text)).Select(r => costs[r.text]).ToList();
+            Assert.NotEmpty(shown);
+            Assert.All(shown, cost => Assert.InRange(cost, 2, 3));
+        }
+
+        [Fact]
+        public void JournalTabsShowTheirPanels()
+        {
+            SignIn(Player("Journal"));
+            Click("My Account");
+            Until(() => Shows("Commander Since"), "the profile tab");
+            foreach (var (tab, shows) in new[] { ("Commander", "Commander Level"), ("Match History", "Opponent"), ("Settings", "Account Details"), ("Season Rewards", "rewards earned") })
+            {
+                Click(tab, r => r.text == tab && r.rect.y > 140 && r.rect.y < 200);
+                Until(() => Shows(shows), tab);
+            }
+        }
+    }
+}
