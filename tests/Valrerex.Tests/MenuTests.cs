@@ -155,12 +155,14 @@ namespace Valrerex.Tests
         /// A player made on the service: signed up, and with starter the iron deck taken and the
         /// introduction passed.
         /// </summary>
-        string Player(string name, bool starter = true)
+        string Player(string name, bool starter = true) => Player(name, out _, starter);
+
+        string Player(string name, out string access, bool starter = true)
         {
             string email = name.ToLowerInvariant() + "@example.invalid";
             Post("/auth/v1/signup", new { email, password = Password, data = new { username = name } });
             var grant = Post("/auth/v1/token?grant_type=password", new { email, password = Password });
-            string access = grant.GetProperty("access_token").GetString();
+            access = grant.GetProperty("access_token").GetString();
             if (starter)
             {
                 Post("/api/collection/setup", new { }, access);
@@ -169,6 +171,12 @@ namespace Valrerex.Tests
             }
             return email;
         }
+
+        /// <summary>A community hub request of another player, made on the service.</summary>
+        JsonElement Hub(string access, object request) => Post("/api/social", request, access);
+
+        /// <summary>The friends drawer's glyph in the footer of a 1280 by 720 page.</summary>
+        static readonly Vector2 FriendsGlyph = new Vector2(872, 685);
 
         /// <summary>Signs in through the menu's form and waits for the page a signed-in player lands on.</summary>
         static void SignIn(string email, string landing = "PLAY")
@@ -283,6 +291,117 @@ namespace Valrerex.Tests
                 Click(tab, r => r.text == tab && r.rect.y > 140 && r.rect.y < 200);
                 Until(() => Shows(shows), tab);
             }
+        }
+
+        [Fact]
+        public void PurchaseWithGoldAddsAPack()
+        {
+            SignIn(Player("Buyer"));
+            Click("Store");
+            Until(() => Shows("Age of Conquest Pack") && Shows("You need"), "the store");
+            long gold = Account.Decks.Gold.Value;
+            Click(" Gold", r => r.text == " Gold");
+            Click("Confirm  ›");
+            Until(() => Shows("Purchase Complete"), "the delivery");
+            Until(() => !Account.Busy && Account.Decks.Gold == gold - 100, "the new balance");
+            Assert.Equal(1, Account.Decks.UnopenedPacks);
+        }
+
+        [Fact]
+        public void PackOpeningRevealsTenCardsAndCollectsThem()
+        {
+            SignIn(Player("Opener", out string access));
+            Post("/api/collection/pack", new { tier = "age", currency = "gold", key = "opener-1" }, access);
+            Click("My Collection");
+            Click("My Packs");
+            Click("Open Pack");
+            Click("Reveal All");
+            Until(() => Shows("Go To My Cards"), "the revealed pack");
+            var names = new[] { "Roster.json", "Cosmic.json" }.SelectMany(f => JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(Folder("Resources"), f)))
+                .GetProperty("cards").EnumerateArray().Select(c => c.GetProperty("name").GetString())).ToHashSet();
+            Assert.Equal(10, GUIFrame.LastFrame.Count(r => r.kind == "texture" && names.Contains(r.text)));
+            Click("Go To My Cards");
+            Until(() => !Account.Busy && Account.Decks.UnopenedPacks == 0 && Shows("Collected"), "the collected pack");
+        }
+
+        [Fact]
+        public void FriendRequestFromTheDrawerReachesThePlayer()
+        {
+            Player("Ally", out string ally);
+            SignIn(Player("Host"));
+            Click(FriendsGlyph);
+            Until(() => Shows("ADD FRIEND"), "the friends drawer");
+            Click(GUIFrame.LastFrame.First(r => r.kind == "textfield").rect.center);
+            Type("Ally");
+            Click("Add", r => r.text == "Add");
+            Until(() => Shows("Friend request sent."), "the sent request");
+            var friends = Hub(ally, new { op = "pulse", activity = "Main Menu" }).GetProperty("friends");
+            Assert.Equal("received", friends.EnumerateArray().Single(f => f.GetProperty("name").GetString() == "Host").GetProperty("status").GetString());
+        }
+
+        [Fact]
+        public void DrawerBlockAndUnblockNameTheFriend()
+        {
+            Player("Rival", out string rival);
+            SignIn(Player("Keeper", out string keeper));
+            Hub(rival, new { op = "add", name = "Keeper" });
+            Click(FriendsGlyph);
+            Click("Requests");
+            Click("Rival");
+            Click("Block");
+            Until(() => Shows("Blocked"), "the blocked entry");
+            Assert.Equal("blocked", Status(keeper, "Rival"));
+            Click("Rival");
+            Click("Unblock");
+            Until(() => !Shows("Rival"), "the unblocked entry");
+            Assert.Null(Status(keeper, "Rival"));
+        }
+
+        /// <summary>How the player with this access sees the named one, or null when not listed.</summary>
+        string Status(string access, string name) => Hub(access, new { op = "pulse", activity = "Main Menu" }).GetProperty("friends").EnumerateArray()
+            .Where(f => f.GetProperty("name").GetString() == name).Select(f => f.GetProperty("status").GetString()).SingleOrDefault();
+
+        [Fact]
+        public void TradeAcceptedFromTheTradingPostMovesCardsAndGold()
+        {
+            Player("Merchant", out string merchant);
+            SignIn(Player("Customer"));
+            var card = Account.Decks.Selected.Cards.First(c => c.rarity == "Common").variantId;
+            Hub(merchant, new { op = "post", key = "trade-1", give = new[] { new { id = card, n = 1 } }, take = new object[0], giveGold = 0, takeGold = 20 });
+            int owned = Account.Decks.Editions.Single(e => e.Card.variantId == card).Owned;
+            long gold = Account.Decks.Gold.Value;
+            Click("Community");
+            Click("You can complete this trade");
+            Click("Accept Trade");
+            Click("Confirm Exchange");
+            Until(() => Shows("Trade complete."), "the completed trade");
+            Until(() => !Account.Busy && Account.Decks.Gold == gold - 20, "the paid gold");
+            Assert.Equal(owned + 1, Account.Decks.Editions.Single(e => e.Card.variantId == card).Owned);
+        }
+
+        [Fact]
+        public void ConquestOverviewStartsTheStory()
+        {
+            SignIn(Player("Warlord"));
+            Click("PLAY");
+            Click("Conquest Story");
+            Click("Start Conquest");
+            Until(() => Shows("The road leads on"), "the story's first line");
+        }
+
+        [Fact]
+        public void RankedQueueMatchesTwoPlayersAndOpensTheVersusPage()
+        {
+            SignIn(Player("Duelist"));
+            Player("Challenger", out string challenger);
+            Click("PLAY");
+            Click("Play Ranked");
+            Click("Choose Deck");
+            Click("Find Match");
+            Until(() => Shows("Searching for an opponent"), "the search");
+            Post("/api/ranked/unity/join", JsonSerializer.Deserialize<JsonElement>(PracticeOpening.DeckPayload(Account.Decks.Selected.Cards)), challenger);
+            Until(() => Shows("VS") && RankedRoom.Current != null, "the versus page");
+            Assert.Contains("Challenger", RankedRoom.Current.players);
         }
     }
 }
