@@ -38,20 +38,9 @@ namespace Valrerex.Tests
             PracticeOpening.PracticeDeck = null;
             PracticeOpening.PlayAgain = PracticeOpening.ReturnToFriends = PracticeOpening.ReturnToRanked = false;
             PracticeOpening.CampaignReturn = null;
-            EngineLoop.Reset();
-            // The host's scene table and its [RuntimeInitializeOnLoadMethod] hooks around the first scene.
-            SceneManager.Register(0, "PracticeMenu", () => new GameObject("PracticeOpening").AddComponent<PracticeOpening>());
-            SceneManager.Register(1, "Arena", () => new GameObject("BattleDirector").AddComponent<BattleDirector>());
-            var hooks = typeof(PracticeOpening).Assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && m.GetParameters().Length == 0).ToList();
-            void Hooks(RuntimeInitializeLoadType when)
-            {
-                foreach (var hook in hooks.Where(h => h.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType == when))
-                    hook.Invoke(null, null);
-            }
-            Assert.True(EngineLoop.LoadFirstScene("PracticeMenu", () => Hooks(RuntimeInitializeLoadType.BeforeSceneLoad)));
-            Hooks(RuntimeInitializeLoadType.AfterSceneLoad);
+            RankedRoom.Current = null;
+            // Started as the host starts a player's run: its scene table, hooks and first scene.
+            Assert.True(global::Player.Program.Boot(new[] { "-persistentDataPath", Path.Combine(Path.GetTempPath(), "Valrerex-menu-" + Guid.NewGuid().ToString("N")) }));
             Until(() => Shows("Log In"), "the sign-in form");
         }
 
@@ -60,6 +49,12 @@ namespace Valrerex.Tests
             await service.StopAsync().ConfigureAwait(false);
             await service.DisposeAsync().ConfigureAwait(false);
             EngineLoop.Reset();
+            // What a menu hands a battle outlives the menu: a room or a practice deck is left to
+            // nobody else.
+            RankedRoom.Current = null;
+            PracticeOpening.PracticeStart = null;
+            PracticeOpening.PracticeDeck = null;
+            PracticeOpening.Difficulty = PracticeDifficulty.Normal;
         }
 
         static string Folder(string name)
