@@ -251,8 +251,8 @@ namespace Valrerex
                  || e.Card.keywordsText.Contains(term, StringComparison.OrdinalIgnoreCase)
                  || e.Card.sourceTermsText.Contains(term, StringComparison.OrdinalIgnoreCase))
                 && (choices[0] == 0 || e.Expansion == options[0][choices[0]])
-                && (choices[1] == 0 && e.Owned > 0 || choices[1] == 1 && InDeck(e) < Mathf.Min(e.Owned, Legalities.MaximumCopies)
-                    || e.Owned > 0 && choices[3] > 0 && e.Rarity != rarities[choices[3] - 1])
+                && (choices[1] == 0 && e.Owned > 0 || choices[1] == 1 && InDeck(e) < Mathf.Min(e.Owned, Legalities.MaximumCopies))
+                && (choices[3] == 0 || e.Rarity == rarities[choices[3] - 1])
                 && (choices[2] == 0 || e.Finish == options[2][choices[2]])
                 && (choices[4] == 0 || e.Card.trait == options[4][choices[4]] || e.Card.secondaryTrait == options[4][choices[4]]
                     || options[4][choices[4]] == "Traitless" && string.IsNullOrEmpty(e.Card.trait) && string.IsNullOrEmpty(e.Card.secondaryTrait))

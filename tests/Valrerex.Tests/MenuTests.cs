@@ -276,6 +276,23 @@ namespace Valrerex.Tests
         }
 
         [Fact]
+        public void RarityFilterShowsOnlyThatRarity()
+        {
+            SignIn(Player("Sorter"));
+            Click("My Collection");
+            Click("Filters");
+            Click("Rarity", r => r.text.StartsWith("Rarity   ·"));
+            Click("Uncommon", r => r.text == "Uncommon");
+            Click("Done");
+            Until(() => Shows("Filters ("), "the filtered gallery");
+            var rarity = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(Folder("Resources"), "Roster.json")))
+                .GetProperty("cards").EnumerateArray().ToDictionary(c => c.GetProperty("name").GetString(), c => c.GetProperty("rarity").GetString());
+            var shown = GUIFrame.LastFrame.Where(r => r.kind == "texture" && rarity.ContainsKey(r.text)).Select(r => rarity[r.text]).ToList();
+            Assert.NotEmpty(shown);
+            Assert.All(shown, r => Assert.Equal("Uncommon", r));
+        }
+
+        [Fact]
         public void JournalTabsShowTheirPanels()
         {
             SignIn(Player("Journal"));
