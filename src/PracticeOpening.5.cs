@@ -459,7 +459,7 @@ namespace Valrerex
             var copy = Printed(c);
             // The side is the unit's own side. With no unit in a battle, a card that is not in
             // Hands[0] takes battle.Side. Otherwise it is 0. online is the ranked-room entry
-            // matching both this unit's index and that seat.
+            // matching both this unit's id and that side.
             int side = unit != null ? unit.Side : battle != null && !battle.Hands[0].Contains(c) ? battle.Side : 0;
             var online = unit == null ? null : RankedRoom.Current?.units?.FirstOrDefault(o => o.id == unit.Id && o.side == side);
             // The expansion comes from the owned edition first, then the printed copy, then the
