@@ -1,1 +1,2 @@
-// Blank placeholder of the UnitFoil shader: no art is shipped, the stand-in draws nothing.
+// Blank placeholder of the UnitFoil shader: no art is shipped, the stand-in draws nothing; the game compares its name.
+Shader "Valrerex/Unit Foil" { }

@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         private float[] data = new float[0];
 
-        // Placeholders for Resources.Load are empty clips until given samples.
+        // Placeholders for Resources.Load are empty clips; a WAV file's is sized by Create.
         private AudioClip() { frequency = 44100; channels = 1; }
 
         public int samples { get; private set; }

@@ -1,8 +1,10 @@
-// Stand-in of UnityEngine.Resources: assets from the project's Resources/ folder; a TextAsset from a .json, .txt or .bytes file, a blank placeholder of any other asset type where a file of that name stands, null where none does.
+// Stand-in of UnityEngine.Resources: assets from the project's Resources/ folder; a TextAsset from a .json, .txt or .bytes file, a blank placeholder of any other asset type where a file of that name stands (a shader named by its file's Shader "Name" line, an audio clip sized by its WAV header), null where none does.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
@@ -115,7 +117,10 @@ namespace UnityEngine
             }
             // A material asset of a URP project that says nothing more is a Lit one.
             else if (type == typeof(Material)) asset = new Material(Shader.Find("Universal Render Pipeline/Lit"));
-            else if (type == typeof(Shader)) asset = Shader.Find(name) ?? (Object)Activator.CreateInstance(type, true);
+            // A shader is named by its file's Shader "Name" line, as Unity names it; else by its path.
+            else if (type == typeof(Shader)) return Shader.Find(ShaderName(file) ?? name);
+            else if (type == typeof(AudioClip) && WavFormat(file) is (int frames, int channels, int frequency))
+                asset = AudioClip.Create(name, frames, channels, frequency, false);
             else if (typeof(ScriptableObject).IsAssignableFrom(type)) asset = ScriptableObject.CreateInstance(type);
             else if (!type.IsAbstract && type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
                 | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
@@ -136,6 +141,40 @@ namespace UnityEngine
             if (header[0] != 0x89 || header[1] != (byte)'P' || header[2] != (byte)'N' || header[3] != (byte)'G') return (1, 1);
             int Read(int at) => header[at] << 24 | header[at + 1] << 16 | header[at + 2] << 8 | header[at + 3];
             return (Read(16), Read(20));
+        }
+
+        static string ShaderName(string file)
+        {
+            var match = Regex.Match(File.ReadAllText(file), "^\\s*Shader\\s+\"([^\"]+)\"", RegexOptions.Multiline);
+            return match.Success ? match.Groups[1].Value : null;
+        }
+
+        /// <summary>
+        /// Sample frames, channels and rate from a PCM WAV's fmt and data chunks; null for any
+        /// other file.
+        /// </summary>
+        static (int, int, int)? WavFormat(string file)
+        {
+            var bytes = File.ReadAllBytes(file);
+            if (bytes.Length < 12 || Encoding.ASCII.GetString(bytes, 0, 4) != "RIFF"
+                || Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE") return null;
+            int channels = 0, frequency = 0, blockAlign = 0;
+            for (int at = 12; at + 8 <= bytes.Length; )
+            {
+                string id = Encoding.ASCII.GetString(bytes, at, 4);
+                int size = BitConverter.ToInt32(bytes, at + 4);
+                if (size < 0) return null;
+                if (id == "fmt " && size >= 16)
+                {
+                    channels = BitConverter.ToInt16(bytes, at + 10);
+                    frequency = BitConverter.ToInt32(bytes, at + 12);
+                    blockAlign = BitConverter.ToInt16(bytes, at + 20);
+                }
+                else if (id == "data" && blockAlign > 0 && channels > 0 && frequency > 0 && size >= blockAlign)
+                    return (size / blockAlign, channels, frequency);
+                at += 8 + size + (size & 1);
+            }
+            return null;
         }
 
         internal static void Reset()
