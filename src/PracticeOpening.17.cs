@@ -7,6 +7,7 @@
  * named preview frames.
  */
 using System;
+using System.Collections;
 using System.Threading;
 using UnityEngine;
 
@@ -90,6 +91,19 @@ namespace Valrerex
                 if (cancelPending && !token.IsCancellationRequested && section == Section.Queue && !queueFailed && matchedCode == null)
                     QueueRequest("cancel", "{}");
             }
+        }
+        /// <summary>
+        /// Under -rankedClientCheck, signs in to the check's fixture and queues with the selected
+        /// ranked deck, as a player would; the fixture then matches and the check plays on in
+        /// the arena.
+        /// </summary>
+        IEnumerator JoinRankedCheck()
+        {
+            account.Login("fixture@example.invalid", "fixture", false);
+            while (account.Busy) yield return null;
+            ChooseRankedDeck();
+            while (account.Busy) yield return null;
+            BeginRanked(account.Decks.Selected);
         }
         void OnDestroy()
         {

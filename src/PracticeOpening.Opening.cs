@@ -54,6 +54,7 @@ namespace Valrerex
             else if (PlayAgain) { pickerMode = null; rankedPick = false; OpenDifficulty(); }
             ReturnToFriends = ReturnToRanked = PlayAgain = false;
             if (WarRoomCheck.Enabled) StartCoroutine(CheckHome());
+            if (RankedClientCheck.Enabled) StartCoroutine(JoinRankedCheck());
         }
 
         /// <summary>
