@@ -281,7 +281,7 @@ namespace Valrerex
         private float saveAt;
         private Vector2 analysisScroll;
         private Phase phase;
-        private static int starter;
+        private static int starter = Array.IndexOf(Environment.GetCommandLineArgs(), "-tails") >= 0 ? 1 : 0;
         internal static bool PlayAgain;
         private Texture2D background;
         private Texture2D logo;
