@@ -17,6 +17,8 @@ namespace Valrerex.Tests
             EngineLoop.Reset();
             RankedRoom.Current = null;
             Application.logMessageReceived += Record;
+            // The settings object the host's BeforeSceneLoad hook makes, which the board binds to.
+            typeof(CourtSettings).GetMethod("Boot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
         }
 
         public void Dispose()
