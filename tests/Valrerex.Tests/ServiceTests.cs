@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Service;
+using UnityEngine;
 using Xunit;
 
 namespace Valrerex.Tests
@@ -23,13 +24,17 @@ namespace Valrerex.Tests
         readonly HttpClient http = new HttpClient();
         string address;
 
-        public async Task InitializeAsync() { (app, address, state) = await ServiceHost.Start(Roster()); }
+        public async Task InitializeAsync() { await Restart(Roster()); }
+
+        async Task Restart(string folder) { (app, address, state) = await ServiceHost.Start(folder); PlayerAccount.Address = address; }
         public async Task DisposeAsync() { await app.StopAsync(); await app.DisposeAsync(); }
+
+        static readonly string Basic = Path.Combine(Path.GetTempPath(), "valrerex-service-tests");
 
         /// <summary>A roster of 22 base-set cards: six units each of Vanguard, Brawler and Mage, and four spells.</summary>
         static string Roster()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "valrerex-service-tests");
+            string folder = Basic;
             Directory.CreateDirectory(folder);
             var cards = new[] { "Vanguard", "Brawler", "Mage" }.SelectMany(t => Enumerable.Range(0, 6).Select(i => new { name = t + " " + (char)('A' + i), trait = t, cost = i + 1, setName = "Age of Conquest" }))
                 .Concat(Enumerable.Range(0, 4).Select(i => new { name = "Spell " + i, trait = "Spell", cost = i + 1, setName = "Age of Conquest" }));
@@ -76,6 +81,65 @@ namespace Valrerex.Tests
 
         static long Gold(JsonElement snapshot) => snapshot.GetProperty("wallet").GetProperty("gold").GetInt64();
 
+        static Card[] Cards(string folder) => JsonSerializer.Deserialize<Roster>(File.ReadAllText(Path.Combine(folder, "Roster.json")), new JsonSerializerOptions { IncludeFields = true }).cards;
+
+        /// <summary>The game's account client on its own HTTP transport: signs up, signs in, and with a starter sets up the collection and takes the iron starter.</summary>
+        static async Task<PlayerAccount> Player(string name, bool starter = true)
+        {
+            var account = new PlayerAccount(null, null);
+            await account.Register(name, name.ToLowerInvariant() + "@example.invalid", "secret-1", default);
+            await account.Login(name.ToLowerInvariant() + "@example.invalid", "secret-1", false, default);
+            if (starter) { await account.SetupCollection(default); await account.PickStarter("iron", default); }
+            return account;
+        }
+
+        [Fact]
+        public async Task AccountSignsUpSignsInAndReadsTheProfile()
+        {
+            var account = await Player("Commander_1", false);
+            Assert.True(account.SignedIn);
+            Assert.Equal("Commander_1", account.Name);
+            Assert.False(account.IsDeveloper);
+        }
+
+        [Fact]
+        public async Task AccountWrongPasswordIsRefused()
+        {
+            var account = await Player("Careful", false);
+            var refused = await Assert.ThrowsAsync<AccountError>(() => account.Login("careful@example.invalid", "wrong", false, default));
+            Assert.Equal(400, refused.Status);
+            Assert.False(account.SignedIn);
+        }
+
+        [Fact]
+        public async Task AccountSavedDeckIsReadBackAndAStaleSaveRefused()
+        {
+            var account = await Player("Builder");
+            Card[] roster = Cards(Basic);
+            var book = await account.ReadDecks(roster, null, default);
+            var workshop = new DeckWorkshop(book, book.Index);
+            Assert.True(workshop.Adjust(workshop.Current.cards.Keys.First(), -1));
+            await account.SaveLibrary(book.Owner, workshop.Payload(), default);
+            var saved = (await account.ReadDecks(roster, workshop.Current.id, default)).Selected;
+            Assert.Equal(39, saved.Count);
+            Assert.Equal("Practice requires 40 cards", saved.Issue);
+            Assert.True(workshop.Adjust(workshop.Current.cards.Keys.First(), -1));
+            Assert.Equal(409, (await Assert.ThrowsAsync<AccountError>(() => account.SaveLibrary(book.Owner, workshop.Payload(), default))).Status);
+        }
+
+        [Fact]
+        public async Task AccountDailyClaimChangesTheWalletOnce()
+        {
+            var account = await Player("Daily");
+            Card[] roster = Cards(Basic);
+            long gold = (await account.ReadDecks(roster, null, default)).Gold.Value;
+            var board = await account.ReadDaily(null, null, default);
+            Assert.False(board.reward.claimed);
+            Assert.True((await account.ReadDaily(board.day, null, default)).reward.claimed);
+            Assert.Equal(409, (await Assert.ThrowsAsync<AccountError>(() => account.ReadDaily(board.day, null, default))).Status);
+            Assert.Equal(gold + Convert.ToInt64(board.reward.value), (await account.ReadDecks(roster, null, default)).Gold);
+        }
+
         [Fact]
         public async Task ReleaseOpensTheGateForThisBuild()
         {
@@ -89,29 +153,11 @@ namespace Valrerex.Tests
         }
 
         [Fact]
-        public async Task SignUpThenSignInReadsTheProfile()
-        {
-            var (access, _, id) = await SignUp("Commander_1");
-            var rows = await Ok("/rest/v1/player_profiles?select=id,username,role&id=eq." + id, null, access);
-            Assert.Equal("Commander_1", rows[0].GetProperty("username").GetString());
-            Assert.Equal("player", rows[0].GetProperty("role").GetString());
-        }
-
-        [Fact]
         public async Task TakenEmailOrNameIsRefused()
         {
             await SignUp("Taken");
             Assert.Equal(422, (await Call("/auth/v1/signup", Body(new { email = "TAKEN@example.invalid", password = "x", data = new { username = "Other" } }))).status);
             Assert.Equal(422, (await Call("/auth/v1/signup", Body(new { email = "new@example.invalid", password = "x", data = new { username = "taken" } }))).status);
-        }
-
-        [Fact]
-        public async Task WrongPasswordIsRefused()
-        {
-            await SignUp("Careful");
-            var (status, reply) = await Call("/auth/v1/token?grant_type=password", Body(new { email = "careful@example.invalid", password = "wrong" }));
-            Assert.Equal(400, status);
-            Assert.False(reply.TryGetProperty("access_token", out _));
         }
 
         [Fact]
@@ -156,35 +202,6 @@ namespace Valrerex.Tests
         {
             var (access, _, _) = await SignUp("Newcomer");
             Assert.Equal(428, (await Call("/api/collection/state", null, access)).status);
-        }
-
-        [Fact]
-        public async Task SavedDeckIsReadBackAndAStaleSaveRefused()
-        {
-            string access = await Starter("Builder");
-            var before = await Ok("/api/collection/state", null, access);
-            int revision = before.GetProperty("revision").GetInt32();
-            string save(int rev, string key, string name) => Body(new { key, revision = rev, decks = new { default_id = "d1", active = "d1",
-                decks = new[] { new { id = "d1", name, cards = new System.Collections.Generic.Dictionary<string, int> { ["VanguardA"] = 3, ["MageA"] = 2 } } } } });
-            await Ok("/api/collection/decks", save(revision, "k1", "Front line"), access);
-            var after = await Ok("/api/collection/state", null, access);
-            var row = after.GetProperty("decks").GetProperty("decks").EnumerateArray().Single();
-            Assert.Equal("Front line", row.GetProperty("name").GetString());
-            Assert.Equal(3, row.GetProperty("cards").GetProperty("VanguardA").GetInt32());
-            Assert.Equal(409, (await Call("/api/collection/decks", save(revision, "k2", "Stale"), access)).status);
-        }
-
-        [Fact]
-        public async Task DailyClaimChangesTheWalletOnce()
-        {
-            string access = await Starter("Daily");
-            var board = await Ok("/api/collection/daily", null, access);
-            string day = board.GetProperty("day").GetString();
-            int value = board.GetProperty("reward").GetProperty("value").GetInt32();
-            var claimed = await Ok("/api/collection/daily-claim", Body(new { day, kind = "login" }), access);
-            Assert.True(claimed.GetProperty("reward").GetProperty("claimed").GetBoolean());
-            Assert.Equal(409, (await Call("/api/collection/daily-claim", Body(new { day, kind = "login" }), access)).status);
-            Assert.Equal(1000 + value, Gold(await Ok("/api/collection/state", null, access)));
         }
 
         [Fact]
@@ -246,48 +263,43 @@ namespace Valrerex.Tests
         }
 
         [Fact]
-        public async Task PracticeFinishAwardsTheReplayedResult()
+        public async Task AccountPracticeFinishAwardsTheReplayedResult()
         {
             await DisposeAsync();
             string folder = GameCards();
-            (app, address, state) = await ServiceHost.Start(folder);
-            string access = await Starter("Practitioner");
-            var cards = (await Ok("/api/collection/state", null, access)).GetProperty("decks").GetProperty("decks")[0].GetProperty("cards");
-            var ticket = await Ok("/api/collection/practice-start", "{\"mulligan\":true,\"clearsTerrain\":true,\"difficulty\":\"Normal\",\"cards\":" + cards.GetRawText() + "}", access);
-            Assert.Equal("sparring", ticket.GetProperty("opponentId").GetString());
+            await Restart(folder);
+            var account = await Player("Practitioner");
+            Card[] roster = Cards(folder);
+            var book = await account.ReadDecks(roster, null, default);
+            string json = PracticeOpening.DeckPayload(book.Selected.Cards).Insert(1, "\"mulligan\":true,\"clearsTerrain\":true,\"difficulty\":\"" + PracticeDifficulty.Normal + "\",");
+            var ticket = JsonUtility.FromJson<PracticeTicket>(await account.PracticeDaily("start", json, default));
+            Assert.Equal("sparring", ticket.opponentId);
             // The client's side, as the battle scene builds and plays it: the player deploys what the Tactician picks, the rival likewise.
-            var options = new JsonSerializerOptions { IncludeFields = true };
-            var roster = JsonSerializer.Deserialize<Roster>(File.ReadAllText(Path.Combine(folder, "Roster.json")), options).cards;
             var byName = roster.ToDictionary(c => c.name);
-            var deck = cards.EnumerateObject().OrderBy(e => e.Name, StringComparer.Ordinal).SelectMany(e =>
-            {
-                var edition = byName.Values.First(c => new string(c.name.Where(char.IsLetterOrDigit).ToArray()) == e.Name.Split("__")[0]).Copy();
-                edition.variantId = e.Name;
-                return Enumerable.Repeat(edition, e.Value.GetInt32());
-            }).ToArray();
+            var deck = book.Selected.Cards.OrderBy(c => c.variantId, StringComparer.Ordinal).ToArray();
             var rival = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "Opponents28.json"))).RootElement.GetProperty("items")[0];
             var rivalDeck = rival.GetProperty("names").EnumerateArray().Select((n, i) => { var c = byName[n.GetString()].Copy(); c.variantId = rival.GetProperty("variants")[i].GetString(); return c; }).ToArray();
-            var match = new Battle(roster, ticket.GetProperty("seed").GetInt32(), false, ticket.GetProperty("first").GetInt32(), deck, PracticeDifficulty.Normal, rivalDeck) { StrategyLevel = 3, LegacyTerrain = false };
+            var match = new Battle(roster, ticket.seed, false, ticket.first, deck, PracticeDifficulty.Normal, rivalDeck) { StrategyLevel = 3, LegacyTerrain = false };
             match.ExchangeOpening(0, match.ComputerExchange(1));
-            var moves = new System.Collections.Generic.List<object>();
+            var played = new PracticeSubmission { id = ticket.id };
             for (int turn = 0; match.Winner < 0 && turn < 400; turn++)
             {
                 int side = match.Side;
                 while (match.Winner < 0 && Tactician.Choose(match, out int index, out int tile) && (side == 1 || !match.Hands[0][index].IsSpell) && match.Play(index, tile))
-                    if (side == 0) moves.Add(new { kind = "play", index, tile, choice = -1, destination = -1, ward = -1 });
+                    if (side == 0) played.moves.Add(new PracticeAction { kind = "play", index = index, tile = tile });
                 if (match.Winner >= 0) break;
                 int[] overflow = match.Overflow();
                 Assert.True(match.EndTurn(overflow));
-                if (side == 0) moves.Add(new { kind = "end", discard = overflow, index = -1, tile = -1, choice = -1, destination = -1, ward = -1 });
+                if (side == 0) played.moves.Add(new PracticeAction { kind = "end", discard = overflow });
             }
             Assert.True(match.Winner >= 0);
-            long gold = Gold(await Ok("/api/collection/state", null, access));
-            string finish(object played) => Body(new { forfeit = false, openingMask = 0, id = ticket.GetProperty("id").GetString(), moves = played });
-            Assert.Equal(422, (await Call("/api/collection/practice-finish", finish(moves.Take(moves.Count / 2)), access)).status);
-            var award = (await Ok("/api/collection/practice-finish", finish(moves), access)).GetProperty("award");
-            Assert.Equal(match.Winner == 0, award.GetProperty("won").GetBoolean());
-            Assert.Equal(match.Winner == 0 ? 120 : 60, award.GetProperty("amount").GetInt32());
-            Assert.Equal(gold + award.GetProperty("gold").GetInt32(), Gold(await Ok("/api/collection/state", null, access)));
+            long gold = book.Gold.Value;
+            var half = new PracticeSubmission { id = ticket.id, moves = played.moves.Take(played.moves.Count / 2).ToList() };
+            Assert.Equal(422, (await Assert.ThrowsAsync<AccountError>(() => account.PracticeDaily("finish", JsonUtility.ToJson(half), default))).Status);
+            var award = JsonUtility.FromJson<PracticeReceipt>(await account.PracticeDaily("finish", JsonUtility.ToJson(played), default)).award;
+            Assert.Equal(match.Winner == 0, award.won);
+            Assert.Equal(match.Winner == 0 ? 120 : 60, award.amount);
+            Assert.Equal(gold + award.gold, (await account.ReadDecks(roster, null, default)).Gold);
         }
 
         [Fact]
