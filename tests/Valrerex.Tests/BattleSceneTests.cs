@@ -20,6 +20,10 @@ namespace Valrerex.Tests
         {
             EngineLoop.Reset();
             PracticeOpening.PracticeStart = null; PracticeOpening.PracticeDeck = null;
+            // A fresh process has no settings overlay open and no release gate; earlier tests may have left them.
+            typeof(CourtSettings).GetProperty("Visible").GetSetMethod(true).Invoke(null, new object[] { false });
+            GameRelease.Enabled = GameRelease.Playing = GameRelease.Recheck = GameRelease.Finishing = false;
+            GameRelease.Latest = null;
             string data = Path.Combine(Path.GetTempPath(), "Valrerex-battle-" + Guid.NewGuid().ToString("N"));
             Assert.True(Player.Program.Boot(new[] { "-batchmode", "-scene", scene, "-persistentDataPath", data }));
             return Object.FindFirstObjectByType<BattleDirector>();
@@ -30,7 +34,7 @@ namespace Valrerex.Tests
         {
             for (float t = 0; !done(); t += Step)
             {
-                Assert.True(t < limit, "the scene did not get there in " + limit + " s");
+                Assert.True(t < limit, "the scene did not get there in " + limit + " s: " + string.Join(" | ", GUIFrame.LastFrame.Where(r => r.enabled && r.text != "").Select(r => r.text)));
                 Player.Commands.Pump();
                 EngineLoop.Frame(Step);
             }
