@@ -281,12 +281,12 @@ namespace Valrerex
         private float saveAt;
         private Vector2 analysisScroll;
         private Phase phase;
-        private static int starter;
+        private static int starter = Array.IndexOf(Environment.GetCommandLineArgs(), "-tails") >= 0 ? 1 : 0;
         internal static bool PlayAgain;
         private Texture2D background;
         private Texture2D logo;
         private Texture2D back;
-        private Font title;
+        private static Font title;
         private Font body;
         private Font reading;
         private OpeningStudio studio;
