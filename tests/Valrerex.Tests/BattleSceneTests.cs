@@ -71,7 +71,8 @@ namespace Valrerex.Tests
         {
             Run(() => Shows("Keep Hand"));
             Click("Keep Hand");
-            Run(() => !d.Busy && d.Match.Side == 0);
+            // When the opponent opens, the player's first draw waits for Continue.
+            Run(() => { if (Shows("Continue")) Click("Continue"); return !d.Busy && d.Match.Side == 0; });
         }
 
         static Card Roster(string name) =>
@@ -114,6 +115,7 @@ namespace Valrerex.Tests
         {
             var d = Boot();
             Open(d);
+            int turn = d.Match.Turn;
 
             Click("End Turn");
             // The opponent's reveals close on their own; the player's own draw waits for Continue.
@@ -121,7 +123,7 @@ namespace Valrerex.Tests
             Click("Continue");
             Run(() => !d.Busy && d.Match.Side == 0);
 
-            Assert.Equal(3, d.Match.Turn);
+            Assert.Equal(turn + 2, d.Match.Turn);
         }
 
         [Fact]
