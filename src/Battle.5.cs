@@ -192,9 +192,9 @@ namespace Valrerex
                 }
             }
             // Grouping by target lets each unit lose its summed damage once, so the order of hits
-            // cannot change who survives.
+            // cannot change who survives. A wall's two pieces are one unit, grouped by its anchor.
             IGrouping<Fighter, (Fighter Attacker, Fighter Target, int Damage, bool Chosen, Fighter Protecting)>[] groups = (from h in hits
-                                                                                                                           group h by h.Target).ToArray();
+                                                                                                                           group h by WallAnchor(h.Target)).ToArray();
             List<(Fighter Dealer, int Tile, bool Boosted)> heals = new List<(Fighter, int, bool)>();
             List<BattleAction> strikeEvents = new List<BattleAction>();
             Dictionary<Fighter, int> chosenCounts = new Dictionary<Fighter, int>();
@@ -212,7 +212,7 @@ namespace Valrerex
                 // credits add up exactly to taken. Example: three hits of 4 on a unit with 10 HP
                 // give running values 40, 80, 120 over 12, that is 3, 6, 10, which credits 3, 3
                 // and 4.
-                foreach (var (dealer, _, hitDamage, chosen, protecting) in group)
+                foreach (var (dealer, piece, hitDamage, chosen, protecting) in group)
                 {
                     if (total > 0)
                     {
@@ -232,7 +232,7 @@ namespace Valrerex
                     // in the second volley.
                     int impact = ((!chosen) ? 0 : (count + (second ? 1 : 0)));
                     string spell = ((second && chosen) ? "Echo" : null);
-                    BattleAction battleAction = new BattleAction(actionKind, dealer, dealer.Tile, struck.Tile, struck, struck.HP, impact, protecting, false, hitDamage, null, 0, default(int?), spell);
+                    BattleAction battleAction = new BattleAction(actionKind, dealer, dealer.Tile, piece.Tile, piece, struck.HP, impact, protecting, false, hitDamage, null, 0, default(int?), spell);
                     // Chosen attacks go to Events at once; other strikes wait in strikeEvents and
                     // are added after the fork events.
                     if (chosen)
@@ -257,7 +257,7 @@ namespace Valrerex
                     Restored(dealer, lifesteal);
                     Healed(dealer, dealer.HP - lifesteal);
                     bool boosted = lifesteal > (long)taken * hitDamage * dealer.HealPercent / (Math.Max(1, total) * 100L);
-                    heals.Add((dealer, struck.Tile, boosted));
+                    heals.Add((dealer, piece.Tile, boosted));
                 }
             }
             // Each fork gets its event and then claims a random empty tile next to the fork

@@ -178,5 +178,23 @@ namespace Valrerex.Tests
             Assert.Equal(3, shots.Length);
             Assert.All(shots, e => Assert.Same(cannon, e.Actor));
         }
+
+        [Fact]
+        public void AWallStruckOnBothPiecesShowsItsHealthAfterEveryHit()
+        {
+            var b = new Battle(roster, 23);
+            AdvanceTo(b, 0);
+            var wall = Place(b, "Stone Wall", 0, 48);
+            var extension = Place(b, "Stone Wall", 0, 49);
+            wall.WallPartner = extension; extension.WallPartner = wall;
+            Place(b, "Soldier", 1, 47);
+            Place(b, "Soldier", 1, 50);
+            Assert.True(b.EndTurn());
+            var hits = b.Events.Where(e => e.Target == wall || e.Target == extension).ToArray();
+            Assert.Contains(hits, e => e.Target == wall);
+            Assert.Contains(hits, e => e.Target == extension);
+            // Hits in one volley play together, so each carries the wall's one health after all of them.
+            Assert.All(hits, e => Assert.Equal(wall.HP, e.Value));
+        }
     }
 }
