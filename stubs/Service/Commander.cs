@@ -2,10 +2,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Valrerex;
 
 namespace Service
 {
-    sealed class Progress { public int xp, level, current, needed; }
     sealed class TitleOption { public string group, name; }
     sealed class DeckField { public string deckId, field; }
     sealed class DeckBack { public string deckId, back; }
@@ -13,7 +13,7 @@ namespace Service
     sealed class SeasonItem { public int number; public string kind, id, name; internal int Gold; }
     sealed class SeasonState { public string id, name; public long now, end; public int xp, earned; public bool active; public SeasonItem[] rewards; public Claim[] claimed; }
     sealed class SeasonGrant { public string name; public int before, xp, earned, total, gold; public SeasonItem[] unlocked; }
-    sealed class Award { public SeasonGrant season; public int before, amount, gold, choices; public bool first, won; public string mode; public Progress after; }
+    sealed class Award { public SeasonGrant season; public int before, amount, gold, choices; public bool first, won; public string mode; public CommanderProgress after; }
     sealed class CommanderReply
     {
         public int xp, level, current, needed, legacyThrough, available;
@@ -48,9 +48,8 @@ namespace Service
         internal const int SeasonStep = 400, SeasonRewards = 50, TutorialXp = 100;
         internal static readonly string[] PackSets = { "age", "element", "cosmic" };
         internal static readonly string[] FreeFields = { "classic", "royal-citadel" };
-        /// <summary>Card backs of the level track (the client's CardBack.All levels).</summary>
-        static readonly (string id, int level)[] LevelBacks = { ("classic-sapphire", 3), ("classic-crimson", 6), ("classic-emerald", 8), ("classic-amethyst", 11),
-            ("classic-frost", 14), ("classic-ember", 17), ("classic-rose", 24), ("classic-obsidian", 32), ("royal-standard", 40), ("twin-citadels", 80), ("eternal-convergence", 100) };
+        /// <summary>Card backs of the level track: the client's own CardBack.All with a level.</summary>
+        static readonly CardBack[] LevelBacks = CardBack.All.Where(b => b.level > 0).ToArray();
         /// <summary>Avatars of the level track (the client's PortraitGift.All levels, with warden at 20 and mastermind at 60).</summary>
         static readonly (string id, int level)[] LevelAvatars = { ("current-rank", 1), ("special-delivery", 2), ("pebble-pup", 4), ("commander-5", 5), ("tide-otter", 7),
             ("bounty-hunter", 9), ("commander-10", 10), ("cinder-fox", 12), ("bastion", 15), ("chain-lightning", 18), ("warden", 20), ("storm-prowler", 22), ("commander-25", 25),
@@ -65,16 +64,6 @@ namespace Service
             (28, "back", "s1-stars", "Celestial Orbit"), (33, "avatar", "s1-oracle", "Astral Weaver"), (38, "back", "s1-realms", "Three Realms"),
             (42, "field", "arcane-sanctum", "Arcane Sanctum"), (44, "title", "season-champion", "Season Champion"), (48, "avatar", "s1-serpent", "The Abyssal Leviathan")
         };
-
-        /// <summary>Level from lifetime experience: 50×(level+1) a level up to 19, then 1000, 1005, 1010… (as CommanderProgress.At reads it).</summary>
-        internal static Progress At(int xp)
-        {
-            int level = 1, amount = xp;
-            while (level < 19 && amount >= 50 * (level + 1)) amount -= 50 * ++level;
-            int required = Math.Min(1000, (level + 1) * 50);
-            while (amount >= required) { amount -= required; level++; required = 1000 + 5 * (level - 19); }
-            return new Progress { xp = xp, level = level, current = amount, needed = required };
-        }
 
         /// <summary>The season is the calendar quarter (UTC): it ends when the next one starts.</summary>
         internal static (string id, string name, DateTimeOffset end) Season(DateTimeOffset now)
@@ -116,9 +105,9 @@ namespace Service
         internal static Award Grant(ServiceState state, Player p, int xp, int gold, bool won, string mode)
         {
             var c = p.Commander;
-            var before = At(c.Xp);
+            var before = CommanderProgress.At(c.Xp);
             c.Xp += xp;
-            var after = At(c.Xp);
+            var after = CommanderProgress.At(c.Xp);
             var col = p.Collection;
             if (col != null) col.Gold += gold;
             var (id, name, _) = Season(state.Now);
@@ -145,7 +134,7 @@ namespace Service
         internal static CommanderReply Reply(ServiceState state, Player p, Award award = null)
         {
             var c = p.Commander;
-            var progress = At(c.Xp);
+            var progress = CommanderProgress.At(c.Xp);
             var (id, name, end) = Season(state.Now);
             var season = SeasonOf(p, id);
             int through = progress.level / 5 * 5;

@@ -26,8 +26,8 @@ namespace Service
             var catalog = CardCatalog.Load(ResourceFolder.Find(config["resources"]));
             state = new ServiceState(catalog)
             {
-                RequiredBuild = int.TryParse(config["required-build"], out int build) ? build : ServiceState.GameBuild,
-                GameVersion = config["game-version"] ?? "1.0." + ServiceState.GameBuild
+                RequiredBuild = int.TryParse(config["required-build"], out int build) ? build : Valrerex.GameRelease.Build,
+                GameVersion = config["game-version"] ?? "1.0." + Valrerex.GameRelease.Build
             };
             var app = builder.Build();
             Wire.Guard(app, state);

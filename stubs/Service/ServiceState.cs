@@ -8,9 +8,7 @@ namespace Service
 {
     public sealed class ServiceState
     {
-        /// <summary>The build the game's client carries (GameRelease.Build in src/Backbone.cs).</summary>
-        internal const int GameBuild = 33;
-        internal int RequiredBuild = GameBuild;
+        internal int RequiredBuild = Valrerex.GameRelease.Build;
         internal string GameVersion;
         internal readonly CardCatalog Catalog;
         internal readonly Sessions Sessions = new Sessions();

@@ -22,7 +22,7 @@ namespace Service
         {
             var p = c.Signed();
             var cmd = p.Commander;
-            int level = CommanderBook.At(cmd.Xp).level;
+            int level = Valrerex.CommanderProgress.At(cmd.Xp).level;
             Award award = null;
             if (c.Flag("training") && p.TrainingDone && cmd.Tutorial == null)
             {

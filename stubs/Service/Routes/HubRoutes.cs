@@ -207,7 +207,7 @@ namespace Service
             return new HubReply
             {
                 username = p.Username, avatar = p.Team,
-                commander = new EntryView { avatar = p.Commander.Avatar, title = p.Commander.Title, level = CommanderBook.At(p.Commander.Xp).level },
+                commander = new EntryView { avatar = p.Commander.Avatar, title = p.Commander.Title, level = Valrerex.CommanderProgress.At(p.Commander.Xp).level },
                 current = Row(current),
                 items = DeckHall.Listed(state, me).Where(l => l.Owner == p.Id).OrderByDescending(l => l.Pinned).ThenByDescending(l => l.Updated).Select(l => DeckHall.View(state, me, l)).ToArray(),
                 seasons = seasons.ToArray()

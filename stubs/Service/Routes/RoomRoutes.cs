@@ -70,7 +70,7 @@ namespace Service
             return new Seat
             {
                 Player = p.Id, Name = p.Username, Rank = ranked ? Standings.Current(state, p).Tier : null, Title = cmd.Title, Portrait = cmd.Avatar ?? p.Team,
-                Level = CommanderBook.At(cmd.Xp).level, Deck = deck,
+                Level = CommanderProgress.At(cmd.Xp).level, Deck = deck,
                 Back = deckId != null && cmd.BackByDeck.TryGetValue(deckId, out var back) ? back : cmd.CardBack ?? "classic",
                 Field = deckId != null && cmd.FieldByDeck.TryGetValue(deckId, out var field) ? field : cmd.Battlefield ?? "classic"
             };
