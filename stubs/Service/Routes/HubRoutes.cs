@@ -195,22 +195,13 @@ namespace Service
         {
             var p = Named(state, name);
             var current = Standings.Current(state, p);
-            var seasons = new List<EntryView>();
-            var first = state.Matches.Where(m => m.Ranked && m.Seats.Contains(p.Id)).Select(m => m.Finished).DefaultIfEmpty(state.Now).Min();
-            var (_, _, end) = CommanderBook.Season(state.Now);
-            for (var at = end.AddMonths(-3).AddDays(-1); at >= first.AddMonths(-3); at = at.AddMonths(-3))
-            {
-                var past = CommanderBook.Season(at);
-                var line = Standings.Of(state, p, past.end);
-                if (line.Honor != null) seasons.Add(new EntryView { name = past.name, honor = line.Honor.Value, wins = line.Wins, losses = line.Losses, tier = line.Tier });
-            }
             return new HubReply
             {
                 username = p.Username, avatar = p.Team,
                 commander = new EntryView { avatar = p.Commander.Avatar, title = p.Commander.Title, level = Valrerex.CommanderProgress.At(p.Commander.Xp).level },
                 current = Row(current),
                 items = DeckHall.Listed(state, me).Where(l => l.Owner == p.Id).OrderByDescending(l => l.Pinned).ThenByDescending(l => l.Updated).Select(l => DeckHall.View(state, me, l)).ToArray(),
-                seasons = seasons.ToArray()
+                seasons = Standings.Past(state, p).Select(s => new EntryView { name = s.name, honor = s.row.Honor.Value, wins = s.row.Wins, losses = s.row.Losses, tier = s.row.Tier }).ToArray()
             };
         }
     }

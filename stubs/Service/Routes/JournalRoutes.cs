@@ -24,9 +24,6 @@ namespace Service
     static class JournalRoutes
     {
         const int Shown = 10;
-        /// <summary>Rank bands by season Honor: below 0 is Iron, then one rank per 100 up to Master at 500.</summary>
-        static readonly string[] Ladder = { "Iron", "Bronze", "Silver", "Gold", "Platinum", "Diamond", "Master" };
-
         internal static void Map(WebApplication app, ServiceState state)
         {
             app.Route(state, "GET", "/api/leaderboard", Leaderboard);
@@ -66,18 +63,8 @@ namespace Service
             }).ToArray();
         }
 
-        /// <summary>A player's ranked matches in the season that ends at end (three months long).</summary>
-        static MatchRecord[] Ranked(ServiceState state, string player, DateTimeOffset end)
-            => state.Matches.Where(m => m.Ranked && m.Seats.Contains(player) && m.Finished < end && m.Finished >= end.AddMonths(-3)).ToArray();
-
-        static SeasonLine Line(string player, MatchRecord[] ranked, string name, bool current)
-        {
-            int wins = ranked.Count(m => m.Winner >= 0 && m.Seats[m.Winner] == player), draws = ranked.Count(m => m.Winner < 0);
-            return new SeasonLine { name = name, current = current, available = true, wins = wins, draws = draws, losses = ranked.Length - wins - draws,
-                honor = ranked.Length == 0 ? null : ranked.Sum(m => m.Delta[Array.IndexOf(m.Seats, player)]) };
-        }
-
-        static string Tier(int? honor) => honor == null ? "Unranked" : Ladder[Math.Clamp(honor.Value / 100 + (honor.Value < 0 ? 0 : 1), 0, Ladder.Length - 1)];
+        static SeasonLine Line(LadderRow r, string name, bool current)
+            => new SeasonLine { name = name, current = current, available = true, wins = r.Wins, draws = r.Draws, losses = r.Losses, honor = r.Honor };
 
         /// <summary>
         /// This season's standings: every player with a ranked result, by Honor; the caller's own
@@ -88,19 +75,19 @@ namespace Service
         {
             var me = c.Signed();
             var (_, name, end) = CommanderBook.Season(c.State.Now);
-            var lines = c.State.Players.Select(p => (player: p, line: Line(p.Id, Ranked(c.State, p.Id, end), name, true))).ToArray();
-            var ranked = lines.Where(x => x.line.honor != null).OrderByDescending(x => x.line.honor).ThenByDescending(x => x.line.wins).ThenBy(x => x.player.Username, StringComparer.Ordinal).ToList();
-            Standing Entry(Player p, SeasonLine line) => new Standing
+            var ranked = Standings.Season(c.State);
+            var mine = ranked.FirstOrDefault(r => r.Player == me) ?? Standings.Of(c.State, me, end);
+            Standing Entry(LadderRow r) => new Standing
             {
-                username = p.Username, tier = Tier(line.honor), position = ranked.FindIndex(x => x.player == p) + 1, is_self = p == me,
-                portrait = p.Commander.Avatar, title = p.Commander.Title
+                username = r.Player.Username, tier = r.Tier, position = r.Position, is_self = r.Player == me,
+                portrait = r.Player.Commander.Avatar, title = r.Player.Commander.Title
             };
-            var mine = lines.First(x => x.player == me).line;
-            int honor = mine.honor ?? 0, band = Array.IndexOf(Ladder, Tier(honor));
+            var ladder = Standings.Ladder;
+            int honor = mine.Honor ?? 0, band = Array.IndexOf(ladder, Standings.Tier(honor));
             return new Rankings
             {
-                top = ranked.Take(Shown).Select(x => Entry(x.player, x.line)).ToArray(), self = Entry(me, mine), seasonName = name, season = mine,
-                progress = new HonorProgress { honor = honor, target = band + 1 < Ladder.Length ? band * 100 : honor, nextRank = band + 1 < Ladder.Length ? Ladder[band + 1] : null }
+                top = ranked.Take(Shown).Select(Entry).ToArray(), self = Entry(mine), seasonName = name, season = Line(mine, name, true),
+                progress = new HonorProgress { honor = honor, target = band + 1 < ladder.Length ? band * 100 : honor, nextRank = band + 1 < ladder.Length ? ladder[band + 1] : null }
             };
         }
 
@@ -108,17 +95,8 @@ namespace Service
         static object Seasons(Call c)
         {
             var me = c.Signed();
-            var now = c.State.Now;
-            var lines = new List<SeasonLine>();
-            var (_, name, end) = CommanderBook.Season(now);
-            lines.Add(Line(me.Id, Ranked(c.State, me.Id, end), name, true));
-            var first = c.State.Matches.Where(m => m.Ranked && m.Seats.Contains(me.Id)).Select(m => m.Finished).DefaultIfEmpty(now).Min();
-            for (var at = end.AddMonths(-3).AddDays(-1); at >= first.AddMonths(-3); at = at.AddMonths(-3))
-            {
-                var past = CommanderBook.Season(at);
-                var ranked = Ranked(c.State, me.Id, past.end);
-                if (ranked.Length > 0) lines.Add(Line(me.Id, ranked, past.name, false));
-            }
+            var (_, name, end) = CommanderBook.Season(c.State.Now);
+            var lines = Standings.Past(c.State, me).Select(s => Line(s.row, s.name, false)).Prepend(Line(Standings.Of(c.State, me, end), name, true));
             return new SeasonList { seasons = lines.ToArray() };
         }
     }
