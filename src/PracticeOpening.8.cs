@@ -423,6 +423,11 @@ namespace Valrerex
             // The pack count is the version, so any change in count marks the notice unread.
             if (packs > 0)
                 notices.Add((prefix + "packs", packs.ToString(), packs == 1 ? "1 unopened pack" : packs + " unopened packs", Section.Packs));
+            // The hub's plain updates show only in the drawer that this entry opens; the newest
+            // update's id is the version.
+            var updates = contacts.notices?.Where(UpdateOnly).ToArray() ?? Array.Empty<Ping>();
+            if (updates.Length > 0)
+                notices.Add((prefix + "updates", updates[^1].id, updates.Length == 1 ? "1 friend update" : updates.Length + " friend updates", Section.Community));
             return notices;
         }
 

@@ -116,7 +116,7 @@ namespace Valrerex
                 // other tile is highlighted only when it is an unlocked id equal to the pick.
                 var selectedRow = (backChoice != "inherit" && unlocked.Contains(backChoice) && backChoice == id)
                     || (backChoice == "inherit" && id == "inherit");
-                var hover = MenuHit(choiceRect, !locked);
+                var hover = !locked && choiceRect.Contains(MenuPointer);
                 Fill(choiceRect, locked ? new Color(0.006f, 0.012f, 0.03f, 0.98f) : selectedRow ? new Color(0.7f, 0.38f, 0.04f, 0.95f) : hover ? new Color(0.028f, 0.042f, 0.09f, 0.97f) : new Color(0.01f, 0.018f, 0.04f, 0.92f));
                 var border = locked ? Brass * 0.45f : selectedRow ? Honey : hover ? Honey * 0.63f : Brass * 0.85f;
                 // These four fills outline the tile with 1-unit edges in the state colour.

@@ -251,7 +251,7 @@ namespace Valrerex
                     Fill(option, option.Contains(MenuPointer) || chosen ? new Color(.28f, .19f, .07f) : new Color(0, 0, 0, 0));
                     Caption(Box(option.x + 10f, option.y, option.width - 20f, 36f), (historyPicker == 1 ? modes : results)[i], 16, Ivory, TextAnchor.MiddleLeft, false, true);
                     // Picking a different value returns to page 0. Any pick closes the dropdown.
-                    if (MenuHit(option)) { if (historyPicker == 1 && modeFilter != modes[i]) { modeFilter = modes[i]; historyPage = 0; } if (historyPicker == 2 && resultFilter != results[i]) { resultFilter = results[i]; historyPage = 0; } historyPicker = 0; }
+                    if (MenuHit(option)) { if (historyPicker == 1 && modeFilter != modes[i]) { modeFilter = modes[i]; historyPage = 0; } if (historyPicker == 2 && resultFilter != results[i]) { resultFilter = results[i]; historyPage = 0; } historyPicker = 0; break; }
                 }
                 if (MenuKey(KeyCode.Escape)) historyPicker = 0;
             }

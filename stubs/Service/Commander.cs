@@ -112,7 +112,7 @@ namespace Service
             if (col != null) col.Gold += gold;
             var (id, name, _) = Season(state.Now);
             var season = SeasonOf(p, id);
-            var grant = new SeasonGrant { name = name, before = season.Xp, xp = xp };
+            var grant = new SeasonGrant { name = name, before = season.Xp, xp = season.Xp + xp };
             season.Xp += xp;
             var unlocked = new List<SeasonItem>();
             for (int n = season.Granted + 1; n <= Math.Min(SeasonRewards, season.Xp / SeasonStep); n++)

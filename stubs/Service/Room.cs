@@ -286,7 +286,7 @@ namespace Service
                 Mode = Mode, Room = Code, Reason = Reason, Seats = Seats.Select(s => s.Player).ToArray(), Names = Seats.Select(s => s.Name).ToArray(),
                 Winner = winner, Rounds = Match.Turn, Territory = (int)Math.Round(100.0 * Match.BlueTiles / Battle.Area), Ranked = Ranked,
                 Started = Created, Finished = state.Now,
-                Deck = Seats[0].Deck.OrderBy(e => e.Key, StringComparer.Ordinal).SelectMany(e => Enumerable.Repeat(state.Catalog.Name(e.Key) ?? e.Key, e.Value)).ToArray()
+                Deck = Seats[0].Deck.OrderBy(e => e.Key, StringComparer.Ordinal).SelectMany(e => Enumerable.Repeat(e.Key, e.Value)).ToArray()
             };
             // A seat that gave up, or was given up for, loses without pay.
             bool abandoned = Reason == "forfeit" || Reason == "inactivity";

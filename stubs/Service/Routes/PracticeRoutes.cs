@@ -103,7 +103,7 @@ namespace Service
                 Mode = "practice", Reason = sub.forfeit ? "forfeit" : null, Seats = new[] { p.Id, null },
                 Names = new[] { p.Username, c.State.Catalog.Rivals.FirstOrDefault(r => r.id == ticket.Opponent)?.name ?? "Practice Rival" },
                 Winner = outcome.Winner, Rounds = outcome.Rounds, Territory = outcome.Territory, Started = ticket.Started, Finished = c.State.Now,
-                Deck = ticket.Deck.OrderBy(e => e.Key, StringComparer.Ordinal).SelectMany(e => Enumerable.Repeat(c.State.Catalog.Name(e.Key) ?? e.Key, Math.Max(0, e.Value))).ToArray()
+                Deck = ticket.Deck.OrderBy(e => e.Key, StringComparer.Ordinal).SelectMany(e => Enumerable.Repeat(e.Key, Math.Max(0, e.Value))).ToArray()
             });
             return ticket.Receipt = new Receipt { award = award };
         }
