@@ -203,6 +203,9 @@ namespace Valrerex.Tests
             var d = Boot();
             Open(d);
             var b = d.Match;
+            // No units to move or claim, and the opening split of 49 blue tiles: the count is a tie until tile 49 turns blue.
+            b.Units.Clear();
+            for (int t = 0; t < 98; t++) b.Owner[t] = t % 14 < 7 ? 0 : 1;
             while (b.Turn < turn) Assert.True(b.EndTurn(Enumerable.Range(0, Math.Max(0, b.Hands[b.Side].Count - 8))));
             b.Owner[49] = 0;
             Assert.True(b.EndTurn(Enumerable.Range(0, Math.Max(0, b.Hands[b.Side].Count - 8))));

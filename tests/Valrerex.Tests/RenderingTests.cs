@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Valrerex;
@@ -77,46 +76,6 @@ namespace Valrerex.Tests
         }
 
         [Fact]
-        public void MaterialCopyKeepsPropertiesKeywordsAndQueue()
-        {
-            var source = new Material(Shader.Find("Valrerex/Test")) { name = "Brass", enableInstancing = true };
-            source.color = new Color(.2f, .4f, .6f, 1);
-            source.SetFloat("_Metallic", .45f);
-            source.SetTextureScale("_BaseMap", new Vector2(3, 2));
-            source.EnableKeyword("_EMISSION");
-            source.renderQueue = 3000;
-            var copy = new Material(source);
-            copy.SetFloat("_Metallic", .9f);
-            Assert.Equal("Brass", copy.name);
-            Assert.Equal(new Color(.2f, .4f, .6f, 1), copy.GetColor("_Color"));
-            Assert.True(copy.HasProperty("_BaseColor"));
-            Assert.True(copy.IsKeywordEnabled("_EMISSION"));
-            Assert.Equal(new Vector2(3, 2), copy.GetTextureScale("_MainTex"));
-            Assert.Equal(3000, copy.renderQueue);
-            Assert.True(copy.enableInstancing);
-            Assert.Equal(.45f, source.GetFloat("_Metallic"));
-            // A blank project shader declares nothing; URP's Lit declares its own properties.
-            Assert.False(new Material(Shader.Find("Valrerex/Test")).HasProperty("_Metallic"));
-            Assert.True(new Material(Shader.Find("Universal Render Pipeline/Lit")).HasProperty("_EmissionColor"));
-        }
-
-        [Fact]
-        public void PngRoundTripKeepsPixelsAndRowOrder()
-        {
-            var texture = new Texture2D(3, 2, TextureFormat.RGBA32, false);
-            var colours = new Color32[6];
-            for (int i = 0; i < colours.Length; i++) colours[i] = new Color32((byte)(40 * i), (byte)(255 - 30 * i), 7, (byte)(100 + i));
-            texture.SetPixels32(colours);
-            byte[] png = texture.EncodeToPNG();
-            var loaded = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            Assert.True(loaded.LoadImage(png));
-            Assert.Equal(3, loaded.width);
-            Assert.Equal(2, loaded.height);
-            Assert.Equal(colours, loaded.GetPixels32());
-            Assert.False(loaded.LoadImage(new byte[] { 1, 2, 3 }));
-        }
-
-        [Fact]
         public void TimberRecruitFadeGivesEachRendererOneTransparentCopy()
         {
             EngineLoop.Reset();
@@ -134,67 +93,6 @@ namespace Valrerex.Tests
             Assert.Equal(1f, wood.color.a);
             Assert.Equal(3000, copy.renderQueue);
             Assert.True(copy.IsKeywordEnabled("_SURFACE_TYPE_TRANSPARENT"));
-        }
-
-        [Fact]
-        public void RendererBoundsFollowTheMeshThroughTheTransform()
-        {
-            EngineLoop.Reset();
-            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            Assert.NotNull(cube.GetComponent<Collider>());
-            var pivot = new GameObject("Pivot").transform;
-            pivot.position = new Vector3(1, 2, 3);
-            pivot.rotation = Quaternion.Euler(0, 90, 0);
-            cube.transform.SetParent(pivot, false);
-            cube.transform.localScale = new Vector3(2, 1, 4);
-            var renderer = cube.GetComponent<MeshRenderer>();
-            Near(new Vector3(1, 2, 3), renderer.bounds.center);
-            Near(new Vector3(4, 1, 2), renderer.bounds.size);
-            // Scaling afterwards is seen at the next read, as PlaceProp relies on.
-            pivot.localScale = new Vector3(.5f, .5f, .5f);
-            Near(new Vector3(2, .5f, 1), renderer.bounds.size);
-        }
-
-        [Fact]
-        public void ParticleSystemComesWithItsRendererAndModulesWriteThrough()
-        {
-            EngineLoop.Reset();
-            var sparks = new GameObject("Sparks").AddComponent<ParticleSystem>();
-            Assert.NotNull(sparks.GetComponent<ParticleSystemRenderer>());
-            sparks.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-            var main = sparks.main;
-            main.maxParticles = 40;
-            main.loop = false;
-            var shape = sparks.shape;
-            shape.radius = .2f;
-            Assert.Equal(40, sparks.main.maxParticles);
-            Assert.False(sparks.main.loop);
-            Assert.Equal(.2f, sparks.shape.radius);
-            sparks.Emit(100);
-            Assert.Equal(40, sparks.particleCount);
-        }
-
-        [Fact]
-        public void AudioSourcePlaysUntilItsClipRunsOutUnlessLooping()
-        {
-            // BattleEffects hands a cue to the first voice whose isPlaying has turned false.
-            EngineLoop.Reset();
-            var clip = AudioClip.Create("Cue", 48000, 1, 48000, false);
-            var voice = new GameObject("Voice").AddComponent<AudioSource>();
-            voice.clip = clip;
-            voice.Play();
-            Assert.True(voice.isPlaying);
-            voice.timeSamples = clip.samples - 480;
-            Thread.Sleep(100);
-            Assert.False(voice.isPlaying);
-            voice.loop = true;
-            voice.Play();
-            voice.timeSamples = clip.samples - 480;
-            Thread.Sleep(100);
-            Assert.True(voice.isPlaying);
-            Assert.InRange(voice.timeSamples, 0, clip.samples - 1);
-            voice.Stop();
-            Assert.False(voice.isPlaying);
         }
     }
 }

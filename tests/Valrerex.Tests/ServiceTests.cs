@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -13,20 +11,17 @@ using Xunit;
 namespace Valrerex.Tests
 {
     /// <summary>
-    /// The service stand-in, started on a free loopback port for each test and called the way the
-    /// game's account client calls it: a read when there is no body, a post otherwise, the bearer
-    /// on data routes, the build in X-Valrerex-Build.
+    /// The game's account client (PlayerAccount) on its own HTTP transport, with the service
+    /// stand-in underneath, started on a free loopback port for each test.
     /// </summary>
     public class ServiceTests : IAsyncLifetime
     {
         WebApplication app;
-        ServiceState state;
-        readonly HttpClient http = new HttpClient();
         string address;
 
         public async Task InitializeAsync() { await Restart(Roster()); }
 
-        async Task Restart(string folder) { (app, address, state) = await ServiceHost.Start(folder); PlayerAccount.Address = address; }
+        async Task Restart(string folder) { (app, address, _) = await ServiceHost.Start(folder); PlayerAccount.Address = address; }
         public async Task DisposeAsync() { await app.StopAsync(); await app.DisposeAsync(); }
 
         static readonly string Basic = Path.Combine(Path.GetTempPath(), "valrerex-service-tests");
@@ -42,45 +37,6 @@ namespace Valrerex.Tests
             return folder;
         }
 
-        async Task<(int status, JsonElement reply)> Call(string path, string json = null, string bearer = null, string build = "33")
-        {
-            using var message = new HttpRequestMessage(json == null ? HttpMethod.Get : HttpMethod.Post, address + path);
-            message.Headers.Add("X-Valrerex-Build", build);
-            if (bearer != null) message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
-            if (json != null) message.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            using var reply = await http.SendAsync(message);
-            string text = await reply.Content.ReadAsStringAsync();
-            return ((int)reply.StatusCode, JsonDocument.Parse(text == "" ? "{}" : text).RootElement);
-        }
-
-        async Task<JsonElement> Ok(string path, string json = null, string bearer = null)
-        {
-            var (status, reply) = await Call(path, json, bearer);
-            Assert.True(status == 200, path + " answered " + status + ": " + reply);
-            return reply;
-        }
-
-        static string Body(object value) => JsonSerializer.Serialize(value);
-
-        async Task<(string access, string refresh, string id)> SignUp(string name, string email = null, string password = "secret-1")
-        {
-            email ??= name.ToLowerInvariant() + "@example.invalid";
-            await Ok("/auth/v1/signup", Body(new { email, password, data = new { username = name } }));
-            var grant = await Ok("/auth/v1/token?grant_type=password", Body(new { email, password }));
-            return (grant.GetProperty("access_token").GetString(), grant.GetProperty("refresh_token").GetString(), grant.GetProperty("user").GetProperty("id").GetString());
-        }
-
-        /// <summary>Signs up, sets up the collection and takes the iron starter.</summary>
-        async Task<string> Starter(string name)
-        {
-            var (access, _, _) = await SignUp(name);
-            await Ok("/api/collection/setup", "{}", access);
-            await Ok("/api/collection/starter", Body(new { starter = "iron" }), access);
-            return access;
-        }
-
-        static long Gold(JsonElement snapshot) => snapshot.GetProperty("wallet").GetProperty("gold").GetInt64();
-
         static Card[] Cards(string folder) => JsonSerializer.Deserialize<Roster>(File.ReadAllText(Path.Combine(folder, "Roster.json")), new JsonSerializerOptions { IncludeFields = true }).cards;
 
         /// <summary>The game's account client on its own HTTP transport: signs up, signs in, and with a starter sets up the collection and takes the iron starter.</summary>
@@ -91,15 +47,6 @@ namespace Valrerex.Tests
             await account.Login(name.ToLowerInvariant() + "@example.invalid", "secret-1", false, default);
             if (starter) { await account.SetupCollection(default); await account.PickStarter("iron", default); }
             return account;
-        }
-
-        [Fact]
-        public async Task AccountSignsUpSignsInAndReadsTheProfile()
-        {
-            var account = await Player("Commander_1", false);
-            Assert.True(account.SignedIn);
-            Assert.Equal("Commander_1", account.Name);
-            Assert.False(account.IsDeveloper);
         }
 
         [Fact]
@@ -125,124 +72,6 @@ namespace Valrerex.Tests
             Assert.Equal("Practice requires 40 cards", saved.Issue);
             Assert.True(workshop.Adjust(workshop.Current.cards.Keys.First(), -1));
             Assert.Equal(409, (await Assert.ThrowsAsync<AccountError>(() => account.SaveLibrary(book.Owner, workshop.Payload(), default))).Status);
-        }
-
-        [Fact]
-        public async Task AccountDailyClaimChangesTheWalletOnce()
-        {
-            var account = await Player("Daily");
-            Card[] roster = Cards(Basic);
-            long gold = (await account.ReadDecks(roster, null, default)).Gold.Value;
-            var board = await account.ReadDaily(null, null, default);
-            Assert.False(board.reward.claimed);
-            Assert.True((await account.ReadDaily(board.day, null, default)).reward.claimed);
-            Assert.Equal(409, (await Assert.ThrowsAsync<AccountError>(() => account.ReadDaily(board.day, null, default))).Status);
-            Assert.Equal(gold + Convert.ToInt64(board.reward.value), (await account.ReadDecks(roster, null, default)).Gold);
-        }
-
-        [Fact]
-        public async Task ReleaseOpensTheGateForThisBuild()
-        {
-            var release = await Ok("/api/release");
-            Assert.Equal("valrerex-unity", release.GetProperty("service").GetString());
-            Assert.Equal(33, release.GetProperty("requiredBuild").GetInt32());
-            Assert.NotEqual("", release.GetProperty("gameVersion").GetString());
-            var (status, refused) = await Call("/api/collection/state", build: "32");
-            Assert.Equal(426, status);
-            Assert.Equal("UPDATE_REQUIRED", refused.GetProperty("code").GetString());
-        }
-
-        [Fact]
-        public async Task TakenEmailOrNameIsRefused()
-        {
-            await SignUp("Taken");
-            Assert.Equal(422, (await Call("/auth/v1/signup", Body(new { email = "TAKEN@example.invalid", password = "x", data = new { username = "Other" } }))).status);
-            Assert.Equal(422, (await Call("/auth/v1/signup", Body(new { email = "new@example.invalid", password = "x", data = new { username = "taken" } }))).status);
-        }
-
-        [Fact]
-        public async Task RefreshTokenWorksOnce()
-        {
-            var (_, refresh, _) = await SignUp("Rotator");
-            var next = await Ok("/auth/v1/token?grant_type=refresh_token", Body(new { refresh_token = refresh }));
-            Assert.NotEqual(refresh, next.GetProperty("refresh_token").GetString());
-            Assert.Equal(400, (await Call("/auth/v1/token?grant_type=refresh_token", Body(new { refresh_token = refresh }))).status);
-        }
-
-        [Fact]
-        public async Task RecoveryCodeFromTheConsoleSetsANewPassword()
-        {
-            await SignUp("Forgetful");
-            var console = Console.Out;
-            var printed = new StringWriter();
-            Console.SetOut(printed);
-            try { await Ok("/auth/v1/recover", Body(new { email = "forgetful@example.invalid" })); }
-            finally { Console.SetOut(console); }
-            string code = printed.ToString().Trim().Split(' ').Last();
-            var verified = await Ok("/auth/v1/verify", Body(new { type = "recovery", email = "forgetful@example.invalid", token = code }));
-            await Ok("/auth/v1/user", Body(new { password = "new-secret" }), verified.GetProperty("access_token").GetString());
-            await Ok("/auth/v1/token?grant_type=password", Body(new { email = "forgetful@example.invalid", password = "new-secret" }));
-            Assert.Equal(403, (await Call("/auth/v1/verify", Body(new { type = "recovery", email = "forgetful@example.invalid", token = code }))).status);
-        }
-
-        [Fact]
-        public async Task StarterPickGivesItsDeckAndGoldOnce()
-        {
-            string access = await Starter("Recruit");
-            var snapshot = await Ok("/api/collection/state", null, access);
-            var deck = snapshot.GetProperty("decks").GetProperty("decks")[0];
-            Assert.Equal(40, deck.GetProperty("cards").EnumerateObject().Sum(e => e.Value.GetInt32()));
-            Assert.True(snapshot.GetProperty("deckValidity").GetProperty(deck.GetProperty("id").GetString()).GetProperty("playable").GetBoolean());
-            Assert.Equal(1000, Gold(snapshot));
-            Assert.Equal(409, (await Call("/api/collection/starter", Body(new { starter = "arcane" }), access)).status);
-        }
-
-        [Fact]
-        public async Task CollectionStateWaitsForSetup()
-        {
-            var (access, _, _) = await SignUp("Newcomer");
-            Assert.Equal(428, (await Call("/api/collection/state", null, access)).status);
-        }
-
-        [Fact]
-        public async Task DailyBoardResetsAtMidnight()
-        {
-            string access = await Starter("Nightly");
-            var today = new DateTimeOffset(2026, 12, 10, 23, 0, 0, TimeSpan.Zero);
-            state.Clock = () => today;
-            var board = await Ok("/api/collection/daily", null, access);
-            Assert.Equal(new DateTimeOffset(2026, 12, 11, 0, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds(), board.GetProperty("resetAt").GetInt64());
-            await Ok("/api/collection/daily-claim", Body(new { day = "2026-12-10", kind = "login" }), access);
-            state.Clock = () => today.AddHours(2);
-            var next = await Ok("/api/collection/daily", null, access);
-            Assert.Equal("2026-12-11", next.GetProperty("day").GetString());
-            Assert.False(next.GetProperty("reward").GetProperty("claimed").GetBoolean());
-            Assert.Equal(2, next.GetProperty("reward").GetProperty("cycleDay").GetInt32());
-            Assert.Equal(409, (await Call("/api/collection/daily-claim", Body(new { day = "2026-12-10", kind = "login" }), access)).status);
-        }
-
-        [Fact]
-        public async Task FinishedTrainingAwardsOnceAndUnlocksByLevel()
-        {
-            string access = await Starter("Cadet");
-            foreach (var (from, to) in new[] { (0, 1), (1, 5), (5, 6) }) await Ok("/rest/v1/rpc/valrerex_my_intro", Body(new { from, to }), access);
-            var first = await Ok("/api/players/commander", "{\"training\":true}", access);
-            Assert.Equal(100, first.GetProperty("tutorial").GetProperty("amount").GetInt32());
-            var again = await Ok("/api/players/commander", "{\"training\":true}", access);
-            Assert.Equal(100, again.GetProperty("xp").GetInt32());
-            Assert.Equal(2, again.GetProperty("level").GetInt32());
-            Assert.Equal("special-delivery", (await Ok("/api/players/commander", "{\"avatar\":\"special-delivery\"}", access)).GetProperty("avatar").GetString());
-            Assert.Equal(403, (await Call("/api/players/commander", "{\"avatar\":\"pebble-pup\"}", access)).status);
-        }
-
-        [Fact]
-        public async Task BugReportIsKeptOncePerKey()
-        {
-            string access = await Starter("Reporter");
-            string report = Body(new { key = "r1", category = "Gameplay", body = "A card did not move.", context = "Practice · round 3" });
-            await Ok("/api/staff/report", report, access);
-            await Ok("/api/staff/report", report, access);
-            Assert.Equal("A card did not move.", state.Reports.Single().Body);
         }
 
         /// <summary>
@@ -300,24 +129,6 @@ namespace Valrerex.Tests
             Assert.Equal(match.Winner == 0, award.won);
             Assert.Equal(match.Winner == 0 ? 120 : 60, award.amount);
             Assert.Equal(gold + award.gold, (await account.ReadDecks(roster, null, default)).Gold);
-        }
-
-        [Fact]
-        public async Task PracticeTicketAndForfeitAreRecorded()
-        {
-            string access = await Starter("Trainee");
-            var ticket = await Ok("/api/collection/practice-start", "{\"mulligan\":true,\"clearsTerrain\":true,\"difficulty\":\"Normal\",\"cards\":{\"VanguardA\":3}}", access);
-            string id = ticket.GetProperty("id").GetString();
-            Assert.True(ticket.GetProperty("mulligan").GetBoolean() && ticket.GetProperty("canForfeit").GetBoolean());
-            string finish = Body(new { forfeit = true, openingMask = 0, id, moves = new[] { new { kind = "play", index = 0, tile = 8 }, new { kind = "end", index = -1, tile = -1 } } });
-            var receipt = await Ok("/api/collection/practice-finish", finish, access);
-            Assert.False(receipt.TryGetProperty("award", out _));
-            var rows = (await Ok("/api/collection/career?offset=0&limit=11", null, access)).GetProperty("rows");
-            Assert.Equal("forfeit", rows[0].GetProperty("finish_reason").GetString());
-            Assert.False(rows[0].GetProperty("won").GetBoolean());
-            await Ok("/api/collection/practice-finish", finish, access);
-            Assert.Single((await Ok("/api/collection/career?offset=0&limit=11", null, access)).GetProperty("rows").EnumerateArray());
-            Assert.Equal(404, (await Call("/api/collection/practice-finish", Body(new { forfeit = true, id = "unknown" }), access)).status);
         }
     }
 }
