@@ -90,16 +90,16 @@ namespace Valrerex
             // This is the budget of bonus neighbour captures after the charge. Each step onto an
             // eligible tile spends one, so two eligible steps leave 2.
             int extra = 4;
-            // The rider shoves an enemy it meets push tiles on along the charge; one shoved off the
-            // board is ejected and defeated. Each unit it shoves spends a step of the charge. An
-            // ally, an immune or walled unit, or one with no room to go stays where it is.
+            // The rider shoves an enemy it meets push tiles on along the charge, and the enemies
+            // in line behind it first; one shoved off the board is ejected and defeated. An ally,
+            // an immune or walled unit, or one with no room to go stays where it is.
             void Hit(Fighter u, int push, ref int spent)
             {
                 if (u == null || u.Side == rider.Side || u.HP <= 0 || u.Immune || u.WallPartner != null) return;
                 int to = u.Tile;
                 for (int i = 0; i < push && to >= 0; i++) to = Step(to, direction);
+                if (to >= 0) Hit(At(to), push, ref spent);
                 if (to >= 0 && (At(to) != null || cosmicMatch && earthLock[to] && Owner[to] != u.Side)) return;
-                spent++;
                 if (to >= 0) { Events.Add(new BattleAction(ActionKind.Push, u, u.Tile, to)); u.Tile = to; CrossTile(u); return; }
                 Units.Remove(u); u.HP = 0;
                 Events.Add(new BattleAction(ActionKind.Eject, u, u.Tile, u.Tile, null, direction));

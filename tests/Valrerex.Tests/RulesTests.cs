@@ -196,5 +196,18 @@ namespace Valrerex.Tests
             // Hits in one volley play together, so each carries the wall's one health after all of them.
             Assert.All(hits, e => Assert.Equal(wall.HP, e.Value));
         }
+
+        [Fact]
+        public void AChargeShovesTheLineBehindItsTargetOffTheBoard()
+        {
+            var b = new Battle(roster, 29);
+            AdvanceTo(b, 0);
+            var warden = Place(b, "Aurelius the Warden", 0, 52);
+            foreach (int tile in new[] { 53, 54, 55 }) Place(b, "Soldier", 1, tile);
+            Assert.True(b.EndTurn());
+            // Each of the two steps pushes the line one tile on, and 55 is the board's edge.
+            Assert.Equal(2, warden.Kills);
+            Assert.Same(warden, b.At(54));
+        }
     }
 }
