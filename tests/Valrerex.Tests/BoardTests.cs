@@ -58,8 +58,8 @@ namespace Valrerex.Tests
             Assert.NotEmpty(arena.GetComponent<Cloister>().GetComponentsInChildren<MeshFilter>());
         }
 
-        // One card for each body source the roster reaches: a rigged elemental model, the
-        // Thunder Ram prefab, and the sculpted human and beast.
+        // One card for each body source the roster reaches: a rig of the shared bank, the
+        // Thunder Ram prefab, the sculpted human, and a card's own Elemental model.
         [Theory]
         [InlineData("Cinder Fox")]
         [InlineData("Thunder Ram")]
