@@ -323,7 +323,7 @@ namespace Valrerex.Tests
         public void PackOpeningRevealsTenCardsAndCollectsThem()
         {
             SignIn(Player("Opener", out string access));
-            Post("/api/collection/pack", new { tier = "age", currency = "gold", key = "opener-1" }, access);
+            Post("/api/collection/pack", new { tier = "cosmic", currency = "gold", key = "opener-1" }, access);
             Click("My Collection");
             Click("My Packs");
             Click("Open Pack");
