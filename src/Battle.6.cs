@@ -109,8 +109,7 @@ namespace Valrerex
             {
                 int tile = Step(rider.Tile, direction);
                 if (tile < 0 || (cosmicMatch && earthLock[tile] && Owner[tile] != rider.Side)) break;
-                // Hit receives step by reference, so it can change how many steps the loop still
-                // runs.
+                // Hit receives step by reference, but a shove spends none of the two steps.
                 Hit(At(tile), 1, ref step);
                 // The rider advances only into a tile that is empty after the hit.
                 if (At(tile) != null) break;
