@@ -43,7 +43,8 @@ namespace Service
         internal Collection Collection;
         internal readonly Commander Commander = new Commander();
         internal readonly DailyRecord Daily = new DailyRecord();
-        internal string Team;
+        /// <summary>The trait avatar of the player's access, which the journal's avatar picker needs to open; a new player has the first trait's.</summary>
+        internal string Team = Valrerex.TeamEmblems.Keys[0];
         internal int TeamRevision;
         /// <summary>Codes sent "by mail" (printed on the console): purpose, code, expiry, and the new email for a change.</summary>
         internal readonly List<MailCode> Codes = new List<MailCode>();

@@ -298,6 +298,10 @@ namespace Valrerex.Tests
             SignIn(Player("Journal"));
             Click("My Account");
             Until(() => Shows("Commander Since"), "the profile tab");
+            Click("Avatar", r => r.text == "Avatar");
+            Click("Mage", r => r.text == "Mage");
+            Click("Save Avatar");
+            Until(() => !Account.Busy && Account.Team == "mage", "the saved avatar");
             foreach (var (tab, shows) in new[] { ("Commander", "Commander Level"), ("Match History", "Opponent"), ("Settings", "Account Details"), ("Season Rewards", "rewards earned") })
             {
                 Click(tab, r => r.text == tab && r.rect.y > 140 && r.rect.y < 200);
