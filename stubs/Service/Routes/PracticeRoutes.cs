@@ -69,10 +69,11 @@ namespace Service
         }
 
         /// <summary>
-        /// A forfeit is a defeat without award. Any other finish is replayed from the ticket: a win
-        /// earns 120 XP and 40 gold, a defeat 60 XP and 10 gold, and the match counts toward the
-        /// daily challenges and the match log. A ticket finishes once; sent again it gets the
-        /// same receipt. An unknown ticket is 404, a replay without an end 422.
+        /// A forfeit is a defeat without award, as many turns long as its replay reached. Any other
+        /// finish is replayed from the ticket: a win earns 120 XP and 40 gold, a defeat 60 XP and
+        /// 10 gold, and the match counts toward the daily challenges and the match log. A ticket
+        /// finishes once; sent again it gets the same receipt. An unknown ticket is 404, a replay
+        /// without an end 422.
         /// </summary>
         static object Finish(Call c)
         {
@@ -82,7 +83,7 @@ namespace Service
             if (ticket.Receipt != null) return ticket.Receipt;
             var moves = sub.moves ?? new List<PracticeMove>();
             Outcome outcome;
-            if (sub.forfeit) outcome = new Outcome { Winner = 1, Rounds = moves.Count(m => m.kind == "end") };
+            if (sub.forfeit) outcome = new Outcome { Winner = 1, Rounds = PracticeReplay.Judge(c.State, ticket, sub)?.Rounds ?? moves.Count(m => m.kind == "end") };
             else
             {
                 outcome = PracticeReplay.Judge(c.State, ticket, sub) ?? throw new Refusal(422, "The practice result could not be verified.");
