@@ -388,9 +388,10 @@ namespace Valrerex {
           else yield return NukeArrival(actions);
           continue;
         }
-        bool recapture=false;var paired=first.Kind==ActionKind.Capture||first.Kind==ActionKind.Conquest?
+        bool recapture=false;var paired=first.Kind==ActionKind.Capture||first.Kind==ActionKind.Conquest||first.Kind==ActionKind.Heal?
           new HashSet<int>{first.To}:null;
-        // A tile captured twice ends the phase, so the second capture plays separately.
+        // A tile captured or healed twice ends the phase, so the second capture or heal plays
+        // separately, and a heal that waits for its trace can't show over a later one.
         while(first.Kind!=ActionKind.SpellCast&&i<snapshot.Length&&
           SamePhase(first.Kind,snapshot[i].Kind)&&snapshot[i].Wave==first.Wave) {
           if(paired!=null&&!paired.Add(snapshot[i].To)) {recapture=true;break;}i++;
@@ -447,7 +448,7 @@ namespace Valrerex {
         }
         // Waits for every coroutine of the phase; a null entry is skipped.
         foreach(var a in animations)if(a!=null)yield return a;
-        // A short pause separates a tile's second capture from its first.
+        // A short pause separates a tile's second capture or heal from its first.
         if(recapture)yield return new WaitForSeconds(.13f);
         // In guided lessons, each event of the phase is explained and playback waits until
         // coaching ends.

@@ -195,6 +195,40 @@ namespace Valrerex.Tests
             Assert.Equal(step.card, d.Match.At(step.tile)?.Card.name);
         }
 
+        [Fact]
+        public void TwoHealsOnOneUnitShowTheHealthTheLastLeaves()
+        {
+            var d = Boot();
+            Open(d);
+            var b = d.Match;
+            void End() => Assert.True(b.EndTurn(Enumerable.Range(0, Math.Max(0, b.Hands[b.Side].Count - 8))));
+            End();
+            End();
+            // A Field Engineer's heal waits for its trace; the Mist Jelly's heal after it on the same unit must be the one shown.
+            b.Units.Clear();
+            Fighter Station(string card, int tile)
+            {
+                var unit = new Fighter(Roster(card), 0, tile, -1 - b.Units.Count);
+                b.Units.Add(unit);
+                b.Events.Add(new BattleAction(ActionKind.Deploy, unit, tile, tile));
+                return unit;
+            }
+            Station("Field Engineer", 0);
+            Station("Mist Jelly", 14);
+            var patient = Station("Bastion", 28);
+            d.StartCoroutine(d.PlayEvents());
+            Run(() => !d.Busy);
+            patient.HP = d.Pieces[patient.Id].DisplayHP = 10;
+
+            End();
+            d.StartCoroutine(d.PlayEvents());
+            Run(() => !d.Busy);
+
+            // Healed by both, and not yet full.
+            Assert.InRange(patient.HP, 21, patient.MaxHP - 1);
+            Assert.Equal(patient.HP, d.Pieces[patient.Id].DisplayHP);
+        }
+
         [Theory]
         [InlineData(40, "Reckoning")]
         [InlineData(42, "Overtime")]
