@@ -201,7 +201,7 @@ namespace Valrerex.Tests
             var d = Boot();
             Open(d);
             var b = d.Match;
-            void End() => Assert.True(b.EndTurn(Enumerable.Range(0, Math.Max(0, b.Hands[b.Side].Count - 8))));
+            void End() => Assert.True(b.EndTurn(b.Overflow()));
             End();
             End();
             // A Field Engineer's heal waits for its trace; the Mist Jelly's heal after it on the same unit must be the one shown.
@@ -240,9 +240,9 @@ namespace Valrerex.Tests
             // No units to move or claim, and the opening split of 49 blue tiles: the count is a tie until tile 49 turns blue.
             b.Units.Clear();
             for (int t = 0; t < 98; t++) b.Owner[t] = t % 14 < 7 ? 0 : 1;
-            while (b.Turn < turn) Assert.True(b.EndTurn(Enumerable.Range(0, Math.Max(0, b.Hands[b.Side].Count - 8))));
+            while (b.Turn < turn) Assert.True(b.EndTurn(b.Overflow()));
             b.Owner[49] = 0;
-            Assert.True(b.EndTurn(Enumerable.Range(0, Math.Max(0, b.Hands[b.Side].Count - 8))));
+            Assert.True(b.EndTurn(b.Overflow()));
             Assert.Equal(0, b.Winner);
 
             d.StartCoroutine(d.ShowFinale());
