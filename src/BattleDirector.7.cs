@@ -347,8 +347,9 @@ namespace Valrerex
                     // example, 1.10 becomes 1.14 and 1.17 becomes 1.19.
                     yield return Ease(0.29f,t=>berserker.transform.GetChild(0).localScale=Vector3.one*Mathf.Lerp(size,Mathf.Min(1.19f,size+.04f),t));break;
                 case ActionKind.Stats:
-                    // Stats only sets the displayed HP, with no animation or wait.
-                    var updated=Pieces[e.Actor.Id]; updated.DisplayHP=e.Value; break;
+                    // Stats only sets the displayed HP, on both tiles of a wall, with no animation or wait.
+                    var updated=Pieces[e.Actor.Id]; updated.DisplayHP=e.Value;
+                    if(e.Actor.WallPartner!=null&&Pieces.TryGetValue(e.Actor.WallPartner.Id,out var wallmate))wallmate.DisplayHP=e.Value; break;
                 case ActionKind.RuneRestore:
                     // The windup wait lines the restore up with the same pacing as other volleys.
                     yield return new WaitForSeconds(BattlePace.Windup(ramVolley,rangedVolley));

@@ -229,6 +229,38 @@ namespace Valrerex.Tests
             Assert.Equal(patient.HP, d.Pieces[patient.Id].DisplayHP);
         }
 
+        [Fact]
+        public void HealthASpellGivesOneTileOfAWallShowsOnBoth()
+        {
+            var d = Boot();
+            Open(d);
+            var b = d.Match;
+            b.Units.Clear();
+            Fighter Station(int tile)
+            {
+                var unit = new Fighter(Roster("Stone Wall"), 0, tile, -1 - b.Units.Count);
+                b.Units.Add(unit);
+                b.Events.Add(new BattleAction(ActionKind.Deploy, unit, tile, tile));
+                return unit;
+            }
+            var wall = Station(14);
+            wall.WallPartner = Station(15);
+            wall.WallPartner.WallPartner = wall;
+            d.StartCoroutine(d.PlayEvents());
+            Run(() => !d.Busy);
+            wall.HP = 20;
+            foreach (var half in new[] { wall, wall.WallPartner }) d.Pieces[half.Id].DisplayHP = 20;
+
+            b.Hands[0].Insert(0, Roster("Titan’s Blessing"));
+            b.Mana[0] = 10;
+            d.PickCard(0);
+            Assert.True(d.TryDeploy(0, 14));
+            Run(() => !d.Busy);
+
+            Assert.Equal(40, wall.HP);
+            Assert.All(new[] { wall, wall.WallPartner }, half => Assert.Equal(40, d.Pieces[half.Id].DisplayHP));
+        }
+
         [Theory]
         [InlineData(40, "Reckoning")]
         [InlineData(42, "Overtime")]
