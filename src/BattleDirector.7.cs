@@ -348,8 +348,7 @@ namespace Valrerex
                     yield return Ease(0.29f,t=>berserker.transform.GetChild(0).localScale=Vector3.one*Mathf.Lerp(size,Mathf.Min(1.19f,size+.04f),t));break;
                 case ActionKind.Stats:
                     // Stats only sets the displayed HP, on both tiles of a wall, with no animation or wait.
-                    var updated=Pieces[e.Actor.Id]; updated.DisplayHP=e.Value;
-                    if(e.Actor.WallPartner!=null&&Pieces.TryGetValue(e.Actor.WallPartner.Id,out var wallmate))wallmate.DisplayHP=e.Value; break;
+                    hud.ShowHealth(Pieces[e.Actor.Id],e.Value); break;
                 case ActionKind.RuneRestore:
                     // The windup wait lines the restore up with the same pacing as other volleys.
                     yield return new WaitForSeconds(BattlePace.Windup(ramVolley,rangedVolley));

@@ -303,15 +303,21 @@ namespace Valrerex
         /// </summary>
         internal bool ShowingDamage => numbers.Exists(n => !n.heal);
 
+        /// <summary>Sets the shown health, with no number; a wall's partner mirrors its one health value.</summary>
+        internal void ShowHealth(Miniature piece, int value)
+        {
+            piece.DisplayHP = value;
+            if (piece.Unit.WallPartner != null && d.Pieces.TryGetValue(piece.Unit.WallPartner.Id, out var partner))
+                partner.DisplayHP = value;
+        }
+
         // Rapid changes on the same unit are split into separate lanes.
         public void ShowHealthChange(Miniature piece, int after)
         {
             // The shown value is updated before the early return, so an unchanged value still
             // syncs a wall partner but adds no number.
             int before = piece.DisplayHP;
-            piece.DisplayHP = after; // a wall's partner mirrors its one health value
-            if (piece.Unit.WallPartner != null && d.Pieces.TryGetValue(piece.Unit.WallPartner.Id, out var partner))
-                partner.DisplayHP = after;
+            ShowHealth(piece, after);
             if (before == after) return;
             bool heal = after > before;
             // Only damage plays a flinch.

@@ -78,6 +78,15 @@ namespace Valrerex.Tests
         static Card Roster(string name) =>
             JsonUtility.FromJson<Roster>(Resources.Load<TextAsset>("Roster").text).cards.Single(c => c.name == name);
 
+        /// <summary>Puts a blue unit of the card on the tile and queues its Deploy for the director to show.</summary>
+        static Fighter Station(Battle b, string card, int tile)
+        {
+            var unit = new Fighter(Roster(card), 0, tile, -1 - b.Units.Count);
+            b.Units.Add(unit);
+            b.Events.Add(new BattleAction(ActionKind.Deploy, unit, tile, tile));
+            return unit;
+        }
+
         [Fact]
         public void CardClickedOntoATileIsPlayedInTheRules()
         {
@@ -206,16 +215,9 @@ namespace Valrerex.Tests
             End();
             // A Field Engineer's heal waits for its trace; the Mist Jelly's heal after it on the same unit must be the one shown.
             b.Units.Clear();
-            Fighter Station(string card, int tile)
-            {
-                var unit = new Fighter(Roster(card), 0, tile, -1 - b.Units.Count);
-                b.Units.Add(unit);
-                b.Events.Add(new BattleAction(ActionKind.Deploy, unit, tile, tile));
-                return unit;
-            }
-            Station("Field Engineer", 0);
-            Station("Mist Jelly", 14);
-            var patient = Station("Bastion", 28);
+            Station(b, "Field Engineer", 0);
+            Station(b, "Mist Jelly", 14);
+            var patient = Station(b, "Bastion", 28);
             d.StartCoroutine(d.PlayEvents());
             Run(() => !d.Busy);
             patient.HP = d.Pieces[patient.Id].DisplayHP = 10;
@@ -236,15 +238,8 @@ namespace Valrerex.Tests
             Open(d);
             var b = d.Match;
             b.Units.Clear();
-            Fighter Station(int tile)
-            {
-                var unit = new Fighter(Roster("Stone Wall"), 0, tile, -1 - b.Units.Count);
-                b.Units.Add(unit);
-                b.Events.Add(new BattleAction(ActionKind.Deploy, unit, tile, tile));
-                return unit;
-            }
-            var wall = Station(14);
-            wall.WallPartner = Station(15);
+            var wall = Station(b, "Stone Wall", 14);
+            wall.WallPartner = Station(b, "Stone Wall", 15);
             wall.WallPartner.WallPartner = wall;
             d.StartCoroutine(d.PlayEvents());
             Run(() => !d.Busy);
