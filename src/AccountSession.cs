@@ -536,6 +536,7 @@ namespace Valrerex
         {
             string key = PlayerPrefs.GetString("Valrerex.ActiveRoom");
             if (key.Length != 6) return;
+            resumeFailed = false;
             try { RankedRoom resumed = RankedRoom.Parse(await account.RankedRequest("rooms/" + key + "/state?phase=opening", null, lifetime.Token), null); if (resumed.winner < 0) ResumeRoom = resumed; else { PlayerPrefs.DeleteKey("Valrerex.ActiveRoom"); PlayerPrefs.Save(); } }
             catch (AccountError) { resumeFailed = true; }
         }
