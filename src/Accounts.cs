@@ -126,8 +126,8 @@ namespace Valrerex
                         // Issue.
                         if (entry.Value == 0) continue;
                         // A negative or above-40 count ends the scan of this deck, leaving Count
-                        // and Cards partial; the issue text still reports it.
-                        if (entry.Value < 0 || entry.Value > 40) { choice.Issue = entry.Key + " has an invalid quantity (" + entry.Value + ")"; break; }
+                        // and Cards partial; the issue text reports it unless an earlier problem was found.
+                        if (entry.Value < 0 || entry.Value > 40) { choice.Issue = choice.Issue ?? entry.Key + " has an invalid quantity (" + entry.Value + ")"; break; }
                         // Count is added before the variant check, so unavailable cards still
                         // count toward 40 while being left out of Cards.
                         choice.Count += entry.Value;
@@ -135,7 +135,7 @@ namespace Valrerex
                         // unknown variant is never dressed up as the base card.
                         if (!snapshot.catalog.variants.TryGetValue(entry.Key, out Variant info) || string.IsNullOrEmpty(info?.Base) ||
                             !byBase.TryGetValue(info.Base, out Card baseCard) || baseCard == null)
-                        { choice.Issue = "Unavailable card: " + entry.Key; continue; }
+                        { choice.Issue = choice.Issue ?? "Unavailable card: " + entry.Key; continue; }
                         // One copied Card instance is added entry.Value times, so all copies of a
                         // variant in a deck share the same object.
                         Card edition = baseCard.Copy(); edition.variantId = entry.Key;
