@@ -274,9 +274,9 @@ ElementDraw();
 // Three Water units lift the usual cap of 10. Legacy income is Turn-1, capped at 3.
 int cap=TraitCount(Side,"Water")>=3?int.MaxValue:10,income=LegacyIncome?Math.Min(3,Turn-1):BaseIncome(Turn);
 Mana[Side]=Math.Min(cap,Mana[Side]+income);
-// Each Earth unit on the board adds one mana as long as nobody has won, and this mana is not
-// capped.
-foreach(var u in Units.Where(u=>u.HasTrait("Earth")&&Winner<0)){Mana[Side]++;Events.Add(new BattleAction(ActionKind.Income,u,u.Tile,u.Tile,null,0,0,null,false,0,null,0,null,null,-1,false,null));}
+// Each of the active side's Earth units adds one mana as long as nobody has won, and this mana is
+// not capped.
+foreach(var u in Units.Where(u=>u.Side==Side&&u.HasTrait("Earth")&&Winner<0)){Mana[Side]++;Events.Add(new BattleAction(ActionKind.Income,u,u.Tile,u.Tile,null,0,0,null,false,0,null,0,null,null,-1,false,null));}
 foreach(var u in Units.Where(u=>u.Side==Side).ToArray())if(Units.Contains(u)){
 StartTile(u);if(!Units.Contains(u))continue;
 if(TraitCount(Side,"Water")>=7)ElementHeal(u,u,25,false);

@@ -209,5 +209,17 @@ namespace Valrerex.Tests
             Assert.Equal(2, warden.Kills);
             Assert.Same(warden, b.At(54));
         }
+
+        [Fact]
+        public void EarthUnitsAddManaOnlyOnTheirOwnSidesTurn()
+        {
+            var b = new Battle(roster, 31);
+            AdvanceTo(b, 0);
+            var blue = Place(b, "Pebble Pup", 0, 0);
+            var red = Place(b, "Pebble Pup", 1, 13);
+            Assert.True(b.EndTurn());
+            Assert.Contains(b.Events, e => e.Kind == ActionKind.Income && e.Actor == red);
+            Assert.DoesNotContain(b.Events, e => e.Kind == ActionKind.Income && e.Actor == blue);
+        }
     }
 }
