@@ -198,6 +198,9 @@ namespace Valrerex
             List<(Fighter Dealer, int Tile, bool Boosted)> heals = new List<(Fighter, int, bool)>();
             List<BattleAction> strikeEvents = new List<BattleAction>();
             Dictionary<Fighter, int> chosenCounts = new Dictionary<Fighter, int>();
+            // Units whose summed damage reaches their HP are defeated by this volley and gain no
+            // lifesteal, whatever the order of the groups.
+            HashSet<Fighter> lethal = new HashSet<Fighter>(groups.Where(g => g.Sum(h => h.Damage) >= g.Key.HP).Select(g => g.Key));
             foreach (IGrouping<Fighter, (Fighter Attacker, Fighter Target, int Damage, bool Chosen, Fighter Protecting)> group in groups)
             {
                 Fighter struck = group.Key;
@@ -248,7 +251,7 @@ namespace Valrerex
                     // HealPercent 40 and HealingPercent 150 give 3. Without HealingPercent the
                     // base is 2, so boosted is true.
                     int lifesteal = (int)((long)taken * hitDamage * dealer.HealPercent * HealingPercent(Side) / (Math.Max(1, total) * 10000L));
-                    if (lifesteal <= 0)
+                    if (lifesteal <= 0 || lethal.Contains(dealer))
                     {
                         continue;
                     }
@@ -364,7 +367,7 @@ namespace Valrerex
             }
             Dictionary<Fighter, int> moves = new Dictionary<Fighter, int>();
             // Only targets still at zero HP after rescue are removed.
-            foreach (IGrouping<Fighter, (Fighter Attacker, Fighter Target, int Damage, bool Chosen, Fighter Protecting)> defeated in groups.Where(g => g.Key.HP == 0))
+            foreach (IGrouping<Fighter, (Fighter Attacker, Fighter Target, int Damage, bool Chosen, Fighter Protecting)> defeated in groups.Where(g => g.Key.HP == 0).ToArray())
             {
                 Fighter fallen = defeated.Key;
                 Remove(fallen);

@@ -221,5 +221,32 @@ namespace Valrerex.Tests
             Assert.Contains(b.Events, e => e.Kind == ActionKind.Income && e.Actor == red);
             Assert.DoesNotContain(b.Events, e => e.Kind == ActionKind.Income && e.Actor == blue);
         }
+
+        [Fact]
+        public void AUnitStruckDownInAVolleyFallsWhateverItsOwnBlowsGiveIt()
+        {
+            // Lifesteal: the foe is listed first, so the fighter's own group is struck before it
+            // heals from its blow.
+            var b = new Battle(roster, 37);
+            AdvanceTo(b, 0);
+            var foe = Place(b, "Soldier", 1, 48);
+            var fighter = Place(b, "Street Fighter", 0, 47);
+            Place(b, "Street Fighter", 0, 0);
+            fighter.HP = 5;
+            // Traits are refreshed as a turn starts; two Brawlers give this share.
+            fighter.HealPercent = Battle.BrawlerPercent(2);
+            Assert.True(b.EndTurn());
+            Assert.DoesNotContain(fighter, b.Units);
+            // KillGrowth: the berserker is listed first, so its kill grows it before its own group
+            // is checked.
+            b = new Battle(roster, 41);
+            AdvanceTo(b, 0);
+            var berserker = Place(b, "Valen the Bezerker", 0, 47);
+            foe = Place(b, "Soldier", 1, 48);
+            berserker.HP = 1; foe.HP = 1;
+            Assert.True(b.EndTurn());
+            Assert.DoesNotContain(foe, b.Units);
+            Assert.DoesNotContain(berserker, b.Units);
+        }
     }
 }
