@@ -118,10 +118,12 @@ namespace Valrerex
             var from = Pieces[bond.Actor.Id];
             var to = Pieces[bond.Target.Id];
             var beam = new GameObject("Guardian bond").AddComponent<LineRenderer>();
+            guardianParts.Add(beam.gameObject);
             beam.sharedMaterial = EnergySurface.Get("E6BE69", false);
             beam.positionCount = 19;
             beam.startWidth = .061f; beam.endWidth = .08f;
             var crown = Forge.Node("Guardian light", to.transform);
+            guardianParts.Add(crown.gameObject);
             crown.localPosition = Vector3.up * (to.LabelHeight + .06f);
             // ring*2-1 gives -1 then +1, so the two arcs mirror each other left and right of the
             // crown.
@@ -158,8 +160,9 @@ namespace Valrerex
             }
             // The crown is a child of the ward's piece, so it may already be destroyed along with
             // it; that is why only the crown is checked.
+            guardianParts.Remove(beam.gameObject);
             Destroy(beam.gameObject);
-            if (crown) Destroy(crown.gameObject);
+            if (crown) { guardianParts.Remove(crown.gameObject); Destroy(crown.gameObject); }
         }
         /// <summary>
         /// Calls apply once per frame with t in [0,1), then exactly once with 1, so the final pose
@@ -251,6 +254,8 @@ namespace Valrerex
                 // is reset, so no running animation can change that state again.
                 // FinishPresentation then drops any saved turn snapshot.
                 StopAllCoroutines();
+                foreach (var b in guardianParts) if (b) Destroy(b);
+                guardianParts.Clear();
                 FinishPresentation();
                 ShowingActions = false;
                 Busy = false;
@@ -459,6 +464,7 @@ namespace Valrerex
         readonly HashSet<int> casting = new();
         readonly HashSet<int> healingHive = new();
         int guardianTile = -1;
+        readonly List<GameObject> guardianParts = new();
         public int Selected = -1;
         public int Hover = -1;
         public string LastAction { get; private set; } = "Choose a card or end your turn.";
