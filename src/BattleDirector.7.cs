@@ -190,7 +190,11 @@ namespace Valrerex
                     break;
                 case ActionKind.Freeze: case ActionKind.Burn: case ActionKind.Thaw:
                     if (Pieces.TryGetValue(e.Actor.Id, out var state))
-                        (state.GetComponent<ElementalStatus>() ?? state.gameObject.AddComponent<ElementalStatus>()).Set(e.Kind != ActionKind.Burn, e.Kind != ActionKind.Thaw);
+                    {
+                        var status = state.GetComponent<ElementalStatus>();
+                        if (status == null) status = state.gameObject.AddComponent<ElementalStatus>();
+                        status.Set(e.Kind != ActionKind.Burn, e.Kind != ActionKind.Thaw);
+                    }
                     break;
                 case ActionKind.CannonShot:
                     yield return ShowCannonShot(e,null); break;

@@ -63,7 +63,8 @@ namespace Valrerex
                 if (e.From != e.To && Pieces.TryGetValue(e.Actor.Id, out Miniature piece) && piece.Character != null)
                 {
                     // The trail component is added on first use and reused on later captures.
-                    CaptureTrails trails = GetComponent<CaptureTrails>() ?? gameObject.AddComponent<CaptureTrails>();
+                    CaptureTrails trails = GetComponent<CaptureTrails>();
+                    if (trails == null) trails = gameObject.AddComponent<CaptureTrails>();
                     yield return trails.Send(piece, end, Land);
                 }
                 else
