@@ -137,10 +137,10 @@ public sealed partial class BattleDirector:MonoBehaviour
 		yield return Ease(.98f,t=>{
 			// grow reaches 1 at t=.43, and it is smoothstepped again in the scale lerp, so the
 			// model finishes resizing in the first 43% of the .98 s.
-			float grow=Mathf.SmoothStep(0,.43f,t);
+			float grow=Mathf.Clamp01(t/.43f);
 			// wave peaks at mid-animation to open the leaves, and release pulls the stems back
 			// down between t=.78 and 1 so they shrink to the base before the root is destroyed.
-			float wave=Mathf.Sin(t*Mathf.PI),release=1-Mathf.SmoothStep(.78f,1,t);
+			float wave=Mathf.Sin(t*Mathf.PI),release=1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(.78f,1,t));
 			if(model)model.GrowthScale=Mathf.Lerp(oldScale,goal,grow*grow*(3-2*grow));
 			for(int i=0;i<shoots;i++)
 			{
@@ -161,7 +161,7 @@ public sealed partial class BattleDirector:MonoBehaviour
 					float fraction=.38f+side*.24f;
 					// Leaves sit 38% and 62% of the way up each shoot.
 					leaves[i,side].localPosition=root.InverseTransformPoint(tile+Vector3.up*(.1f+height*.82f*t*fraction*release)+outward*((.077f+.016f*side)*t))+new Vector3(0,-.027f*wave,0);
-					leaves[i,side].localScale=Vector3.one*Mathf.SmoothStep(0,1,wave)*(.6f+.16f*side);leaves[i,side].localRotation*=Quaternion.Euler(0,0,(side==0?-19f:21f)*wave);
+					leaves[i,side].localScale=Vector3.one*Mathf.SmoothStep(0,1,wave)*(.6f+.16f*side);leaves[i,side].localRotation=Quaternion.Euler(22f,i*137+side*65,side==0?-42:51)*Quaternion.Euler(0,0,(side==0?-19f:21f)*wave);
 				}
 			}
 		});
