@@ -502,11 +502,11 @@ public sealed partial class BattleHud : MonoBehaviour
         if (!menu) { leaveBattle = 0; battleReport = false; }
         if (menu && battleReport) { DrawBugReport(); return; }
         if (menu) GridKeys.Navigation(true);
-        // Plain unranked practice uses its own menu; every other mode gets the battle menu below.
+        // Plain unranked practice uses its own menu while undecided; otherwise the battle menu below is drawn.
         if (menu && b.Winner < 0 && !d.Ranked && !BattleDirector.Conquest
             && !BattleDirector.TraitPractice && !BattleDirector.RangedPractice)
             DrawPracticeMenu();
-        else if (menu && b.Winner < 0)
+        else if (menu)
         {
             bool done = b.Winner >= 0;
             Fill(R(0, 0, W, H), new Color(.025f, .045f, .065f, .72f));
