@@ -213,7 +213,8 @@ namespace Valrerex
                 cv.Add(V(sign * 8.62f, inset, z));
                 cv.Add(V(sign * 144, inset, z));
                 if (i > 0)
-                    seam.AddRange(new[] { i - 2, i - 1, i, i, i - 1, i + 1 });
+                    seam.AddRange(sign > 0 ? new[] { i - 2, i - 1, i, i, i - 1, i + 1 }
+                                           : new[] { i - 2, i, i - 1, i, i + 1, i - 1 });
             }
             channel.SetVertices(cv);
             channel.SetTriangles(seam, 0);
@@ -272,11 +273,13 @@ namespace Valrerex
             // Four copies of the outline at heights -.5, -.45, .445 and .5. Shrinking the bottom
             // and top copies to .98 makes the bevel.
             var ring = new Vector3[4, n];
+            // Most stones remain ordinary; a few have one slightly set-back upper outside corner.
+            float setBackDepth = random.Next(8) == 0 ? Between(.012f, .055f) : 0f;
+            int corner = random.Next(4) * 7;
             for (int i = 0; i < n; ++i)
             {
                 var p = bevel[i];
-                // Most stones remain ordinary; a few have one slightly set-back upper outside corner.
-                float setBack = random.Next(8) == 0 ? Between(.012f, .055f) : 0f;
+                float setBack = i == corner ? setBackDepth : 0f;
                 ring[0, i] = V(p.x * .98f, -.5f, p.y * .98f);
                 ring[1, i] = V(p.x, -.45f, p.y);
                 ring[2, i] = V(p.x, .445f - setBack * 2f, p.y);
@@ -556,7 +559,7 @@ namespace Valrerex
                 for (int crown = 0; crown < 16; ++crown)
                 {
                     float angle = crown * Mathf.PI / 8;
-                    Box(brass, x + shutter * .17f + .079f * Mathf.Cos(angle), 1.45f + .079f * Mathf.Sin(angle),
+                    Box(brass, x + shutter * .17f + .079f * Mathf.Cos(angle), 1.53f + .079f * Mathf.Sin(angle),
                         5.59f, .037f, .024f, .026f, angle * Mathf.Rad2Deg + 90);
                 }
             }
