@@ -128,7 +128,7 @@ internal sealed class CommanderPanel {
 		int focus=next<0?rewards.Length-1:next;
 		// Puts the focused reward second in the row of six where it can; focus index 4 of 20 gives
 		// first 4, showing indices 3 to 8. The row needs at least six reward levels.
-		if(first==0) { first=Mathf.Clamp(focus-1,0,rewards.Length-6)+1; selected=rewards[focus]; }
+		if(first==0) { int at=System.Array.IndexOf(rewards,selected); first=Mathf.Clamp((at<0?focus:at)-1,0,rewards.Length-6)+1; if(at<0) selected=rewards[focus]; }
 		Text(new Rect(40,22,520,47),"Commander Level "+s.level,30,gold,true,TextAnchor.MiddleLeft);
 		Text(new Rect(545,26,415,38),"Lifetime progress  ·  Never resets",20,cream,false,TextAnchor.MiddleRight);
 		Fill(new Rect(40,78,920,12),Color.black);
