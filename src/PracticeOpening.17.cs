@@ -24,6 +24,7 @@ namespace Valrerex
             // The token is read before any await, so OnDestroy's Cancel still reaches this
             // request.
             CancellationToken token = searchLifetime.Token;
+            bool cancelFailed = false;
             if (action == "cancel") queueMessage = "Canceling search…";
             try
             {
@@ -81,14 +82,15 @@ namespace Valrerex
             {
                 if (RankedClientCheck.Enabled) Debug.LogException(trouble);
                 // queueFailed stays unset here, so polling goes on.
+                cancelFailed = action == "cancel";
                 queueMessage = "Connection interrupted. Checking ranked status…";
             }
             finally
             {
                 queueBusy = false;
                 pollAt = Time.unscaledTime + 2f;
-                if (action == "cancel") cancelPending = false;
-                if (cancelPending && !token.IsCancellationRequested && section == Section.Queue && !queueFailed && matchedCode == null)
+                if (action == "cancel") cancelPending = cancelFailed;
+                if (cancelPending && action != "cancel" && !token.IsCancellationRequested && section == Section.Queue && !queueFailed && matchedCode == null)
                     QueueRequest("cancel", "{}");
             }
         }
