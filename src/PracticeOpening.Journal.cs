@@ -68,7 +68,7 @@ namespace Valrerex
             Rect rankedTab = Box(x + 30f, y + 20f, 602f, 86f);
             // The whole header area is a shortcut. Returning right after `OpenRanked` skips
             // drawing the rest of the panel for this frame.
-            if (!account.Busy && Shortcut(rankedTab)) { OpenRanked(); return; }
+            if (!account.Busy && !(ranks?.seasons?.Length > 3 && Box(x + 489f, y + 61f, 141f, 30f).Contains(MenuPointer)) && Shortcut(rankedTab)) { OpenRanked(); return; }
 
             string[] heads = { "Ranked Record", "Played", "Wins", "Losses", "Win Rate", "Honor" };
             // Column 0 is 177 px wide at x+39, and the others are 83 px wide from x+218. For
