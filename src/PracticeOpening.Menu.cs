@@ -441,6 +441,7 @@ namespace Valrerex
             bool drawing = drawer || slide > 0f;
             if (!drawing || current.type == EventType.Layout || current.type == EventType.Repaint) DrawWarRoomBase();
             GUI.enabled = enabled;
+            if (blockedKey) current.type = type;
             if (drawing)
             {
                 // The base page may leave a different matrix, so the drawer resets it to the same
@@ -450,7 +451,6 @@ namespace Valrerex
                 DrawerPanel();
                 return;
             }
-            if (blockedKey) current.type = type;
             // The social banner shows only until socialUntil and never over the inspected card,
             // the receipt or the inbox.
             if (!receiptBlocked && inspected == null && !inboxVisible && account.Ready && Time.unscaledTime < socialUntil) SocialBanner();
