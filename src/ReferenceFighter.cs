@@ -272,7 +272,7 @@ namespace Valrerex
                     if (H > .72f) return Mix(shoulder, Joint.Chest, S(.72f, .86f, H));
                     return Mix(elbow, shoulder, S(.51f, .64f, H));
                 }
-                if (H < .22f) return Mix(knee, hip, S(.19f, .31f, H));
+                if (H < .31f) return Mix(knee, hip, S(.19f, .31f, H));
                 if (H < .5f) return Mix(hip, Joint.Pelvis, S(.32f, .5f, H));
                 if (H > .77f) return Mix(Joint.Chest, Joint.Head, S(.77f, .87f, H));
                 return Mix(Joint.Pelvis, Joint.Chest, S(.49f, .68f, H));
