@@ -27,6 +27,7 @@ namespace Valrerex
         /// </summary>
         private static int hover = -1, hint;
         private readonly Dictionary<int, Texture2D> cache = new Dictionary<int, Texture2D>();
+        private readonly Dictionary<int, Vector2> tips = new Dictionary<int, Vector2>();
         private Texture2D source;
         /// <summary>
         /// The last Mode/state key applied; -1 forces the first update.
@@ -97,8 +98,9 @@ namespace Valrerex
                     source.wrapMode = TextureWrapMode.Clamp;
                 }
                 cache[key] = tex = Make(Mode == 1 ? 32 : Mode == 2 ? 44 : 60, state);
+                tips[key] = tip;
             }
-            Cursor.SetCursor(tex, tip, CursorMode.Auto);
+            Cursor.SetCursor(tex, tips[key], CursorMode.Auto);
         }
 
         /// <summary>
