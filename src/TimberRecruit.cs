@@ -213,10 +213,10 @@ namespace Valrerex
             }
             timber.localPosition = center * Height;
             timber.localRotation = turn;
-            // Arms are solved against the final center and turn. Only side 0 receives crossing,
-            // which opens its digits and raises the free-hand rest spot.
+            // Arms are solved against the final center and turn. Only the free side receives
+            // crossing, which opens its digits and raises the free-hand rest spot.
             for (var side = 0; side < 2; side++)
-                Arm(side, center, turn, side == 0 ? crossing : 0);
+                Arm(side, center, turn, side == FreeSide ? crossing : 0);
             // The fall overrides the timber placement after the arms are solved; the hands keep
             // their solved pose while shoulders and elbows relax toward hanging.
             if (Fall > 0)
