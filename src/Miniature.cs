@@ -340,7 +340,8 @@ public UnityEngine.Bounds InspectionBounds=>inspectionBounds;
         LabelHeight=Scale*(human?1:slime?.46f:ray?.64f:name=="Spark Hare"?.86f:.72f);
         transform.rotation=Quaternion.Euler(0,unit.Side==0?82:-82,0);}
     /// <summary>
-    /// A new material on every call, with no caching, unlike Textile.
+    /// Forge.Metal's shared material for the colour and metallic, with its smoothness and base map
+    /// set in place, so it is never destroyed with a figure.
     /// </summary>
     private static Material Surface(string color,string surface,float metallic,float polish){
         var m=Forge.Metal(color,metallic);m.SetFloat("_Smoothness",polish);
