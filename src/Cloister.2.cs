@@ -23,7 +23,7 @@ namespace Valrerex
         /// </summary>
         void Hart(int side, Vector3 origin, float size, bool fountain)
         {
-            frame = new sm { origin = origin, size = size, side = side };
+            frame = new Frame { origin = origin, size = size, side = side };
             Pointed(Forge.Disc, ash, 0.13f, 1.67f, 0.32f, size);
             Pointed(Forge.Disc, cap, 0.31f, 1.41f, 0.12f, size);
             Pointed(Shaft, cut, 0.74f, 1.22f, 0.88f, size);

@@ -48,7 +48,7 @@ namespace Valrerex
             new Vector2(0.49f, 0.44f), new Vector2(0.49f, 0.5f)
         });
 
-        private Vector3 aeo(float x, float y, float z, ref sm frame)
+        private Vector3 FramePoint(float x, float y, float z, ref Frame frame)
         {
             // Mixes x and z with 0.958 and 0.287, whose squared sum is about 1, so lengths are
             // kept. z's sign is flipped, the first result is multiplied by frame.side, and the
@@ -57,7 +57,7 @@ namespace Valrerex
             return frame.origin + frame.size * V(frame.side * (0.958f * x - 0.287f * z), y, -0.287f * x - 0.958f * z);
         }
 
-        private void aep(Material m, (Vector3, float, float)[] points, ref sm frame)
+        private void LoftInFrame(Material m, (Vector3, float, float)[] points, ref Frame frame)
         {
             // Rewrites the caller's array in place: both radii are scaled by frame.size, but
             // positions stay as given, so callers must pass points already mapped into the frame.
@@ -70,25 +70,25 @@ namespace Valrerex
         private readonly System.Random random = new System.Random(723);
         private readonly Texture2D[] silks = new Texture2D[4];
 
-        private Vector3 afj(float y, ref rm root)
+        private Vector3 AboveRoot(float y, ref Root root)
         {
             // Offsets straight up from root.p by y scaled by root.scale, so scale 2 and y 1.5 give
             // a point 3 units above.
             return root.p + Vector3.up * (root.scale * y);
         }
-        private void aeq(Mesh shape, Material m,
-            float y, float w, float h, ref sm frame)
+        private void PlaceAtAnchor(Mesh shape, Material m,
+            float y, float w, float h, ref Frame frame)
         {
             // Uses w for both x and z, so the shape is the same width on both horizontal axes.
-            // Only the anchor goes through aeo; the identity rotation ignores frame.side.
-            Place(shape, m, aeo(0f, y, 0f, ref frame), V(w, h, w) * frame.size, Quaternion.identity);
+            // Only the anchor goes through FramePoint; the identity rotation ignores frame.side.
+            Place(shape, m, FramePoint(0f, y, 0f, ref frame), V(w, h, w) * frame.size, Quaternion.identity);
         }
 
-        private Vector3 aer(float x, float y, float z, ref sm frame, ref sn flank)
+        private Vector3 FlankFramePoint(float x, float y, float z, ref Frame frame, ref FrameFlank flank)
         {
             // Flips x by flank.d before the frame mapping, so d = -1 and d = +1 give mirror-image
             // points from one set of numbers.
-            return aeo(flank.d * x, y, z, ref frame);
+            return FramePoint(flank.d * x, y, z, ref frame);
         }
         private readonly HashSet<Material> runners = new HashSet<Material>();
 
@@ -97,7 +97,7 @@ namespace Valrerex
         /// blends r to end with a ±3.6% ripple from sin(43t). At t = 0.5 the point is 0.25·from +
         /// 0.5·via + 0.25·to.
         /// </summary>
-        private void aes(Vector3 from, Vector3 via, Vector3 to, float r, float end, ref sm frame)
+        private void BrassBezier(Vector3 from, Vector3 via, Vector3 to, float r, float end, ref Frame frame)
         {
             List<(Vector3, float, float)> rings = new List<(Vector3, float, float)>();
             for (int i = 0; i <= 15; i++)
@@ -107,23 +107,23 @@ namespace Valrerex
                 rings.Add((Vector3.Lerp(Vector3.Lerp(from, via, t), Vector3.Lerp(via, to, t), t), width, width * 0.91f));
             }
 
-            // The points here are used as given while aep scales r and end by frame.size, so from,
+            // The points here are used as given while LoftInFrame scales r and end by frame.size, so from,
             // via and to must already be in frame space.
-            aep(this.brass, rings.ToArray(), ref frame);
+            LoftInFrame(this.brass, rings.ToArray(), ref frame);
         }
 
         /// <summary>
         /// Hart's frame (its origin, size and side), which At, Pointed, the tuple Place and Strut
-        /// map through. Pointed's size is the frame's own, which aeq reads.
+        /// map through. Pointed's size is the frame's own, which PlaceAtAnchor reads.
         /// </summary>
-        private sm frame;
-        private Vector3 At(float x, float y, float z) => aeo(x, y, z, ref frame);
-        private void Pointed(Mesh shape, Material m, float y, float w, float h, float size) => aeq(shape, m, y, w, h, ref frame);
-        private void Place(Material m, (Vector3, float, float)[] points) => aep(m, points, ref frame);
-        private void Strut(Vector3 from, Vector3 via, Vector3 to, float r, float end) => aes(from, via, to, r, end, ref frame);
+        private Frame frame;
+        private Vector3 At(float x, float y, float z) => FramePoint(x, y, z, ref frame);
+        private void Pointed(Mesh shape, Material m, float y, float w, float h, float size) => PlaceAtAnchor(shape, m, y, w, h, ref frame);
+        private void Place(Material m, (Vector3, float, float)[] points) => LoftInFrame(m, points, ref frame);
+        private void Strut(Vector3 from, Vector3 via, Vector3 to, float r, float end) => BrassBezier(from, via, to, r, end, ref frame);
         private readonly HashSet<Material> wetStone = new HashSet<Material>();
 
-        private Vector3 Mirror(float x, float y, float z, ref sh coil)
+        private Vector3 Mirror(float x, float y, float z, ref Coil coil)
         {
             // Only x is flipped, by coil.s. With s = -1 every point and direction routed through
             // here is reflected across x = 0, which lets one Serpent routine build either side's
@@ -131,7 +131,7 @@ namespace Valrerex
             return V(coil.s * x, y, z);
         }
 
-        private Vector3 Spine(float t, ref sh coil)
+        private Vector3 Spine(float t, ref Coil coil)
         {
             // For t in [0, 1], x wobbles around 10.26 and drifts by 0.18t², y climbs from 0.73 to
             // 2.89, and z falls from 3.4 to 3.08. The head anchor at x 10.32, z 3.12 sits near the
@@ -140,7 +140,7 @@ namespace Valrerex
                 3.4f - 0.32f * t, ref coil);
         }
 
-        private Vector3 Head(float f, float y, [Optional, DefaultParameterValue(0f)] float w, ref sh coil)
+        private Vector3 Head(float f, float y, [Optional, DefaultParameterValue(0f)] float w, ref Coil coil)
         {
             // Starts from the mirrored anchor at height y, then moves f along coil.forward and w
             // along coil.side. Those two axes must be set first: before that they are zero and f
@@ -148,13 +148,13 @@ namespace Valrerex
             return Mirror(10.32f, y, 3.12f, ref coil) + coil.forward * f + coil.side * w;
         }
         private void EyeRing(Material m, float offset, float w,
-            float h, ref sh coil, ref sj look)
+            float h, ref Coil coil, ref EyeLook look)
         {
             // Pushes the eye point offset units along the gaze, so successive rings can stack in
             // front of one another. The disc is scaled w by 0.042 by h and turned by look.rot.
             Place(Forge.Disc, m, look.eye + look.gaze * offset, V(w, 0.042f, h), look.rot);
         }
-        private void Plate(Material m, Vector3 p, float w, float h, float l, ref sh coil)
+        private void Plate(Material m, Vector3 p, float w, float h, float l, ref Coil coil)
         {
             // The 90° turn about x carries the disc's local y axis, scaled by l, onto
             // coil.forward.
@@ -176,7 +176,7 @@ namespace Valrerex
             }
         }
 
-        private Vector3 HeadSide(float f, float y, float w, ref sh coil, ref si flank)
+        private Vector3 HeadSide(float f, float y, float w, ref Coil coil, ref Flank flank)
         {
             // Multiplies w by flank.d, so one table of (f, y, w) values serves both sides. w = 0
             // points land on the centre line for both passes.
@@ -186,9 +186,9 @@ namespace Valrerex
         {
             // coil starts zeroed; forward, side and facing are filled in only after the body and
             // fins, which use only Spine and Mirror.
-            sh coil = default;
+            Coil coil = default;
             coil.s = s;
-            coil.dsr = this;
+            coil.owner = this;
             ValueTuple<Vector3, float, float>[] spine;
             // 33 rings for index 0 to 32 inclusive, with radius tapering from 0.67 to 0.43. At
             // index 16 (t = 0.5) both radii are 0.55.
@@ -292,9 +292,9 @@ namespace Valrerex
                 (Head(1.12f, 2.35f, 0f, ref coil), 0.17f, 0.048f));
             // flank.d takes -1 then +1 (step 2), so the loop body builds the left and right
             // features once each. look is reused and fully reassigned each pass.
-            si flank;
+            Flank flank;
             flank.d = -1;
-            sj look = default;
+            EyeLook look = default;
             for (; flank.d <= 1; flank.d += 2)
             {
                 for (int plume = 0; plume < 5; plume += 1)
@@ -688,11 +688,11 @@ namespace Valrerex
             public List<int> t = new List<int>();
         }
 
-        private struct sm { public Vector3 origin; public float size; public int side; }
-        private struct rm { public Vector3 p; public float scale; }
-        private struct sn { public int d; }
-        private struct sh { public int s; public Cloister dsr; public Vector3 forward, side; public Quaternion facing; }
-        private struct si { public int d; }
-        private struct sj { public Vector3 eye, gaze; public Quaternion rot; }
+        private struct Frame { public Vector3 origin; public float size; public int side; }
+        private struct Root { public Vector3 p; public float scale; }
+        private struct FrameFlank { public int d; }
+        private struct Coil { public int s; public Cloister owner; public Vector3 forward, side; public Quaternion facing; }
+        private struct Flank { public int d; }
+        private struct EyeLook { public Vector3 eye, gaze; public Quaternion rot; }
     }
 }
