@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -140,7 +139,7 @@ namespace Valrerex
                 3.4f - 0.32f * t, ref coil);
         }
 
-        private Vector3 Head(float f, float y, [Optional, DefaultParameterValue(0f)] float w, ref Coil coil)
+        private Vector3 Head(float f, float y, float w, ref Coil coil)
         {
             // Starts from the mirrored anchor at height y, then moves f along coil.forward and w
             // along coil.side. Those two axes must be set first: before that they are zero and f
@@ -189,12 +188,10 @@ namespace Valrerex
             Coil coil = default;
             coil.s = s;
             coil.owner = this;
-            ValueTuple<Vector3, float, float>[] spine;
             // 33 rings for index 0 to 32 inclusive, with radius tapering from 0.67 to 0.43. At
             // index 16 (t = 0.5) both radii are 0.55.
-            spine = new (Vector3, float, float)[33];
-            int index;
-            for (index = 0; index <= 32; index++)
+            (Vector3, float, float)[] spine = new (Vector3, float, float)[33];
+            for (int index = 0; index <= 32; index++)
             {
                 float t = index / 32f;
                 float radius = 0.67f - 0.24f * t;
@@ -241,8 +238,8 @@ namespace Valrerex
                 Vector3 root = Spine(place, ref coil);
                 // Fins grow toward the head: fin 0 is 0.66 long and fin 5 is 1.3427.
                 float length = 0.46f + place * 0.91f;
-                ValueTuple<Vector3, float, float>[] fan = new (Vector3, float, float)[19];
-                ValueTuple<Vector3, float, float>[] rib = new (Vector3, float, float)[19];
+                (Vector3, float, float)[] fan = new (Vector3, float, float)[19];
+                (Vector3, float, float)[] rib = new (Vector3, float, float)[19];
                 for (int step = 0; step <= 18; step++)
                 {
                     float fraction = step / 18f;
