@@ -284,7 +284,7 @@ namespace Valrerex
                 {
                     // Local helper that mirrors x by side, so every point in this block is written
                     // once for the +x half.
-                    Vector3 e(float along, float up, float turn) => V(side * along, up, turn);
+                    Vector3 mirror(float along, float up, float turn) => V(side * along, up, turn);
                     Vector3 wing(float t) => Wing(side, t);
                     Vector3 helm(float t) => Helm(side, t);
                     // t=k/7 spreads eight outer leaves from 0 to 1, with colours alternating per
@@ -292,43 +292,43 @@ namespace Valrerex
                     for (int k = 0; k < 8; k++)
                     {
                         float t = k / 7f;
-                        Leaf(e(.085f, .27f - .18f * t, .18f + .073f * t),
-                            e(.445f - .21f * t, -.066f - .31f * t, .206f + .074f * t),
-                            e(.488f - .425f * t, -.18f - .732f * t, .154f + .064f * t),
+                        Leaf(mirror(.085f, .27f - .18f * t, .18f + .073f * t),
+                            mirror(.445f - .21f * t, -.066f - .31f * t, .206f + .074f * t),
+                            mirror(.488f - .425f * t, -.18f - .732f * t, .154f + .064f * t),
                             .091f - .025f * t, k % 2 == 1 ? brass : amber, true);
                         if (k < 6)
-                            Leaf(e(.077f, .183f, .286f),
-                                e(.311f - .15f * t, -.051f - .31f * t, .293f),
-                                e(.348f - .26f * t, -.093f - .656f * t, .278f),
+                            Leaf(mirror(.077f, .183f, .286f),
+                                mirror(.311f - .15f * t, -.051f - .31f * t, .293f),
+                                mirror(.348f - .26f * t, -.093f - .656f * t, .278f),
                                 .062f, k % 2 == 1 ? bronze : amber, false);
                     }
-                    Leaf(wing(0), e(.35f, .391f, .286f), wing(1), .133f, brass);
-                    Leaf(wing(0) + Rise(.049f), e(.344f, .388f, .37f), wing(1) + Rise(.018f),
+                    Leaf(wing(0), mirror(.35f, .391f, .286f), wing(1), .133f, brass);
+                    Leaf(wing(0) + Rise(.049f), mirror(.344f, .388f, .37f), wing(1) + Rise(.018f),
                         .074f, aged, true);
-                    Stem(t => e(.027f * (1 - t) + .005f, .002f + .225f * t, -.015f - .223f * t),
+                    Stem(t => mirror(.027f * (1 - t) + .005f, .002f + .225f * t, -.015f - .223f * t),
                         t => .027f * (1 - t) + .005f, gold, 18, 7);
-                    Stem(t => e(.033f * (1 - t) + .009f, .387f * t, .285f - .536f * t),
+                    Stem(t => mirror(.033f * (1 - t) + .009f, .387f * t, .285f - .536f * t),
                         t => .033f * (1 - t) + .009f, amber, 18, 7);
-                    Vector3 root = e(.167f, .392f, .287f);
-                    Vector3 middle = e(.798f, .727f, .174f);
+                    Vector3 root = mirror(.167f, .392f, .287f);
+                    Vector3 middle = mirror(.798f, .727f, .174f);
                     Vector3 flow(float t) => Flow(side, root, middle, t);
                     Vector3 sweep(float t) => Sweep(side, root, middle, t);
-                    Vector3 tipPoint = e(.759f, 1.22f, .071f);
+                    Vector3 tipPoint = mirror(.759f, 1.22f, .071f);
                     Stem(flow, t => .09f - .031f * t, brass, 20, 12, .84f);
                     Stem(sweep, t => .026f - .015f * t, edge, 18, 7, 0f);
-                    Twig(middle, e(.887f, .922f, .116f), tipPoint,
+                    Twig(middle, mirror(.887f, .922f, .116f), tipPoint,
                         .059f, .002f, gold, 15, 10, .83f);
-                    Twig(flow(.16f), e(.186f, .68f, .305f), e(.288f, .88f, .253f), .056f, .001f,
+                    Twig(flow(.16f), mirror(.186f, .68f, .305f), mirror(.288f, .88f, .253f), .056f, .001f,
                         brass, 16, 10, 1f);
-                    Twig(flow(.35f), e(.53f, .641f, .2f), e(.422f, 1.059f, .152f), .057f, .001f,
+                    Twig(flow(.35f), mirror(.53f, .641f, .2f), mirror(.422f, 1.059f, .152f), .057f, .001f,
                         gold, 14, 10, .73f);
-                    Twig(flow(.54f), e(.681f, .698f, .19f), e(.65f, 1.119f, .151f), .051f, .001f,
+                    Twig(flow(.54f), mirror(.681f, .698f, .19f), mirror(.65f, 1.119f, .151f), .051f, .001f,
                         brass, 15, 10, .8f);
-                    Twig(flow(.76f), e(1.006f, .576f, .172f), e(1.184f, .389f, .12f), .054f, .001f,
+                    Twig(flow(.76f), mirror(1.006f, .576f, .172f), mirror(1.184f, .389f, .12f), .054f, .001f,
                         amber, 15, 10, 1f);
-                    Twig(flow(.87f), e(1.009f, .638f, .124f), e(1.069f, .933f, .114f), .048f, .001f,
+                    Twig(flow(.87f), mirror(1.009f, .638f, .124f), mirror(1.069f, .933f, .114f), .048f, .001f,
                         brass, 16, 10, .8f);
-                    Twig(e(.802f, .754f, .166f), e(.97f, .847f, .159f), e(.958f, 1.078f, .131f),
+                    Twig(mirror(.802f, .754f, .166f), mirror(.97f, .847f, .159f), mirror(.958f, 1.078f, .131f),
                         .037f, .001f, gold, 13, 9, .7f);
                     // Four bosses sit along flow at t=0.014…0.173. Their pitch of −19·side degrees
                     // mirrors the tilt between the two halves.
@@ -346,30 +346,30 @@ namespace Valrerex
                         float t = k * .089f;
                         Vector3 joint = helm(t);
                         Vector3 along = (helm(t + .02f) - joint).normalized;
-                        // Through e this becomes (side·along.y, −side·along.x, 0), perpendicular
+                        // Through mirror this becomes (side·along.y, −side·along.x, 0), perpendicular
                         // to along in x–y. Its sign flips with side, so the leaf pairs fan the
                         // same way on both halves.
-                        Vector3 across = e(along.y, -side * along.x, 0f);
+                        Vector3 across = mirror(along.y, -side * along.x, 0f);
                         Leaf(joint, joint + along * .09f + across * .16f, helm(t + .111f) + across * .19f,
                             .042f, k % 2 == 0 ? brass : amber, k % 2 == 0);
                         Leaf(joint, joint + along * .14f - across * .072f, helm(t + .12f) - across * .087f,
                             .034f, k % 2 == 0 ? gold : brass);
                     }
                 }
-                // Eleven samples each of half-width and front depth for the body, read by dsb at
+                // Eleven samples each of half-width and front depth for the body, read by SampleTable at
                 // the row parameter t.
                 float[] width = { .051f, .131f, .135f, .118f, .13f, .169f,
                     .227f, .247f, .252f, .198f, .021f };
                 float[] depth = { .468f, .561f, .57f, .549f, .522f, .467f, .425f,
                     .385f, .378f, .311f, .22f };
                 // Looped 44×42 body surface over angle a and height t. y spans −0.463 to 0.521,
-                // and x blends from 0.169 at the back (cos a=−1) to dsb(depth,t) at the front (cos
+                // and x blends from 0.169 at the back (cos a=−1) to SampleTable(depth,t) at the front (cos
                 // a=1).
                 Surface(44, 42, (u, t) =>
                 {
-                    float a = u * turn, z = dsb(width, t) * Mathf.Sin(a);
+                    float a = u * turn, z = SampleTable(width, t) * Mathf.Sin(a);
                     float y = -.463f + .984f * t;
-                    float x = Mathf.Lerp(.169f, dsb(depth, t), .5f + .5f * Mathf.Cos(a));
+                    float x = Mathf.Lerp(.169f, SampleTable(depth, t), .5f + .5f * Mathf.Cos(a));
                     // The power of 14 confines the rise to a narrow front ridge. The sin(πt) term
                     // fades it out at the top and bottom rows.
                     float rise = .029f * Mathf.Pow(Mathf.Max(0, Mathf.Cos(a)), 14f)
@@ -387,28 +387,28 @@ namespace Valrerex
                 // s takes only −1 and 1, mirroring the head and side ornaments.
                 for (int s = -1; s <= 1; s += 2)
                 {
-                    Vector3 e(float ct, float y, float z) => V(s * ct, y, z);
-                    Boss(e(.065f, -.369f, .59f), V(.042f, .018f, .017f), black, 15, 9, 27 * s);
-                    Twig(e(.029f, -.352f, .604f), e(.07f, -.326f, .62f), e(.107f, -.363f, .581f),
+                    Vector3 mirror(float ct, float y, float z) => V(s * ct, y, z);
+                    Boss(mirror(.065f, -.369f, .59f), V(.042f, .018f, .017f), black, 15, 9, 27 * s);
+                    Twig(mirror(.029f, -.352f, .604f), mirror(.07f, -.326f, .62f), mirror(.107f, -.363f, .581f),
                         .006f, .004f, bronze, 10, 8);
-                    Twig(e(.004f, -.44f, .512f), e(.088f, -.444f, .5f), e(.127f, -.37f, .411f),
+                    Twig(mirror(.004f, -.44f, .512f), mirror(.088f, -.444f, .5f), mirror(.127f, -.37f, .411f),
                         .008f, .004f, black, 10, 8);
-                    Leaf(e(.066f, -.282f, .543f), e(.073f, .096f, .509f), e(.207f, .25f, .397f),
+                    Leaf(mirror(.066f, -.282f, .543f), mirror(.073f, .096f, .509f), mirror(.207f, .25f, .397f),
                         .029f, brass);
-                    Twig(e(.115f, -.26f, .43f), e(.124f, 0, .424f), e(.232f, .207f, .333f),
+                    Twig(mirror(.115f, -.26f, .43f), mirror(.124f, 0, .424f), mirror(.232f, .207f, .333f),
                         .011f, .021f, bronze, 10, 8);
-                    Vector3 c = e(.175f, .144f, .367f);
+                    Vector3 c = mirror(.175f, .144f, .367f);
                     Boss(c, V(.084f, .052f, .049f), black, 20, 10, 22 * s);
                     Boss(c + Rise(.038f), V(.053f, .032f, .024f), jewel, 15, 9, 19 * s);
                     Boss(c + Rise(.058f), V(.027f, .015f, .009f), navy, 14, 8, 12 * s);
-                    Boss(c + e(.01f, .014f, .063f), Vector3.one * .009f, gold, 8, 5);
-                    Twig(e(.108f, .132f, .427f), e(.155f, .235f, .452f), e(.274f, .211f, .282f),
+                    Boss(c + mirror(.01f, .014f, .063f), Vector3.one * .009f, gold, 8, 5);
+                    Twig(mirror(.108f, .132f, .427f), mirror(.155f, .235f, .452f), mirror(.274f, .211f, .282f),
                         .017f, .031f, brass, 10, 8);
-                    Twig(e(.123f, .121f, .405f), e(.196f, .084f, .421f), e(.244f, .18f, .346f),
+                    Twig(mirror(.123f, .121f, .405f), mirror(.196f, .084f, .421f), mirror(.244f, .18f, .346f),
                         .008f, .018f, gold, 10, 8);
-                    Leaf(e(.012f, .122f, .446f), e(.083f, .331f, .446f), e(.188f, .449f, .327f),
+                    Leaf(mirror(.012f, .122f, .446f), mirror(.083f, .331f, .446f), mirror(.188f, .449f, .327f),
                         .043f, gold, true);
-                    Twig(e(.067f, .145f, .459f), e(.109f, .31f, .44f), e(.237f, .424f, .349f),
+                    Twig(mirror(.067f, .145f, .459f), mirror(.109f, .31f, .44f), mirror(.237f, .424f, .349f),
                         .012f, .021f, bronze, 10, 8);
                 }
                 Boss(V(0, .314f, .396f), V(.068f, .106f, .045f), gold, 14, 10);
@@ -424,7 +424,7 @@ namespace Valrerex
             {
                 // u maps to x-parameters −1.32…1.32 and v to 0.015…1. The open 204×34 grid gives
                 // 205 vertices per row.
-                Surface(204, 34, (u, v) => dsd((u * 2 - 1) * 1.32f, .015f + .985f * v), (u, v) =>
+                Surface(204, 34, (u, v) => TidePlatePoint((u * 2 - 1) * 1.32f, .015f + .985f * v), (u, v) =>
                 {
                     // a completes 17 cosine cycles across the width. For example, u=0.5 gives a=1,
                     // so the coat is sea with shade 0.92+0.33v. The top rows above v=0.966 are
@@ -438,9 +438,9 @@ namespace Valrerex
                     // Seventeen ribs at c·1.32/8.5, so the outermost sits at ±1.242, just inside
                     // the plate's ±1.32 edge. Even c use brass.
                     float a = c * 1.32f / 8.5f;
-                    Stem(t => dsd(a, .027f + .963f * t) + Rise(.008f), t => .007f + .014f * t,
+                    Stem(t => TidePlatePoint(a, .027f + .963f * t) + Rise(.008f), t => .007f + .014f * t,
                         c % 2 == 0 ? brass : edge, 30, 7);
-                    Vector3 d = dsd(a, .944f);
+                    Vector3 d = TidePlatePoint(a, .944f);
                     Boss(d + Rise(.026f), Vector3.one * .041f, brass, 9, 6);
                     Boss(d + Rise(.058f), Vector3.one * .024f, pearl, 8, 6);
                     // The outermost ribs (c=±8) get no bead cluster.
@@ -448,13 +448,13 @@ namespace Valrerex
                     {
                         for (int k = 0; k < 3; k++)
                         {
-                            Vector3 f = dsd(a + .076f, .766f + .053f * k);
+                            Vector3 f = TidePlatePoint(a + .076f, .766f + .053f * k);
                             Boss(f + Rise(.014f), Vector3.one * (.007f + .004f * k), surf, 7, 5);
                         }
                     }
                 }
                 // 153 segments follow the full ±1.32 span of the top edge.
-                Stem(t => dsd((t * 2 - 1) * 1.32f, .996f) + Rise(.006f), _ => .018f, brass, 153, 6);
+                Stem(t => TidePlatePoint((t * 2 - 1) * 1.32f, .996f) + Rise(.006f), _ => .018f, brass, 153, 6);
                 Vector3 hub = V(0, .084f, .36f);
                 Ring(hub, .393f, .393f, .042f, teal, 64, 0, turn);
                 Ring(hub + Rise(.018f), .407f, .407f, .018f, edge, 64, 0, turn);
@@ -469,14 +469,14 @@ namespace Valrerex
                 }
                 for (int s = -1; s <= 1; s += 2)
                 {
-                    Vector3 e(float x, float y, float z) => V(s * x, y, z);
+                    Vector3 mirror(float x, float y, float z) => V(s * x, y, z);
                     for (int k = 0; k < 6; k++)
                     {
                         float m = k / 5f;
-                        Vector3 a = e(.023f, -.69f + .04f * k, .138f + .03f * k);
-                        Vector3 bend = e(.801f, -.813f + .023f * k, .206f + .032f * k);
-                        Vector3 crest = e(.724f + .079f * k, -.136f + .062f * k, .26f);
-                        Vector3 tip = e(.442f + .004f * k, -.229f + .041f * k, .315f);
+                        Vector3 a = mirror(.023f, -.69f + .04f * k, .138f + .03f * k);
+                        Vector3 bend = mirror(.801f, -.813f + .023f * k, .206f + .032f * k);
+                        Vector3 crest = mirror(.724f + .079f * k, -.136f + .062f * k, .26f);
+                        Vector3 tip = mirror(.442f + .004f * k, -.229f + .041f * k, .315f);
                         // The last, outermost wave uses surf; the others alternate teal and sea.
                         Coat wave = k == 5 ? surf : k % 2 == 0 ? teal : sea;
                         // The width peaks where 2.419t=π/2, near t=0.65. It ends at about
@@ -485,7 +485,7 @@ namespace Valrerex
                             wave, 24, 10);
                         Stem(t => Bezier(a, bend, crest, t) + Rise(.051f), t => .012f + .014f * t,
                             k == 5 ? surf : brass, 19, 7);
-                        Twig(crest, e(.718f + .087f * k, .1f + .091f * k, .282f), tip,
+                        Twig(crest, mirror(.718f + .087f * k, .1f + .091f * k, .282f), tip,
                             .051f, .004f, k % 2 == 0 ? brass : surf, 21, 8);
                         Boss(crest + Rise(.037f), Vector3.one * (.027f + .019f * m), pearl, 12, 7);
                     }
@@ -494,7 +494,7 @@ namespace Valrerex
                         float q = k / 6f;
                         // Seven beads climb from y 0.181 to 0.596, bowing outward by up to 0.21
                         // and shrinking from radius 0.04 to 0.011.
-                        Vector3 r = e(.84f + .21f * Mathf.Sin(q * 2.4f), .181f + .415f * q, .291f);
+                        Vector3 r = mirror(.84f + .21f * Mathf.Sin(q * 2.4f), .181f + .415f * q, .291f);
                         Boss(r, Vector3.one * (.011f + .029f * (1 - q)), k % 2 == 0 ? surf : pearl, 9, 7);
                     }
                     for (int k = 0; k < 5; k++)
@@ -502,8 +502,8 @@ namespace Valrerex
                         float l = k / 4f;
                         // Five leaves share one foot and fan their tips from x 0.046 to 0.502,
                         // alternating teal and brass.
-                        Leaf(e(.064f, -.47f, .18f), e(.186f + .226f * l, -.76f, .211f),
-                            e(.046f + .456f * l, -.956f + .2f * l, .161f), .066f,
+                        Leaf(mirror(.064f, -.47f, .18f), mirror(.186f + .226f * l, -.76f, .211f),
+                            mirror(.046f + .456f * l, -.956f + .2f * l, .161f), .066f,
                             k % 2 == 0 ? teal : brass, true);
                     }
                 }
@@ -571,7 +571,7 @@ namespace Valrerex
             /// Reads an evenly spaced table at t in 0–1, blending linearly between neighbours; an
             /// 11-entry table has its samples at t = 0, 0.1 … 1.
             /// </summary>
-            static float dsb(float[] samples, float t)
+            static float SampleTable(float[] samples, float t)
             {
                 float f = Mathf.Clamp01(t) * (samples.Length - 1);
                 int i = Mathf.Min((int)f, samples.Length - 2);
@@ -582,7 +582,7 @@ namespace Valrerex
             /// to the arched top, 1.05 at the centre and 0.62 at the edges. The plate bows 0.035
             /// toward the front at its centre line.
             /// </summary>
-            static Vector3 dsd(float x, float v)
+            static Vector3 TidePlatePoint(float x, float v)
             {
                 float across = Mathf.Max(0, 1 - (x / 1.32f) * (x / 1.32f));
                 return V(x, Mathf.Lerp(-.82f, .62f + .43f * Mathf.Sqrt(across), v), .035f * across);
