@@ -304,7 +304,7 @@ namespace Valrerex
         /// two online friends take 36 + 2×68 + 12 = 184. With draw false only a.y moves, which
         /// gives the content height.
         /// </summary>
-        private void DrawFriendGroup(string label, IEnumerable<Member> source, bool draw, ref og a)
+        private void DrawFriendGroup(string label, IEnumerable<Member> source, bool draw, ref FriendGroupLayout a)
         {
             Member[] group = source.ToArray();
             if (group.Length == 0) return;
@@ -371,7 +371,7 @@ namespace Valrerex
         /// view: received, notices at 98 units each, sent and blocked. Update-only notices are
         /// skipped unless showUpdates is set.
         /// </summary>
-        private void DrawFriendSections(bool draw, ref og a)
+        private void DrawFriendSections(bool draw, ref FriendGroupLayout a)
         {
             a.y = 0f;
             if (!requests)
@@ -405,14 +405,14 @@ namespace Valrerex
         /// played is 12 and the rate is round(58.3) = 58%. Math.Round rounds halves to even, so 5
         /// of 8 (62.5) shows 62%. When known is false, every column shows a dash.
         /// </summary>
-        private void DrawRecordRow(float top, string label, bool known, int wins, int losses, int draws, bool active, int? honor, ref oz a)
+        private void DrawRecordRow(float top, string label, bool known, int wins, int losses, int draws, bool active, int? honor, ref JournalRowLayout a)
         {
             Caption(Box(a.x + 39f, top, 190, 24), label, 16, active ? Honey : Ivory, TextAnchor.MiddleLeft);
             int played = wins + losses + draws;
             string[] values = { played.ToString("N0"), wins.ToString("N0"), losses.ToString("N0"), played > 0 ? Math.Round((100.0 * wins) / played) + "%" : "—", honor?.ToString("N0") ?? "—" };
             for (int field = 0; field < 5; field++) Caption(Box(a.x + 218f + field * 83f, top, 83f, 24f), known ? values[field] : "—", 16, Ivory, TextAnchor.MiddleCenter);
         }
-        private void DrawCollectionRow(float xx, float yy, string label, int owned, int total, ref oz a)
+        private void DrawCollectionRow(float xx, float yy, string label, int owned, int total, ref JournalRowLayout a)
         {
             Rect row = Box(xx, yy, 276, 29);
             if (row.Contains(MenuPointer)) Fill(row, new Color(1, .7f, .2f, .13f));
@@ -425,7 +425,7 @@ namespace Valrerex
             // InverseLerp with a clamp gives the bar fill; 45 of 180 owned fills a quarter.
             Track(Box(xx, yy + 24, 276, 4), total > 0 ? Mathf.Clamp01(Mathf.InverseLerp(0, total, owned)) : 0f);
         }
-        private void DrawExpansionRow(float top, string name, ref oz a)
+        private void DrawExpansionRow(float top, string name, ref JournalRowLayout a)
         {
             // total counts the cards in the expansion and owned counts those with Owned above
             // zero; with no card list both are 0, so the row shows a dash.

@@ -115,12 +115,12 @@ namespace Valrerex
             Progress(y + 348f, "Cosmic Convergence");
 
             // The record and progress rows share the ranked panel's left edge, and the progress
-            // rows the edition list, through oz.
+            // rows the edition list, through JournalRowLayout.
             void Line(float top, string label, bool known, int wins, int losses, int draws, bool active, int? honor)
-            { var a = new oz { x = x }; DrawRecordRow(top, label, known, wins, losses, draws, active, honor, ref a); }
+            { var a = new JournalRowLayout { x = x }; DrawRecordRow(top, label, known, wins, losses, draws, active, honor, ref a); }
             void JournalProgress(float left, float top, string label, int count, int total)
-            { var a = new oz { x = x, cards = cards }; DrawCollectionRow(left, top, label, count, total, ref a); }
-            void Progress(float top, string name) { var a = new oz { x = x, cards = cards }; DrawExpansionRow(top, name, ref a); }
+            { var a = new JournalRowLayout { x = x, cards = cards }; DrawCollectionRow(left, top, label, count, total, ref a); }
+            void Progress(float top, string name) { var a = new JournalRowLayout { x = x, cards = cards }; DrawExpansionRow(top, name, ref a); }
         }
 
         private void HistoryPanel(float x, float y, PlayerAccount.Career c)

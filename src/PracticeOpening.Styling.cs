@@ -100,7 +100,7 @@ namespace Valrerex
         /// The friend groups' shared layout: running height, row width, the event, the list top,
         /// and the member whose action menu opens at anchor.
         /// </summary>
-        private struct og
+        private struct FriendGroupLayout
         {
             public float y, rw, anchor, top;
             public Event ev;
@@ -112,7 +112,7 @@ namespace Valrerex
         /// <summary>
         /// The journal rows' shared layout: the panel's left edge and the account's editions.
         /// </summary>
-        private struct oz
+        private struct JournalRowLayout
         {
             public float x;
             public IEnumerable<SavedDecks.Edition> cards;
