@@ -381,7 +381,7 @@ private Material CoatFor(string n)=>n=="Razorback"?Textile("Bristles",.02f,.3f):
         linen=Surface("D2C3A0","Weave",.04f,.24f);
         var cloth=Outfit(n);
         // Upper-arm material: steel when armored, skin for arena fighters, linen otherwise.
-        var cointed=armored?steel:arena?skin:linen;
+        var upperArm=armored?steel:arena?skin:linen;
         Shell(torso,Anatomy.Torso,V(0,.134f,0),V(arena?.34f:.31f,.34f,.205f),cloth);
         Shell(torso,Anatomy.Skirt,V(0,-.008f,-.004f),V(.29f,.141f,.23f),armored?uniform:dark);
         // Three stacked bands, each slightly wider and 0.026 higher than the last.
@@ -439,7 +439,7 @@ private Material CoatFor(string n)=>n=="Razorback"?Textile("Bristles",.02f,.3f):
             var wrist=Bone("Wrist",elbow,V(0,-.119f,.016f));
             // Arm chains are posed separately and react more strongly to Swing.
             chains.Add(new JointChain{upper=shoulder,lower=elbow,tip=wrist,side=side,arm=true});
-            O(shoulder,V(side*.012f,-.058f,0),V(arena?.114f:.102f,.175f,.115f),arena?skin:cointed);
+            O(shoulder,V(side*.012f,-.058f,0),V(arena?.114f:.102f,.175f,.115f),arena?skin:upperArm);
             Shell(shoulder,Anatomy.Plate,V(side*.012f,.004f,-.003f),V(.147f,.1f,.161f),armored||n=="Pit Fighter"?steel:uniform);
             if(armored||n=="Pit Fighter")
                 for(int i=0;i<3;i++)O(shoulder,V(side*.057f,.017f,-.043f+i*.042f),Vector3.one*.016f,brass);
@@ -623,7 +623,7 @@ private Material CoatFor(string n)=>n=="Razorback"?Textile("Bristles",.02f,.3f):
     /// Lofts 25-vertex rings through each station (z, center y, width, height); the first and last
     /// vertex of each ring share a position, forming a UV seam.
     /// </summary>
-    private void Hideline(Transform joint,Material mat,Vector3 size,params Vector4[]stations){
+    private void LoftRings(Transform joint,Material mat,Vector3 size,params Vector4[]stations){
     var p=new List<Vector3>();var u=new List<Vector2>();var t=new List<int>();
     for(int i=0;i<stations.Length;i++)for(int j=0;j<=24;j++){
         var s=stations[i];float a=j*Mathf.PI*2/24;
@@ -644,13 +644,13 @@ private Material CoatFor(string n)=>n=="Razorback"?Textile("Bristles",.02f,.3f):
     /// snout.
     /// </summary>
     private void AnimalTrunk(float width,float length){
-    Hideline(torso,coat,V(width,boar||ram?.40f:.31f,length),
+    LoftRings(torso,coat,V(width,boar||ram?.40f:.31f,length),
         Section(-.52f,.025f,.06f,.1f),Section(-.46f,.07f,.31f,.32f),Section(-.32f,.06f,.47f,.44f),
         Section(-.14f,.02f,.50f,.48f),Section(.07f,.04f,.47f,.49f),Section(.23f,.095f,.46f,.48f),
         Section(.36f,.17f,.40f,.41f),Section(.46f,.24f,.26f,.30f),Section(.5f,.30f,.08f,.14f));
     // The head bone sits 0.36 of the body length forward, higher on hares.
     head=Bone("Poll",torso,V(0,hare?.156f:.103f,length*.36f));
-    Hideline(head,coat,V(boar?1.18f:1,hare?1.13f:1,1),
+    LoftRings(head,coat,V(boar?1.18f:1,hare?1.13f:1,1),
         Section(-.085f,.008f,.025f,.029f),Section(-.049f,.019f,.088f,.080f),Section(.013f,.034f,.108f,.100f),
         Section(.069f,.025f,.111f,.102f),Section(.105f,.014f,.100f,.086f),Section(.143f,-.002f,.081f,.064f),
         Section(.185f,-.019f,.062f,.047f),Section(.224f,-.023f,.051f,.037f));}
