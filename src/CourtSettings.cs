@@ -224,38 +224,38 @@ public sealed class CourtSettings : MonoBehaviour {
     }
 
     /// <summary>
-    /// The page is clamped to the last section. The local hk draws one key row at panel-relative y
+    /// The page is clamped to the last section. The local KeyRow draws one key row at panel-relative y
     /// and moves the captured y down by 33 each time.
     /// </summary>
     void ControlsPanel() {
         controlsPage = OptionsRow(R(54, 164, 772, 38), Mathf.Min(controlsPage, sections.Length - 1), sections);
         float y = 211;
-        void hk(string key, string description) {
+        void KeyRow(string key, string description) {
             Text(R(66, y, 206, 33), key, 17, Gold, TextAnchor.MiddleLeft);
             Text(R(280, y, 535, 33), description, 17, Cream, TextAnchor.MiddleLeft);
             y += 33;
         }
         if (controlsPage == 0) {
-            hk("Esc", "Close or go back. At the main menu, confirm exit.");
-            hk("Tab / Shift + Tab", "Move forward or backward through controls.");
-            hk("Enter", "Activate the focused button or submit a form.");
-            hk("Arrow keys", "Move between options. Browse cards with left and right.");
-            hk("Ctrl + F / Ctrl + A", "Find cards / select all text in a field.");
-            hk("F1", "Show or hide this guide.");
-            hk("F11 / Alt + Enter", "Switch between fullscreen and windowed mode.");
-            hk("Alt + F4", "Open the exit confirmation.");
+            KeyRow("Esc", "Close or go back. At the main menu, confirm exit.");
+            KeyRow("Tab / Shift + Tab", "Move forward or backward through controls.");
+            KeyRow("Enter", "Activate the focused button or submit a form.");
+            KeyRow("Arrow keys", "Move between options. Browse cards with left and right.");
+            KeyRow("Ctrl + F / Ctrl + A", "Find cards / select all text in a field.");
+            KeyRow("F1", "Show or hide this guide.");
+            KeyRow("F11 / Alt + Enter", "Switch between fullscreen and windowed mode.");
+            KeyRow("Alt + F4", "Open the exit confirmation.");
             return;
         }
         if (controlsPage == 1) {
-            hk("Esc", "Cancel a selection or open and close the battle menu.");
-            hk("1 – 8", "Select a card from left to right. Press again to deselect.");
-            hk("Space", "Continue a card reveal, play a card or end your turn.");
-            hk("Tab", "Show or hide the Battle Log.");
-            hk("I", "Pin the hovered card or unit. Press again to release.");
-            hk("Q", "Start or cancel an available Quantum move.");
-            hk("Home", "Reset the battlefield camera.");
-            hk("Right drag / Wheel", "Rotate the view / zoom.");
-            hk("Right click", "Cancel targeting.");
+            KeyRow("Esc", "Cancel a selection or open and close the battle menu.");
+            KeyRow("1 – 8", "Select a card from left to right. Press again to deselect.");
+            KeyRow("Space", "Continue a card reveal, play a card or end your turn.");
+            KeyRow("Tab", "Show or hide the Battle Log.");
+            KeyRow("I", "Pin the hovered card or unit. Press again to release.");
+            KeyRow("Q", "Start or cancel an available Quantum move.");
+            KeyRow("Home", "Reset the battlefield camera.");
+            KeyRow("Right drag / Wheel", "Rotate the view / zoom.");
+            KeyRow("Right click", "Cancel targeting.");
         }
     }
 
