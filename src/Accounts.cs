@@ -95,16 +95,16 @@ namespace Valrerex
                     // Each variant gets its own Copy so setting variantId does not change the
                     // shared roster card.
                     Card edition = baseCard.Copy(); edition.variantId = pair.Key;
-                    string edn = null;
+                    string expansionSlug = null;
                     // The expansions map is keyed by base name, not variant id, so every variant
                     // of one base shares an expansion.
-                    snapshot.catalog.expansions?.TryGetValue(variant.Base, out edn);
-                    // Known expansion slugs get display names; an unknown slug is shown as is,
+                    snapshot.catalog.expansions?.TryGetValue(variant.Base, out expansionSlug);
+                    // Known expansion slugs get display names; an unknown expansionSlug is shown as is,
                     // then the card's setName, then "Unknown". Rarity title-cases the raw value,
                     // so "ultra rare" becomes "Ultra Rare", unless promo, secret or fullart
                     // override it.
                     list.Editions.Add(new Edition { Card = edition,
-                        Expansion = edn == "age-of-conquest" ? "Age of Conquest" : edn == "elemental-shift" ? "Elemental Shift" : edn == "cosmic-convergence" ? "Cosmic Convergence" : edn ?? edition.setName ?? "Unknown",
+                        Expansion = expansionSlug == "age-of-conquest" ? "Age of Conquest" : expansionSlug == "elemental-shift" ? "Elemental Shift" : expansionSlug == "cosmic-convergence" ? "Cosmic Convergence" : expansionSlug ?? edition.setName ?? "Unknown",
                         Finish = edition.IsPromo ? "Promotional" : variant.finish == "secret" ? "Secret Rare" : variant.finish == "fullart" ? "Full Art" : variant.finish == "holo" ? "Holographic" : "Standard",
                         Rarity = edition.IsPromo ? "Promotional" : variant.finish == "secret" ? "Secret Rare" : variant.finish == "fullart" ? "Full Art" :
                             System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase((variant.rarity ?? "Unknown").ToLowerInvariant()),
