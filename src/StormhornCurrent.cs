@@ -115,11 +115,11 @@ namespace Valrerex {
                     line.startWidth=.021f+.027f*power; line.endWidth=.012f+.015f*power;
                     props.Clear(); props.SetColor(Tint,new Color(.1f,.36f,2.5f,alpha));
                     line.SetPropertyBlock(props);
-                    var cd=cores[j]; cd.SetPositions(points);
-                    cd.startWidth=line.startWidth*.35f; cd.endWidth=line.endWidth*.35f;
+                    var core=cores[j]; core.SetPositions(points);
+                    core.startWidth=line.startWidth*.35f; core.endWidth=line.endWidth*.35f;
                     // Tint overwrites the corona's value in the reused block, so the core keeps
                     // the same alpha.
-                    props.SetColor(Tint,new Color(1.4f,2,3,alpha)); cd.SetPropertyBlock(props);
+                    props.SetColor(Tint,new Color(1.4f,2,3,alpha)); core.SetPropertyBlock(props);
                 }
             }
         }
