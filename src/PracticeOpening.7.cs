@@ -92,31 +92,31 @@ namespace Valrerex
             {
                 // selectedMatch supplies the summary lines. detail may be null and only adds
                 // territory, totals and the deck.
-                var recap2 = selectedMatch;
-                Caption(Box(x + 35, top + 80, width - 70, 39), recap2.Result + (recap2.ByForfeit ? " by Forfeit" : ""), 27,
-                    ResultColor(recap2), TextAnchor.MiddleCenter, true);
-                Caption(Box(x + 27, top + 132, 228, 34), recap2.Self ?? account.Name, 22, new Color32(100, 188, 255, 255), TextAnchor.MiddleCenter);
+                var match = selectedMatch;
+                Caption(Box(x + 35, top + 80, width - 70, 39), match.Result + (match.ByForfeit ? " by Forfeit" : ""), 27,
+                    ResultColor(match), TextAnchor.MiddleCenter, true);
+                Caption(Box(x + 27, top + 132, 228, 34), match.Self ?? account.Name, 22, new Color32(100, 188, 255, 255), TextAnchor.MiddleCenter);
                 Caption(Box(x + 255, top + 132, 80, 34), "vs", 17, Ivory, TextAnchor.MiddleCenter);
-                Caption(Box(x + 335, top + 132, 228, 34), recap2.Opponent, 22,
+                Caption(Box(x + 335, top + 132, 228, 34), match.Opponent, 22,
                     new Color32(255, 135, 118, 255), TextAnchor.MiddleCenter);
                 // Turns underscores into spaces and capitalises the first letter, so "time_out"
                 // shows as "Time out". A null or empty reason leaves just the mode.
-                string reason = (recap2.finish_reason ?? "").Replace('_', ' ');
+                string reason = (match.finish_reason ?? "").Replace('_', ' ');
                 Caption(Box(x + 24, top + 178, width - 48, 30),
-                    recap2.Mode + (reason.Length > 0 ? "  ·  " + char.ToUpperInvariant(reason[0]) + reason.Substring(1) : ""), 19, Honey, TextAnchor.MiddleCenter);
+                    match.Mode + (reason.Length > 0 ? "  ·  " + char.ToUpperInvariant(reason[0]) + reason.Substring(1) : ""), 19, Honey, TextAnchor.MiddleCenter);
                 string duration = "";
                 // Duration appears only when started_at parses and End is not earlier. 125 seconds
                 // shows as "2m 5s", with minutes truncated by the int cast.
-                if (DateTimeOffset.TryParse(recap2.started_at, out var started) && recap2.End >= started)
+                if (DateTimeOffset.TryParse(match.started_at, out var started) && match.End >= started)
                 {
-                    var span = recap2.End - started; duration = "  ·  " + (int)span.TotalMinutes + "m " + span.Seconds + "s";
+                    var span = match.End - started; duration = "  ·  " + (int)span.TotalMinutes + "m " + span.Seconds + "s";
                 }
                 Caption(Box(x + 24, top + 216, width - 48, 30),
-                    recap2.rounds + (recap2.rounds == 1 ? " Turn" : " Turns") + duration +
-                    (recap2.Delta.HasValue ? "  ·  " + recap2.Honor + " Honor" : ""), 18, Ivory, TextAnchor.MiddleCenter);
+                    match.rounds + (match.rounds == 1 ? " Turn" : " Turns") + duration +
+                    (match.Delta.HasValue ? "  ·  " + match.Honor + " Honor" : ""), 18, Ivory, TextAnchor.MiddleCenter);
                 // An End of MinValue is treated as unknown and leaves this line blank.
                 Caption(Box(x + 24, top + 251, width - 48, 30),
-                    recap2.End == DateTimeOffset.MinValue ? "" : recap2.End.LocalDateTime.ToString("MMMM d, yyyy  ·  h:mm tt"), 16, Ivory, TextAnchor.MiddleCenter);
+                    match.End == DateTimeOffset.MinValue ? "" : match.End.LocalDateTime.ToString("MMMM d, yyyy  ·  h:mm tt"), 16, Ivory, TextAnchor.MiddleCenter);
                 // A negative territory means none was recorded. The value is the player's share:
                 // 62 prints "62% … 38%" and paints 494 × 0.62 ≈ 306 pixels blue over the red bar.
                 if (detail?.territory >= 0)
