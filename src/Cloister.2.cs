@@ -45,45 +45,45 @@ namespace Valrerex
             Place(brass, new[] {(At(0f, 2.73f, 0.295f), 0.038f, 0.027f), (At(0f, 2.66f, 0.45f), 0.075f, 0.035f),
                                 (At(0f, 2.52f, 0.59f), 0.006f, 0.006f)});
 
-            // qx takes only the values -1 and 1, so every part placed in this loop appears twice,
+            // mirror takes only the values -1 and 1, so every part placed in this loop appears twice,
             // mirrored across x = 0.
-            for (int qx = -1; qx <= 1; qx += 2) {
-                Place(cut, new[] {(At(qx * 0.23f, 2.47f, 0.09f), 0.090f, 0.064f),
-                                  (At(qx * 0.49f, 2.56f, 0f), 0.135f, 0.086f),
-                                  (At(qx * 0.78f, 2.74f, -0.08f), 0.006f, 0.005f)});
-                Place(ash, new[] {(At(qx * 0.31f, 2.50f, 0.152f), 0.025f, 0.021f),
-                                  (At(qx * 0.49f, 2.56f, 0.079f), 0.065f, 0.040f),
-                                  (At(qx * 0.69f, 2.68f, 0.002f), 0.003f, 0.003f)});
-                Place(lay, new[] {(At(qx * 0.342f, 2.51f, 0.415f), 0.018f, 0.012f),
-                                  (At(qx * 0.275f, 2.485f, 0.526f), 0.063f, 0.05f),
-                                  (At(qx * 0.193f, 2.427f, 0.625f), 0.009f, 0.009f)});
-                Place(Forge.Gem, brass, At(qx * 0.272f, 2.526f, 0.548f), V(0.049f, 0.047f, 0.045f) * size, Quaternion.identity);
-                Place(cut, new[] {(At(qx * 0.335f, 2.441f, 0.427f), 0.02f, 0.021f),
-                                  (At(qx * 0.27f, 2.417f, 0.54f), 0.034f, 0.025f),
-                                  (At(qx * 0.201f, 2.385f, 0.622f), 0.006f, 0.006f)});
-                Place(cap, new[] {(At(qx * 0.35f, 2.57f, 0.31f), 0.025f, 0.023f),
-                                  (At(qx * 0.289f, 2.559f, 0.496f), 0.064f, 0.034f),
-                                  (At(qx * 0.195f, 2.468f, 0.64f), 0.008f, 0.005f)});
-                Place(shadow, new[] {(At(qx * 0.093f, 2.17f, 1.054f), 0.027f, 0.014f),
-                                     (At(qx * 0.13f, 2.19f, 1.012f), 0.018f, 0.012f)});
-                // Five layers step down and outward. For qa = 0 they give y 2.05 and w 0.21, and
-                // for qa = 4 they give y 1.518 and w 0.394. Even layers use cap and odd layers use
+            for (int mirror = -1; mirror <= 1; mirror += 2) {
+                Place(cut, new[] {(At(mirror * 0.23f, 2.47f, 0.09f), 0.090f, 0.064f),
+                                  (At(mirror * 0.49f, 2.56f, 0f), 0.135f, 0.086f),
+                                  (At(mirror * 0.78f, 2.74f, -0.08f), 0.006f, 0.005f)});
+                Place(ash, new[] {(At(mirror * 0.31f, 2.50f, 0.152f), 0.025f, 0.021f),
+                                  (At(mirror * 0.49f, 2.56f, 0.079f), 0.065f, 0.040f),
+                                  (At(mirror * 0.69f, 2.68f, 0.002f), 0.003f, 0.003f)});
+                Place(lay, new[] {(At(mirror * 0.342f, 2.51f, 0.415f), 0.018f, 0.012f),
+                                  (At(mirror * 0.275f, 2.485f, 0.526f), 0.063f, 0.05f),
+                                  (At(mirror * 0.193f, 2.427f, 0.625f), 0.009f, 0.009f)});
+                Place(Forge.Gem, brass, At(mirror * 0.272f, 2.526f, 0.548f), V(0.049f, 0.047f, 0.045f) * size, Quaternion.identity);
+                Place(cut, new[] {(At(mirror * 0.335f, 2.441f, 0.427f), 0.02f, 0.021f),
+                                  (At(mirror * 0.27f, 2.417f, 0.54f), 0.034f, 0.025f),
+                                  (At(mirror * 0.201f, 2.385f, 0.622f), 0.006f, 0.006f)});
+                Place(cap, new[] {(At(mirror * 0.35f, 2.57f, 0.31f), 0.025f, 0.023f),
+                                  (At(mirror * 0.289f, 2.559f, 0.496f), 0.064f, 0.034f),
+                                  (At(mirror * 0.195f, 2.468f, 0.64f), 0.008f, 0.005f)});
+                Place(shadow, new[] {(At(mirror * 0.093f, 2.17f, 1.054f), 0.027f, 0.014f),
+                                     (At(mirror * 0.13f, 2.19f, 1.012f), 0.018f, 0.012f)});
+                // Five layers step down and outward. For layer = 0 they give y 2.05 and w 0.21, and
+                // for layer = 4 they give y 1.518 and w 0.394. Even layers use cap and odd layers use
                 // cut.
-                for (int qa = 0; qa < 5; qa++) {
-                    float y = 2.05f - qa * 0.133f;
-                    float w = 0.21f + qa * 0.046f;
-                    Place(qa % 2 == 0 ? cap : cut, new[] {(At(qx * w * 0.57f, y + 0.1f, 0.30f), 0.11f, 0.093f),
-                                                          (At(qx * w, y, 0.27f), 0.14f, 0.107f),
-                                                          (At(qx * (w + 0.085f), y - 0.26f, 0.18f), 0.005f, 0.006f)});
+                for (int layer = 0; layer < 5; layer++) {
+                    float y = 2.05f - layer * 0.133f;
+                    float w = 0.21f + layer * 0.046f;
+                    Place(layer % 2 == 0 ? cap : cut, new[] {(At(mirror * w * 0.57f, y + 0.1f, 0.30f), 0.11f, 0.093f),
+                                                             (At(mirror * w, y, 0.27f), 0.14f, 0.107f),
+                                                             (At(mirror * (w + 0.085f), y - 0.26f, 0.18f), 0.005f, 0.006f)});
                 }
                 // Each strut is given three points. The second one starts at the exact point where
                 // the first ends, at (0.83, 3.09, -0.03), so the two read as one continuous limb.
-                Strut(At(qx * 0.18f, 2.60f, 0.18f), At(qx * 0.25f, 2.97f, 0.15f), At(qx * 0.83f, 3.09f, -0.03f), 0.107f, 0.068f);
-                Strut(At(qx * 0.83f, 3.09f, -0.03f), At(qx * 1.36f, 3.29f, -0.16f), At(qx * 1.13f, 3.99f, -0.36f), 0.069f, 0.004f);
-                Strut(At(qx * 0.34f, 2.87f, 0.11f), At(qx * 0.15f, 3.06f, 0.49f), At(qx * 0.33f, 3.36f, 0.53f), 0.059f, 0.004f);
-                Strut(At(qx * 0.63f, 3.04f, 0.03f), At(qx * 0.51f, 3.33f, 0.04f), At(qx * 0.64f, 3.73f, 0.15f), 0.057f, 0.004f);
-                Strut(At(qx * 0.97f, 3.17f, -0.07f), At(qx * 0.83f, 3.52f, -0.06f), At(qx * 0.96f, 3.83f, 0.05f), 0.052f, 0.004f);
-                Strut(At(qx * 1.15f, 3.44f, -0.18f), At(qx * 1.43f, 3.57f, -0.23f), At(qx * 1.49f, 3.84f, -0.31f), 0.042f, 0.004f);
+                Strut(At(mirror * 0.18f, 2.60f, 0.18f), At(mirror * 0.25f, 2.97f, 0.15f), At(mirror * 0.83f, 3.09f, -0.03f), 0.107f, 0.068f);
+                Strut(At(mirror * 0.83f, 3.09f, -0.03f), At(mirror * 1.36f, 3.29f, -0.16f), At(mirror * 1.13f, 3.99f, -0.36f), 0.069f, 0.004f);
+                Strut(At(mirror * 0.34f, 2.87f, 0.11f), At(mirror * 0.15f, 3.06f, 0.49f), At(mirror * 0.33f, 3.36f, 0.53f), 0.059f, 0.004f);
+                Strut(At(mirror * 0.63f, 3.04f, 0.03f), At(mirror * 0.51f, 3.33f, 0.04f), At(mirror * 0.64f, 3.73f, 0.15f), 0.057f, 0.004f);
+                Strut(At(mirror * 0.97f, 3.17f, -0.07f), At(mirror * 0.83f, 3.52f, -0.06f), At(mirror * 0.96f, 3.83f, 0.05f), 0.052f, 0.004f);
+                Strut(At(mirror * 1.15f, 3.44f, -0.18f), At(mirror * 1.43f, 3.57f, -0.23f), At(mirror * 1.49f, 3.84f, -0.31f), 0.042f, 0.004f);
             }
             // Everything below builds the fountain, so a caller passing false gets the figure
             // alone.
