@@ -212,9 +212,9 @@ namespace Valrerex
                     {
                         // Lanterns appear only in bays 0–1 on storeys 0–1, so each wall adds four
                         // point lights.
-                        Transform lan = Forge.Node("Gallery lantern", transform);
-                        lan.position = V(x, sill + 0.8f, win - 1.02f);
-                        Light lamp = lan.gameObject.AddComponent<Light>();
+                        Transform lantern = Forge.Node("Gallery lantern", transform);
+                        lantern.position = V(x, sill + 0.8f, win - 1.02f);
+                        Light lamp = lantern.gameObject.AddComponent<Light>();
                         lamp.type = LightType.Point;
                         // Colour and intensity test the flags in different orders: arcane wins the
                         // colour, but hot wins the intensity. An arcane hot wall therefore gets a
@@ -222,7 +222,7 @@ namespace Valrerex
                         lamp.color = Forge.Hex(arcane ? "AF78FF" : hot ? "FF550E" : "FFBE72");
                         lamp.range = 4.2f;
                         lamp.intensity = hot ? 4.8f : arcane ? 0.72f : 1.9f;
-                        lan.gameObject.AddComponent<KeepAccent>();
+                        lantern.gameObject.AddComponent<KeepAccent>();
                         Box(iron, x, sill + 0.65f, win - 0.85f, 0.26f, 0.15f, 0.42f);
                         Round(Forge.Disc, glass, x, sill + 0.85f, win - 1f, 0.18f, 0.34f, 0.18f);
                         foreach (float oy in new float[] { 0.69f, 1.02f })
@@ -629,16 +629,16 @@ namespace Valrerex
                 .GetComponentInChildren<MeshFilter>().sharedMesh;
             for (int patch = 0; patch < 100; patch++)
             {
-                float x = Between(15.9f, 29f), zeg = Between(-23f, 5f);
-                float ground = CourtWoodland.GardenHeight(x, zeg);
+                float x = Between(15.9f, 29f), z = Between(-23f, 5f);
+                float ground = CourtWoodland.GardenHeight(x, z);
                 // The cap rises with z and with distance from x 16, and never falls below 2. At x
                 // 16, z −10 it is 5.4 − 3.5 = 1.9, so the tree is 2 m tall. At x 25, z 0 it is
                 // 8.28, so the drawn height usually wins.
                 float targetHeight = Mathf.Min(Between(3.8f, 8.4f),
-                    Mathf.Max(2.0f, 5.4f + 0.35f * zeg + 0.32f * (x - 16f)));
+                    Mathf.Max(2.0f, 5.4f + 0.35f * z + 0.32f * (x - 16f)));
                 // Near patches, with x below 21 and z above −12, use the grove mesh; all others
                 // use the distant mesh.
-                Mesh model = x < 21 && zeg > -12 ? gardenTree : distantTree;
+                Mesh model = x < 21 && z > -12 ? gardenTree : distantTree;
                 Bounds modelBounds = model.bounds;
                 Quaternion q = Quaternion.Euler(0, Between(-170, 170), 0);
                 Vector3 treeScale = Vector3.one * (targetHeight / modelBounds.size.y);
@@ -647,11 +647,11 @@ namespace Valrerex
                 Vector3 treeRoot = V(modelBounds.center.x, modelBounds.min.y,
                     modelBounds.center.z);
                 Forge.Part(transform, "Garden woodland", model,
-                    V(s * x, ground - .12f, zeg) - q * Vector3.Scale(treeRoot,
+                    V(s * x, ground - .12f, z) - q * Vector3.Scale(treeRoot,
                         treeScale), treeScale, garden_tree).rotation = q;
-                Bush(V(s * x, ground, zeg), Between(.7f, 1.39f), 85, patch % 4 == 0);
+                Bush(V(s * x, ground, z), Between(.7f, 1.39f), 85, patch % 4 == 0);
                 // Every patch also gets a stone mound, alternating between ochre and ash.
-                Round(Forge.Gem, patch % 2 == 0 ? ochre : ash, s * x, ground, zeg,
+                Round(Forge.Gem, patch % 2 == 0 ? ochre : ash, s * x, ground, z,
                     Between(.6f, 1.8f), Between(.4f, 1.2f), Between(.7f, 1.5f));
             }
             // Foreground-right distance: a row of small trees down the slope, a
