@@ -375,10 +375,10 @@ namespace Valrerex
                 Loft(ridge, 16, (P(.27f*sx, 2.57f, 1.29f), .03f, .025f),
                      (P(.52f*sx, 2.68f, 1.05f), .15f, .14f), (P(.7f*sx, 2.8f, .8f), .04f, .03f));
                 // Four upswept fins.
-                for (int fam = 0; fam < 4; fam++)
+                for (int fin = 0; fin < 4; fin++)
                 {
-                    float @base = .94f - fam * .18f, reach = 2.97f + fam * .09f;
-                    Loft(fam % 2 == 0 ? scale : edge, 10, (P(.08f*sx, reach, @base + .22f), .075f, .055f),
+                    float @base = .94f - fin * .18f, reach = 2.97f + fin * .09f;
+                    Loft(fin % 2 == 0 ? scale : edge, 10, (P(.08f*sx, reach, @base + .22f), .075f, .055f),
                          (P(.28f*sx, reach + .08f, @base), .205f, .095f), (P(.47f*sx, reach + .17f, @base - .14f), .118f, .080f),
                          (P(.63f*sx, reach + .34f, @base - .41f), .004f, .004f));
                 }
