@@ -751,10 +751,10 @@ namespace Valrerex
             int edition = role == Craft.Ember ? 0 : 1;
             // Edition 0 is the fire mesh and 1 the frost mesh; each is built once and shared.
             if (!focals[edition]) focals[edition] = BuildFocus(edition == 1);
-            var fg = Forge.Node(edition == 1 ? "Sixfold frost" : "Palms of fire", focusOwner.transform).gameObject;
-            fg.layer = focusOwner.gameObject.layer;
-            fg.AddComponent<MeshFilter>().sharedMesh = focals[edition];
-            focusFx = fg.AddComponent<MeshRenderer>();
+            var focusObject = Forge.Node(edition == 1 ? "Sixfold frost" : "Palms of fire", focusOwner.transform).gameObject;
+            focusObject.layer = focusOwner.gameObject.layer;
+            focusObject.AddComponent<MeshFilter>().sharedMesh = focals[edition];
+            focusFx = focusObject.AddComponent<MeshRenderer>();
             focusFx.sharedMaterial = focusInk; focusFx.shadowCastingMode = ShadowCastingMode.Off;
             focusFx.receiveShadows = false; focusFx.lightProbeUsage = LightProbeUsage.Off;
             focusFx.reflectionProbeUsage = ReflectionProbeUsage.Off;
