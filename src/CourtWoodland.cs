@@ -112,10 +112,10 @@ namespace Valrerex
                         bool center=x<0?left:right;
                         if(!center)continue;
                     // The plaza deliberately remains clear for both deployment areas.
-                    var ns=new Vector2(x,z);
+                    var planar=new Vector2(x,z);
                     if(Mathf.Abs(x)<12&&z>-8.3f&&z<13.7f)continue;
                     if(z>13&&z<21&&Mathf.Abs(x)<12)continue;
-                    var r=ns.magnitude;
+                    var r=planar.magnitude;
                     // Heights run from 2.9 to 5.7 m; toward the front (z<0) they are capped, so
                     // r=12 allows at most 2.65 m.
                     var hgt=2.9f+(float)rng.NextDouble()*2.8f;
