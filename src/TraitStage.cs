@@ -313,13 +313,13 @@ namespace Valrerex
                 case "collapse": case "converge":
                     for (int e = -1; e <= 1; e += 2)
                     {   // arena-wide total pushes in; avatar-centred gathers in
-                        Color fs = Tint(e < 0 ? "Water" : "Fire", a);
+                        Color silkTint = Tint(e < 0 ? "Water" : "Fire", a);
                         // Peak cues start 0.48 units out, others 1.35; the pivot moves inward by
                         // SiegeLife × eased, about 74% of that distance by the end.
                         Vector3 edge = right * e * (q.peak ? 0.48f : 1.35f);
                         Vector3 pivot = source + edge * (1f - SiegeLife * eased);
                         Silk(pivot + edge * 0.53f, pivot + up * 0.61f,
-                            source - up * 0.29f + eye * 0.24f, source, 0.12f * pulse, fs);
+                            source - up * 0.29f + eye * 0.24f, source, 0.12f * pulse, silkTint);
                     }
                     break;
                 default:
