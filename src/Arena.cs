@@ -67,25 +67,25 @@ namespace Valrerex
         /// The result of director.CursorTarget for each tile at the last preview rebuild; hover and
         /// target candidates are accepted only if their entry is true.
         /// </summary>
-        readonly bool[] valid = new bool[98];
+        readonly bool[] valid = new bool[Battle.Area];
         int accents = -1;           // the Visual accents we last stamped
         /// <summary>
         /// The owner shown on each tile. It indexes the first dimension of stone, so it must be 0
         /// or 1.
         /// </summary>
-        readonly int[] displayed = new int[98];
-        public int BlueTerritory { get; private set; } = 98;
+        readonly int[] displayed = new int[Battle.Area];
+        public int BlueTerritory { get; private set; } = Battle.Area;
         /// <summary>
         /// Created lazily per tile by SetSurface, then hidden rather than destroyed when the
         /// element clears, so each inlay is reused.
         /// </summary>
-        readonly CourtInlay[] marks = new CourtInlay[98];
+        readonly CourtInlay[] marks = new CourtInlay[Battle.Area];
         /// <summary>
         /// The element name engraved on each tile, or null for none. SetSurface compares against it
         /// to skip redundant work.
         /// </summary>
-        readonly string[] glyphs = new string[98];
-        readonly Renderer[] tiles = new Renderer[98];
+        readonly string[] glyphs = new string[Battle.Area];
+        readonly Renderer[] tiles = new Renderer[Battle.Area];
         /// <summary>
         /// Indexed [owner, shade]. Every slab shares one of these eight materials, so Echo reaches
         /// the whole court by writing to all eight.
@@ -98,7 +98,7 @@ namespace Valrerex
         int terrainRevision = -1;
         static readonly int echoA = Shader.PropertyToID("_FirstEcho");
         static readonly int echoB = Shader.PropertyToID("_SecondEcho");
-        readonly bool[] pendingStorm = new bool[98];   // storm lands next turn; keep its paving hidden
+        readonly bool[] pendingStorm = new bool[Battle.Area];   // storm lands next turn; keep its paving hidden
         /// <summary>
         /// Twelve meshes shared across all 98 slabs, one per wear condition, filled on first use by
         /// Slab and destroyed in OnDestroy.
@@ -132,7 +132,7 @@ namespace Valrerex
         internal void ReviewSurface(int[] owners, string[] terrain)
         {
             SyncTerritory(owners);
-            for (int tile = 0; tile < 98; tile++) if (glyphs[tile] != terrain[tile]) SetSurface(tile, terrain[tile]);
+            for (int tile = 0; tile < Battle.Area; tile++) if (glyphs[tile] != terrain[tile]) SetSurface(tile, terrain[tile]);
         }
 
         /// <summary>
@@ -199,13 +199,13 @@ namespace Valrerex
             if (renderedEdge != edgeRevision)
             {
                 renderedEdge = edgeRevision;
-                for (int tile = 0; tile < 98; tile++)
+                for (int tile = 0; tile < Battle.Area; tile++)
                 {
                     // Skips tiles in the last column: for tile 13, (13 + 1) % 14 is 0, and tile 14
                     // is the first tile of the next row, not a neighbour.
-                    if ((tile + 1) % 14 != 0) Border(tile, tile + 1, Vector3.right, Vector3.forward);
+                    if ((tile + 1) % Battle.Width != 0) Border(tile, tile + 1, Vector3.right, Vector3.forward);
                     // Tiles 84 to 97 form the last row and have no forward neighbour.
-                    if (tile + 14 < 98) Border(tile, tile + 14, Vector3.forward, Vector3.right);
+                    if (tile + Battle.Width < Battle.Area) Border(tile, tile + Battle.Width, Vector3.forward, Vector3.right);
                 }
                 frontier.Close();
             }
@@ -235,7 +235,7 @@ namespace Valrerex
                 selection = intent;
                 hotTile = -1;
                 compass.Hide();
-                for (int tile = 0; tile < 98; tile++)
+                for (int tile = 0; tile < Battle.Area; tile++)
                 {
                     valid[tile] = director.CursorTarget(tile);
                     if (!valid[tile]) continue;
@@ -386,7 +386,7 @@ namespace Valrerex
             // BlueTerritory is recomputed from owners, so after this call it equals the number of
             // tiles whose owner is 0.
             int blue = 0;
-            for (int i = 0; i < 98; i++)
+            for (int i = 0; i < Battle.Area; i++)
             {
                 if (displayed[i] != owners[i]) Paint(i, owners[i]);
                 if (owners[i] == 0) blue++;
@@ -407,7 +407,7 @@ namespace Valrerex
             displayed[i] = side;
             // The shade is scattered by index: tile 1 gives 17 % 4 = 1, and tile 15 gives (255 +
             // 1) % 4 = 0.
-            tiles[i].sharedMaterial = stone[side, (i * 17 + i / 14) % 4];
+            tiles[i].sharedMaterial = stone[side, (i * 17 + i / Battle.Width) % 4];
             UpdatePaving(i, changedOwner);
         }
 
@@ -466,7 +466,7 @@ namespace Valrerex
         /// For example, tile 15 is column 1, row 1, giving (-5.5, 0.13, -2); tile 0 maps to (-6.5,
         /// 0.13, -3) and tile 97 to (6.5, 0.13, 3).
         /// </summary>
-        public static Vector3 Point(int tile) => new(tile % 14 - 6.5f, 0.13f, tile / 14 - 3);
+        public static Vector3 Point(int tile) => new(tile % Battle.Width - 6.5f, 0.13f, tile / Battle.Width - 3);
         public static string Team(int side) => side == 0 ? "48BFFF" : "FF7054";
 
         /// <summary>
@@ -668,7 +668,7 @@ namespace Valrerex
             // gives column floor(1.5) = 1 and row floor(1.5) = 1, which is tile 15, the inverse of
             // Point.
             int column = Mathf.FloorToInt(p.x + 7), row = Mathf.FloorToInt(p.z + 3.5f);
-            return column >= 0 && column < 14 && row >= 0 && row < 7 ? column + 14 * row : -1;
+            return column >= 0 && column < Battle.Width && row >= 0 && row < Battle.Height ? column + Battle.Width * row : -1;
         }
 
         // Courtyard limestone, lightly worn: a mostly true rectangle with an
@@ -678,7 +678,7 @@ namespace Valrerex
         {
             // Picks one of twelve shared shapes: tile 15 gives (105 + 3) % 12 = 0, and tile 1
             // gives 7.
-            int condition = (tile * 7 + tile / 14 * 3) % wornSlabs.Length;
+            int condition = (tile * 7 + tile / Battle.Width * 3) % wornSlabs.Length;
             if (wornSlabs[condition]) return wornSlabs[condition];
             if (carved) return wornSlabs[condition] = CutSlab(condition);
             // The seed depends only on condition, so every slab with a given condition gets the

@@ -125,7 +125,7 @@ namespace Valrerex
 		}
 		public Fighter(Card card, int side, int tile, int id) {
 			Card = card; Side = HomeSide = side; Tile = tile; Id = id;
-			FacingX = tile % 14 < 7 ? 1 : -1;
+			FacingX = tile % Battle.Width < 7 ? 1 : -1;
 			// HP starts at the card's base value even though MaxHP may include bonuses added
 			// later.
 			HP = card.hp;

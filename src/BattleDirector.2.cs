@@ -43,13 +43,13 @@ namespace Valrerex
             effects.Foley("SteelImpact", 0.54f);
             // A slow Byzantine breath travels in over the two facing ranks before the
             // board resumes: Sudden Death is graceful drama, not a warning alarm.
-            for (int row = 0; row < 7; row++)
+            for (int row = 0; row < Battle.Height; row++)
             {
                 foreach (int col in new[] { 6, 7 })
                 {
                     // Tile ids are row * 14 + col, so row 2 touches tiles 34 and 35; each ring
                     // takes the tint of the team that owns the tile in Match.Owner.
-                    int id = row * 14 + col;
+                    int id = row * Battle.Width + col;
                     StartCoroutine(effects.Ring(Arena.Point(id), Arena.Team(Match.Owner[id]), 0.68f));
                 }
                 // Seven rows at a 0.065 s stagger spread the sweep over about 0.46 s, then 0.85 s

@@ -767,7 +767,7 @@ namespace Valrerex
             int previousTurn = Match.Turn;
             Match.ReadRankedBoard(r, rankedCatalog);
             // Repaints every tile index from 0 to 97 from Match.Owner.
-            for (int tile = 0; tile < 98; tile++)
+            for (int tile = 0; tile < Battle.Area; tile++)
             {
                 Arena.Paint(tile, Match.Owner[tile]);
             }

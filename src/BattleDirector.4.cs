@@ -104,7 +104,7 @@ namespace Valrerex
             reportRotation = view.rotation;
             // Saves the displayed owner and element of tiles 0 through 97 so CloseReview can
             // repaint the live board.
-            for (int i = 0; i < 98; i++)
+            for (int i = 0; i < Battle.Area; i++)
             {
                 savedOwners[i] = Arena.DisplayedOwner(i);
                 savedTerrain[i] = Arena.DisplayedElement(i);

@@ -107,7 +107,7 @@ namespace Valrerex {
         bool CastSelected(int index, int tile) {
             // Tiles run from 0 to 97, so anything outside that range, or a spell whose discards
             // are not fully paid, is rejected before any state changes.
-            if (tile < 0 || tile >= 98 || SpellPayments.Count != Battle.DiscardCost(SelectedSpell)) return false;
+            if (tile < 0 || tile >= Battle.Area || SpellPayments.Count != Battle.DiscardCost(SelectedSpell)) return false;
             // Destination spells take two clicks. The first click only records a source, and only
             // when Match.CanPlay accepts the tile. It then refreshes the prompt and reports no
             // cast, so the next click picks the destination.

@@ -128,7 +128,7 @@ namespace Valrerex {
       if(Ranked) {
         // Ranked plays reject negative tiles and tiles numbered 98 and above before anything is
         // sent.
-        if(tile<0||tile>=98||!Match.CanPlay(index,tile))return false;
+        if(tile<0||tile>=Battle.Area||!Match.CanPlay(index,tile))return false;
         hud.LiftCard(index);
         SendRankedPlay(index,tile,-1,ward?.Tile??-1);guardianTile=-1;return true;
       }

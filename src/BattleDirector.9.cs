@@ -118,9 +118,9 @@ namespace Valrerex
                 FinaleComplete = false;
                 FinaleTime = 0f;
                 BlueCount = b.BlueTiles;
-                RedCount = 98 - BlueCount;
+                RedCount = Battle.Area - BlueCount;
                 effects.Handoff(winner);
-                for (int i = 0; i < 98; i++)
+                for (int i = 0; i < Battle.Area; i++)
                     Arena.Paint(i, b.Owner[i]);
                 while (FinaleTime < 0.6f)
                 {
@@ -165,8 +165,8 @@ namespace Valrerex
             Transform[] rune = new Transform[magic ? 5 : 0];
             // The recolour wave spreads outward from the focus. Tiles at equal distance are
             // ordered by tile / 14.
-            int[] order = Enumerable.Range(0, 98).OrderBy(tile => (Valrerex.Arena.Point(tile) - focus).sqrMagnitude)
-                                                       .ThenBy(tile => tile / 14).ToArray();
+            int[] order = Enumerable.Range(0, Battle.Area).OrderBy(tile => (Valrerex.Arena.Point(tile) - focus).sqrMagnitude)
+                                                       .ThenBy(tile => tile / Battle.Width).ToArray();
             FinaleLighting sky = Forge.Node("Finale lighting", transform).gameObject.AddComponent<FinaleLighting>();
             this.victoryFlag = victoryFlag.gameObject;
             victoryLight = sky.gameObject;
@@ -234,7 +234,7 @@ namespace Valrerex
 
                 // Linear tile quota for the wave. With Reckoning at 2.175 s, 1.175 / 2.35 = 0.5,
                 // which gives 49 tiles.
-                int target = Mathf.FloorToInt(98 * Mathf.Clamp01((passed - conquestAt) / (finaleAt - conquestAt)));
+                int target = Mathf.FloorToInt(Battle.Area * Mathf.Clamp01((passed - conquestAt) / (finaleAt - conquestAt)));
                 while (painted < target)
                 {
                     int tile = order[painted++];
@@ -248,12 +248,12 @@ namespace Valrerex
                     effects.Burst(claimed + Vector3.up * .04f, magic ? "B584E5" : Valrerex.Arena.Team(old), 4, 1.3f);
                     // Extra rings go on every tile in the fourth group of 14, and under Mastermind
                     // also on every tile index divisible by 4.
-                    if (tile / 14 == 3 || (magic && tile % 4 == 0)) StartCoroutine(effects.Ring(claimed, Valrerex.Arena.Team(old), .64f));
+                    if (tile / Battle.Width == 3 || (magic && tile % 4 == 0)) StartCoroutine(effects.Ring(claimed, Valrerex.Arena.Team(old), .64f));
                     // In a Reckoning, one clack plays each time the wave moves into a different
                     // column.
-                    if (tally && tile % 14 != lastColumn)
+                    if (tally && tile % Battle.Width != lastColumn)
                     {
-                        lastColumn = tile % 14;
+                        lastColumn = tile % Battle.Width;
                         effects.Foley("BrassClack", .26f);
                     }
                 }
@@ -263,7 +263,7 @@ namespace Valrerex
                     sky.VictoryWave(progress);
                     // The overtime wave repaints tiles to the winner in the same distance order,
                     // spread over overtimeDuration.
-                    int waveTarget = Mathf.FloorToInt(progress * 98);
+                    int waveTarget = Mathf.FloorToInt(progress * Battle.Area);
                     while (overtimePainted < waveTarget) Arena.Paint(order[overtimePainted++], winner);
                 }
                 if (passed >= bannerAt)
@@ -293,11 +293,11 @@ namespace Valrerex
             foreach (Transform ward in rune) Destroy(ward.gameObject);
             // Finishes any overtime tiles that a final frame skipped. The counts are then reset
             // from the board so they match exactly.
-            if (overtime) while (overtimePainted < 98) Arena.Paint(order[overtimePainted++], winner);
+            if (overtime) while (overtimePainted < Battle.Area) Arena.Paint(order[overtimePainted++], winner);
             victoryFlag.localScale = Vector3.one;
             banner.Unfurl = 1;
             BlueCount = b.BlueTiles;
-            RedCount = 98 - BlueCount;
+            RedCount = Battle.Area - BlueCount;
             FinaleComplete = true;
         }
     }

@@ -173,8 +173,8 @@ namespace Valrerex
                 case 0:
                     // 14 by 7 is the 98-tile board with 49 blue tiles. Capturing cell (7,3) gives
                     // 50 blue and 48 red, which rounds to the 51% and 49% in the label.
-                    for (int y = 0; y < 7; y++)
-                        for (int x = 0; x < 14; x++)
+                    for (int y = 0; y < Battle.Height; y++)
+                        for (int x = 0; x < Battle.Width; x++)
                         {
                             bool captured = DemoAfter && x == 7 && y == 3;
                             Fill(R(cx - 112 + x * 16, low - 69 + y * 16, 14, 14), x < 7 | captured ? Blue : Red);
@@ -323,7 +323,7 @@ namespace Valrerex
                     {
                         // Rows are 14 tiles wide, and a row drawn above the centre (oy = -1) maps
                         // to tile + 14.
-                        int tile = target - oy * 14 + ox;
+                        int tile = target - oy * Battle.Width + ox;
                         var occupant = d.Match.At(tile);
                         // Tiles owned by player 0 are blue. In the after phase empty tiles also
                         // turn blue, while occupied enemy tiles stay red.
@@ -352,7 +352,7 @@ namespace Valrerex
             switch (key)
             {
                 case "board":
-                    for (int row = 0; row < 7; row++) for (int col = 0; col < 14; col++)
+                    for (int row = 0; row < Battle.Height; row++) for (int col = 0; col < Battle.Width; col++)
                             Fill(R(cx - 105 + col * 15, cy - 65 + row * 15, 13, 13), col < 7 ? Blue : Red);
                     Text("You     50%     ·     50%     Rival", Pale);
                     break;
@@ -394,18 +394,18 @@ namespace Valrerex
                 case "gain":
                     // Percentages are of the 98 board tiles: 50 tiles show as 51%.
                     int before = d.Guide.tilesBeforeSpell, after = d.Match.BlueTiles;
-                    Center(R(cx - 221, cy - 40, 442, 62), Mathf.RoundToInt(100f * before / 98) + "%    ›    " + Mathf.RoundToInt(100f * after / 98) + "%", 32, Blue);
+                    Center(R(cx - 221, cy - 40, 442, 62), Mathf.RoundToInt(100f * before / Battle.Area) + "%    ›    " + Mathf.RoundToInt(100f * after / Battle.Area) + "%", 32, Blue);
                     // Red is 100 minus the rounded blue figure, so the two always sum to 100.
-                    Text("Blue territory     ·     " + (100 - Mathf.RoundToInt(100f * after / 98)) + "% red", Pale); break;
+                    Text("Blue territory     ·     " + (100 - Mathf.RoundToInt(100f * after / Battle.Area)) + "% red", Pale); break;
                 case "fury": Card("Potion of Fury", -140); Card("Recruit", TraitInset); Center(R(cx - 95, cy - 34, 190, 48), "4   ›   34", 27, Amber); Text("Attack this turn", Pale); break;
                 case "score":
                     int blue = d.Match.BlueTiles;
                     Fill(R(cx - 196, cy - 14, 392, 13), Red);
                     // Blue covers the red bar in proportion to the tiles held: 49 of 98 covers
                     // half of the 392 pixels.
-                    Fill(R(cx - 196, cy - 14, 392f * blue / 98, 13), Blue);
-                    Center(R(cx - 196, cy - 60, 150, 40), Mathf.RoundToInt(100f * blue / 98) + "% blue", 23, Blue);
-                    Center(R(cx + 46, cy - 60, 150, 40), (100 - Mathf.RoundToInt(100f * blue / 98)) + "% red", 23, Red);
+                    Fill(R(cx - 196, cy - 14, 392f * blue / Battle.Area, 13), Blue);
+                    Center(R(cx - 196, cy - 60, 150, 40), Mathf.RoundToInt(100f * blue / Battle.Area) + "% blue", 23, Blue);
+                    Center(R(cx + 46, cy - 60, 150, 40), (100 - Mathf.RoundToInt(100f * blue / Battle.Area)) + "% red", 23, Red);
                     Text("Control more than half to win the count", Pale); break;
                 case "trade": Card("Recycling", -161); Card("Shieldbearer", -67); Center(R(cx - 18, cy - 34, 50, 50), "›", 30, Gold); Drops(cx + 94, cy - 9, 2, 2); Text("3 saved     +     2 gained     =     5 mana", Blue); break;
                 // The diagram centres on the tile of the next scripted step, so d.Guide.index + 1

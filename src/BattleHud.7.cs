@@ -519,7 +519,7 @@ public sealed partial class BattleHud : MonoBehaviour
             Label(R(r.x, r.y + 119, r.width, 24),
                 !done ? "Claim every tile or lead after turn 40." : b.DeckExhausted
                     ? b.Winner == 0 ? "The CPU drew from an empty deck." : "You drew from an empty deck."
-                    : $"{Mathf.RoundToInt(100f * b.BlueTiles / 98)}% blue   /   {100 - Mathf.RoundToInt(100f * b.BlueTiles / 98)}% red",
+                    : $"{Mathf.RoundToInt(100f * b.BlueTiles / Battle.Area)}% blue   /   {100 - Mathf.RoundToInt(100f * b.BlueTiles / Battle.Area)}% red",
                 14, Muted, false, TextAnchor.MiddleCenter);
             Label(R(r.x, r.y + 142, r.width, 21), "Home · Reset view     Right-click / I · Inspect     Tab · Log", 14, Muted, false, TextAnchor.MiddleCenter);
             // When the leave prompt handles the pass, the rest of the menu is not drawn.

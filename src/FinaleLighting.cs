@@ -47,8 +47,8 @@ namespace Valrerex
             // One texel per tile on the 14 by 7 grid that the quad below is scaled to; point
             // filtering keeps tiles from blending, and linear=true keeps the bytes free of sRGB
             // conversion.
-            territory = new(14, 7, TextureFormat.RGBA32, false, true) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
-            var colours = new Color32[98];
+            territory = new(Battle.Width, Battle.Height, TextureFormat.RGBA32, false, true) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
+            var colours = new Color32[Battle.Area];
             float reach = 0;
             // Red holds the tile's owner times 255, and green holds its rank in order spread over
             // 0..255 by integer division: with five tiles, step 2 gives 255*2/4 = 127. Tiles

@@ -117,10 +117,10 @@ namespace Valrerex
 			room.ranks = new[] { "Silver", "Gold" };
 			room.mana = new[] { 2, 2 };
 			room.deckCounts = new[] { 35, 35 };
-			room.terrain = new string[98];
+			room.terrain = new string[Battle.Area];
 			// Fills 98 tiles as 7 rows of 14. Columns 0–6 go to seat 0 and columns 7–13 to seat 1,
 			// a 49-49 split that Play later expects to survive the inactivity ending.
-			room.tiles = Enumerable.Range(0, 98).Select(i => i%14 < 7 ? 0 : 1).ToArray();
+			room.tiles = Enumerable.Range(0, Battle.Area).Select(i => i%Battle.Width < 7 ? 0 : 1).ToArray();
 			// The Recruit is in hand at the opening and again after revision 4 delivers it as a
 			// draw.
 			room.hand = revision==0||revision>=4 ? new[] { hand } : Array.Empty<RankedHandCard>();
@@ -185,7 +185,7 @@ namespace Valrerex
 			if(!d.FinaleComplete || d.Finish != Ending.Forfeit || d.BlueCount != 49 || d.RedCount != 49 ||
 				d.FinalPercent != 50 || d.Arena.BlueTerritory != d.BlueCount || d.Match.BlueTiles != d.BlueCount)
 				throw new InvalidOperationException("Inactivity changed the territory split.");
-			for(var tile=0; tile<98; tile++)
+			for(var tile=0; tile<Battle.Area; tile++)
 				if(d.Arena.DisplayedOwner(tile) != d.Match.Owner[tile])
 					throw new InvalidOperationException("Final board diverged from the server state.");
 			Debug.Log("Ranked client passed opponent reveal, draw, deployment, two-seat combat, movement, defeat, inactivity territory and reward checks.");
@@ -425,7 +425,7 @@ namespace Valrerex
 		internal int Seconds => Mathf.Clamp(Mathf.CeilToInt(remaining/1000f
 			- (paused ? 0 : Time.realtimeSinceStartup - received)), 0, 60);
 		/// <summary>A seat's tiles as their own client displayed them.</summary>
-		internal int Tile(int tile) => tile < 0 || seat == 0 ? tile : tile / 14 * 14 + 13 - tile % 14;
+		internal int Tile(int tile) => tile < 0 || seat == 0 ? tile : tile / Battle.Width * Battle.Width + 13 - tile % Battle.Width;
 		/// <summary>
 		/// Rejects a reply that lacks a code, 98 tiles, two players, a hand or units. Given a
 		/// previous snapshot, code and seat must also match, and encounter and friendly are always
@@ -434,7 +434,7 @@ namespace Valrerex
 		internal static RankedRoom Parse(string json, RankedRoom previous = null)
 		{
 			var room = JsonUtility.FromJson<RankedRoom>(json);
-			if(room?.code == null || room.tiles?.Length != 98 || room.players?.Length != 2 ||
+			if(room?.code == null || room.tiles?.Length != Battle.Area || room.players?.Length != 2 ||
 				room.hand == null || room.units == null) throw new InvalidDataException("Invalid match data.");
 			if(previous != null)
 			{
