@@ -328,17 +328,17 @@ namespace Valrerex
                 this.turn = turn; this.side = side; this.revision = revision; this.action = action;
                 tiles = (int[])game.Owner.Clone();
                 blue = game.BlueTiles;
-                terrain = new string[98];
+                terrain = new string[Battle.Area];
                 for (var i = 0; i < terrain.Length; i++) terrain[i] = game.Enchantment(i);
                 // For example, a unit with HP 0 or Tile -1 is left out of the snapshot.
-                units = game.Units.Where(u => u.HP > 0 && u.Tile >= 0 && u.Tile < 98).Select(u => new SeenFigure(u)).ToArray();
+                units = game.Units.Where(u => u.HP > 0 && u.Tile >= 0 && u.Tile < Battle.Area).Select(u => new SeenFigure(u)).ToArray();
             }
         }
         /// <summary>
         /// These arrays have 98 slots, one per board tile, the same count TurnScene uses.
         /// </summary>
-        readonly int[] savedOwners = new int[98];
-        readonly string[] savedTerrain = new string[98];
+        readonly int[] savedOwners = new int[Battle.Area];
+        readonly string[] savedTerrain = new string[Battle.Area];
         public readonly HashSet<int> SpellPayments = new();
         int spellSource = -1, spellTarget = -1;
         /// <summary>
@@ -458,7 +458,7 @@ namespace Valrerex
         /// <summary>
         /// Holds at most one flare per board tile, indexed by tile.
         /// </summary>
-        readonly ForgeFlare[] forgeVolley = new ForgeFlare[98];
+        readonly ForgeFlare[] forgeVolley = new ForgeFlare[Battle.Area];
         readonly Queue<(int Id, string Key, Fighter Owner, int Tile, int Bonus)> pendingTiles = new();
         readonly Dictionary<int, int> lastVictim = new();
         readonly HashSet<int> casting = new();

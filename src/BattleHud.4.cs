@@ -149,7 +149,7 @@ public sealed partial class BattleHud : MonoBehaviour {
     // For element traits, this appends how many tile indices from 0 to 97 MarkedBy reports for
     // this side and element.
     if (ElementTraits.Contains(key))
-      return bonus + " · " + Enumerable.Range(0, 98)
+      return bonus + " · " + Enumerable.Range(0, Battle.Area)
         .Count(t => b.MarkedBy(side, t, key)) + " enchanted tiles";
     return bonus;
   }

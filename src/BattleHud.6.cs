@@ -100,9 +100,9 @@ namespace Valrerex
                 // The board is read as 98 tiles in rows of 14, column = index mod 14 and row =
                 // index div 14, with Manhattan distance; tile 30 (row 2, column 2) to tile 47 (row
                 // 3, column 5) is 1 + 3 = 4, outside the Archer's range of 3.
-                for (int other = 0; other < 98; other++)
+                for (int other = 0; other < Battle.Area; other++)
                 {
-                    int distance = Mathf.Abs(other % 14 - step.tile % 14) + Mathf.Abs(other / 14 - step.tile / 14);
+                    int distance = Mathf.Abs(other % Battle.Width - step.tile % Battle.Width) + Mathf.Abs(other / Battle.Width - step.tile / Battle.Width);
                     // Recruit marks every empty tile with owner 0, Archer every tile within three
                     // steps except the target, and Expanding Dominion the empty adjacent tiles
                     // with owner 1.

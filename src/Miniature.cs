@@ -188,7 +188,7 @@ public UnityEngine.Bounds InspectionBounds=>inspectionBounds;
     if(Unit.Card.ability=="Multiply")transform.rotation=Quaternion.identity;
     // Partners whose tile indices match modulo 14 face 90 degrees, others 180. For example, tiles
     // 3 and 17 give 90.
-    if(Unit.Card.ability=="LinkedWall"&&Unit.WallPartner!=null)transform.rotation=Quaternion.Euler(0,Unit.Tile%14==Unit.WallPartner.Tile%14?90:180,0);}
+    if(Unit.Card.ability=="LinkedWall"&&Unit.WallPartner!=null)transform.rotation=Quaternion.Euler(0,Unit.Tile%Battle.Width==Unit.WallPartner.Tile%Battle.Width?90:180,0);}
 
     /// <summary>
     /// Each branch sets bounds, label height and yaw, then returns; the first source that exists

@@ -61,7 +61,7 @@ namespace Valrerex
 		private static void CheckTerritory(BattleDirector d)
 		{
 			Battle b = d.Match;
-			for (int i = 0; i < 98; i++)
+			for (int i = 0; i < Battle.Area; i++)
 			{
 				int displayed = d.Arena.DisplayedOwner(i);
 				if (displayed != b.Owner[i])
@@ -306,7 +306,7 @@ namespace Valrerex
 			// Red's count is derived as 98 minus blue. The guided match must end with winner 0,
 			// turn 10 and score turn 10, with more than 49 blue tiles and no step left; for
 			// example, 50 blue gives Red 48 and passes.
-			string result = "Blue " + d.Match.BlueTiles + ", Red " + (98 - d.Match.BlueTiles) + ", winner " + d.Match.Winner + ", turn " + d.Match.Turn + ", score turn " + d.Match.ScoreTurn + ", step " + g.index;
+			string result = "Blue " + d.Match.BlueTiles + ", Red " + (Battle.Area - d.Match.BlueTiles) + ", winner " + d.Match.Winner + ", turn " + d.Match.Turn + ", score turn " + d.Match.ScoreTurn + ", step " + g.index;
 			if (d.Match.Winner != 0 || d.Match.ScoreTurn != 10 || d.Match.Turn != 10 || d.Match.BlueTiles <= 49
 				|| g.Current != null) throw new InvalidOperationException("Unexpected tutorial outcome: " + result);
 			// A tour run must have produced exactly six coaching moments.
@@ -901,7 +901,7 @@ namespace Valrerex
 				{
 					// The row is placed / 5 + 1 and the column starts at 1 for blue or 8 for red.
 					// For example, blue with placed 7 gives 2 × 14 + 1 + 2 = 31.
-					int spot = (placed / 5 + 1) * 14 + (winner == 0 ? 1 : 8) + placed % 5;
+					int spot = (placed / 5 + 1) * Battle.Width + (winner == 0 ? 1 : 8) + placed % 5;
 					placed++;
 					Deploy(unit, spot);
 				}
@@ -949,8 +949,8 @@ namespace Valrerex
 				}
 			}
 			if (b.Winner != winner) throw new InvalidOperationException("Unexpected winner in " + ending);
-			for (int i = 0; i < 98; i++)
-				d.Arena.Paint(i, ending == Ending.Mastermind ? (i % 14 < 7 ? 0 : 1) : b.Owner[i]);
+			for (int i = 0; i < Battle.Area; i++)
+				d.Arena.Paint(i, ending == Ending.Mastermind ? (i % Battle.Width < 7 ? 0 : 1) : b.Owner[i]);
 			// The finale is started as a separate coroutine and this one waits for FinaleActive.
 			StartCoroutine(ending == Ending.Mastermind ? d.PlayEvents() : d.TurnSequence());
 			while (!d.FinaleActive) yield return null;
@@ -974,8 +974,8 @@ namespace Valrerex
 			// For Reckoning, and for Overtime without exhaustion, the display must give the whole
 			// board to the winner: 98 blue or 0. Otherwise it must match the rules count, and the
 			// director's two tallies must add up to 98.
-			int expected = (ending == Ending.Reckoning || ending == Ending.Overtime) && !exhaustion ? (winner == 0 ? 98 : 0) : b.BlueTiles;
-			if (d.BlueCount != b.BlueTiles || d.RedCount != 98 - b.BlueTiles || d.Arena.BlueTerritory != expected)
+			int expected = (ending == Ending.Reckoning || ending == Ending.Overtime) && !exhaustion ? (winner == 0 ? Battle.Area : 0) : b.BlueTiles;
+			if (d.BlueCount != b.BlueTiles || d.RedCount != Battle.Area - b.BlueTiles || d.Arena.BlueTerritory != expected)
 				throw new InvalidOperationException("Final territory tally mismatch");
 			Capture(Path.Combine(folder, title + ".jpg"));
 			target.Release();
@@ -1004,7 +1004,7 @@ namespace Valrerex
 			int home = match.Side;
 			// Mirrors a blue-side tile across the 14-column row when the acting side is not 0. For
 			// example, 31 (row 2, column 3) becomes 28 + 13 − 3 = 38.
-			int Mirror(int blueTile) => home != 0 ? blueTile / 14 * 14 + 13 - blueTile % 14 : blueTile;
+			int Mirror(int blueTile) => home != 0 ? blueTile / Battle.Width * Battle.Width + 13 - blueTile % Battle.Width : blueTile;
 			Fighter Stage(string name, int tile)
 			{
 				match.Mana[match.Side] = 10;
@@ -1320,7 +1320,7 @@ namespace Valrerex
 			Directory.CreateDirectory(folder);
 			// Every tile centre must project inside the screen and ray-pick back to the same tile;
 			// otherwise the run fails and stops.
-			for (int i = 0; i < 98; i++)
+			for (int i = 0; i < Battle.Area; i++)
 			{
 				Vector3 screen = d.Arena.View.WorldToScreenPoint(Arena.Point(i));
 				if (d.Arena.Pick(screen) != i || screen.x < 0 || screen.x >= Screen.width || screen.y < 0 || screen.y >= Screen.height)
@@ -1694,7 +1694,7 @@ namespace Valrerex
 					d.Match.Events.Add(new BattleAction(ActionKind.Deploy, unit, tile, tile, null, 0, 0, null, false));
 				}
 				// Fills columns 7 to 13 of row 3 (tiles 49 to 55) with red rams.
-				for (int column = 7; column < 14; column++) Enemy("Battering Ram", 42 + column);
+				for (int column = 7; column < Battle.Width; column++) Enemy("Battering Ram", 42 + column);
 				Enemy("Bastion", 35);
 				Enemy("Shieldbearer", 63);
 				bool film = Environment.GetCommandLineArgs().Contains("-vanguardFilm");
@@ -1748,7 +1748,7 @@ namespace Valrerex
 					|| Vector3.Distance(watched.transform.position - controls.ImpactOffset, fixedPosition) < 2)
 					throw new InvalidOperationException("Camera orbit and zoom failed");
 				// Every tile must still ray-pick correctly from the orbited view.
-				foreach (int tile in Enumerable.Range(0, 98))
+				foreach (int tile in Enumerable.Range(0, Battle.Area))
 				{
 					Vector3 screen = watched.WorldToScreenPoint(Arena.Point(tile));
 					if (d.Arena.Pick(screen) != tile) throw new InvalidOperationException("Orbited board picking failed");

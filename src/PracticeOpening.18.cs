@@ -340,7 +340,7 @@ public sealed partial class PracticeOpening : MonoBehaviour {
                     throw new Exception("Invite validation");
                 var reconnect = new RankedRoom {
                     code = "ABCDEF", seat = 1, players = new[] {
-                    "Ranger", "Commander"}, tiles = new int[98],
+                    "Ranger", "Commander"}, tiles = new int[Battle.Area],
                     hand = Array.Empty<RankedHandCard>(),
                     units = Array.Empty<RankedUnit>()
                 };

@@ -41,7 +41,7 @@ static double Spell(B b,C c,int t,F u,F[] foes,F[] own,bool[] gain,int free){int
 /// gain and free are computed once for all 98 tiles. free holds every tile not owned by the side to
 /// move.
 /// </summary>
-internal static bool Choose(B b,out int index,out int tile,bool unitsOnly=false){tile=index=-1;int side=b.Side,level=b.StrategyLevel,mana=b.Mana[side];var hand=b.Hands[side];var own=b.Units.Where(f=>f.Side==side).ToArray();var foes=b.Units.Where(f=>f.Side!=side).ToArray();var all=Enumerable.Range(0,98).ToArray();var gain=all.Select(b.CanGain).ToArray();var free=all.Where(t=>b.Owner[t]!=side).ToArray();var options=new List<Option>();
+internal static bool Choose(B b,out int index,out int tile,bool unitsOnly=false){tile=index=-1;int side=b.Side,level=b.StrategyLevel,mana=b.Mana[side];var hand=b.Hands[side];var own=b.Units.Where(f=>f.Side==side).ToArray();var foes=b.Units.Where(f=>f.Side!=side).ToArray();var all=Enumerable.Range(0,Battle.Area).ToArray();var gain=all.Select(b.CanGain).ToArray();var free=all.Where(t=>b.Owner[t]!=side).ToArray();var options=new List<Option>();
 // From level 3, each other Mana Efficiency in hand counts as one extra mana, since it could be
 // played first to cheapen this card.
 for(int i=0;i<hand.Count;i++){C c=hand[i];int cost=b.HandCost(side,c);int me=level>=3?hand.Count(x=>x.name=="Mana Efficiency"&&x!=c):0;
@@ -50,7 +50,7 @@ if(cost>mana+me||unitsOnly&&c.IsSpell)continue;var best=new Option{index=i,cost=
 // duplicates of one name add only once.
 var kindred=own.Where(f=>f.HasTrait(c.trait)&&f.Card.name!=c.name).Select(f=>f.Card.name).Distinct().Count();
 bool firstCopy=!own.Any(f=>f.Card.name==c.name);
-for(int t=0;t<98;t++){if(!b.CanAffordAndPlay(i,t,mana+me))continue;double s;
+for(int t=0;t<Battle.Area;t++){if(!b.CanAffordAndPlay(i,t,mana+me))continue;double s;
  if(c.IsSpell)s=Spell(b,c,t,b.At(t),foes,own,gain,mana-cost);
  else{int nearestFree=free.Length==0?0:free.Min(x=>D(t,x));double incoming=Danger(foes,t);double reachTarget=foes.Where(f=>D(t,f.Tile)<=c.range).Select(f=>Hit(f,c.attack)).DefaultIfEmpty(0).Max();
  // For example, a card with attack 20, hp 30, range 1, move 1 and cost 3, with no foes near and a
@@ -73,7 +73,7 @@ for(int t=0;t<98;t++){if(!b.CanAffordAndPlay(i,t,mana+me))continue;double s;
  else{if(c.ability=="Income"||c.name=="Water Elemental")s+=endgame?0:24;if(c.range>=3)s+=c.attack*.32+3;if(c.name=="Bastion")s+=own.Count(x=>D(x.Tile,t)<=2)*4;if(c.name=="Control Cannon"||c.name=="360° Control Cannon")s+=14;
   // Walks forward along the card's own 14-tile row, up to its move, stopping at the row edge or at
   // an occupied tile. Each gainable tile it passes adds 5, or 14 in the endgame.
-  if(c.move>0&&free.Length!=0){int step=side==0?1:-1,after=0;for(int k=1;k<=c.move;k++){int ahead=t+k*step;if(ahead<0||ahead>=98||ahead/14!=t/14||b.At(ahead)!=null)break;if(gain[ahead])after++;}s+=after*(endgame?14:5);}}}
+  if(c.move>0&&free.Length!=0){int step=side==0?1:-1,after=0;for(int k=1;k<=c.move;k++){int ahead=t+k*step;if(ahead<0||ahead>=Battle.Area||ahead/Battle.Width!=t/Battle.Width||b.At(ahead)!=null)break;if(gain[ahead])after++;}s+=after*(endgame?14:5);}}}
  // Below level 2 each score is scaled by a random factor: 0.65 to 1.4 at level 0, and 0.65 to 0.97
  // at level 1.
  if(s<=0)continue;if(level<2)s*=.65+b.DecisionRandom.NextDouble()*(level==0?.75:.32);if(s>best.score){best.score=s;best.tile=t;}
@@ -116,7 +116,7 @@ public static class Tactician {
  /// Reservoir sampling: each card keeps a uniformly random legal tile, and then a uniformly random
  /// playable card is picked among the cards.
  /// </summary>
- static bool ChooseEasy(Battle b,out int index,out int tile){index=-1;tile=-1;int seen=0;for(int i=0;i<b.Hands[b.Side].Count;i++){int mine=0,chosen=-1;for(int t=0;t<98;t++)if(b.CanPlay(i,t)&&b.DecisionRandom.Next(++mine)==0)chosen=t;if(chosen>=0&&b.DecisionRandom.Next(++seen)==0){index=i;tile=chosen;}}return index>=0;}
+ static bool ChooseEasy(Battle b,out int index,out int tile){index=-1;tile=-1;int seen=0;for(int i=0;i<b.Hands[b.Side].Count;i++){int mine=0,chosen=-1;for(int t=0;t<Battle.Area;t++)if(b.CanPlay(i,t)&&b.DecisionRandom.Next(++mine)==0)chosen=t;if(chosen>=0&&b.DecisionRandom.Next(++seen)==0){index=i;tile=chosen;}}return index>=0;}
  /// <summary>
  /// Foes in range count their full Attack and foes one move away count 25%. Up to the card's hp of
  /// that threat costs .22 per point, plus 12 more if the threat could kill it.
@@ -131,11 +131,11 @@ public static class Tactician {
  // On Hard, each card gains 1.5 times the cost of the dearest other card that would still be
  // affordable after playing it. First Earth units also gain a bonus when they move toward three.
  float follow=0;if(hard){int n=b.Mana[b.Side]-b.HandCost(b.Side,c),cheapestSpare=0;for(int j=0;j<b.Hands[b.Side].Count;j++)if(j!=i){int cost=b.HandCost(b.Side,b.Hands[b.Side][j]);if(cost<=n)cheapestSpare=Math.Max(cheapestSpare,cost);}follow=cheapestSpare*1.5f;if(first&&c.trait=="Earth"&&sameTraitCount<3)follow+=sameTraitCount==2?18:5;}
- for(int tile=0;tile<98;tile++)if(b.CanPlay(i,tile)){int nearestFree=Enumerable.Range(0,98).Where(t=>b.Owner[t]!=b.Side).Select(t=>Battle.Distance(tile,t)).DefaultIfEmpty(0).Min();var targets=b.Units.Where(u=>Battle.Distance(tile,u.Tile)<=c.range).ToList();
-   float s=(setup?7:0)+c.attack*.7f+c.hp*.12f+c.move-nearestFree*2-Math.Abs(tile/14-3)*.15f;foreach(var f in targets){if(f.Side==b.Side)s+=.4f;else s+=(f.HP<=c.attack?9:2)-(f.Attack>=c.hp?4:0);}
+ for(int tile=0;tile<Battle.Area;tile++)if(b.CanPlay(i,tile)){int nearestFree=Enumerable.Range(0,Battle.Area).Where(t=>b.Owner[t]!=b.Side).Select(t=>Battle.Distance(tile,t)).DefaultIfEmpty(0).Min();var targets=b.Units.Where(u=>Battle.Distance(tile,u.Tile)<=c.range).ToList();
+   float s=(setup?7:0)+c.attack*.7f+c.hp*.12f+c.move-nearestFree*2-Math.Abs(tile/Battle.Width-3)*.15f;foreach(var f in targets){if(f.Side==b.Side)s+=.4f;else s+=(f.HP<=c.attack?9:2)-(f.Attack>=c.hp?4:0);}
    // Spells replace the unit score entirely. Unit-targeted spells on foes, and spells scoring 0 or
    // less, are skipped.
-   if(c.IsSpell){var t=b.At(tile);s=8+c.cost+(t==null?0:t.Side==b.Side?(t.MaxHP-t.HP)*.15f:Math.Min(50,t.Attack)*.25f);if(c.name=="Nuke")s=8*(b.Units.Count(v=>v.Side!=b.Side)-b.Units.Count(v=>v.Side==b.Side));if(c.name=="Blood Offering"&&t!=null)s=10-t.Attack*.4f;if(c.name=="Bomb")s=2+12*b.Units.Count(v=>v.Side!=b.Side&&Math.Abs(v.Tile%14-tile%14)<=1&&Math.Abs(v.Tile/14-tile/14)<=1);if(c.spellTarget=="unit"&&t.Side!=b.Side||s<=0)continue;}
+   if(c.IsSpell){var t=b.At(tile);s=8+c.cost+(t==null?0:t.Side==b.Side?(t.MaxHP-t.HP)*.15f:Math.Min(50,t.Attack)*.25f);if(c.name=="Nuke")s=8*(b.Units.Count(v=>v.Side!=b.Side)-b.Units.Count(v=>v.Side==b.Side));if(c.name=="Blood Offering"&&t!=null)s=10-t.Attack*.4f;if(c.name=="Bomb")s=2+12*b.Units.Count(v=>v.Side!=b.Side&&Math.Abs(v.Tile%Battle.Width-tile%Battle.Width)<=1&&Math.Abs(v.Tile/Battle.Width-tile/Battle.Width)<=1);if(c.spellTarget=="unit"&&t.Side!=b.Side||s<=0)continue;}
    // Hard adds position danger for units and rescores Death Sentence and Potion of Life, skipping
    // weak targets.
    if(hard){if(!c.IsSpell)s+=HardPosition(b,c,tile);else{if(c.name=="Death Sentence"){var target=b.At(tile);s=target.Attack*.75f+target.HP*.3f-5f;if(s<=0)continue;}else if(c.name=="Potion of Life"){var target=b.At(tile);s=Math.Min(30,target.MaxHP-target.HP)*.8f;if(s<4)continue;}}s+=follow;}

@@ -72,7 +72,7 @@ namespace Valrerex
         /// Element last seen on each of the 98 board tiles, so a new element on a tile fires a cue
         /// only once.
         /// </summary>
-        readonly string[] paving = new string[98];
+        readonly string[] paving = new string[Battle.Area];
         /// <summary>
         /// Last trait and surface revisions seen; -1 forces the first Persistent call to read both.
         /// </summary>
@@ -1003,7 +1003,7 @@ namespace Valrerex
         /// Tiles within range of any inspected Marksman, used for the range outline; filled only
         /// while previewing.
         /// </summary>
-        bool[] range = new bool[98];
+        bool[] range = new bool[Battle.Area];
         /// <summary>
         /// Per-team trait counts, refreshed only when the match's trait revision changes.
         /// </summary>
@@ -1037,7 +1037,7 @@ namespace Valrerex
                 surfaceRevision = d.Arena.SurfaceRevision;
                 // Compares every tile with the element last seen there; on the first pass every
                 // tile already showing an element counts as new.
-                for (int index = 0; index < 98; index++)
+                for (int index = 0; index < Battle.Area; index++)
                 {
                     string key = d.Arena.DisplayedElement(index);
                     if (key != paving[index] && System.Array.IndexOf(elements, key) >= 0)
@@ -1068,7 +1068,7 @@ namespace Valrerex
                     {
                         Ring(point, 0.44f, 0.038f, Tint(inspect), 24);
                         if (previewing)
-                            for (int n = 0; n < 98; n++)
+                            for (int n = 0; n < Battle.Area; n++)
                                 if (Battle.Distance(u.Tile, n) <= u.Range) range[n] = true;
                     }
                     else Dot(point + up * 0.51f * rig.LabelHeight - eye * 0.57f, 0.61f,
@@ -1100,7 +1100,7 @@ namespace Valrerex
             }
             // Tile marks and the range border are drawn only while inspecting.
             if (!peeking) return;
-            for (int n = 0; n < 98; n++)
+            for (int n = 0; n < Battle.Area; n++)
             {
                 Vector3 p = Arena.Point(n) + up * 0.04f;
                 if (match.MarkedBy(side, n, inspect)) Frame(p, Tint(inspect));
@@ -1110,10 +1110,10 @@ namespace Valrerex
                     Vector3 outward = Dir(face * Mathf.PI * 0.5f);
                     // The board is 14 tiles wide and 7 deep, indexed x + 14·z; for example tile 15
                     // is x 1, z 1, and face 0 checks tile 16.
-                    int nx = n % 14 + Mathf.RoundToInt(outward.x), zz = n / 14 + Mathf.RoundToInt(outward.z);
+                    int nx = n % Battle.Width + Mathf.RoundToInt(outward.x), zz = n / Battle.Width + Mathf.RoundToInt(outward.z);
                     // An edge is drawn on each side of an in-range tile whose neighbour is off the
                     // board or out of range, which outlines the whole reachable area.
-                    if (nx < 0 || nx >= 14 || zz < 0 || zz >= 7 || !range[nx + 14 * zz])
+                    if (nx < 0 || nx >= Battle.Width || zz < 0 || zz >= Battle.Height || !range[nx + Battle.Width * zz])
                      { Vector3 at = p + outward * 0.48f, sideward = Vector3.Cross(up,outward) * 0.48f; Line(at - sideward, at + sideward, 0.035f, Tint(inspect)); }
                 }
             }
