@@ -243,11 +243,11 @@ namespace Valrerex
                 if(target.Character==null)target.transform.position=end+delta*0.055f;
                 if(target.UsesTimber){target.SampleTimber();effects.Foley("BarkBlock",0.44f);StartCoroutine(effects.Debris(target.LogCenter,false));}
             }
-            yield return new WaitForSeconds(0.052f);
+            yield return new WaitForSeconds(BattlePace.Contact);
             LastAction=e.Actor.Card.name+" struck "+e.Target.Card.name+" for "+e.Damage+".";
             // Recovery lasts 0.57 for hunters, 0.36 for timber and 0.348 otherwise. It unwinds
             // rotation, swing, recoil and colour, and recedes each effect.
-            yield return Ease(actor.UsesHunter?0.57f:timberTip?0.36f:0.348f,v=>
+            yield return Ease(actor.UsesHunter?0.57f:timberTip?0.36f:BattlePace.Recovery,v=>
             {
                 actor.Bob=Mathf.Lerp(0.36f,0,v);
                 actor.transform.rotation=Quaternion.Slerp(face,before,v);

@@ -746,7 +746,7 @@ namespace Valrerex
                     }
                 }
                 // The closing pause is 1.25 s when the match is decided and 0.85 s otherwise.
-                yield return new WaitForSeconds(r.winner >= 0 ? 1.25f : 0.85f);
+                yield return new WaitForSeconds(r.winner >= 0 ? BattlePace.Finish : BattlePace.Handoff);
             }
             finally
             {

@@ -398,13 +398,13 @@ namespace Valrerex {
         }
         // An attack phase waits at least 0.30 s after a phase containing a move, or 0.20 s after
         // an earlier attack phase.
-        if(IsAttackEvent(first.Kind)){gap=Mathf.Max(gap,moved?.30f:attacked?.20f:0);
+        if(IsAttackEvent(first.Kind)){gap=Mathf.Max(gap,moved?BattlePace.MoveGap:attacked?BattlePace.WaveGap:0);
           moved=false;attacked=true;}
         if(gap>0)yield return new WaitForSeconds(gap);
         moved|=first.Kind==ActionKind.Move;
         // Defeats, ejections, impacts and pulses leave a 0.45 s pause before the next phase.
         gap=first.Kind==ActionKind.Defeat||first.Kind==ActionKind.Eject||first.Kind==ActionKind.SpellImpact||
-          first.Kind==ActionKind.ElementPulse?.45f:0;
+          first.Kind==ActionKind.ElementPulse?BattlePace.Significant:0;
         bool haloed=false,rush=false;
         if(IsAttackEvent(first.Kind)) for(int n=begin;n<i;n++) {
           haloed|=Pieces[snapshot[n].Actor.Id].UsesTimber||Pieces[snapshot[n].Actor.Id].UsesStormhorn;
@@ -461,8 +461,8 @@ namespace Valrerex {
       if(syncTerritory)Arena.SyncTerritory(Match.Owner);
       // A final 1.25 s pause follows a finished match, or a win with territory synced; a handoff
       // that showed events pauses at least 0.85 s.
-      if(finished||(syncTerritory&&Match.Winner>=0))gap=1.25f;
-      else if(handoff&&snapshot.Length>0)gap=Mathf.Max(gap,.85f);
+      if(finished||(syncTerritory&&Match.Winner>=0))gap=BattlePace.Finish;
+      else if(handoff&&snapshot.Length>0)gap=Mathf.Max(gap,BattlePace.Handoff);
       if(gap>0)yield return new WaitForSeconds(gap);
       if(Guide?.Current?.illustration=="gain")yield return new WaitForSeconds(1.35f);
       ShowingActions=false;
