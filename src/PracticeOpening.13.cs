@@ -131,7 +131,7 @@ public sealed partial class PracticeOpening : MonoBehaviour
             // Find Trades stays visible for cards with copies missing; it switches with Hub(0, 0)
             // and seeds the search with the card's label.
             if ((hover || missing > 0) && GalleryButton(Box(lx - 155, rowY + 7, 152, 42), "Find Trades", !hubBusy, true, 16))
-            { Hub(0, 0); hubSearch = CardLabel(piece.id); }
+            { Hub(Hall.Tab.Trade, 0); hubSearch = CardLabel(piece.id); }
         }
         GUI.EndScrollView();
     }

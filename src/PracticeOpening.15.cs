@@ -234,7 +234,7 @@ namespace Valrerex
             slide = 0;
             inboxVisible = false;
             section = Section.Community;
-            hubTab = 0;
+            hubTab = Hall.Tab.Trade;
             hubView = "edit";
             hubSearch = hubMessage = "";
             hubScroll = basketScroll = Vector2.zero;
@@ -462,7 +462,7 @@ namespace Valrerex
                 // Each post gets a fresh key, and auto is off so the quoted amounts are posted
                 // exactly.
                 trade.key = Guid.NewGuid().ToString("N");
-                SendHub(trade, v => { RefreshInventory(); Hub(0, 1); hubMessage = "Offer reserved. Cancel it to recover your items and fee."; });
+                SendHub(trade, v => { RefreshInventory(); Hub(Hall.Tab.Trade, 1); hubMessage = "Offer reserved. Cancel it to recover your items and fee."; });
             }
             string text = InputBox(Box(r.x, r.y, width, 36), hubSearch, 70);
             // A new search jumps the picker back to the top.

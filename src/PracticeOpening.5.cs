@@ -355,7 +355,7 @@ namespace Valrerex
                 if (GalleryButton(Box(frame.xMax - 175, frame.yMax + 5, 174, 37), "Find Trades", !DraftPending))
                 {
                     inspected = null;
-                    Hub(0, 0);
+                    Hub(Hall.Tab.Trade, 0);
                     hubSearch = card.name;
                 }
             }

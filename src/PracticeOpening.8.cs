@@ -266,7 +266,7 @@ namespace Valrerex
             if (MenuRow(x, stack, "cards", "My Collection", true, account.Decks?.UnopenedPacks ?? 0))
             { EnterCollection(); return; }
             if (MenuRow(x, stack + 60f, "shop", "Store", available)) { OpenStorePage(Section.Shop); return; }
-            if (MenuRow(x, stack + 120f, "person", "Community", available)) { Hub(0, 0); return; }
+            if (MenuRow(x, stack + 120f, "person", "Community", available)) { Hub(Hall.Tab.Community, 0); return; }
             if (MenuRow(x, stack + 180f, "person", "My Account", true)) OpenJournal();
             // The season panel starts 570 pixels above the footer; the 350-tall daily panel starts
             // 398 above it, ending 48 pixels above.

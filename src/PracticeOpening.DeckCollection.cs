@@ -366,7 +366,7 @@ namespace Valrerex
                 {
                     Share(account.Decks.Library.decks.FirstOrDefault(d => d.id == workshop.Current.id), "");
                 }
-                else Hub(0, 0);
+                else Hub(Hall.Tab.Trade, 0);
                 GUI.enabled = wasEnabled;
                 return;
             }

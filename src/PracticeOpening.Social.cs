@@ -42,7 +42,7 @@ namespace Valrerex
             SendHub(new HubRequest { op = action, id = listing.id, version = listing.version }, v =>
             {
                 RefreshInventory();
-                Hub(0, action == "cancel" ? 1 : subTab);
+                Hub(Hall.Tab.Trade, action == "cancel" ? 1 : subTab);
                 hubMessage = action == "accept" ? "Trade complete." : action == "decline" ? "Offer declined." : "Trade canceled. Your items and fee are returned.";
             });
         }

@@ -521,7 +521,7 @@ namespace Valrerex
             slide = 0;
             inboxVisible = false;
             section = Section.Community;
-            hubTab = 2;
+            hubTab = Hall.Tab.Challenge;
             profileTab = 0;
             hubView = "profile";
             hubScroll = Vector2.zero;
