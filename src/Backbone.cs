@@ -213,7 +213,7 @@ namespace Valrerex
             // Limits each deck to 40 cards and to three copies of one card name summed across all
             // its variants.
             if(Total >= 40) return "Deck is full";
-            if(Current.cards.Where(p => Editions.TryGetValue(p.Key, out var v) && v.Card.name == e.Card.name).Sum(p => p.Value) >= 3) return "Three copies across finishes";
+            if(Current.cards.Where(p => Editions.TryGetValue(p.Key, out var v) && v.Card.name == e.Card.name).Sum(p => p.Value) >= Legalities.MaximumCopies) return "Three copies across finishes";
             return Available(e.Card.variantId) == 0 ? "No available copies" : null;
         }
         internal bool Adjust(string id, int delta)
