@@ -123,7 +123,7 @@ namespace Valrerex
                 effects.Foley("AirRush",timberTip?0.39f:0.25f);
             if(actor.Blade) StartCoroutine(effects.BladeSweep(actor.Blade));
             if(e.Actor.Card.name=="Battering Ram") effects.Foley("RopeStrain",0.32f);
-            var bolt=(Transform)null;
+            Transform bolt=null;
             var origin=Vector3.zero;
             if(magic!=null)
             {

@@ -50,9 +50,9 @@ namespace Valrerex
             // counter goes up once per deployment.
             Pieces[e.Actor.Id] = mini;
             VisibleRosterRevision++;
-            // The bool cast uses Unity's object truthiness, so a missing or destroyed Performer
+            // The bool test uses Unity's object truthiness, so a missing or destroyed Performer
             // counts as not enhanced before Enhanced is read.
-            var enhanced = (bool)mini.Performer && mini.Performer.Enhanced;
+            var enhanced = mini.Performer && mini.Performer.Enhanced;
             // The generic deploy sound plays only when the piece is not enhanced and
             // CosmicRig.Supports rejects the card name.
             if (!enhanced && !CosmicRig.Supports(e.Actor.Card.name)) effects.Sound(ActionKind.Deploy, end);

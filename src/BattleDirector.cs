@@ -76,7 +76,7 @@ public sealed partial class BattleDirector:MonoBehaviour
 	IEnumerator ElementalAbility(BattleAction e)
 	{
 		var from=Arena.Point(e.From);var to=Arena.Point(e.To);
-		// The target piece is looked up once here, and the (bool) checks below skip only the HP
+		// The target piece is looked up once here, and the bool checks below skip only the HP
 		// readouts when it is absent, so the effects still play.
 		Pieces.TryGetValue(e.Target.Id,out var impactedEarly);
 		if(Pieces.TryGetValue(e.Actor.Id,out var shifting)&&shifting.Character?.Wild==true)shifting.Character.React();
@@ -84,11 +84,11 @@ public sealed partial class BattleDirector:MonoBehaviour
 		{
 		// Rootling growth writes DisplayHP directly instead of calling ShowHealthChange, then
 		// waits for the whole Sprout animation.
-		case "Rootling":case "Grove Sentinel":AbilityText(e.Actor,to,"+"+e.Change+" Max HP","BFF38D");if((bool)impactedEarly)impactedEarly.DisplayHP=e.Value;yield return Sprout(to,impactedEarly,e.PermanentHP,e.Actor.Card.name);break;
-		case "Ash Phoenix":AbilityText(e.Actor,to,"Rebirth","FFCA77");if((bool)impactedEarly)hud.ShowHealthChange(impactedEarly,e.Value);StartCoroutine(effects.Ring(to,"FF793C",.59f));Magic.Accent("Burn",to+Vector3.up*.43f,"FF8A32","Phoenix rebirth");effects.Burst(to+Vector3.up*.38f,"FFC16B",34,1.5f);yield return new WaitForSeconds(.65f);break;
+		case "Rootling":case "Grove Sentinel":AbilityText(e.Actor,to,"+"+e.Change+" Max HP","BFF38D");if(impactedEarly)impactedEarly.DisplayHP=e.Value;yield return Sprout(to,impactedEarly,e.PermanentHP,e.Actor.Card.name);break;
+		case "Ash Phoenix":AbilityText(e.Actor,to,"Rebirth","FFCA77");if(impactedEarly)hud.ShowHealthChange(impactedEarly,e.Value);StartCoroutine(effects.Ring(to,"FF793C",.59f));Magic.Accent("Burn",to+Vector3.up*.43f,"FF8A32","Phoenix rebirth");effects.Burst(to+Vector3.up*.38f,"FFC16B",34,1.5f);yield return new WaitForSeconds(.65f);break;
 		// The travelling trace plays only when source and target tiles differ, and CueAt's last
 		// argument is true for a self-target.
-		case "Coralback":case "Water Titan":Stage.CueAt("Water",from+Vector3.up*.30f,to+Vector3.up*.30f,false,false,.74f,e.From==e.To);if(e.From!=e.To)yield return effects.RoyalTrace(from+Vector3.up*.55f,to+Vector3.up*.35f,true,false,"79E2F2","Water");AbilityText(e.Target,to,"Restore "+e.Change+" HP","A0EBDD");if((bool)impactedEarly)impactedEarly.DisplayHP=e.Value;StartCoroutine(effects.Ring(to,"65DAEC",.52f));yield return effects.RoyalTrace(to+Vector3.up*.07f,to+Vector3.up*.78f,true,false,"B3F4E1","Restore");break;
+		case "Coralback":case "Water Titan":Stage.CueAt("Water",from+Vector3.up*.30f,to+Vector3.up*.30f,false,false,.74f,e.From==e.To);if(e.From!=e.To)yield return effects.RoyalTrace(from+Vector3.up*.55f,to+Vector3.up*.35f,true,false,"79E2F2","Water");AbilityText(e.Target,to,"Restore "+e.Change+" HP","A0EBDD");if(impactedEarly)impactedEarly.DisplayHP=e.Value;StartCoroutine(effects.Ring(to,"65DAEC",.52f));yield return effects.RoyalTrace(to+Vector3.up*.07f,to+Vector3.up*.78f,true,false,"B3F4E1","Restore");break;
 		case "Electric Titan":case "Electric Elemental":case "Storm Golem":case "Storm Prowler":
 			if(e.Actor.Card.name=="Electric Elemental"&&Pieces.TryGetValue(e.Actor.Id,out var electric))electric.Character?.React();
 			// && binds tighter than ||, so Electric Titan always siphons, Electric Elemental
@@ -97,9 +97,9 @@ public sealed partial class BattleDirector:MonoBehaviour
 			// actor.
 			var draw=e.Actor.Card.name=="Electric Titan"||e.Actor.Card.name=="Electric Elemental"&&e.Change<0;
 			yield return Arc(draw?to:from,draw?from:to,draw?"B78AFF":"78D8FF",draw?"Electric siphon":e.Actor.Card.name+" discharge");
-			if(draw)AbilityText(e.Target,to,"−5 ATK","D6B1FF");else if((bool)impactedEarly)hud.ShowHealthChange(impactedEarly,e.Value);
+			if(draw)AbilityText(e.Target,to,"−5 ATK","D6B1FF");else if(impactedEarly)hud.ShowHealthChange(impactedEarly,e.Value);
 			effects.Burst(to+Vector3.up*.38f,draw?"BC82EA":"9DE3FF",15,1f);break;
-		default:yield return effects.RoyalTrace(from+Vector3.up*.56f,to+Vector3.up*.16f,false,false,"FF8D53","Burn");if((bool)impactedEarly)hud.ShowHealthChange(impactedEarly,e.Value);effects.Burst(to+Vector3.up*.22f,"FF692F",22,1.3f);yield return effects.Ring(to,"EE8952",.42f);break;
+		default:yield return effects.RoyalTrace(from+Vector3.up*.56f,to+Vector3.up*.16f,false,false,"FF8D53","Burn");if(impactedEarly)hud.ShowHealthChange(impactedEarly,e.Value);effects.Burst(to+Vector3.up*.22f,"FF692F",22,1.3f);yield return effects.Ring(to,"EE8952",.42f);break;
 		}
 	}
 	/// <summary>

@@ -77,8 +77,8 @@ namespace Valrerex
         {
             // The textures are built lazily and rebuilt if destroyed, since the bool cast on a
             // UnityEngine.Object is false for destroyed objects as well as null.
-            if (!(bool)chargedDrop) chargedDrop = MakeManaDrop(true, false);
-            if (!(bool)spentDrop) spentDrop = MakeManaDrop(false, false);
+            if (!chargedDrop) chargedDrop = MakeManaDrop(true, false);
+            if (!spentDrop) spentDrop = MakeManaDrop(false, false);
             // Drops sit 33 pixels apart, centred on x: with total 5 the centres are x-66, x-33, x,
             // x+33 and x+66. The first lit drops are charged and the rest spent.
             for (int i = 0; i < total; i++)

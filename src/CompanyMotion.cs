@@ -1806,9 +1806,9 @@ namespace Valrerex
                     if(guard)
                     {
                         Rotate(15,-2-3*recoil,4+4*lift,1);Rotate(16,1,-3-6*swept+7*lift,-1);
-                        Rotate(1,-2+rest+7*recoil+12*lift,-5*pace+((bool)mace?8:-12)*lift+12*swept,3*recoil);Rotate(0,4*advance+20*loss,-5+4*pace,15*loss);
-                        Rotate(3,-10-16*recoil-((bool)mace?-8:25)*lift,-8,16);Rotate(4,-54-6*recoil+((bool)mace?5:17)*lift,0,0);Rotate(5,5,4,-4);
-                        if((bool)mace){Rotate(9,-12+5*pace+23*swept-47*lift,-8+12*swept-12*lift,-8);Rotate(10,-66+4*pace-21*swept+34*lift,0,0);Rotate(11,6+47*lift,-4,-13);}
+                        Rotate(1,-2+rest+7*recoil+12*lift,-5*pace+(mace?8:-12)*lift+12*swept,3*recoil);Rotate(0,4*advance+20*loss,-5+4*pace,15*loss);
+                        Rotate(3,-10-16*recoil-(mace?-8:25)*lift,-8,16);Rotate(4,-54-6*recoil+(mace?5:17)*lift,0,0);Rotate(5,5,4,-4);
+                        if(mace){Rotate(9,-12+5*pace+23*swept-47*lift,-8+12*swept-12*lift,-8);Rotate(10,-66+4*pace-21*swept+34*lift,0,0);Rotate(11,6+47*lift,-4,-13);}
                         else{Rotate(9,-21+5*pace+24*swept-53*lift,-13+17*lift,-12);Rotate(10,-63-4*pace+52*lift-7*recoil,0,0);}
                     }
                     // Soldier hands are set from fixed sword and shield world rotations, and the
