@@ -73,11 +73,11 @@ namespace Valrerex {
 				Identity(0, p.left, sky);
 				Caption(R(470, 232, 260, 39), "Final Territory", 21, Gold, true, TextAnchor.MiddleCenter);
 				Identity(1, p.right, rose);
-				Trim(R(ReviewTray, 274, 908, 30), Gold);
+				Trim(R(146, 274, 908, 30), Gold);
 				// Blue width out of the 904-unit bar; 60 percent gives 542.4 blue and 361.6 red.
 				float left = 904 * p.percent / 100f;
 				PaintReport(R(148, 276, left, 26), new Color(0.045f, 0.350f, 0.630f)); PaintReport(R(148 + left, 276, 904 - left, 26), new Color(0.650f, 0.145f, 0.120f));
-				PaintReport(R(148, 276, 904, PickSeconds), new Color(1f, 1f, 1f, 0.09f));
+				PaintReport(R(148, 276, 904, 10), new Color(1f, 1f, 1f, 0.09f));
 				// The gold divider is drawn only when both shares are non-zero.
 				if (left > 0 && left < 904) PaintReport(R(147 + left, 275, 2, 28), Gold);
 				PaintReport(R(148, 276, 904, 3), new Color(1f, 1f, 1f, 0.2f));
@@ -315,7 +315,7 @@ namespace Valrerex {
 			GUI.enabled = enabled && d.ReviewIndex > 0;
 			if (ResultLink(previous, "Previous")) StepReview(-1);
 			GUI.enabled = enabled;
-			if (ResultLink(R(149, yT + 10, TraitInset, 49), rolling ? "Pause" : "Play", true)) TogglePlayback();
+			if (ResultLink(R(149, yT + 10, 140, 49), rolling ? "Pause" : "Play", true)) TogglePlayback();
 			GUI.enabled = enabled && d.ReviewIndex < d.scenes.Count - 1;
 			if (ResultLink(R(298, yT + 14, 98, 41), "Next")) StepReview(1);
 			GUI.enabled = enabled;

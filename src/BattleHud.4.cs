@@ -304,7 +304,7 @@ public sealed partial class BattleHud : MonoBehaviour {
     int count = Mathf.Max(1, rowCount[side]);
     float rowHeight = Mathf.Min(40f, (H - 238f) / count);
     float sectionTop = Mathf.Max(72, Mathf.Min(H * .325f, H - 162 - count * rowHeight));
-    return R(side == 0 ? PickSeconds : W - TraitInset,
+    return R(side == 0 ? 10 : W - TraitInset,
       sectionTop + slot * rowHeight, 130, rowHeight - 3);
   }
 

@@ -210,7 +210,7 @@ namespace Valrerex
                     Center(R(cx + 65, low + 20, 120, 32), "Health", 19, Gold);
                     Center(R(cx - 78, low - 45, 156, 36), "4 damage  ›", 19, Pale);
                     // An animated 4-damage hit: health goes from 30 to 26 in the after phase.
-                    HealthBar(cx, low + 61, DemoAfter ? 26 : 30, 30, TraitInset);
+                    HealthBar(cx, low + 61, DemoAfter ? 26 : 30, 30, 140);
                     break;
                 case 6: Reach(cx, low); break;
                 case 7:
@@ -268,7 +268,7 @@ namespace Valrerex
             for (int ox = -3; ox <= 3; ox++) for (int oy = -3; oy <= 3; oy++)
                 {
                     if (Mathf.Abs(ox) + Mathf.Abs(oy) > 3) continue;
-                    var cell = R(x + 22 * ox - PickSeconds, y + 22 * oy - PickSeconds, 20f, 20f);
+                    var cell = R(x + 22 * ox - 10, y + 22 * oy - 10, 20f, 20f);
                     Fill(cell, new Color(.22f, .16f, .08f)); Edge(cell, Gold);
                     // Only the right arm is numbered 1 to 3, pointing at the enemy placed beyond
                     // it.
@@ -337,7 +337,7 @@ namespace Valrerex
                 }
             Center(R(cx - 211, cy - 26, 130, 52), after ? "After spell" : "Before spell", 17, Gold);
             // This label explains the occupied cell that stays red after the spell.
-            Center(R(cx + ReviewTop, cy - 26, 131, 52), "Protected", 16, Red);
+            Center(R(cx + 77, cy - 26, 131, 52), "Protected", 16, Red);
         }
         /// <summary>
         /// Draws the in-battle lesson picture for key; a key with no case draws nothing.
@@ -397,7 +397,7 @@ namespace Valrerex
                     Center(R(cx - 221, cy - 40, 442, 62), Mathf.RoundToInt(100f * before / Battle.Area) + "%    ›    " + Mathf.RoundToInt(100f * after / Battle.Area) + "%", 32, Blue);
                     // Red is 100 minus the rounded blue figure, so the two always sum to 100.
                     Text("Blue territory     ·     " + (100 - Mathf.RoundToInt(100f * after / Battle.Area)) + "% red", Pale); break;
-                case "fury": Card("Potion of Fury", -140); Card("Recruit", TraitInset); Center(R(cx - 95, cy - 34, 190, 48), "4   ›   34", 27, Amber); Text("Attack this turn", Pale); break;
+                case "fury": Card("Potion of Fury", -140); Card("Recruit", 140); Center(R(cx - 95, cy - 34, 190, 48), "4   ›   34", 27, Amber); Text("Attack this turn", Pale); break;
                 case "score":
                     int blue = d.Match.BlueTiles;
                     Fill(R(cx - 196, cy - 14, 392, 13), Red);

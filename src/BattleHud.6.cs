@@ -63,10 +63,10 @@ namespace Valrerex
                 LessonText(R(cx - 244, ty + 242, 488, 96), step.body, 19);
                 // Both the Continue button and LessonAdvance lead to the same guide.Continue call.
                 if (BattleAction(R(cx - 99, ty + 350, 198, 46), "Continue", true) || LessonAdvance()) guide.Continue();
-                ReplayVoice(R(cx - 251, ty + 351, TraitInset, 42));
+                ReplayVoice(R(cx - 251, ty + 351, 140, 42));
                 // Settings opens the pause menu through menu; this frame still returns straight
                 // after.
-                if (GuideLink(R(cx + 111, ty + 351, TraitInset, 42), "Settings")) menu = true;
+                if (GuideLink(R(cx + 111, ty + 351, 140, 42), "Settings")) menu = true;
                 return;
             }
             // Needed names the hand card the step still waits for, or null when no card is
@@ -125,7 +125,7 @@ namespace Valrerex
             Center(R(banner.x + 8, banner.y + 5, banner.width - 16, 25), guide.ChapterTitle + "     ·     " + titleBar, 17, Amber);
             // A timed hint replaces the guidance only while it belongs to this step, has not
             // expired and no card is selected.
-            Center(R(banner.x + PickSeconds, banner.y + 29, banner.width - 20, 29), guide.index == hintStep && Time.unscaledTime < hintUntil && d.Selected < 0 ? hint : guidance, 16, Pale);
+            Center(R(banner.x + 10, banner.y + 29, banner.width - 20, 29), guide.index == hintStep && Time.unscaledTime < hintUntil && d.Selected < 0 ? hint : guidance, 16, Pale);
             // The progress bar spans the completed fraction of all steps; at index 4 of 20 steps
             // it covers (4 + 1) / 20, a quarter of the banner.
             Fill(R(banner.x, banner.yMax - 3, banner.width * (guide.index + 1) / FirstBattle.Steps.Length, 3), Amber);
@@ -183,7 +183,7 @@ namespace Valrerex
             Fill(R(0, 0, W, H), Veil);
             Frame(R(x - 253, y, 506, 440));
             Title(R(x - 224, y + 26, 448, 44), "Tutorial Chapters", 26);
-            Center(R(x - 226, y + ReviewTop, 452, 31), "Choosing a chapter starts a new guided match there.", 16, Pale);
+            Center(R(x - 226, y + 77, 452, 31), "Choosing a chapter starts a new guided match there.", 16, Pale);
             for (int chapter = 1; chapter <= 5; chapter++)
             {
                 // Rows are 41 tall on a 49-unit pitch, so chapter 3 starts 217 below the frame
@@ -212,13 +212,13 @@ namespace Valrerex
             if (BattleAction(R(cx - 98, y + 175, 196, 44), "Resume", true)) menu = false;
             // Card review is offered only while Busy is false; starting it closes the menu, resets
             // found and retry, and puts the guide into review from lesson 0.
-            if (!d.Busy && GuideLink(R(cx - TraitInset, y + 231, 280, 38), "Review Card Guide"))
+            if (!d.Busy && GuideLink(R(cx - 140, y + 231, 280, 38), "Review Card Guide"))
             {
                 found = 0; retry = false; menu = false;
                 d.Guide.review = true; d.Guide.lesson = 0; d.Guide.tour = true;
             }
-            if (GuideLink(R(cx - TraitInset, y + 273, 280, 38), "Restart or Choose Chapter")) chapterPicker = true;
-            if (GuideLink(R(cx - TraitInset, y + 315, 280, 38), "Leave for Main Menu")) d.MainMenu(false);
+            if (GuideLink(R(cx - 140, y + 273, 280, 38), "Restart or Choose Chapter")) chapterPicker = true;
+            if (GuideLink(R(cx - 140, y + 315, 280, 38), "Leave for Main Menu")) d.MainMenu(false);
         }
 
         // The editions guide shows the Archmage four times, changing only the
@@ -237,7 +237,7 @@ namespace Valrerex
                 // Cards are 176 wide on a 196 pitch, so the row spans 764 units starting 382 left
                 // of centre.
                 float x = cx - 382 + 196 * i;
-                DrawFace(R(x, y + ReviewTop, 176, 246), samples[i]);
+                DrawFace(R(x, y + 77, 176, 246), samples[i]);
                 Center(R(x, y + 328, 176, 29), labels[i], 18, Gold);
             }
             LessonText(R(cx - 371, y + 355, 742, 46), "Rarity tells you how uncommon a collectible is. A finish changes how it looks. These versions of Aldous have the same cost, stats and ability.", 17);
@@ -602,7 +602,7 @@ namespace Valrerex
         /// </summary>
         private float TrayTop => H - 158;
         private Rect ManaBounds => R(W - 136 - 80, TrayTop + 5, 197, 48);
-        private Rect HandBounds => R(126, TrayTop + 4, ManaBounds.x - 19 - 126, ReviewTray);
+        private Rect HandBounds => R(126, TrayTop + 4, ManaBounds.x - 19 - 126, 146);
         private Rect TurnActionBounds => R(W - 136 - 80, TrayTop + 89, 197, 44);
         /// <summary>
         /// Draws ten coins, charged below mana, centred on x + 98.5 at a 19.2 pitch with 4 extra

@@ -337,7 +337,7 @@ public sealed partial class BattleHud : MonoBehaviour {
 		// appears under the layout only when Pinned.
 		float inset=(W-1010*fit)/2;
 		if(inset>=135){
-			HudText(R(W-inset,guide+PickSeconds,inset,35),quickInspect?"Move aside to close":Pinned?"I / Esc · Close":"I · Pin",15,Gold,TextAnchor.MiddleCenter);
+			HudText(R(W-inset,guide+10,inset,35),quickInspect?"Move aside to close":Pinned?"I / Esc · Close":"I · Pin",15,Gold,TextAnchor.MiddleCenter);
 		} else if(Pinned) {
 			Rect close=R(W/2-82,handTop+3,164,25); FieldPanel(close);
 			HudText(close,quickInspect?"Move aside to close":"I / Esc · Close",15,Gold,TextAnchor.MiddleCenter);

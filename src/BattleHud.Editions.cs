@@ -515,7 +515,7 @@ public sealed partial class BattleHud : MonoBehaviour {
 		// This button appears only when the honor lookup finished without a delta. It opens the
 		// receipt panel through ReadReceipt.
 		if (!m.delta.HasValue && m.notice == "Check Match History") {
-			var check = R(493, ReviewTray, 241, 36);
+			var check = R(493, 146, 241, 36);
 			Trim(check, Gold);
 			Caption(check, "Check Match Honor", 17, Pale);
 			if (!receiptOpen && selectedStar == null && GridKeys.Button(check, GUIContent.none, GUIStyle.none)) ReadReceipt();
