@@ -123,10 +123,10 @@ public sealed partial class BattleHud : MonoBehaviour {
 	// The right-hand column reporting the next fixed turn income and the bank.
 	private void ManaPreview(Battle battle, int next, int bank) {
 		var bonusParts=battle.ForecastBonuses(0);
-		int baseIssue=Battle.BaseIncome(next);
+		int baseIncome=Battle.BaseIncome(next);
 		// The fixed income is the bank, the base income for the next turn and the three forecast
 		// bonuses for side 0.
-		int local=bank+baseIssue+bonusParts.Item1+bonusParts.Item2+bonusParts.Item3;
+		int local=bank+baseIncome+bonusParts.Item1+bonusParts.Item2+bonusParts.Item3;
 		bool unlimited=battle.TraitCount(0,"Water")>=3;
 		// The total is capped at 10 unless side 0 counts at least three "Water" traits. For
 		// example, bank 4, base 5 and bonuses 2, 0 and 1 give 12, shown as 10, or as 12 with three
@@ -149,14 +149,14 @@ public sealed partial class BattleHud : MonoBehaviour {
 		// every row it draws.
 		float line=top+151;
 		Line("Remaining Mana",bank,true);
-		Line("Base Income",baseIssue,false);
+		Line("Base Income",baseIncome,false);
 		Line("Mana Generator",bonusParts.Item1,false);
 		Line("Water Elemental",bonusParts.Item2,false);
 		Line("Water Tiles",bonusParts.Item3,false);
 		Rule(R(boardW+20,line+4,264,14));
 		// Look ahead two turns at a time for the next rise in base income.
 		int raise=next+2;
-		while(raise<=40 && Battle.BaseIncome(raise)==baseIssue) raise+=2;
+		while(raise<=40 && Battle.BaseIncome(raise)==baseIncome) raise+=2;
 		// For example, if next is 7 and base income is unchanged at turn 9 but higher at 11, raise
 		// ends at 11. If no rise appears by turn 40, a maximum notice is shown instead.
 		if(raise>40) { Center(R(boardW,line+27,304,29),"Maximum base income reached",16,Gold); return; }
