@@ -1,6 +1,0 @@
-namespace Valrerex
-{
-public sealed partial class Battle
-{
-}
-}
